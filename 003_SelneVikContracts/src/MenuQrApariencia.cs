@@ -1,0 +1,7 @@
+namespace SelneVik.Contracts;
+
+/// <summary>
+/// Personalización visual pública del QR del restaurante.
+/// </summary>
+public sealed record MenuQrApariencia(
+    string? FondoUrl);

@@ -1,0 +1,9 @@
+namespace SelneVik.Contracts;
+
+public sealed record ZonaCocinaDto(Guid Id, string Nombre, int Orden, int ProductosAsignados);
+public sealed record ProductoZonaCocinaDto(Guid ProductoId, string Producto, Guid ZonaCocinaId, string ZonaCocina);
+
+/// <summary>
+/// CodigoQr defaults to null, so callers may omit it; ComandaId and AbiertaEn are nullable.
+/// </summary>
+public sealed record MesaRestauranteDto(Guid Id, Guid AreaId, string Area, string Nombre, int Capacidad, int Orden, string Estado, Guid? ComandaId, int Cubiertos, decimal Total, DateTime? AbiertaEn, string? CodigoQr = null);

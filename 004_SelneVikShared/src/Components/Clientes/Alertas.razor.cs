@@ -1,0 +1,5 @@
+namespace SelneVik.Shared.Components.Clientes;
+
+public sealed partial class Alertas
+{
+}

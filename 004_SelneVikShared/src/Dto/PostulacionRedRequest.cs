@@ -1,0 +1,6 @@
+namespace SelneVik.Shared.Dto;
+
+/// <summary>
+/// Applying to join carries only an email; no name or password is sent.
+/// </summary>
+public sealed record PostulacionRedRequest(string Email);
