@@ -174,6 +174,58 @@ public sealed class LocalPos(PosApiClient api, SqlitePosStore store, string serv
         }
     }
 
+    /// <summary>
+    /// Uploads pending sales and cash operations in the order they happened, so a local opening
+    /// reaches the API before its sales and a closing after them. An API error answers for that
+    /// record: a sale is marked CONFLICTO and the rest continue, while a cash operation stops the
+    /// run because later records depend on it. Conflicts are sent again only when manual is set.
+    /// An expired session, a network failure or a transient answer (408, 429, 5xx) propagates and
+    /// leaves the record pending.
+    /// </summary>
+    public async Task Sincronizar(bool manual = false)
+    {
+        if (api.Sesion?.EmpresaId is null) return;
+        await syncGate.WaitAsync();
+        try
+        {
+            var owner = Owner;
+            // A cash conflict stopped the earlier run, so it is the first pending cash operation.
+            var cajaEnConflicto = store.AvisosCaja(owner).Count > 0;
+            var cola = store.Ventas(owner)
+                .Where(x => x.Estado != "SINCRONIZADA" && (manual || x.Estado != "CONFLICTO"))
+                .Select(x => (x.Venta.Fecha, Registro: (object)x.Venta))
+                .Concat(store.OperacionesCaja(owner).Select(x => (x.Fecha, Registro: (object)x)))
+                .OrderBy(x => x.Fecha).ToList();
+            foreach (var (_, registro) in cola)
+            {
+                if (registro is VentaLocal venta)
+                {
+                    try { store.Resultado(owner, venta.Id, await api.SincronizarLocal(venta), null); }
+                    catch (ApiError ex) when (ex.StatusCode is < 500 and not (401 or 408 or 429))
+                    { store.Resultado(owner, venta.Id, null, ex.Message); }
+                    continue;
+                }
+                var operacion = (CajaLocalOperacion)registro;
+                if (cajaEnConflicto && !manual) break;
+                try
+                {
+                    await api.SincronizarCajaLocal(operacion);
+                    store.ConfirmarCaja(owner, operacion.Id);
+                }
+                catch (ApiError ex) when (ex.StatusCode is < 500 and not (401 or 408 or 429))
+                {
+                    store.ErrorCaja(owner, operacion.Id, ex.Message);
+                    break;
+                }
+            }
+        }
+        finally
+        {
+            syncGate.Release();
+            Cambio?.Invoke();
+        }
+    }
+
     public List<BuscarProducto> Buscar(string query)
     {
         var snapshot = Snapshot ?? throw new InvalidOperationException("Prepara la caja antes de buscar productos.");

@@ -437,7 +437,7 @@ PRAGMA user_version=2;
             DireccionSucursal = snapshot.DireccionSucursal,
             MensajeTicket = snapshot.MensajeTicket, PieTicket = snapshot.PieTicket,
             Sucursal = snapshot.Sucursal, Cajero = snapshot.Cajero, Fecha = venta.Fecha,
-            Subtotal = totals.Subtotal, Impuestos = totals.Impuestos, Total = totals.Total, Descuento = totals.Descuento,
+            Subtotal = totals.Subtotal, Impuestos = totals.Impuesto, Total = totals.Total, Descuento = totals.Descuento,
             FormaPago = formaResumen, PagoRecibido = pagos.Sum(p => p.MontoRecibido),
             Cambio = Math.Round(pagos.Where(p => p.Forma == "EFECTIVO").Sum(p => p.MontoRecibido - p.Monto), 2, MidpointRounding.AwayFromZero),
             Pagos = [.. pagos.Select(p => new TicketPago { Forma = p.Forma, Monto = p.Monto })],
