@@ -239,7 +239,7 @@ public sealed class LocalPos(PosApiClient api, SqlitePosStore store, string serv
             // Single throws if an item's product is absent from the snapshot. Prices must equal
             // the snapshot prices exactly.
             if (req.Items.Any(i => snapshot.Productos.Single(p => p.Id == i.ProductoId).Precio != i.PrecioUnitario))
-                throw new InvalidOperationException(
+                throw new RevisionVentaPosException(
                     "El catálogo cambió. Vuelve a agregar los productos antes de cobrar.");
             if (snapshot.CortesiasRequierenConexion == true && !snapshot.AjustesSinAprobacion &&
                 req.Items.Any(x => x.Cortesia))

@@ -185,12 +185,12 @@ public sealed partial class PosApiClient
 
     /// <summary>
     /// A null category is interpolated as an empty categoriaId value, and a null texto becomes an
-    /// empty q.
+    /// empty q. Ingredients are left out only on request, so other callers keep the same query.
     /// </summary>
     public Task<PagedResult<BuscarProducto>> GetProductosRestaurante(Guid sucursal, Guid? categoria,
-        string texto, bool favoritos, int pagina, CancellationToken ct = default, bool soloPausados = false) =>
+        string texto, bool favoritos, int pagina, CancellationToken ct = default, bool soloPausados = false, bool includeIngredients = true) =>
         GetAsync<PagedResult<BuscarProducto>>(
-            $"api/restaurante/productos?sucursalId={sucursal}&categoriaId={categoria}&q={Uri.EscapeDataString(texto ?? "")}&favoritos={favoritos}&pagina={pagina}&soloPausados={soloPausados}", ct);
+            $"api/restaurante/productos?sucursalId={sucursal}&categoriaId={categoria}&q={Uri.EscapeDataString(texto ?? "")}&favoritos={favoritos}&pagina={pagina}&soloPausados={soloPausados}{(includeIngredients ? "" : "&incluirIngredientes=false")}", ct);
 
     // ---- Configuración de cierre de caja ----
     public Task<ConfiguracionCierreCaja> GetConfiguracionCierreCaja() =>

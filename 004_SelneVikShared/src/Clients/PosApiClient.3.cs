@@ -88,7 +88,7 @@ public sealed partial class PosApiClient
     /// continue to the next step. Paths are tested in their unrewritten form; RutaCatalogo is
     /// applied only when the request is built.
     /// </summary>
-    async Task<T> SendAsync<T>(HttpMethod method, string url, object? body, CancellationToken ct = default)
+    async Task<T> SendAsync<T>(HttpMethod method, string url, object? body = null, CancellationToken ct = default)
     {
         if (Sesion != null && _local != null)
         {
@@ -135,6 +135,40 @@ public sealed partial class PosApiClient
         finally
         {
             InvalidarCapacidades();
+        }
+    }
+
+    /// <summary>
+    /// The read twin of SendAsync. Local cash reads come first while a local operation is active
+    /// or cash is pending, then restaurant reads while the restaurant runs locally; a local
+    /// handler that returns null lets the read reach the network. A restaurant read that cannot
+    /// reach the server on a prepared device gives the connection up at once and is answered from
+    /// the device.
+    /// </summary>
+    async Task<T> GetAsync<T>(string url, CancellationToken ct = default, bool notifyErrors = true)
+    {
+        if (Sesion != null && _local != null)
+        {
+            if (OperacionLocalActiva || CajaPendiente)
+            {
+                var local = await _local.CajaLocal(url, null, "GET", Sesion);
+                if (local != null) return JsonSerializer.Deserialize<T>(local, Json)!;
+            }
+            if (RestauranteEnModoLocal && EsLecturaRestauranteLocal(url)
+                && await _local.RestauranteLocal(url, null, "GET", Sesion) is { } localRestaurante)
+                return JsonSerializer.Deserialize<T>(localRestaurante, Json)!;
+        }
+        try
+        {
+            using var resp = await _http.GetAsync(RutaCatalogo(url), ct);
+            return await ReadAsync<T>(resp, ct, notifyErrors);
+        }
+        catch (HttpRequestException) when (_local != null && RestauranteLocalDisponible && EsLecturaRestauranteLocal(url))
+        {
+            RegistrarFalloConexionLocal();
+            var local = await _local.RestauranteLocal(url, null, "GET", Sesion!);
+            if (local == null) throw;
+            return JsonSerializer.Deserialize<T>(local, Json)!;
         }
     }
 
@@ -335,12 +369,12 @@ public sealed partial class PosApiClient
     }
 
     public Task<PagedResult<Producto>> GetProductos(string? q = null, int page = 1, int pageSize = 50,
-        CancellationToken ct = default, Guid? categoriaId = null, bool? ventaAlPublico = null, bool? activo = null)
+        CancellationToken ct = default, Guid? filtroCategoria = null, bool? filtroVentaAlPublico = null, bool? filtroActivo = null)
         => GetAsync<PagedResult<Producto>>(
             $"api/catalogos/productos?q={Uri.EscapeDataString(q ?? "")}&page={page}&pageSize={pageSize}" +
-            $"&categoriaId={categoriaId}" +
-            (ventaAlPublico is null ? "" : $"&ventaAlPublico={ventaAlPublico.ToString()!.ToLowerInvariant()}") +
-            (activo is null ? "" : $"&activo={activo.ToString()!.ToLowerInvariant()}"), ct);
+            $"&categoriaId={filtroCategoria}" +
+            (filtroVentaAlPublico is null ? "" : $"&ventaAlPublico={filtroVentaAlPublico.ToString()!.ToLowerInvariant()}") +
+            (filtroActivo is null ? "" : $"&activo={filtroActivo.ToString()!.ToLowerInvariant()}"), ct);
 
     public Task<Producto> GetProducto(Guid id, CancellationToken ct = default)
         => GetAsync<Producto>($"api/catalogos/productos/{id}", ct);

@@ -226,6 +226,38 @@ public sealed partial class PosApiClient
         finally { sincronizacionRestaurante.Release(); }
     }
     /// <summary>
+    /// Uploads the device's pending accounts, oldest change first. Accounts in conflict are sent
+    /// again only when reintentarConflictos is set, and snapshotId limits the run to the accounts of
+    /// one preparation. A refusal of the account itself (400, 409, 422), or a reply that does not
+    /// match the local ticket, leaves it in conflict and the run goes on; any other failure stops
+    /// the run and reaches the caller. A reply from the server ends the failure count.
+    /// </summary>
+    async Task SincronizarRestauranteInterno(bool reintentarConflictos, Guid? snapshotId)
+    {
+        var sesion = Sesion;
+        if (_local is null || sesion is null) return;
+        var respondio = false;
+        foreach (var cuenta in _local.CuentasRestaurantePendientes(sesion))
+        {
+            if (cuenta.EstadoSincronizacion == "CONFLICTO" && !reintentarConflictos
+                || snapshotId is { } snapshot && cuenta.SnapshotId != snapshot) continue;
+            JsonElement json;
+            try { json = await SendAsync<JsonElement>(HttpMethod.Post, "api/restaurante/local/sincronizar", cuenta); }
+            catch (ApiError ex) when (ex.StatusCode is 400 or 409 or 422)
+            {
+                respondio = true;
+                await _local.ErrorRestaurante(sesion, cuenta, ex.Message);
+                continue;
+            }
+            respondio = true;
+            try { await _local.ConfirmarRestaurante(sesion, cuenta, json.GetRawText()); }
+            catch (InvalidOperationException ex) { await _local.ErrorRestaurante(sesion, cuenta, ex.Message); }
+        }
+        if (!respondio) return;
+        RegistrarSincronizacionExitosa();
+        SesionCambio?.Invoke();
+    }
+    /// <summary>
     /// Sincroniza una sola cuenta escogida por el revisor.
     /// </summary>
     public async Task SubirCuentaRestaurante(CuentaRestauranteLocal cuenta)
@@ -295,7 +327,7 @@ public sealed partial class PosApiClient
     /// <summary>
     /// A null empresa produces "empresaId=" with an empty value.
     /// </summary>
-    public Task<SelneVik.Contracts.PerfilEmpresa> PerfilEmpresa(Guid? empresa) => GetAsync<SelneVik.Contracts.PerfilEmpresa>($"api/perfil-empresa?empresaId={empresa}");
+    public Task<SelneVik.Contracts.PerfilEmpresa> PerfilEmpresa(Guid? empresa = null) => GetAsync<SelneVik.Contracts.PerfilEmpresa>($"api/perfil-empresa?empresaId={empresa}");
     public Task GuardarPerfilEmpresa(Guid? empresa, SelneVik.Contracts.PerfilEmpresa req) =>
         SendAsync<object>(HttpMethod.Put, $"api/perfil-empresa?empresaId={empresa}", req);
     public Task GuardarMensajeTicketSucursal(Guid sucursalId, string? mensaje) =>

@@ -10,7 +10,7 @@ namespace SelneVik.Shared.Clients
 {
     public sealed partial class PosApiClient
     {
-        sealed partial record FotoCompraDirecta(string Foto);
+        sealed partial record FotoCompraDirecta;
         /// <summary>
         /// Only PuedeConfirmar is non-nullable; every other field of a result may be absent.
         /// </summary>

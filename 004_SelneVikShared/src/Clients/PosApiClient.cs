@@ -3,7 +3,6 @@ using System.Text.Json;
 using SelneVik.Contracts;
 using SelneVik.Contracts.Facturacion;
 using SelneVik.Shared.Dto;
-using SelneVik.Contracts.Nominas;
 using SelneVik.Shared.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -127,6 +126,46 @@ public sealed partial class PosApiClient
         LimpiarSesion();
     }
 
+    /// <summary>
+    /// Signs in on the server and keeps the credential for offline use; a refusal drops that
+    /// credential. When the server cannot be reached, the credential kept at the last online
+    /// sign-in opens a local session; without one the transport error reaches the caller, which
+    /// retries.
+    /// </summary>
+    public async Task Entrar(string email, string password)
+    {
+        SesionAcceso sesion;
+        var local = false;
+        try
+        {
+            // The sign-in form shows a refusal itself, so no toast is raised for it.
+            using var resp = await _http.PostAsJsonAsync("api/acceso/entrar", new { Email = email, Password = password }, Json);
+            sesion = await ReadAsync<SesionAcceso>(resp, default, notifyErrors: false);
+        }
+        catch (ApiError ex) when (ex.StatusCode is 400 or 401 or 403)
+        {
+            if (_local is not null) await _local.Rechazar(email);
+            throw;
+        }
+        catch (Exception ex) when (_local is not null && ex is HttpRequestException or TaskCanceledException)
+        {
+            var guardada = await _local.Entrar(email, password);
+            if (guardada is null) throw;
+            sesion = guardada;
+            local = true;
+        }
+        if (!local && _local is not null) await _local.Guardar(email, password, sesion);
+        // A server reply proves the connection, so failures counted before this sign-in no longer
+        // hold the new session in local operation.
+        if (!local) fallosSincronizacionConsecutivos = 0;
+        Sesion = sesion;
+        SesionLocal = local;
+        _http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sesion.Token);
+        _http.DefaultRequestHeaders.Remove("X-PRITERIA-Prueba");
+        if (sesion.ModoPrueba) _http.DefaultRequestHeaders.Add("X-PRITERIA-Prueba", "1");
+        SesionCambio?.Invoke();
+    }
+
     /// <summary>Cierra la sesión en el servidor y limpia la local.</summary>
     public async Task Salir()
     {
@@ -214,7 +253,7 @@ public sealed partial class PosApiClient
         => SendAsync<bool>(HttpMethod.Post, $"api/plataforma/empresas/{id}/activar?activa={activa}");
 
     // ---- Usuarios ----
-    public Task<List<UsuarioInfo>> GetUsuarios(Guid? empresaId)
+    public Task<List<UsuarioInfo>> GetUsuarios(Guid? empresaId = null)
         => GetAsync<List<UsuarioInfo>>($"api/acceso/usuarios?empresaId={empresaId}");
 
     /// <summary>Sucursales de una empresa concreta.</summary>

@@ -198,11 +198,11 @@ public partial class CompraDirectaPanel : ComponentBase, IDisposable
         if (pendiente is not null)
         {
             var ya = await Api.GetComprasDirectas();
-            if (ya.Any(c => c.Id == pendiente.Id))
+            if (ya.Any(c => c.Id == pendiente.OperacionId))
                 aviso = "La compra ya estaba registrada. No se cobró ni capturó dos veces.";
             else
             {
-                await Api.RegistrarCompraDirecta(pendiente);
+                await Api.GuardarCompraDirecta(pendiente);
                 aviso = "Compra registrada.";
             }
             await Registrada.InvokeAsync();
@@ -213,16 +213,15 @@ public partial class CompraDirectaPanel : ComponentBase, IDisposable
         // The key is created once per new purchase and travels inside the request, so a retry of
         // the same request carries the same Id.
         var clave = Guid.CreateVersion7();
-        var solicitud = new RegistrarCompraDirecta(clave, almacen, proveedor.Trim(), referencia.Trim(),
-            foto, pago, categoriaGasto.Trim(), cajaId, null,
+        var solicitud = new RegistrarCompraDirecta(clave, almacen, cajaId, pago, proveedor.Trim(), referencia.Trim(),
             lineas.Select(l => new LineaCompraDirecta(l.Producto.Id, l.Cantidad, l.Factor, l.Presentacion,
                 l.Importe, l.RequiereTrazabilidad ? new TrazabilidadCompraDirecta(l.NumeroLote, l.FechaCaducidad,
-                    l.NumeroSerie, l.Talla, l.Color) : null)).ToList());
+                    l.NumeroSerie, l.Talla, l.Color) : null)).ToList(), foto, categoriaGasto.Trim());
         try
         {
-            await Api.RegistrarCompraDirecta(solicitud);
+            await Api.GuardarCompraDirecta(solicitud);
         }
-        catch (Exception ex) when (ex is not PosApiException { StatusCode: HttpStatusCode.Conflict })
+        catch (Exception ex) when (ex is not ApiError { StatusCode: (int)HttpStatusCode.Conflict })
         {
             pendiente = solicitud;
             throw;

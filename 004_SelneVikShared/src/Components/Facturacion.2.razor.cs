@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using SelneVik.Contracts.Common;
 using SelneVik.Contracts.Facturacion;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -9,6 +8,9 @@ namespace SelneVik.Shared.Components;
 public partial class Facturacion
 {
     private ResumenSuscripcion? resumen;
+    /// <summary>
+    /// Created up front so these non-nullable request models exist before the user enters anything.
+    /// </summary>
     private PagoEfectivoRequest efectivo = new();
     private SeleccionSuscripcion contratacion = new();
     private string? error, aviso, confirmacion, enlace;

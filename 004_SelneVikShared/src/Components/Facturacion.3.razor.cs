@@ -7,20 +7,12 @@ namespace SelneVik.Shared.Components;
 
 public partial class Facturacion
 {
-    private ResumenSuscripcion? resumen;
-    private PagoEfectivoRequest efectivo = null!;
-    private SeleccionSuscripcion contratacion = null!;
     private string planTipo = "RESTAURANTE";
     private List<PlanComercial> planes = new();
     private List<ModuloContratableInfo> modulosContratables = new();
     private SeleccionSuscripcion solicitud = new();
     private string referencia = "";
     private string nota = "";
-    private string? error;
-    private string? aviso;
-    private string? confirmacion;
-    private string? enlace;
-    private bool busy;
     private bool confirmarCancelacion;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private NavigationManager Navigation { get; set; } = default!;

@@ -630,8 +630,8 @@ public partial class Facturacion : ComponentBase
                     __builder.AddContent(372, Recomendado.MaxSucursales);
                     __builder.AddContent(373, " sucursal(es) incluidas");
                     __builder.CloseElement();
-                    // Lists with a plus sign only the modules that EsModuloNuevo accepts.
-                    foreach (var modulo in Recomendado.ModulosIncluidos.Where(EsModuloNuevo))
+                    // Lists with a plus sign only the modules that FueraDelPaquete accepts.
+                    foreach (var modulo in Recomendado.ModulosIncluidos.Where(FueraDelPaquete))
                     {
                         __builder.OpenElement(374, "span");
                         __builder.AddAttribute(375, "b-9doq3ih0wk");

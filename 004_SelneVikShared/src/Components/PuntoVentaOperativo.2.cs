@@ -52,6 +52,9 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
         }
     }
 
+    /// <summary>Loads the payment terminal of the active register: the card-mode sync below.</summary>
+    private Task CargarTerminalPointAsync() => SincronizarModoTerminalMercadoPagoAsync();
+
     private async Task SincronizarModoTerminalMercadoPagoAsync()
     {
         var caja = _cajaActiva?.Id;

@@ -5,7 +5,6 @@ using SelneVik.Shared.Printing;
 using SelneVik.Shared.Scales;
 using SelneVik.Contracts.Offline;
 using SelneVik.Shared.Clients;
-using SelneVik.Shared.Extensions;
 using SelneVik.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -35,3 +35,16 @@ public sealed record VincularOfertaRedRequest(
     Guid OfertaId,
     decimal UnidadesPorPaquete,
     int DiasEntrega);
+
+/// <summary>
+/// An offer as the provider publishes it: OfertaRedDto without the ids the server assigns.
+/// </summary>
+public sealed record PublicarOfertaRedRequest(
+    string Nombre,
+    string Unidad,
+    string ClaveProveedor,
+    string Descripcion,
+    decimal PrecioUnitario,
+    decimal CantidadMinima,
+    string? CodigoGlobal = null,
+    bool Activo = true);

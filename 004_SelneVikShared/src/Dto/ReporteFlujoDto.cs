@@ -12,3 +12,9 @@ public sealed record ReporteFlujoDto(
     public decimal Egresos => Dias.Sum(d => d.Egresos);
     public decimal FlujoNeto => Ingresos - Egresos;
 }
+
+/// <summary>One day of the cash-flow report.</summary>
+public sealed record DiaFlujoDto(DateOnly Fecha, decimal Ingresos, decimal Egresos);
+
+/// <summary>A payment method or expense heading with its amount.</summary>
+public sealed record RubroFlujoDto(string Nombre, decimal Importe);
