@@ -148,3 +148,9 @@ public interface IImpresionPos
     Task Imprimir(string destino, IReadOnlyList<LineaImpresionPos> lineas);
     Task ImprimirTicket(Dto.Ticket ticket);
 }
+
+/// <summary>Printing that also talks to printers directly (network, Bluetooth) beside the system's.</summary>
+public interface IImpresionDirecta
+{
+    Task<IReadOnlyList<ImpresoraMovil>> ObtenerBluetoothEmparejadas();
+}

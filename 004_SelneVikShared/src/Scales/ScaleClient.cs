@@ -1,5 +1,13 @@
 namespace SelneVik.Shared.Scales;
 
+/// <summary>The device's scale: its stored settings and one stable reading.</summary>
+public interface IBasculaPos
+{
+    Task<ConfiguracionBascula> Configuracion();
+    Task Guardar(ConfiguracionBascula config);
+    Task<LecturaBascula> Leer(CancellationToken ct = default);
+}
+
 public sealed class ConfiguracionBascula
 {
     public bool Habilitada { get; set; }
