@@ -45,6 +45,11 @@ public sealed record ComandaLineaDto(
     public int? NumeroComensal { get; init; }
 
     /// <summary>
+    /// Service area the line was taken for. Null when none was recorded.
+    /// </summary>
+    public Guid? AreaServicioId { get; init; }
+
+    /// <summary>
     /// The record's value equality compares this list by reference, so two lines with the same
     /// modifiers in different list instances are not equal, and the generated ToString shows the
     /// list type rather than its items. It starts as an empty list, but an initializer can still

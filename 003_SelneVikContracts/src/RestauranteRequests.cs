@@ -78,3 +78,29 @@ public sealed record NuevoProductoComandaRequest(
     int? NumeroComensal,
     bool PrecioIncluyeIva = false
 );
+
+/// <summary>
+/// Cancels a whole account. Motivo is left null when the screen does not ask for one, as when an
+/// empty account is released.
+/// </summary>
+public sealed record CancelarComandaRequest(Guid SucursalId, string? Motivo = null);
+
+/// <summary>
+/// Adds one line at the given price, not the catalogue's, so a line can be split off with the
+/// same price, note and service area. A null NumeroComensal leaves it shared.
+/// </summary>
+public sealed record CrearComandaLineaRequest(
+    Guid SucursalId,
+    Guid? MesaId,
+    Guid ProductoId,
+    decimal Cantidad,
+    decimal PrecioUnitario,
+    string? Nota,
+    Guid? AreaServicioId,
+    int? NumeroComensal = null);
+
+/// <summary>
+/// Adjusts an account. DesagruparProductoCortesia names the product whose courtesy line must stay
+/// apart from its other lines.
+/// </summary>
+public sealed record AjustarComandaRequest(Guid SucursalId, Guid? DesagruparProductoCortesia = null);

@@ -13,7 +13,13 @@ public sealed record ModuloContratableInfo(
     string? Descripcion,
     decimal PrecioMensual,
     bool DisponibleVentaOnline,
-    bool IncluidoEnPlan);
+    bool IncluidoEnPlan)
+{
+    /// <summary>
+    /// The same flag as DisponibleVentaOnline, under the name plans use for it.
+    /// </summary>
+    public bool VentaPublica => DisponibleVentaOnline;
+}
 
 /// <summary>
 /// A module already contracted: only identity, key, name and monthly price, without the catalog's

@@ -203,6 +203,36 @@ public sealed partial class PosApiClient
         SendAsync<ComandaDto?>(HttpMethod.Post,
             $"api/restaurante/comandas/{comandaId}/productos/{detalleId}/qr-" + (entregar ? "entregado" : "enterado") + $"?sucursalId={sucursalId}", null, ct);
 
+    /// <summary>
+    /// Opens a diner's table-QR order into the table's account. A null table is sent as an empty
+    /// mesaId.
+    /// </summary>
+    public Task<ComandaDto?> AbrirCuentaQr(Guid cuentaId, Guid sucursalId, Guid? mesaId, CancellationToken ct = default) =>
+        SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/pedidos-mesa-qr/{cuentaId}/abrir?sucursalId={sucursalId}&mesaId={mesaId}", null, ct);
+
+    /// <summary>
+    /// The account this device opened at the table and has not uploaded yet, or null. Such an
+    /// account exists only on the device, so the server cannot open a QR order into it.
+    /// </summary>
+    public SelneVik.Contracts.Offline.CuentaRestauranteLocal? ComandaQrSolicitadaLocal(Guid sucursalId, Guid? mesaId) =>
+        Sesion is null || _local is null || mesaId is not { } mesa ? null
+            : _local.CuentasRestaurantePendientes(Sesion).FirstOrDefault(c => c.Venta is null && c.Cuenta.SucursalId == sucursalId
+                && c.Cuenta.Estado is not ("CERRADA" or "CANCELADA") && (c.Cuenta.MesaIds ?? [c.Cuenta.MesaId ?? Guid.Empty]).Contains(mesa));
+
+    /// <summary>
+    /// Uploads the table's device-only account, then opens the table's pending QR order into it on
+    /// the server. Both steps need a connection.
+    /// </summary>
+    public async Task<ComandaDto?> ImportarComandaQrLocal(Guid sucursalId, Guid? mesaId)
+    {
+        var local = ComandaQrSolicitadaLocal(sucursalId, mesaId)
+            ?? throw new InvalidOperationException("La cuenta de la mesa ya no está pendiente en este equipo.");
+        await SubirCuentaRestaurante(local);
+        var pedido = (await GetPedidosMesaQrPendientes(sucursalId))?.FirstOrDefault(c => c.MesaId == mesaId)
+            ?? throw new InvalidOperationException("El pedido QR de la mesa ya no está pendiente.");
+        return await AbrirCuentaQr(pedido.Id, sucursalId, mesaId);
+    }
+
     public Task<ComandaDto?> GetComandaRestaurante(Guid id, Guid sucursalId, CancellationToken ct = default) =>
         GetAsync<ComandaDto>($"api/restaurante/comandas/{id}?sucursalId={sucursalId}", ct);
 
@@ -217,6 +247,16 @@ public sealed partial class PosApiClient
 
     public Task CancelarPedidoSinVenta(Guid comandaId, Guid sucursalId, CancellationToken ct = default) =>
         SendAsync<object?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/cancelar-pedido?sucursalId={sucursalId}", null, ct);
+
+    /// <summary>
+    /// An account without a reason is an empty one being released, so it takes the liberar-mesa
+    /// route, which also runs on the device's local copy. With a reason it takes cancelar-pedido,
+    /// which needs the server. The sucursal goes in the query, as on both routes.
+    /// </summary>
+    public Task CancelarComandaRestaurante(Guid comandaId, CancelarComandaRequest request, CancellationToken ct = default) =>
+        request.Motivo is null
+            ? LiberarMesaSinConsumo(comandaId, request.SucursalId, ct)
+            : SendAsync<object?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/cancelar-pedido?sucursalId={request.SucursalId}", request, ct);
 
     /// <summary>
     /// Duplicate table ids are removed first. Unlike most comanda calls, the sucursal goes in the
@@ -241,6 +281,16 @@ public sealed partial class PosApiClient
             new AgregarComandaRequest(productos.ToList(), null), ct);
 
     /// <summary>
+    /// Adds one line at the request's own price. Unlike most comanda calls, the sucursal goes in
+    /// the body here.
+    /// </summary>
+    public Task<ComandaDto?> AgregarAComanda(Guid comandaId, CrearComandaLineaRequest request, CancellationToken ct = default) =>
+        SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/lineas", request, ct);
+
+    public Task<ComandaDto?> PatchComanda(Guid comandaId, AjustarComandaRequest request, CancellationToken ct = default) =>
+        SendAsync<ComandaDto?>(HttpMethod.Patch, $"api/restaurante/comandas/{comandaId}", request, ct);
+
+    /// <summary>
     /// Takes no cancellation token, so the request cannot be cancelled by the caller.
     /// </summary>
     public Task<ComandaDto?> AgregarProductoNuevoComanda(Guid comandaId, Guid sucursalId, NuevoProductoComandaRequest req) =>
@@ -254,6 +304,13 @@ public sealed partial class PosApiClient
     public Task<ComandaDto?> GuardarPedidoMovil(Guid comandaId, Guid sucursalId, IEnumerable<ComandaProductoRequest> productos, string? clave, CancellationToken ct = default) =>
         SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/productos?sucursalId={sucursalId}",
             new AgregarComandaRequest(productos.ToList(), clave), ct);
+
+    /// <summary>
+    /// Sends a confirmed phone draft as built, key included, so a resend of the same draft is
+    /// recognised. Same endpoint as GuardarPedidoMovil.
+    /// </summary>
+    public Task<ComandaDto?> InsertarProductosComandaVerificados(Guid comandaId, Guid sucursalId, AgregarComandaRequest request, CancellationToken ct = default) =>
+        SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/productos?sucursalId={sucursalId}", request, ct);
 
     public Task<ComandaDto?> QuitarProductoComanda(Guid comandaId, Guid sucursalId, Guid detalleId, string? motivo, string? codigoTurno = null, CancellationToken ct = default) =>
         SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/productos/{detalleId}/cancelar?sucursalId={sucursalId}",
@@ -288,6 +345,18 @@ public sealed partial class PosApiClient
     /// </summary>
     public Task<ComandaDto?> GuardarCortesiasProductos(Guid comandaId, Guid sucursalId, CortesiasProductosRequest request) =>
         SendAsync<ComandaDto?>(HttpMethod.Put, $"api/restaurante/comandas/{comandaId}/cortesias?sucursalId={sucursalId}", request);
+
+    /// <summary>
+    /// The cortesias route replaces the whole list, so the account is read first and only this
+    /// line's amount changes; a zero amount drops it. The one reason then covers every line.
+    /// </summary>
+    public async Task<ComandaDto?> CortesiaProducto(Guid comandaId, Guid sucursalId, Guid lineaId, decimal cantidad, string motivo)
+    {
+        var cuenta = await GetComandaRestaurante(comandaId, sucursalId);
+        var cortesias = (cuenta?.Cortesias ?? []).Where(x => x.LineaId != lineaId).ToList();
+        if (cantidad > 0) cortesias.Add(new CortesiaProductoLinea(lineaId, cantidad));
+        return await GuardarCortesiasProductos(comandaId, sucursalId, new CortesiasProductosRequest(cortesias, motivo));
+    }
 
     /// <summary>
     /// The page number is passed through unchecked.

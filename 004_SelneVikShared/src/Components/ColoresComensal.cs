@@ -22,7 +22,7 @@ internal static class ColoresComensal
   /// Estilo inline (custom properties CSS) para el comensal numerado
   /// <paramref name="persona"/> (1-based). 0/null/negativo -> neutro.
   /// </summary>
-  public static string Estilo(int? persona)
+  public static string Estilo(int? persona = null)
   {
     // Matches null, zero and negatives alike, so Value below is only read when positive.
     if (persona is not > 0)

@@ -256,7 +256,7 @@ public partial class PuntoVentaOperativo
         if (_cajaActiva is null) return;
         try
         {
-            _pedidosQr = await Api.GetPedidosQrParaRecoger(_cajaActiva.SucursalId);
+            _pedidosQr = await Api.GetPedidosQrRecoger(_cajaActiva.SucursalId);
             _errorPedidosQr = null;
         }
         catch (Exception ex) { _errorPedidosQr = ExMsg(ex); }

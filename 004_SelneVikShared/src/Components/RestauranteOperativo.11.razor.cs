@@ -12,7 +12,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
             {
                 await Task.Delay(TimeSpan.FromSeconds(20), ct);
                 if (!Api.OperacionLocalActiva && Api.RestaurantePendiente)
-                    _ = Task.Run(SincronizarRestaurantePendienteAsync);
+                    _ = Task.Run(ActualizarCatalogoLocalAsync);
                 // Only a connected hub with a reconciliation under a minute old skips ahead; a
                 // null or dropped hub always reconnects.
                 if (restauranteHub?.State == HubConnectionState.Connected
@@ -26,5 +26,14 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>
+    /// Reloads the screen, table-QR orders included, then refreshes this device's offline copy.
+    /// </summary>
+    private async Task ReconciliarEstadoRestauranteAsync()
+    {
+        await VerificarPedidosQrAsync();
+        await ActualizarRespaldoLocalAutomatico();
     }
 }

@@ -34,6 +34,13 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         return true;
     }
 
+    /// <summary>
+    /// Lines from a diner's QR order print on their own ticket, one per portal order; the waiter's
+    /// lines go under the account's service type.
+    /// </summary>
+    private static string JobAtencion(ComandaLineaDto linea, ComandaDto cuenta) =>
+        linea.PedidoPortalId is { } pedido ? $"QR:{pedido}" : cuenta.TipoAtencion;
+
     private async Task PrintKitchenBackground(IReadOnlyList<ComandaLineaDto> pending, ComandaDto order, IReadOnlySet<Guid>? zonasAgrupadas = null)
     {
         // One ticket per zone, diner and JobAtencion. Example: two lines for zone A diner 1 and
@@ -117,11 +124,11 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         {
             var a = selectedOrder;
             var lines = new List<LineaImpresionPos>();
-            if (!string.IsNullOrWhiteSpace(perfilTicket?.LogotipoUrl)) lines.Add(new("", LogotipoUrl: perfilTicket.LogotipoUrl));
+            if (!string.IsNullOrWhiteSpace(perfilTicket?.LogotipoUrl)) lines.Add(new("", ImagenDataUri: perfilTicket.LogotipoUrl));
             if (!string.IsNullOrWhiteSpace(perfilTicket?.Nombre)) lines.Add(new(perfilTicket.Nombre, true, true));
-            if (!string.IsNullOrWhiteSpace(perfilTicket?.Rfc)) lines.Add(new("RFC " + perfilTicket.Rfc, Center: true));
-            if (!string.IsNullOrWhiteSpace(perfilTicket?.Direccion)) lines.Add(new(perfilTicket.Direccion, Center: true));
-            if (!string.IsNullOrWhiteSpace(perfilTicket?.Telefono)) lines.Add(new("Tel. " + perfilTicket.Telefono, Center: true));
+            if (!string.IsNullOrWhiteSpace(perfilTicket?.Rfc)) lines.Add(new("RFC " + perfilTicket.Rfc, Centrada: true));
+            if (!string.IsNullOrWhiteSpace(perfilTicket?.Direccion)) lines.Add(new(perfilTicket.Direccion, Centrada: true));
+            if (!string.IsNullOrWhiteSpace(perfilTicket?.Telefono)) lines.Add(new("Tel. " + perfilTicket.Telefono, Centrada: true));
             // Inserted at index 0 after the header lines, so the test banner sits above the logo.
             if (Api.Sesion?.ModoPrueba == true) lines.Insert(0, new("PRUEBA · Sin valor fiscal", true, true));
             lines.Add(new("PRECUENTA", true, true));
@@ -130,8 +137,8 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
             lines.Add(new("--------------------------------"));
             // el mismo desglose que la pantalla "Dividir cuenta" (con grupos de IVA)
             lines.AddRange(AccountPrintLines());
-            lines.Add(new(MensajeTicketRestaurante, Center: true));
-            lines.Add(new("Precuenta. No es comprobante de pago.", Center: true));
+            lines.Add(new(MensajeTicketRestaurante, Centrada: true));
+            lines.Add(new("Precuenta. No es comprobante de pago.", Centrada: true));
             // PrintAccountBackground clears this flag on both success and failure.
             printingAccount = true;
             SetNotice("Enviando cuenta a la impresora…");
@@ -212,7 +219,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         lines.Add(new("Total IVA: $" + Money(TotalImpuestoConsolidado)));
         lines.Add(new("--------------------------------"));
         lines.Add(new("TOTAL CUENTA: $" + Money(TotalRedondeado), true));
-        lines.Add(new("Importes con IVA incluido.", Center: true));
+        lines.Add(new("Importes con IVA incluido.", Centrada: true));
         return lines;
     }
 
@@ -223,7 +230,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         if (selectedOrder is null || !splitPanelOpen || splitMode is not ("IGUAL" or "CONSUMO")) return lines;
         lines.Add(new("--------------------------------"));
         lines.Add(new("DESGLOSE POR PERSONA", true, true));
-        lines.Add(new(splitMode == "IGUAL" ? $"Partes iguales · {splitPeople} personas" : $"Por consumo · {splitPeople} personas", Center: true));
+        lines.Add(new(splitMode == "IGUAL" ? $"Partes iguales · {splitPeople} personas" : $"Por consumo · {splitPeople} personas", Centrada: true));
         for (var person = 0; person < splitPeople; person++)
         {
             lines.Add(new("--------------------------------"));

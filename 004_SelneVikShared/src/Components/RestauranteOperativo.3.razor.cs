@@ -116,6 +116,15 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
             .GroupBy(x => x.ProductoId)
             .Sum(g => Math.Round(g.Sum(x => x.Importe) * tasa, 2, MidpointRounding.AwayFromZero));
     }
+    /// <summary>
+    /// Local lines carry their amount with tax, so a product's tax is its amount less the base
+    /// taken back out of it: 116.00 at a rate of 0.16 gives 16.00.
+    /// </summary>
+    private static decimal GroupImpuestoProrrateado(IGrouping<Guid, ComandaLineaDto> grupo)
+    {
+        var importe = grupo.Sum(x => x.Importe);
+        return importe - Math.Round(importe / (1m + grupo.First().TasaIva), 2, MidpointRounding.AwayFromZero);
+    }
     private decimal TotalImpuestoConsolidado
     {
         get
@@ -190,6 +199,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
             : string.IsNullOrWhiteSpace(perfilTicket?.MensajeTicket) ? "¡Gracias por su visita!" : perfilTicket!.MensajeTicket!;
     protected override async Task OnInitializedAsync()
     {
+        Navigation.LocationChanged += UbicacionCambiada;
         try
         {
             // Checkout is enabled only when online and when the connection lookup succeeds. Any
@@ -210,7 +220,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
 
             var all = await Api.GetSucursales();
             branches = all.Where(x => x.Activa).ToList();
-            try { perfilTicket = await Api.PerfilEmpresa(); } catch { perfilTicket = null; }
+            try { perfilTicket = await Api.PerfilEmpresa(null); } catch { perfilTicket = null; }
             if (!Api.RestauranteEnModoLocal)
             {
                 try { ajustesSinAprobacion = (await Api.GetPoliticaAprobaciones()).Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase); }
@@ -239,7 +249,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
             }
             await RestaurarPedidoMovil();
             await EnsureRealtimeConnected();
-            RefreshInBackground(liveRefresh.Token);
+            _ = ReconciliacionPeriodicaAsync(liveRefresh.Token);
         }
         catch (Exception ex)
         {

@@ -4,7 +4,6 @@ using Microsoft.JSInterop;
 using Microsoft.AspNetCore.SignalR.Client;
 using SelneVik.Contracts;
 using SelneVik.Shared.Dto;
-using SelneVik.Shared.Models;
 using SelneVik.Shared.Services;
 using SelneVik.Shared.Printing;
 
@@ -139,6 +138,7 @@ public partial class RestauranteOperativo : IDisposable
         if (disposed)
             return;
         disposed = true;
+        Navigation.LocationChanged -= UbicacionCambiada;
         _ = MarcarCuerpoMovilAsync(false);
         liveRefresh.Cancel();
         liveRefresh.Dispose();
@@ -154,6 +154,100 @@ public partial class RestauranteOperativo : IDisposable
     }
 
     private Task Load() => Load(true);
+
+    /// <summary>
+    /// Reloads what the screen shows for the chosen branch. Loads run one at a time, and one whose
+    /// branch changed meanwhile is dropped. With showLoading the screen stays busy while loading
+    /// and a failure is shown; a background reload fails quietly and keeps the last data. Table-QR
+    /// orders and the kitchen QR need the server, so local mode leaves them off, and a failure of
+    /// either only leaves it empty.
+    /// </summary>
+    private async Task Load(bool showLoading)
+    {
+        if (disposed || branchId is not { } sucursal) return;
+        var ct = liveRefresh.Token;
+        var ocupado = busy;
+        if (showLoading) busy = true;
+        try
+        {
+            await loadGate.WaitAsync(ct);
+            try
+            {
+                var local = Api.RestauranteEnModoLocal;
+                var mesas = Api.GetMesasRestaurante(sucursal, ct);
+                var cuentas = Api.GetComandasRestaurante(sucursal, ct);
+                var cocina = Api.GetColaCocina(sucursal, ct);
+                var entregas = Api.GetEntregasPendientes(sucursal, ct);
+                var cajas = Api.GetCajas(sucursal, ct);
+                var zonas = Api.GetZonasCocina(sucursal, ct);
+                var areasSucursal = Api.GetAreasRestaurante(sucursal, ct);
+                var seguimiento = Api.GetSeguimientoCocina(sucursal);
+                var pedidosQr = local ? Task.FromResult<List<ComandaDto>?>([]) : SinFallo(Api.GetPedidosMesaQrPendientes(sucursal, ct), []);
+                var cocinaQr = local ? Task.FromResult(new CocinaQrConfig()) : SinFallo(Api.GetCocinaQrConfig(sucursal), new CocinaQrConfig());
+                var categorias = productCategoriesLoaded ? Task.FromResult(productCategories) : Api.GetCategoriasRestaurante(sucursal, ct);
+                await Task.WhenAll(mesas, cuentas, cocina, entregas, cajas, zonas, areasSucursal, seguimiento, pedidosQr, cocinaQr, categorias);
+                if (disposed || branchId != sucursal) return;
+                tables = await mesas ?? [];
+                orders = await cuentas ?? [];
+                kitchen = await cocina ?? [];
+                readyForDelivery = await entregas ?? [];
+                cashboxes = (await cajas).Where(x => x.Activa).ToList();
+                kitchenZones = await zonas ?? [];
+                areas = await areasSucursal ?? [];
+                pedidosMesaQr = await pedidosQr ?? [];
+                kitchenQrEnabled = (await cocinaQr).Habilitado;
+                var config = await seguimiento;
+                seguimientoCocina = config.Habilitado;
+                movilApiCompatible = config.PedidosMovilesIdempotentes;
+                pedidosPorComensal = config.PedidosPorComensal;
+                modoAtencion = config.ModoAtencion;
+                vistaPrincipalConfig = config.VistaPrincipal;
+                mesasHabilitadasConfig = config.MesasHabilitadas;
+                cuentasPersonasHabilitadasConfig = config.CuentasPersonasHabilitadas;
+                paraLlevarHabilitado = config.ParaLlevarHabilitado ?? true;
+                deliveryHabilitado = config.DeliveryHabilitado ?? true;
+                // The device's own register is offered first; a choice still listed is kept.
+                try { configuredCashboxId = (await Impresion.ObtenerConfiguracion()).CajaFisicaId; }
+                catch (InvalidOperationException) { }
+                if (!cashboxes.Any(x => x.Id == cashboxId))
+                    cashboxId = cashboxes.FirstOrDefault(x => x.Id == configuredCashboxId)?.Id
+                        ?? cashboxes.FirstOrDefault(x => x.Estatus == "ABIERTA")?.Id;
+                if (!productCategoriesLoaded)
+                {
+                    // A new branch catalogue also restarts the product list in the current mode.
+                    productCategories = await categorias;
+                    productCategoriesLoaded = true;
+                    _ = ChooseProductCategory(productMode, productCategoryId);
+                }
+                // The selection follows the new lists: an account closed elsewhere drops out, and a
+                // selected table shows its current account, also after a step that cleared it.
+                if (selectedTable is not null) selectedTable = tables.FirstOrDefault(x => x.Id == selectedTable.Id) ?? selectedTable;
+                var anterior = selectedOrder?.Id;
+                var cuentaId = anterior ?? selectedTable?.ComandaId;
+                selectedOrder = cuentaId is null ? null
+                    : orders.FirstOrDefault(x => x.Id == cuentaId) ?? pedidosMesaQr.FirstOrDefault(x => x.Id == cuentaId);
+                if (selectedOrder is not null)
+                {
+                    if (selectedOrder.Id != anterior) await RestaurarAjusteSeleccionado();
+                    SetDefaultPayment();
+                }
+            }
+            finally { loadGate.Release(); }
+        }
+        catch (Exception ex)
+        {
+            if (showLoading) SetError(ex.Message);
+            return;
+        }
+        finally { if (showLoading) busy = ocupado; }
+        if (!disposed) await InvokeAsync(StateHasChanged);
+
+        static async Task<T> SinFallo<T>(Task<T> lectura, T vacio)
+        {
+            try { return await lectura; }
+            catch (Exception) { return vacio; }
+        }
+    }
 
     private async Task ChangeTab(string value)
     {
@@ -266,6 +360,28 @@ public partial class RestauranteOperativo : IDisposable
     {
         if (busy || !branchId.HasValue) return;
         await ConsultarCuentaSeleccionada(order);
+    }
+
+    /// <summary>
+    /// Selects an account the way SelectTable selects a table: the server's current copy is read,
+    /// and the table, covers, adjustment and payment follow it.
+    /// </summary>
+    private async Task ConsultarCuentaSeleccionada(ComandaDto order)
+    {
+        releaseOrderId = null;
+        ResetSplit();
+        clasicoCobroAbierto = false;
+        clasicoMostrarConfirmados = false;
+        DeactivateJoinMode();
+        selectedOrder = await Api.GetComandaRestaurante(order.Id, order.SucursalId) ?? order;
+        ActualizarOrdenLocal(selectedOrder);
+        selectedTable = selectedOrder.MesaId is { } mesa ? tables.FirstOrDefault(x => x.Id == mesa) : null;
+        takeout = false; takeoutName = ""; takeoutChannelId = null;
+        covers = selectedOrder.Cubiertos;
+        if (MovilRestaurante) cashReceivedAuto = true;
+        await RestaurarAjusteSeleccionado();
+        SetDefaultPayment();
+        error = null;
     }
 
     private void ActualizarOrdenLocal(ComandaDto order)

@@ -51,6 +51,16 @@ public partial class RestauranteOperativo
         // here uses the default to-even midpoint rule, unlike EqualShare.
         var ivaRedondeado = subtotalRedondeado + Math.Round(subtotal * line.TasaIva, 2);
         return line.Importe + ivaRedondeado - lines.Sum(x => x.Importe);
+
+        // Discount lines carry a negative price and never take the rounding.
+        static bool esLineaDescuento(ComandaLineaDto x) => x.PrecioUnitario < 0m;
+        decimal descuentoCortesia(ComandaLineaDto x) => Math.Round(CantidadCortesia(x) * x.PrecioUnitario, 2);
+        // What the line asks for: the part the courtesy leaves, plus its own tax.
+        decimal importeConIvaSolicitado(ComandaLineaDto x)
+        {
+            var neto = Math.Round(x.Cantidad * x.PrecioUnitario, 2) - descuentoCortesia(x);
+            return neto + Math.Round(neto * x.TasaIva, 2);
+        }
     }
     private decimal EqualShare(int person)
     {
@@ -146,7 +156,7 @@ public partial class RestauranteOperativo
         productSearching = true;
         try
         {
-            var result = await Api.GetProductosRestaurante(branch, category, text, favoritos, page, loadToken, includeIngredients: false);
+            var result = await Api.GetProductosRestaurante(branch, category, text, favoritos, page, loadToken);
             // Results are dropped if the component was disposed, a newer search began, or the
             // branch changed while awaiting.
             if (disposed || version != productSearchVersion || branchId != branch) return;
@@ -277,7 +287,7 @@ public partial class RestauranteOperativo
                 comanda = await Api.CrearComandaRestaurante(new CrearComandaRequest(
                     branchId.Value, takeout ? null : selectedTable?.Id, covers,
                     cuentaPersona ? personaNombre.Trim() : takeout ? string.IsNullOrWhiteSpace(takeoutName) ? DefaultTakeoutName : takeoutName.Trim() : null,
-                    [new ComandaProductoRequest(productId, quantity, Modificadores: modificadores)],
+                    [new ComandaProductoRequest(productId, quantity, null, Modificadores: modificadores)],
                     cuentaPersona ? null : takeoutChannelId,
                     cuentaPersona ? "PERSONA" : takeoutMostrador ? "MOSTRADOR" : takeoutSoloDelivery ? "DELIVERY" : takeout ? "PARA_LLEVAR" : "MESA"));
                 selectedOrder = comanda;
@@ -294,7 +304,7 @@ public partial class RestauranteOperativo
             else
             {
                 comanda = await Api.AgregarProductosComanda(selectedOrder.Id, branchId.Value,
-                    [new ComandaProductoRequest(productId, quantity, Modificadores: modificadores, ComensalNumero: ComensalActual)]);
+                    [new ComandaProductoRequest(productId, quantity, null, ComensalActual, modificadores)]);
                 selectedOrder = comanda;
                 var orderIndex = orders.FindIndex(o => o.Id == selectedOrder.Id);
                 if (orderIndex >= 0) orders[orderIndex] = selectedOrder;

@@ -353,7 +353,7 @@ public partial class RestauranteOperativo
                 SetNotice($"Cuenta cobrada. Ticket {ticket.Folio}, total ${Money(ticket.Total)}.");
             // Every split, tip and adjustment field is reset so nothing carries over to the next
             // account.
-            selectedOrder = selectedTable = null; tabletCuentaAbierta = false; takeout = takeoutSoloDelivery = takeoutMostrador = false; takeoutName = "";
+            selectedOrder = null; selectedTable = null; tabletCuentaAbierta = false; takeout = takeoutSoloDelivery = takeoutMostrador = false; takeoutName = "";
             takeoutChannelId = null;
             descuentoCuenta = 0m;
             propinaCobro = 0m;

@@ -370,7 +370,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
     private string productMode = "FAVORITOS";
     private int productPage = 1;
     private List<ComandaLineaDto> lineasPendientesImpresionCocina = new();
-    private readonly Dictionary<Guid, (ComandaDto, List<ComandaLineaDto>, bool)> gruposCocinaPendientes = new();
+    private readonly Dictionary<Guid, (ComandaDto Cuenta, List<ComandaLineaDto> Lineas, bool Agrupada)> gruposCocinaPendientes = new();
     private readonly HashSet<Guid> precuentasSolicitadas = new();
     private string kdsTipo = "TODAS";
     private string kdsEstado = "ACTIVAS";

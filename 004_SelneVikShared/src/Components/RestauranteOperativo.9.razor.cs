@@ -304,6 +304,16 @@ public partial class RestauranteOperativo
         bool Borrador,
         long Secuencia = 0);
 
+    /// <summary>
+    /// The account the tablet should point at: a table account (OrderId) or one without a table
+    /// (IndependienteId).
+    /// </summary>
+    private sealed class SelectorTablet
+    {
+        public Guid? OrderId { get; set; }
+        public Guid? IndependienteId { get; set; }
+    }
+
     private sealed record ComandaKds(
         Guid ComandaId,
         string Cuenta,

@@ -1,13 +1,7 @@
 using System.Globalization;
 using SelneVik.Contracts;
-using SelneVik.Shared.Components.SaleView;
-using SelneVik.Shared.Constants;
 using SelneVik.Shared.Dto;
-using SelneVik.Shared.Enums;
-using SelneVik.Shared.Helpers;
-using SelneVik.Shared.Models;
 using SelneVik.Shared.Services;
-using SelneVik.Shared.Tablet.Restaurante;
 using Microsoft.AspNetCore.Components;
 
 namespace SelneVik.Shared.Components;

@@ -292,6 +292,13 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
     private bool cuerpoMovilMarcado;
     private Guid? releaseOrderId;
     private Guid? cancelTakeoutOrderId;
+    private string? cancelTakeoutReason, cancelTakeoutPin, cancelTakeoutReasonText;
+    /// <summary>
+    /// Cancelling an order that has lines asks for a reason; an empty one is released without it.
+    /// </summary>
+    private bool CancelTakeoutReasonRequired => selectedOrder is { Lineas.Count: > 0 };
+    private bool desagruparCortesia;
+    private SelectorTablet? tabletSelector;
     private bool takeoutSoloDelivery;
     private bool takeoutMostrador;
     private bool movilListaMesas;

@@ -120,17 +120,19 @@ public partial class RestauranteOperativo
     {
         // Clears the account before refreshing, so an account from the previous table cannot stay
         // selected.
-        await Run(async () => { selectedOrder = null; selectedTable = mesa; ResetCashState(); await RefreshOrders(); });
-        selectedTable = Tables.FirstOrDefault(x => x.Id == mesa.Id) ?? mesa;
+        await Run(async () => { selectedOrder = null; selectedTable = mesa; SetDefaultPayment(); await Load(false); });
+        selectedTable = tables.FirstOrDefault(x => x.Id == mesa.Id) ?? mesa;
         // Keeps the current account only when the draft belongs to it.
         var cuenta = HayPedidoMovilCuentaSeleccionada ? selectedOrder : null;
-        // A table with one open account selects it without asking.
-        if (selectedOrder is null && orders.Count == 1) cuenta = orders[0];
+        // A table with one open account selects it without asking. Only this table's accounts
+        // count, since orders holds the whole branch.
+        var cuentasMesa = orders.Where(x => x.MesaId == mesa.Id || (x.MesaIds?.Contains(mesa.Id) ?? false)).ToList();
+        if (selectedOrder is null && cuentasMesa.Count == 1) cuenta = cuentasMesa[0];
         // From the table list, a table with several active accounts opens the sheet so the waiter
         // can pick one.
         if (cuenta is not null && (movilVista != "MESAS" || selectedTable.CuentasActivas <= 1))
         {
-            await SeleccionarCuentaMovil(cuenta);
+            await ElegirCuentaMovil(cuenta);
             movilSheet = false; movilVista = "CUENTA";
         }
         else { movilSheet = true; movilVista = "MESAS"; }
@@ -277,6 +279,19 @@ public partial class RestauranteOperativo
         else await CancelarCantidadMovil(producto, 1m);
     }
 
+    /// <summary>
+    /// The server cancels whole lines and asks for a reason, so this opens the cancel form of the
+    /// product's latest line of that quantity, or else its latest line, in the account view.
+    /// </summary>
+    private Task CancelarCantidadMovil(Guid producto, decimal cantidad)
+    {
+        var lineas = selectedOrder?.Lineas.Where(x => x.ProductoId == producto).ToList() ?? [];
+        if ((lineas.LastOrDefault(x => x.Cantidad == cantidad) ?? lineas.LastOrDefault()) is not { } linea) return Task.CompletedTask;
+        StartCancelItem(linea);
+        movilVista = "CUENTA";
+        return Task.CompletedTask;
+    }
+
     private async Task NotaMovil(LineaPedidoMovil linea, string? nota)
     {
         if (pedidoMovil?.Bloqueado == true || movilGuardando) return;
@@ -332,6 +347,8 @@ public partial class RestauranteOperativo
             SetNotice("Pedido confirmado. Todavía no se envía a cocina.");
             if (aunSeleccionada) movilVista = "CUENTA";
             movilDestino ??= "/panel";
+            // The confirmed draft is done: its lines now live on the account.
+            if (pedidoMovil == pedido) pedidoMovil = null;
             _ = PersistirPedidoMovil();
             return true;
         }
@@ -339,7 +356,7 @@ public partial class RestauranteOperativo
         {
             // On failure the draft goes back to pending and stays persisted for a retry.
             pedido.RestaurarPendiente();
-            if (pedido.Lineas.Any(x => x.Id.HasValue && !x.EnviadaACocina) || pedido.ConfirmacionConError == PedidosMovilRestaurante.ErrorDesconocido)
+            if (pedido.Lineas.Any(x => x.Id != Guid.Empty && !x.EnviadaACocina) || pedido.ConfirmacionConError == PedidosMovilRestaurante.ErrorDesconocido)
                 movilRevisandoPedido = false;
             SetError(ex.Message);
             _ = PersistirPedidoMovil();

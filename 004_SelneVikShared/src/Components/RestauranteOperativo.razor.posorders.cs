@@ -1,6 +1,5 @@
 using SelneVik.Contracts;
 using SelneVik.Shared.Dto;
-using SelneVik.Shared.Helpers;
 using SelneVik.Shared.Printing;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -265,8 +264,8 @@ public partial class RestauranteOperativo
         // Without a URL, neither the heading nor the code is printed.
         if (qr.Url is not null)
         {
-            lines.Add(new("ESCANEA PARA MARCAR LISTO", Center: true, Bold: true));
-            lines.Add(new("", Qr: qr.Url));
+            lines.Add(new("ESCANEA PARA MARCAR LISTO", Centrada: true, Negrita: true));
+            lines.Add(new("", QrData: qr.Url));
         }
     }
 

@@ -145,6 +145,7 @@ public sealed class BuscarProducto
     public decimal TasaIva { get; set; }
     public decimal ExistenciaActual { get; set; }
     public bool VentaPausadaRestaurante { get; set; }
+    public Guid? CategoriaId { get; set; }
 }
 public sealed class Producto
 {
