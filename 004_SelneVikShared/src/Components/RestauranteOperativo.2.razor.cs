@@ -23,7 +23,7 @@ public partial class RestauranteOperativo : IDisposable
     }
 
     private void UbicacionCambiada(object? sender, LocationChangedEventArgs contexto) =>
-        _ = InvokeAsync(() => { SincronizarDestinoMovil(contexto); StateHasChanged(); });
+        _ = InvokeAsync(() => { if (disposed) return; SincronizarDestinoMovil(contexto); StateHasChanged(); });
 
     /// <summary>
     /// An address of this screen with a "movil" query (restaurante?movil=cocina) shows that view,
