@@ -220,7 +220,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
 
             var all = await Api.GetSucursales();
             branches = all.Where(x => x.Activa).ToList();
-            try { perfilTicket = await Api.PerfilEmpresa(null); } catch { perfilTicket = null; }
+            try { perfilTicket = await Api.PerfilEmpresa(); } catch { perfilTicket = null; }
             if (!Api.RestauranteEnModoLocal)
             {
                 try { ajustesSinAprobacion = (await Api.GetPoliticaAprobaciones()).Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase); }

@@ -156,7 +156,7 @@ public partial class RestauranteOperativo
         productSearching = true;
         try
         {
-            var result = await Api.GetProductosRestaurante(branch, category, text, favoritos, page, loadToken);
+            var result = await Api.GetProductosRestaurante(branch, category, text, favoritos, page, loadToken, includeIngredients: false);
             // Results are dropped if the component was disposed, a newer search began, or the
             // branch changed while awaiting.
             if (disposed || version != productSearchVersion || branchId != branch) return;
