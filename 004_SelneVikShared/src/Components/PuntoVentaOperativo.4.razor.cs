@@ -5,7 +5,6 @@ using SelneVik.Shared.Printing;
 using SelneVik.Shared.Scales;
 using SelneVik.Contracts.Offline;
 using SelneVik.Shared.Clients;
-using SelneVik.Shared.Extensions;
 using SelneVik.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -256,7 +255,7 @@ public partial class PuntoVentaOperativo
         if (_cajaActiva is null) return;
         try
         {
-            _pedidosQr = await Api.GetPedidosQrParaRecoger(_cajaActiva.SucursalId);
+            _pedidosQr = await Api.GetPedidosQrRecoger(_cajaActiva.SucursalId);
             _errorPedidosQr = null;
         }
         catch (Exception ex) { _errorPedidosQr = ExMsg(ex); }
