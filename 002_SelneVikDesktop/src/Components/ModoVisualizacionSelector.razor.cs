@@ -71,7 +71,7 @@ public class ModoVisualizacionSelector:ComponentBase
             // disabled only affects the UI; Elegir repeats the permission check.
             b.OpenElement(42,"button");b.AddAttribute(43,"type","button");b.AddAttribute(44,"disabled",!Permitido);
             b.AddAttribute(45,"class","mobile-mode-option "+(Modo.Tablet?"selected":""));
-            b.AddAttribute(46,"onclick",EventCallback.Factory.Create<MouseEventArgs>(this,()=>Elegir(ModoVisualizacion.Tablet)));
+            b.AddAttribute(46,"onclick",EventCallback.Factory.Create<MouseEventArgs>(this,()=>Elegir(ModoVisualizacion.TabletRestaurante)));
             b.AddMarkupContent(47,"<strong>Tablet</strong>");
             b.AddMarkupContent(48,"<span>Mesas, productos y cuenta visibles al mismo tiempo.</span>");
             b.OpenElement(49,"small");b.AddContent(50,Permitido?"Tres productos por fila y acceso a todas las opciones de la cuenta.":"Requiere acceso al módulo Restaurante.");b.CloseElement();
@@ -79,7 +79,7 @@ public class ModoVisualizacionSelector:ComponentBase
 
             b.OpenElement(52,"button");b.AddAttribute(53,"type","button");b.AddAttribute(54,"disabled",!Permitido);
             b.AddAttribute(55,"class","mobile-mode-option "+(Modo.Movil?"selected":""));
-            b.AddAttribute(56,"onclick",EventCallback.Factory.Create<MouseEventArgs>(this,()=>Elegir(ModoVisualizacion.Movil)));
+            b.AddAttribute(56,"onclick",EventCallback.Factory.Create<MouseEventArgs>(this,()=>Elegir(ModoVisualizacion.MovilRestaurante)));
             b.AddMarkupContent(57,"<strong>Móvil</strong>");
             b.AddMarkupContent(58,"<span>Mesas, agregar productos y cuenta paso a paso.</span>");
             b.OpenElement(59,"small");b.AddContent(60,Permitido?"Interfaz compacta para teléfonos.":"Requiere acceso al módulo Restaurante.");b.CloseElement();
@@ -120,12 +120,12 @@ public class ModoVisualizacionSelector:ComponentBase
     async Task Elegir(ModoVisualizacion modo)
     {
         // A mode that is not permitted returns silently, with no error message.
-        if(((modo is ModoVisualizacion.Movil or ModoVisualizacion.Tablet)&&!Permitido)||(modo==ModoVisualizacion.MovilPos&&!PosPermitido))return;
+        if(((modo is ModoVisualizacion.MovilRestaurante or ModoVisualizacion.TabletRestaurante)&&!Permitido)||(modo==ModoVisualizacion.MovilPos&&!PosPermitido))return;
         // Cambiar runs before closing, so if it throws, the dialog stays open and shows the
         // message. Clásico does not navigate.
         try{Modo.Cambiar(modo);await Cerrar();
             if(modo==ModoVisualizacion.MovilPos)Navigation.NavigateTo("/",forceLoad:false,replace:false);
-            else if(modo is ModoVisualizacion.Movil or ModoVisualizacion.Tablet)Navigation.NavigateTo("/restaurante",forceLoad:false,replace:false);
+            else if(modo is ModoVisualizacion.MovilRestaurante or ModoVisualizacion.TabletRestaurante)Navigation.NavigateTo("/restaurante",forceLoad:false,replace:false);
         }catch(Exception ex){error=ex.Message;}
     }
     async Task GuardarPendiente()

@@ -1,7 +1,6 @@
 using SelneVik.Desktop.Services;
 using SelneVik.Shared.Clients;
 using SelneVik.Shared.Components;
-using SelneVik.Shared.Utilities;
 using SelneVik.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
