@@ -7,7 +7,7 @@ using SelneVik.Desktop;
 
 namespace SelneVik.Plataforma;
 
-public static class Plataforma
+public static class Inicio
 {
     /// <summary>
     /// dotnet run -- [--puerto 5090] [--datos carpeta] [--sin-red]
@@ -33,7 +33,7 @@ public static class Plataforma
         IPlatformApplication.Current = new AplicacionPlataforma(app.Services, aplicacion);
         var ventana = (Window)aplicacion.CreateWindow(null);
         vista = ventana.Page!.GetVisualTreeDescendants().OfType<BlazorWebView>().First();
-        return await vista.IniciarAsync(app.Services, $"http://127.0.0.1:{puerto}", typeof(Plataforma).Assembly.GetName().Name!);
+        return await vista.IniciarAsync(app.Services, $"http://127.0.0.1:{puerto}", typeof(Inicio).Assembly.GetName().Name!);
     }
 
     static BlazorWebView? vista;
