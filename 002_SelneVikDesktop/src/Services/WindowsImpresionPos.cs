@@ -4,7 +4,6 @@ using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using SelneVik.Shared.Printing;
-using SelneVik.Shared.Reports;
 
 namespace SelneVik.Desktop.Services;
 
@@ -106,7 +105,7 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
         var cfg = await ObtenerConfiguracion();
         // Characters per line: 96 for sheet format, 32 for 58 mm paper, 44 for 80 mm.
         var anchoTicket = cfg.EsHoja("TICKET") ? 96 : cfg.PapelTicketMm == 58 ? 32 : 44;
-        await Imprimir("TICKET", TicketFormatter.FormatearTicket(ticket, anchoTicket));
+        await Imprimir("TICKET", FormateadorTicket.FormatearTicket(ticket, anchoTicket));
     }
 
     private void ImprimirInterno(string destino, IReadOnlyList<LineaImpresionPos> lineas)
