@@ -1,5 +1,6 @@
 namespace SelneVik.Tests;
 
+[Collection(nameof(Programa))]
 public class ArranqueAppTests
 {
     /// <summary>

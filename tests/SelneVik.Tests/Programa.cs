@@ -1,0 +1,79 @@
+using System.Reflection;
+using System.Text.Json;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Networking;
+using SelneVik.ApiServer;
+using SelneVik.Desktop;
+using SelneVik.Plataforma;
+using SelneVik.Shared.Clients;
+
+namespace SelneVik.Tests;
+
+/// <summary>The tests that start the program share the platform's static Essentials: they run one at a time.</summary>
+[CollectionDefinition(nameof(Programa), DisableParallelization = true)]
+public sealed class ProgramaColeccion;
+
+/// <summary>
+/// The program as the stand-in platform starts it (Essentials, servidor.txt, MauiProgram.CreateMauiApp),
+/// against the API stand-in in-process on a free port; components render with bunit over the services
+/// that MauiProgram registered, one scope per screen as a web view session has.
+/// </summary>
+public sealed class Programa : IAsyncDisposable
+{
+    public const string Admin = "admin@selnevik.test", AdminPassword = "Admin#2026pos";
+    public ServidorApi Servidor { get; private init; } = null!;
+    public MauiApp App { get; private init; } = null!;
+    readonly List<IDisposable> abiertos = [];
+
+    /// <summary>Starts the API stand-in and the program; <paramref name="pagada"/> is the test's own call that marks the company paid.</summary>
+    public static async Task<Programa> Iniciar(bool pagada = true)
+    {
+        var servidor = await ServidorApi.Iniciar(0);
+        if (pagada) servidor.Datos.MarcarPagada();
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "servidor.txt"), servidor.Direccion.AbsoluteUri);
+        Esenciales.Red = NetworkAccess.Internet;
+        Esenciales.Instalar(Directory.CreateTempSubdirectory("selnevik-").FullName);
+        return new Programa { Servidor = servidor, App = MauiProgram.CreateMauiApp() };
+    }
+
+    /// <summary>A screen: a bunit context over a new scope of the program's services (bunit's own JS and navigation).</summary>
+    public BunitContext Pantalla()
+    {
+        var scope = App.Services.CreateScope();
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        abiertos.Add(ctx);
+        abiertos.Add(scope);
+        return ctx;
+    }
+
+    /// <summary>Signs in through the screen's own PosApiClient, as Acceso's form does.</summary>
+    public static async Task<PosApiClient> Entrar(BunitContext ctx, string email = Admin, string password = AdminPassword)
+    {
+        var api = ctx.Services.GetRequiredService<PosApiClient>();
+        await api.Entrar(email, password);
+        return api;
+    }
+
+    /// <summary>
+    /// What the host page's priteriaLogin.read gives Acceso for its form: the reply is typed by
+    /// Acceso's own private record, so bunit's handler is set up for that type.
+    /// </summary>
+    public static void Formulario(BunitContext ctx, string email, string password)
+    {
+        var tipo = typeof(SelneVik.Shared.Components.Acceso).GetNestedType("CredencialesFormulario", BindingFlags.NonPublic)!;
+        var setup = typeof(BunitJSInteropSetupExtensions).GetMethod(nameof(BunitJSInteropSetupExtensions.Setup), [typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)])!.MakeGenericMethod(tipo);
+        var handler = setup.Invoke(null, [ctx.JSInterop, "priteriaLogin.read", new InvocationMatcher(_ => true)])!;
+        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [JsonSerializer.Deserialize(JsonSerializer.Serialize(new { Email = email, Password = password }), tipo)]);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var x in Enumerable.Reverse(abiertos)) x.Dispose();
+        await App.DisposeAsync();
+        await Servidor.DisposeAsync();
+    }
+}
