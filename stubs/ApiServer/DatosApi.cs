@@ -12,7 +12,7 @@ namespace SelneVik.ApiServer;
 /// catalogue, stock and restaurant set-up, plus sessions and the licence state. Handlers lock the
 /// instance while they read or change it.
 /// </summary>
-public sealed class DatosApi
+public sealed partial class DatosApi
 {
     public EmpresaDatos Empresa { get; set; } = new();
     public List<PlanComercial> Planes { get; set; } = [];
