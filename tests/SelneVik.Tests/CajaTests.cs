@@ -24,31 +24,30 @@ public class CajaTests
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/caja");
         var pagina = ctx.Render<Routes>();
 
-        pagina.WaitForElement(".cash-register").Click();
-        pagina.Find(".cash-open-box input[type=number]").Change("1000");
+        await pagina.WaitForElement(".cash-register").ClickAsync(new());
+        await pagina.Find(".cash-open-box input[type=number]").ChangeAsync("1000");
         pagina.Find(".cash-open-box .btn:not(.ghost)").Click();
-        Confirmar(pagina);
-        pagina.WaitForAssertion(() => Assert.Contains("Caja Caja 1 abierta con fondo $1,000.00.", pagina.Markup), TimeSpan.FromSeconds(5));
+        await Confirmar(ctx, pagina, 1);
+        pagina.WaitForAssertion(() => Assert.Contains("Caja Caja 1 abierta con fondo $1,000.00.", pagina.Markup));
 
-        pagina.FindAll(".cash-flow-tabs button")[1].Click();
-        Movimiento(pagina, "0", "ENTRADA");
+        await pagina.FindAll(".cash-flow-tabs button")[1].ClickAsync(new());
+        await pagina.Find(".cash-movement-fields input[type=number]").ChangeAsync("0");
+        await pagina.Find(".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)").ClickAsync(new());
         Assert.Contains("Indica un monto mayor a cero.", pagina.Find(".alerta").TextContent);
-        Movimiento(pagina, "200", "ENTRADA");
-        Confirmar(pagina);
+        await Movimiento(ctx, pagina, "200", ".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)", 2);
         pagina.WaitForAssertion(() => Assert.Contains("ENTRADA registrada por $200.00.", pagina.Markup));
-        Movimiento(pagina, "50", "RETIRO");
-        Confirmar(pagina);
+        await Movimiento(ctx, pagina, "50", ".cash-withdraw", 3);
         pagina.WaitForAssertion(() => Assert.Contains("RETIRO registrada por $50.00.", pagina.Markup));
 
         var datos = programa.Servidor.Datos;
         lock (datos)
             Assert.True(datos.RegistrarVentaCaja(Caja1, new Ticket { VentaId = Guid.NewGuid(), Pagos = [new TicketPago { Forma = "EFECTIVO", Monto = 150 }] }));
 
-        pagina.FindAll(".cash-flow-tabs button")[2].Click();
-        pagina.Find(".cash-counted-input").Input("1290");
+        await pagina.FindAll(".cash-flow-tabs button")[2].ClickAsync(new());
+        await pagina.Find(".cash-counted-input").InputAsync("1290");
         pagina.Find(".cash-close-footer .btn").Click();
         pagina.WaitForAssertion(() => Assert.Contains("$1,300.00", pagina.Find("dialog.cash-confirm").TextContent));
-        Confirmar(pagina);
+        await Confirmar(ctx, pagina, 4);
         pagina.WaitForAssertion(() => Assert.Contains("Turno de Caja 1 cerrado. Efectivo contado: $1,290.00. Diferencia: $-10.00.", pagina.Markup));
         lock (datos)
         {
@@ -57,16 +56,21 @@ public class CajaTests
         }
     }
 
-    static void Movimiento(IRenderedComponent<Routes> pagina, string monto, string tipo)
+    static async Task Movimiento(BunitContext ctx, IRenderedComponent<Routes> pagina, string monto, string boton, int vez)
     {
-        pagina.Find(".cash-movement-fields input[type=number]").Change(monto);
-        pagina.Find(tipo == "ENTRADA" ? ".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)" : ".cash-withdraw").Click();
+        await pagina.Find(".cash-movement-fields input[type=number]").ChangeAsync(monto);
+        pagina.Find(boton).Click();
+        await Confirmar(ctx, pagina, vez);
     }
 
-    /// <summary>Answers the confirmation dialog as its script would: the button, then the dialog's close event.</summary>
-    static void Confirmar(IRenderedComponent<Routes> pagina)
+    /// <summary>
+    /// Answers the confirmation dialog as its script would, once the dialog was opened for the given
+    /// time: the confirm button, then the dialog's close event.
+    /// </summary>
+    static async Task Confirmar(BunitContext ctx, IRenderedComponent<Routes> pagina, int vez)
     {
-        pagina.WaitForElement(".cash-confirm__confirm").Click();
-        pagina.Find("dialog.cash-confirm").TriggerEvent("onclose", EventArgs.Empty);
+        pagina.WaitForAssertion(() => Assert.Equal(vez, ctx.JSInterop.Invocations.Count(i => i.Identifier == "open")));
+        await pagina.Find(".cash-confirm__confirm").ClickAsync(new());
+        await pagina.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
     }
 }
