@@ -22,6 +22,7 @@ public class Caja : ComponentBase
         // re-render after OnInitializedAsync.
         b.AddComponentParameter(1, "VolverUrl", VolverUrl);
         b.CloseComponent();
+        b.AddMarkupContent(2, "<link rel=\"stylesheet\" href=\"_content/SelneVik.Shared/cash.css\">");
     }
 
     protected override async Task OnInitializedAsync()
