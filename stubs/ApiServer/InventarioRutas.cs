@@ -46,12 +46,13 @@ public static class InventarioRutas
                         }).ToList();
         });
 
-        // Newest first; without a warehouse, the movements of all of them.
-        inventario.MapGet("kardex/{productoId:guid}", (Guid productoId, int? page, int? pageSize, Guid? almacenId, DatosApi datos) =>
+        // Newest first; without a warehouse (the client sends it empty), the movements of all of them.
+        inventario.MapGet("kardex/{productoId:guid}", (Guid productoId, int? page, int? pageSize, string? almacenId, DatosApi datos) =>
         {
             lock (datos)
             {
-                var movimientos = datos.Kardex.Where(k => k.ProductoId == productoId && (almacenId == null || k.AlmacenId == almacenId))
+                var almacen = Guid.TryParse(almacenId, out var id) ? id : (Guid?)null;
+                var movimientos = datos.Kardex.Where(k => k.ProductoId == productoId && (almacen == null || k.AlmacenId == almacen))
                     .Select(k => k.Movimiento).OrderByDescending(m => m.Fecha).ToList();
                 var (pagina, tamano) = (Math.Max(1, page ?? 1), Math.Clamp(pageSize ?? 50, 1, 200));
                 return new PagedResult<MovimientoInventario>

@@ -16,7 +16,7 @@ public class InventarioTests
 {
     /// <summary>
     /// On /inventario the soft drink (48 in stock) takes an entry of 5 (refused first without a
-    /// reason) and a direct purchase of 3: its stock reads 56 and its kardex has the two rows.
+    /// reason) and a direct purchase of 3: its stock reads 56 and its kardex (all warehouses) has the two rows.
     /// </summary>
     [Fact]
     public async Task Un_ajuste_y_una_compra_suben_la_existencia_con_dos_renglones_de_kardex()
@@ -37,6 +37,7 @@ public class InventarioTests
         await Comprar(pagina, 3);
         Assert.Contains("Compra registrada.", pagina.Find(".compra-directa").TextContent);
         Assert.Equal("56", Existencia(pagina));
+        await pagina.Find(".inv-toolbar select").ChangeAsync(Guid.Empty.ToString());
         await pagina.Find(".inv-movement-form .inv-secondary").ClickAsync(new());
         Assert.Contains("2 movimientos · Página 1", pagina.Find(".inv-pagination").TextContent);
     }
