@@ -75,9 +75,6 @@ public sealed class OfflineTests : IDisposable
         Assert.Null(await local.Entrar(Email, Clave));
     }
 
-    [Fact(Skip = "Needs the API stand-in's api/pos/local/sincronizar and api/caja/local/sincronizar routes.")]
-    public void Sincronizar_marca_ventas_y_operaciones_de_caja_segun_la_api() { }
-
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

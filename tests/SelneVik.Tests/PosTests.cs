@@ -1,0 +1,91 @@
+using System.Text;
+using Bunit;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Desktop.Components;
+using SelneVik.Dispositivos;
+using SelneVik.Shared.Clients;
+using SelneVik.Shared.Printing;
+using SelneVik.Shared.Scales;
+
+namespace SelneVik.Tests;
+
+[Collection(nameof(Programa))]
+public class PosTests
+{
+    static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Frijol = Guid.Parse("10000000-0000-0000-0000-000000000003");
+
+    /// <summary>
+    /// A shop sells at / a soda scanned twice and beans weighed on the scale, in cash: 100 received
+    /// for 109.40 is refused and records nothing; 200 gives 90.60 change, the sale reaches the API
+    /// through the sync with its stock lowered, and the ticket's bytes reach the network printer.
+    /// </summary>
+    [Fact]
+    public async Task Vende_en_efectivo_un_producto_escaneado_y_uno_pesado()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
+        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
+        await using var bascula = BasculaTcp.Iniciar(1.5m);
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        // What the scale and printer settings pages store on this device.
+        await ctx.Services.GetRequiredService<IBasculaPos>().Guardar(new() { Habilitada = true, Host = "127.0.0.1", Puerto = bascula.Puerto });
+        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()
+        {
+            ImpresoraTicket = "caja", ImpresoraCocina = "caja",
+            ImpresorasMoviles = [new() { Id = "caja", Nombre = "Tickets", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
+        });
+
+        var app = ctx.Render<Routes>();
+        Boton(app, "Continuar turno", TimeSpan.FromSeconds(10)).Click();
+        var busqueda = app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        busqueda.Input("7501000000017");
+        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        app.WaitForAssertion(() => app.Find("[aria-label='Agregar uno']").Click());
+        app.Find("#pos-search").Input("frijol");
+        app.WaitForAssertion(() => app.Find("button.ps-card-main[title='Frijol negro']").Click());
+        Boton(app, "Leer peso estable").Click();
+        app.WaitForAssertion(() => Assert.Contains("1.5 kg", app.Find("[aria-labelledby='scale-title']").TextContent));
+        Boton(app, "Agregar producto").Click();
+
+        app.WaitForAssertion(() => Assert.Contains("$109.40", app.Find(".ps-total summary").TextContent));
+        app.Find("[aria-label='Efectivo recibido']").Input("100");
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("El efectivo recibido es insuficiente para su importe.", app.Markup));
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        Assert.Empty(local.Ventas);
+        Assert.Empty(datos.VentasPos);
+
+        app.Find("[aria-label='Efectivo recibido']").Input("200");
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("$90.60", app.Find(".ps-done").TextContent));
+        // The sync in the background confirms the sale, and the screen shows its central folio.
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal("SINCRONIZADA", Assert.Single(local.Ventas).Estado);
+        lock (datos)
+        {
+            var venta = Assert.Single(datos.VentasPos).Ticket;
+            Assert.Equal((109.40m, 90.60m), (venta.Total, venta.Cambio));
+            Assert.Equal(46m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
+            Assert.Equal(24m, datos.Existencias.Single(e => e.ProductoId == Frijol).Cantidad);
+        }
+
+        Boton(app, "Imprimir ticket").Click();
+        app.WaitForAssertion(() =>
+        {
+            var bytes = impresora.Recibido();
+            Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
+            Assert.Contains("C1-000001", Encoding.Latin1.GetString(bytes));
+        }, TimeSpan.FromSeconds(5));
+    }
+
+    static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
+    {
+        AngleSharp.Dom.IElement? boton = null;
+        app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)), espera ?? TimeSpan.FromSeconds(3));
+        return boton!;
+    }
+}
