@@ -16,9 +16,10 @@ public class PosTests
     static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Frijol = Guid.Parse("10000000-0000-0000-0000-000000000003");
 
     /// <summary>
-    /// A shop sells at / a soda scanned twice and beans weighed on the scale, in cash: 100 received
-    /// for 109.40 is refused and records nothing; 200 gives 90.60 change, the sale reaches the API
-    /// through the sync with its stock lowered, and the ticket's bytes reach the network printer.
+    /// A shop sells at / six sodas (scanned, then the quantity typed; the 10% promotion for six
+    /// applies) and beans weighed on the scale, in cash: 100 received for 188.28 is refused and records
+    /// nothing; 200 gives 11.72 change, the sale reaches the API through the sync with its stock
+    /// lowered, and the ticket's bytes reach the network printer.
     /// </summary>
     [Fact]
     public async Task Vende_en_efectivo_un_producto_escaneado_y_uno_pesado()
@@ -44,14 +45,14 @@ public class PosTests
         var busqueda = app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
         busqueda.Input("7501000000017");
         await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
-        app.WaitForAssertion(() => app.Find("[aria-label='Agregar uno']").Click());
+        app.WaitForAssertion(() => app.Find("[aria-label='Cantidad de Refresco de cola 600 ml']").Change("6"));
         app.Find("#pos-search").Input("frijol");
         app.WaitForAssertion(() => app.Find("button.ps-card-main[title='Frijol negro']").Click());
         Boton(app, "Leer peso estable").Click();
         app.WaitForAssertion(() => Assert.Contains("1.5 kg", app.Find("[aria-labelledby='scale-title']").TextContent));
         Boton(app, "Agregar producto").Click();
 
-        app.WaitForAssertion(() => Assert.Contains("$109.40", app.Find(".ps-total summary").TextContent));
+        app.WaitForAssertion(() => Assert.Contains("$188.28", app.Find(".ps-total summary").TextContent));
         app.Find("[aria-label='Efectivo recibido']").Input("100");
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("El efectivo recibido es insuficiente para su importe.", app.Markup));
@@ -61,15 +62,15 @@ public class PosTests
 
         app.Find("[aria-label='Efectivo recibido']").Input("200");
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
-        app.WaitForAssertion(() => Assert.Contains("$90.60", app.Find(".ps-done").TextContent));
+        app.WaitForAssertion(() => Assert.Contains("$11.72", app.Find(".ps-done").TextContent));
         // The sync in the background confirms the sale, and the screen shows its central folio.
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         Assert.Equal("SINCRONIZADA", Assert.Single(local.Ventas).Estado);
         lock (datos)
         {
             var venta = Assert.Single(datos.VentasPos).Ticket;
-            Assert.Equal((109.40m, 90.60m), (venta.Total, venta.Cambio));
-            Assert.Equal(46m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
+            Assert.Equal((188.28m, 11.72m, 12m), (venta.Total, venta.Cambio, venta.Descuento));
+            Assert.Equal(42m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
             Assert.Equal(24m, datos.Existencias.Single(e => e.ProductoId == Frijol).Cantidad);
         }
 
