@@ -83,11 +83,15 @@ public static class CajaRutas
             lock (datos) return datos.ConfiguracionCierre = c;
         });
 
-        caja.MapPost("local/sincronizar", (CajaLocalOperacion op, HttpContext contexto, DatosApi datos) =>
+        // Like the sales' upload, no licence gate: what a till did within its local permit, while the
+        // licence was in force, may still be sent once it has lapsed.
+        app.MapPost("api/caja/local/sincronizar", (CajaLocalOperacion op, HttpContext contexto, DatosApi datos) =>
         {
             lock (datos)
             {
                 if (Revisar(contexto, datos, op.CajaId) is { } error) return error;
+                if (!(op.Fecha < datos.PagadaHasta))
+                    return Licencia.Error(StatusCodes.Status409Conflict, "FUERA_DE_PERMISO", "La operación de caja se hizo fuera del permiso local.");
                 return datos.AplicarOperacionCaja(op) is { } conflicto
                     ? Licencia.Error(StatusCodes.Status409Conflict, "CONFLICTO_CAJA", conflicto)
                     : Results.Json(new { op.Id, op.Tipo, aplicada = true });

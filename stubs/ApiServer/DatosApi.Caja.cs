@@ -1,6 +1,7 @@
 // Stand-in for the API server's data: the cash registers' shifts (opening float, cash in and out,
 // cuts, closing count), the sales each shift took, and the cash-closing settings. The summary and
 // the cut are worked out from a shift's own sales and movements.
+using System.Text.Json;
 using SelneVik.Contracts;
 using SelneVik.Contracts.Offline;
 using SelneVik.Shared.Dto;
@@ -14,12 +15,8 @@ public sealed partial class DatosApi
 
     /// <summary>Ids of the local cash operations already applied, so a repeated upload changes nothing.</summary>
     readonly HashSet<Guid> operacionesCajaAplicadas = [];
-    /// <summary>Prepared snapshot id → register, for the sales that a till made on its own.</summary>
-    readonly Dictionary<Guid, Guid> snapshotsCaja = [];
 
     public TurnoCajaDatos? TurnoAbierto(Guid cajaId) => TurnosCaja.FirstOrDefault(t => t.CajaId == cajaId && t.Cierre == null);
-
-    public Guid? CajaDeSnapshot(Guid snapshotId) => snapshotsCaja.TryGetValue(snapshotId, out var caja) ? caja : null;
 
     public TurnoCajaDatos AbrirTurno(CajaInfo caja, decimal fondo, string? notas, DateTime fecha, Guid? id = null, string? codigo = null)
     {
@@ -77,24 +74,21 @@ public sealed partial class DatosApi
     }
 
     /// <summary>
-    /// Records a sale's payments and tip in the open shift of the register (the POS sale routes call
-    /// it). False when the register has no open shift; a sale already recorded is not counted twice.
+    /// Records an uploaded sale's payments and tip in the open shift of its register; a register
+    /// without an open shift takes none, and a sale already recorded is not counted twice.
     /// </summary>
-    public bool RegistrarVentaCaja(Guid cajaId, Ticket ticket)
+    partial void RegistrarVentaCaja(Guid cajaId, Ticket ticket)
     {
-        if (TurnoAbierto(cajaId) is not { } turno) return false;
-        if (turno.Ventas.All(v => v.VentaId != ticket.VentaId))
+        if (TurnoAbierto(cajaId) is { } turno && turno.Ventas.All(v => v.VentaId != ticket.VentaId))
             turno.Ventas.Add(new VentaCajaDatos { VentaId = ticket.VentaId, Pagos = ticket.Pagos.ToList(), Propina = ticket.Propina });
-        return true;
     }
 
     /// <summary>
-    /// The cash part of a till's snapshot (the POS prepare route calls it): the open shift's id,
-    /// float, code and summary so far, or a closed register that the till may open on its own.
+    /// The cash part of a till's snapshot: the open shift's id, float, code and summary so far, or a
+    /// closed register that the till may open on its own.
     /// </summary>
-    public void PrepararCajaSnapshot(PosSnapshot snapshot)
+    partial void PrepararCajaSnapshot(PosSnapshot snapshot)
     {
-        snapshotsCaja[snapshot.Id] = snapshot.CajaId;
         var turno = TurnoAbierto(snapshot.CajaId);
         snapshot.CajaCerradaLocal = turno == null;
         if (turno == null) return;
@@ -125,13 +119,20 @@ public sealed partial class DatosApi
         {
             if (turno != null) return "La caja ya tenía un turno abierto en el servidor.";
             AbrirTurno(caja, op.Monto, op.Nota, op.Fecha, op.AperturaId, op.CodigoAutorizacion);
+            // A till that opened on its own sells on a copy of the snapshot it was prepared with,
+            // within that preparation's permit.
+            if (SnapshotPos(op.AutorizacionBaseId) is { } origen)
+            {
+                var copia = JsonSerializer.Deserialize<PosSnapshot>(JsonSerializer.Serialize(origen))!;
+                (copia.Id, copia.AperturaId) = (op.SnapshotId, op.AperturaId);
+                snapshotsPos[copia.Id] = copia;
+            }
         }
         else if (turno == null || turno.Id != op.AperturaId) return "El turno de la caja cambió en el servidor.";
         else if (op.Tipo is "ENTRADA" or "RETIRO") turno.Movimientos.Add(new MovimientoCajaDatos { Tipo = op.Tipo, Monto = op.Monto, Nota = op.Nota, Fecha = op.Fecha });
         else if (op.Tipo == "CORTE") turno.Cortes.Add(op.Fecha);
         else if (op.Tipo == "CERRAR") CerrarTurno(turno, op.Monto, op.Nota, op.Fecha);
         else return "Operación de caja desconocida.";
-        snapshotsCaja[op.SnapshotId] = op.CajaId;
         operacionesCajaAplicadas.Add(op.Id);
         return null;
     }

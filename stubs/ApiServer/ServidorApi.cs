@@ -37,6 +37,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapEstructura();
         app.MapCaja();
         app.MapInventario();
+        app.MapPos();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

@@ -1,8 +1,11 @@
+using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Desktop.Components;
-using SelneVik.Shared.Dto;
+using SelneVik.Dispositivos;
+using SelneVik.Shared.Printing;
 
 namespace SelneVik.Tests;
 
@@ -12,65 +15,91 @@ public class CajaTests
     static readonly Guid Caja1 = Guid.Parse("b0000000-0000-0000-0000-000000000001");
 
     /// <summary>
-    /// The /caja page: Caja 1 opens with a float of 1,000, takes 200 in and 50 out (a zero amount
-    /// is refused), sells 150 in cash, and closes with 1,290 counted against 1,300 expected.
+    /// On /caja, Caja 1 opens with a float of 1,000 and takes 200 in and 50 out (a zero amount is
+    /// refused): the till is prepared, so these run on the device and reach the API through the
+    /// upload. One soda sold at / for 23.20 in cash joins the shift; the printed cut and the close with
+    /// 1,163.20 counted show 1,173.20 expected and a difference of −10, on the device and at the API.
     /// </summary>
     [Fact]
     public async Task Un_turno_abre_mueve_efectivo_vende_y_cierra_con_su_diferencia()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/caja");
-        var pagina = ctx.Render<Routes>();
-
-        await pagina.WaitForElement(".cash-register").ClickAsync(new());
-        await pagina.Find(".cash-open-box input[type=number]").ChangeAsync("1000");
-        pagina.Find(".cash-open-box .btn:not(.ghost)").Click();
-        await Confirmar(ctx, pagina, 1);
-        pagina.WaitForAssertion(() => Assert.Contains("Caja Caja 1 abierta con fondo $1,000.00.", pagina.Markup));
-
-        await pagina.FindAll(".cash-flow-tabs button")[1].ClickAsync(new());
-        await pagina.Find(".cash-movement-fields input[type=number]").ChangeAsync("0");
-        await pagina.Find(".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)").ClickAsync(new());
-        Assert.Contains("Indica un monto mayor a cero.", pagina.Find(".alerta").TextContent);
-        await Movimiento(ctx, pagina, "200", ".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)", 2);
-        pagina.WaitForAssertion(() => Assert.Contains("ENTRADA registrada por $200.00.", pagina.Markup));
-        await Movimiento(ctx, pagina, "50", ".cash-withdraw", 3);
-        pagina.WaitForAssertion(() => Assert.Contains("RETIRO registrada por $50.00.", pagina.Markup));
-
         var datos = programa.Servidor.Datos;
-        lock (datos)
-            Assert.True(datos.RegistrarVentaCaja(Caja1, new Ticket { VentaId = Guid.NewGuid(), Pagos = [new TicketPago { Forma = "EFECTIVO", Monto = 150 }] }));
-
-        await pagina.FindAll(".cash-flow-tabs button")[2].ClickAsync(new());
-        await pagina.Find(".cash-counted-input").InputAsync("1290");
-        pagina.Find(".cash-close-footer .btn").Click();
-        pagina.WaitForAssertion(() => Assert.Contains("$1,300.00", pagina.Find("dialog.cash-confirm").TextContent));
-        await Confirmar(ctx, pagina, 4);
-        pagina.WaitForAssertion(() => Assert.Contains("Turno de Caja 1 cerrado. Efectivo contado: $1,290.00. Diferencia: $-10.00.", pagina.Markup));
-        lock (datos)
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
+        using var ctx = programa.Pantalla();
+        var api = await Programa.Entrar(ctx);
+        // What the printer settings page stores on this device.
+        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()
         {
-            var cierre = datos.TurnosCaja.Single().Cierre!;
-            Assert.Equal((1300m, -10m), (cierre.EfectivoEsperado, cierre.Diferencia));
-        }
-    }
+            ImpresoraTicket = "caja", ImpresorasMoviles = [new() { Id = "caja", Nombre = "Tickets", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
+        });
+        var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
+        navegacion.NavigateTo("/caja");
+        var app = ctx.Render<Routes>();
 
-    static async Task Movimiento(BunitContext ctx, IRenderedComponent<Routes> pagina, string monto, string boton, int vez)
-    {
-        await pagina.Find(".cash-movement-fields input[type=number]").ChangeAsync(monto);
-        pagina.Find(boton).Click();
-        await Confirmar(ctx, pagina, vez);
+        await app.WaitForElement(".cash-register", TimeSpan.FromSeconds(5)).ClickAsync(new());
+        await app.Find(".cash-open-box input[type=number]").ChangeAsync("1000");
+        await Confirmar(ctx, app, ".cash-open-box .btn:not(.ghost)");
+        app.WaitForAssertion(() => Assert.Contains("Caja Caja 1 abierta con fondo $1,000.00.", app.Markup));
+        Assert.True(api.CajaLocalDisponible);
+        await app.FindAll(".cash-flow-tabs button")[1].ClickAsync(new());
+        await app.Find(".cash-movement-fields input[type=number]").ChangeAsync("0");
+        await app.Find(".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)").ClickAsync(new());
+        Assert.Contains("Indica un monto mayor a cero.", app.Find(".alerta").TextContent);
+        await app.Find(".cash-movement-fields input[type=number]").ChangeAsync("200");
+        await Confirmar(ctx, app, ".cash-operation-card .btn:not(.cash-withdraw):not(.ghost)");
+        app.WaitForAssertion(() => Assert.Contains("ENTRADA registrada por $200.00.", app.Markup));
+        await app.Find(".cash-movement-fields input[type=number]").ChangeAsync("50");
+        await Confirmar(ctx, app, ".cash-withdraw");
+        app.WaitForAssertion(() => Assert.Contains("RETIRO registrada por $50.00.", app.Markup));
+        await Esperar(() => { lock (datos) return datos.TurnoAbierto(Caja1) is { } turno && datos.ResumenTurno(turno).EfectivoEsperado == 1150m; });
+
+        navegacion.NavigateTo("/");
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10)).Input("7501000000017");
+        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
+        app.Find("[aria-label='Efectivo recibido']").Input("23.20");
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+
+        navegacion.NavigateTo("/caja");
+        await Boton(app, "Guardar corte parcial").ClickAsync(new());
+        await Boton(app, "Imprimir corte").ClickAsync(new());
+        await Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("Tickets: 1"));
+        Assert.Contains("Efectivo esperado: $1,173.20", Encoding.Latin1.GetString(impresora.Recibido()));
+        await app.FindAll(".cash-flow-tabs button")[2].ClickAsync(new());
+        await app.Find(".cash-counted-input").InputAsync("1163.20");
+        await Confirmar(ctx, app, ".cash-close-footer .btn");
+        app.WaitForAssertion(() => Assert.Contains("Turno de Caja 1 cerrado. Efectivo contado: $1,163.20. Diferencia: $-10.00.", app.Markup));
+        await Esperar(() => { lock (datos) return datos.TurnosCaja.Single().Cierre != null; });
+        lock (datos) Assert.Equal((1173.20m, -10m), (datos.TurnosCaja.Single().Cierre!.EfectivoEsperado, datos.TurnosCaja.Single().Cierre!.Diferencia));
     }
 
     /// <summary>
-    /// Answers the confirmation dialog as its script would, once the dialog was opened for the given
-    /// time: the confirm button, then the dialog's close event.
+    /// Presses the button and answers the confirmation dialog it opens as the dialog's script would:
+    /// the confirm button, then the dialog's close event.
     /// </summary>
-    static async Task Confirmar(BunitContext ctx, IRenderedComponent<Routes> pagina, int vez)
+    static async Task Confirmar(BunitContext ctx, IRenderedComponent<Routes> app, string boton)
     {
-        pagina.WaitForAssertion(() => Assert.Equal(vez, ctx.JSInterop.Invocations.Count(i => i.Identifier == "open")));
-        await pagina.Find(".cash-confirm__confirm").ClickAsync(new());
-        await pagina.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
+        int Abiertos() => ctx.JSInterop.Invocations.Count(i => i.Identifier == "open");
+        var antes = Abiertos();
+        app.Find(boton).Click();
+        await Esperar(() => Abiertos() > antes);
+        await app.Find(".cash-confirm__confirm").ClickAsync(new());
+        await app.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
+    }
+
+    /// <summary>What the upload in the background or a device does is waited for up to ten seconds.</summary>
+    static async Task Esperar(Func<bool> condicion)
+    {
+        for (var i = 0; i < 100 && !condicion(); i++) await Task.Delay(100);
+    }
+
+    static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto)
+    {
+        AngleSharp.Dom.IElement? boton = null;
+        app.WaitForAssertion(() => boton = app.FindAll("button").First(b => b.TextContent.Contains(texto)), TimeSpan.FromSeconds(5));
+        return boton!;
     }
 }
