@@ -35,6 +35,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapAcceso();
         app.MapFacturacion();
         app.MapEstructura();
+        app.MapCatalogo();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
