@@ -25,7 +25,7 @@ public class ConfiguracionGuiadaTests
         pagina.FindAll("button").First(b => b.TextContent == "Tacos al carbón").Click();
         pagina.WaitForAssertion(() => Assert.Contains("sumo tacos de arrachera", pagina.Markup));
         pagina.FindAll("button").Single(b => b.TextContent == "Continuar").Click();
-        Assert.Contains("Taco de arrachera", pagina.Markup);
+        pagina.WaitForAssertion(() => Assert.Contains("Taco de arrachera", pagina.Markup));
         Assert.Equal(antes, datos.Productos.Count);
 
         pagina.FindAll(".proposal-item").Single(i => i.TextContent.Contains("Refresco")).QuerySelector("input[type=checkbox]")!.Change(false);
