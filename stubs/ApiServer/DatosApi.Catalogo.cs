@@ -1,6 +1,7 @@
 // Stand-in for the API server's data: the catalog set-up's part of the in-memory store (order
-// channels, customers and suppliers, promotions, unit conversions, product modifiers, the
-// inventory mode) and the table that the stand-in of the set-up assistant answers from.
+// channels, customers and suppliers, unit conversions, product modifiers, the inventory mode) and
+// the table that the stand-in of the set-up assistant answers from. Promotions stand in the
+// point of sale's part (DatosApi.Pos.cs), which the tills read.
 using System.Globalization;
 using SelneVik.Contracts;
 using SelneVik.Shared.Dto;
@@ -12,7 +13,6 @@ public sealed partial class DatosApi
     public List<SimpleCatalogo> CanalesPedido { get; set; } = [];
     /// <summary>Customers and suppliers by catalog name ("clientes", "proveedores").</summary>
     public Dictionary<string, List<ContactoCompleto>> Contactos { get; set; } = new() { ["clientes"] = [], ["proveedores"] = [] };
-    public List<PromocionDto> Promociones { get; set; } = [];
     public List<ConversionUnidad> Conversiones { get; set; } = ConversionUnidad.Iniciales();
     public List<ProductoModificadorGrupoDto> Modificadores { get; set; } = [];
     public ConfiguracionInventarioInfo ConfiguracionInventario { get; set; } = new();
