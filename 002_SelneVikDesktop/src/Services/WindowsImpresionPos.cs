@@ -18,8 +18,8 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
     public async Task<IReadOnlyList<string>> ObtenerImpresoras()
     {
         var configurada = await ObtenerConfiguracion();
-        var instaladas = await Task.Run(() => PrinterSettings.InstalledPrinters
-            .Cast<string>()
+        // Without Windows (and its spooler) no installed printer is listed.
+        var instaladas = await Task.Run(() => (OperatingSystem.IsWindows() ? PrinterSettings.InstalledPrinters.Cast<string>() : [])
             .ToList());
         // Active network printers are listed by Id next to installed Windows printers. The
         // case-insensitive Distinct lists a name shared by both only once.
@@ -34,11 +34,11 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
 
     public async Task<ConfiguracionImpresionPos> ObtenerConfiguracion()
     {
-        // With no settings file, both ticket and kitchen use the Windows default printer. Nothing
-        // is written until the settings are saved.
+        // With no settings file, both ticket and kitchen use the Windows default printer (none
+        // without Windows). Nothing is written until the settings are saved.
         if (!File.Exists(_configPath))
         {
-            var predeterminada = new PrinterSettings().PrinterName;
+            var predeterminada = OperatingSystem.IsWindows() ? new PrinterSettings().PrinterName : "";
             return new ConfiguracionImpresionPos
             {
                 ImpresoraTicket = predeterminada,
@@ -122,7 +122,7 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
         if (string.IsNullOrWhiteSpace(printer))
             throw new InvalidOperationException($"Selecciona una impresora para {(cocina ? "cocina" : "tickets y cuentas")} en Configuración → Impresoras.");
 
-        var installed = PrinterSettings.InstalledPrinters.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var installed = (OperatingSystem.IsWindows() ? PrinterSettings.InstalledPrinters.Cast<string>() : []).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var network = configuracion.ImpresorasMoviles.FirstOrDefault(x => x.Id.Equals(printer, StringComparison.OrdinalIgnoreCase));
         // A network printer takes precedence over an installed Windows printer with the same name.
         if (network is not null)
