@@ -1,6 +1,6 @@
 // Stand-in API server: inventory (api/inventario/*): stock by warehouse, a product's kardex,
 // adjustments, inventory counts and direct purchases; the expense categories a purchase is filed
-// under, and the catalog reads the inventory page makes (categories, units, one product).
+// under, and the one product the inventory page reads (api/catalogos/productos/{id}).
 using SelneVik.Contracts;
 using SelneVik.Shared.Dto;
 
@@ -15,8 +15,6 @@ public static class InventarioRutas
     public static void MapInventario(this IEndpointRouteBuilder app)
     {
         var catalogos = app.MapGroup("api/catalogos").RequiereModulo(null);
-        catalogos.MapGet("categorias", (DatosApi datos) => { lock (datos) return datos.Categorias.ToList(); });
-        catalogos.MapGet("unidades", (DatosApi datos) => { lock (datos) return datos.Unidades.ToList(); });
         catalogos.MapGet("productos/{id:guid}", (Guid id, DatosApi datos) =>
         {
             lock (datos)

@@ -37,6 +37,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapEstructura();
         app.MapCaja();
         app.MapInventario();
+        app.MapCatalogo();
         app.MapPos();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();

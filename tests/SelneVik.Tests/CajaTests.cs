@@ -77,8 +77,8 @@ public class CajaTests
     }
 
     /// <summary>
-    /// Presses the button and answers the confirmation dialog it opens as the dialog's script would:
-    /// the confirm button, then the dialog's close event.
+    /// Presses the button and answers the confirmation dialog it opens as the dialog's script would
+    /// (the confirm button, then the dialog's close event), until the operation is done.
     /// </summary>
     static async Task Confirmar(BunitContext ctx, IRenderedComponent<Routes> app, string boton)
     {
@@ -88,6 +88,7 @@ public class CajaTests
         await Esperar(() => Abiertos() > antes);
         await app.Find(".cash-confirm__confirm").ClickAsync(new());
         await app.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
+        app.WaitForAssertion(() => Assert.Null(app.Find(".cash-page-fields").GetAttribute("disabled")), TimeSpan.FromSeconds(5));
     }
 
     /// <summary>What the upload in the background or a device does is waited for up to ten seconds.</summary>
