@@ -35,19 +35,21 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapAcceso();
         app.MapFacturacion();
         app.MapEstructura();
+        app.MapActualizaciones();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
     }
 
     /// <summary>
-    /// Every api route but sign-in needs a live bearer token (the SignalR hubs may also send it as
+    /// Every api route but sign-in and the update feed needs a live bearer token (the SignalR hubs may also send it as
     /// access_token); without one the reply is 401.
     /// </summary>
     static async Task Autenticar(HttpContext contexto, RequestDelegate siguiente)
     {
         var ruta = contexto.Request.Path;
-        if ((!ruta.StartsWithSegments("/api") && !ruta.StartsWithSegments("/hubs")) || ruta.Equals("/api/acceso/entrar", StringComparison.OrdinalIgnoreCase))
+        if ((!ruta.StartsWithSegments("/api") && !ruta.StartsWithSegments("/hubs")) || ruta.Equals("/api/acceso/entrar", StringComparison.OrdinalIgnoreCase)
+            || ruta.StartsWithSegments("/api/actualizaciones"))
         {
             await siguiente(contexto);
             return;

@@ -77,6 +77,8 @@ public sealed class DesktopUpdateService
             File.Delete(archivo);
             throw new InvalidOperationException("el instalador descargado no coincide con la versión publicada.");
         }
+        // The installer is a Windows program: elsewhere the update ends once it is verified.
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("el instalador solo se ejecuta en Windows.");
         progress?.Report(new("Iniciando instalador", 100));
         Process.Start(new ProcessStartInfo(archivo) { UseShellExecute = true });
     }
