@@ -4,6 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 using SelneVik.ApiServer;
 using SelneVik.Desktop.Components;
+using SelneVik.Shared.Clients;
+using SelneVik.Shared.Dto;
 
 namespace SelneVik.Tests;
 
@@ -70,6 +72,24 @@ public class ShellTests
         }, Espera);
         Assert.Contains("PRUEBA · Sin valor fiscal", routes.Markup);
         Assert.Equal(["Configuración de impresoras"], routes.FindAll("nav.topbar a.nav-link").Select(a => a.TextContent));
+    }
+
+    /// <summary>A page that needs no module is blocked when a call made from it is refused for its module.</summary>
+    [Fact]
+    public async Task Un_modulo_no_contratado_en_la_respuesta_bloquea_la_pagina()
+    {
+        await using var programa = await Programa.Iniciar();
+        programa.Servidor.Datos.Empresa.PlanId = null;
+        var (ctx, routes) = await Abrir(programa, "/pos/mas");
+        routes.WaitForAssertion(() => Assert.Contains("Configuración y sesión", routes.Markup), Espera);
+
+        var rechazo = await Assert.ThrowsAsync<ApiError>(() => ctx.Services.GetRequiredService<PosApiClient>().PointPending());
+        Assert.Equal("MODULO_NO_CONTRATADO", rechazo.Code);
+        routes.WaitForAssertion(() =>
+        {
+            Assert.Contains("Tu paquete no incluye el módulo Punto de venta.", routes.Find(".module-offer").TextContent);
+            Assert.DoesNotContain("Configuración y sesión", routes.Markup);
+        }, Espera);
     }
 
     [Fact]

@@ -1,0 +1,127 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Desktop.Components;
+using SelneVik.Shared.Clients;
+using SelneVik.Shared.Dto;
+using SelneVik.Shared.Printing;
+
+namespace SelneVik.Tests;
+
+/// <summary>The Mercado Pago page (MercadoPagoPanel) against the API stand-in's payment provider, behind the licence.</summary>
+[Collection(nameof(Programa))]
+public class MercadoPagoTests
+{
+    static readonly Guid Caja1 = Guid.Parse("b0000000-0000-0000-0000-000000000001"), Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001");
+    const string Terminal = "NEWLAND_N950__N950NCB801293324";
+    static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
+
+    /// <summary>Clicks the enabled button with that text once it is there; the task ends with its handler.</summary>
+    static Task Pulsar(IRenderedComponent<Routes> routes, string texto)
+    {
+        routes.WaitForAssertion(() => Assert.Contains(routes.FindAll("button:not([disabled])"), b => b.TextContent.Trim() == texto), Espera);
+        return routes.FindAll("button:not([disabled])").First(b => b.TextContent.Trim() == texto).ClickAsync();
+    }
+
+    /// <summary>A sale of two sodas that the POS sends to the terminal, as PuntoVentaOperativo does.</summary>
+    static Task<Ticket> VentaPoint(PosApiClient api) =>
+        api.PointPrepare(new CobrarVentaRequest { CajaId = Caja1, Items = [new() { ProductoId = Refresco, Cantidad = 2 }] });
+
+    [Fact]
+    public async Task Se_asigna_la_terminal_el_cobro_se_cancela_y_el_pagado_imprime_su_ticket()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var ctx = programa.Pantalla();
+        var api = await Programa.Entrar(ctx);
+        var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
+        navegacion.NavigateTo("/mercado-pago");
+        var routes = ctx.Render<Routes>();
+
+        // The connect link leads to the provider's page; following it (the person in the browser) connects the account.
+        await Pulsar(routes, "Conectar cuenta");
+        routes.WaitForAssertion(() => Assert.Equal("Continuar en Mercado Pago", routes.Find("a[target=_blank]").TextContent), Espera);
+        using (var navegador = new HttpClient())
+            (await navegador.GetAsync(routes.Find("a[target=_blank]").GetAttribute("href"))).EnsureSuccessStatusCode();
+        await Pulsar(routes, "Actualizar");
+        routes.WaitForAssertion(() => Assert.Equal(2, routes.FindAll(".point-fields select").Count), Espera);
+        await routes.FindAll(".point-fields select")[0].ChangeAsync(new() { Value = Caja1.ToString() });
+        await routes.FindAll(".point-fields select")[1].ChangeAsync(new() { Value = Terminal });
+        await Pulsar(routes, "Asignar terminal");
+        routes.WaitForAssertion(() => Assert.Contains($"Caja 1 → {Terminal}", routes.Markup), Espera);
+
+        var venta = await VentaPoint(api);
+        navegacion.NavigateTo($"/mercado-pago/{venta.VentaId}");
+        await Pulsar(routes, "Cobrar con Mercado Pago");
+        routes.WaitForAssertion(() => Assert.Contains($"Esperando pago en terminal · Terminal {Terminal}", routes.Find("p[role=status]").TextContent), Espera);
+
+        // The cancellation waits for the cash confirmation dialog: confirmed, it closes.
+        var cancelacion = Pulsar(routes, "Solicitar cancelación");
+        await routes.Find(".cash-confirm__confirm").ClickAsync();
+        await routes.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
+        await cancelacion;
+        routes.WaitForAssertion(() => Assert.Contains("Cancelación solicitada. Espera la confirmación de la terminal.", routes.Markup), Espera);
+        await Pulsar(routes, "Consultar estado");
+        routes.WaitForAssertion(() => Assert.Contains("Cancelación confirmada", routes.Find("p[role=status]").TextContent), Espera);
+
+        await Pulsar(routes, "Crear nuevo intento de cobro");
+        routes.WaitForAssertion(() => Assert.Contains("Esperando pago en terminal", routes.Find("p[role=status]").TextContent), Espera);
+        programa.Servidor.Datos.PagarIntentoPoint((await api.PointAttempts(venta.VentaId))[0].Id);
+        await Pulsar(routes, "Consultar estado");
+        routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
+
+        // The sale's ticket goes to the ticket printer, here a network printer on this machine.
+        var impresora = new TcpListener(IPAddress.Loopback, 0);
+        impresora.Start();
+        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
+        {
+            ImpresoraTicket = "mostrador",
+            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = ((IPEndPoint)impresora.LocalEndpoint).Port }]
+        });
+        await Pulsar(routes, "Imprimir comprobante");
+        using var conexion = await impresora.AcceptTcpClientAsync();
+        var recibido = new MemoryStream();
+        await conexion.GetStream().CopyToAsync(recibido);
+        impresora.Stop();
+        var ticket = Encoding.Latin1.GetString(recibido.ToArray());
+        Assert.Contains(venta.Folio, ticket);
+        Assert.Contains("Refresco de cola 600 ml", ticket);
+        Assert.Contains("POINT", ticket);
+    }
+
+    /// <summary>
+    /// A charge whose reply was lost waits to be reconciled: no order number, no button; a number the
+    /// provider doesn't know is refused; its own number links the attempt again.
+    /// </summary>
+    [Fact]
+    public async Task Un_cobro_sin_respuesta_se_concilia_solo_con_una_order_que_el_proveedor_conoce()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var ctx = programa.Pantalla();
+        var api = await Programa.Entrar(ctx);
+        using (var navegador = new HttpClient())
+            (await navegador.GetAsync((await api.PointConnect()).Url)).EnsureSuccessStatusCode();
+        await api.PointAssign(Caja1, Terminal);
+        var venta = await VentaPoint(api);
+        var intento = await api.PointCharge(venta.VentaId, Guid.NewGuid());
+        programa.Servidor.Datos.PerderRespuestaPoint(intento.Id);
+
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/mercado-pago/{venta.VentaId}");
+        var routes = ctx.Render<Routes>();
+        routes.WaitForAssertion(() => Assert.Contains("Resultado por confirmar. No vuelvas a cobrar.", routes.Find("p[role=status]").TextContent), Espera);
+        var conciliar = () => routes.FindAll("button").Single(b => b.TextContent == "Conciliar order");
+        Assert.True(conciliar().HasAttribute("disabled"));
+
+        await routes.Find("input[aria-label='Order para conciliación']").ChangeAsync(new() { Value = "ORD0000000000" });
+        await conciliar().ClickAsync();
+        routes.WaitForAssertion(() => Assert.Equal("Mercado Pago no tiene una order con ese número.", routes.Find("p.error[role=alert]").TextContent), Espera);
+
+        var orden = programa.Servidor.Datos.IntentosPoint.Single().OrdenProveedor;
+        await routes.Find("input[aria-label='Order para conciliación']").ChangeAsync(new() { Value = orden });
+        await conciliar().ClickAsync();
+        routes.WaitForAssertion(() => Assert.Contains("Esperando pago en terminal", routes.Find("p[role=status]").TextContent), Espera);
+        Assert.Contains($"Order: {orden}", routes.Markup);
+    }
+}
