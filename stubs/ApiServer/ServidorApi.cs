@@ -35,6 +35,8 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapAcceso();
         app.MapFacturacion();
         app.MapEstructura();
+        app.MapCatalogo();
+        app.MapPos();
         app.MapActualizaciones();
         app.MapMercadoPago();
         await app.StartAsync();

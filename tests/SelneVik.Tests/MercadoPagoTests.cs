@@ -1,10 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Desktop.Components;
+using SelneVik.Dispositivos;
 using SelneVik.Shared.Clients;
 using SelneVik.Shared.Dto;
 using SelneVik.Shared.Printing;
@@ -73,20 +72,15 @@ public class MercadoPagoTests
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
         // The sale's ticket goes to the ticket printer, here a network printer on this machine.
-        var impresora = new TcpListener(IPAddress.Loopback, 0);
-        impresora.Start();
+        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
         {
             ImpresoraTicket = "mostrador",
-            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = ((IPEndPoint)impresora.LocalEndpoint).Port }]
+            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
         });
         await Pulsar(routes, "Imprimir comprobante");
-        using var conexion = await impresora.AcceptTcpClientAsync();
-        var recibido = new MemoryStream();
-        await conexion.GetStream().CopyToAsync(recibido);
-        impresora.Stop();
-        var ticket = Encoding.Latin1.GetString(recibido.ToArray());
-        Assert.Contains(venta.Folio, ticket);
+        string ticket = "";
+        routes.WaitForAssertion(() => Assert.Contains(venta.Folio, ticket = Encoding.Latin1.GetString(impresora.Recibido())), Espera);
         Assert.Contains("Refresco de cola 600 ml", ticket);
         Assert.Contains("POINT", ticket);
     }
