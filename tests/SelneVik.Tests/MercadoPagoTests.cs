@@ -1,6 +1,7 @@
 using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
@@ -25,16 +26,19 @@ public class MercadoPagoTests
         return routes.FindAll("button:not([disabled])").First(b => b.TextContent.Trim() == texto).ClickAsync();
     }
 
-    /// <summary>A sale of two sodas that the POS sends to the terminal, as PuntoVentaOperativo does.</summary>
-    static Task<Ticket> VentaPoint(PosApiClient api) =>
-        api.PointPrepare(new CobrarVentaRequest { CajaId = Caja1, Items = [new() { ProductoId = Refresco, Cantidad = 2 }] });
-
     [Fact]
     public async Task Se_asigna_la_terminal_el_cobro_se_cancela_y_el_pagado_imprime_su_ticket()
     {
         await using var programa = await Programa.Iniciar();
         using var ctx = programa.Pantalla();
         var api = await Programa.Entrar(ctx);
+        // The ticket printer of this device (what its settings page stores): a network printer on this machine.
+        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
+        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
+        {
+            ImpresoraTicket = "mostrador",
+            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
+        });
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
         navegacion.NavigateTo("/mercado-pago");
         var routes = ctx.Render<Routes>();
@@ -50,9 +54,20 @@ public class MercadoPagoTests
         await routes.FindAll(".point-fields select")[1].ChangeAsync(new() { Value = Terminal });
         await Pulsar(routes, "Asignar terminal");
         routes.WaitForAssertion(() => Assert.Contains($"Caja 1 → {Terminal}", routes.Markup), Espera);
+        await routes.FindAll(".point-card label input")[0].ChangeAsync(new() { Value = true });
+        await Pulsar(routes, "Guardar configuración");
 
-        var venta = await VentaPoint(api);
-        navegacion.NavigateTo($"/mercado-pago/{venta.VentaId}");
+        // At the POS, a card payment on Caja 1 goes to its terminal, and the screen moves to the sale's page.
+        programa.Servidor.Datos.Cajas[0].Estatus = "ABIERTA";
+        navegacion.NavigateTo("/");
+        await Pulsar(routes, "Continuar turno");
+        routes.WaitForElement("#pos-search", Espera).Input("7501000000017");
+        await routes.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        await Pulsar(routes, "Tarjeta");
+        routes.WaitForAssertion(() => Assert.Contains("Enviar a terminal", routes.Find(".ps-charge").TextContent), Espera);
+        await routes.Find(".ps-charge").ClickAsync();
+        routes.WaitForAssertion(() => Assert.Contains("/mercado-pago/", navegacion.Uri), Espera);
+        var venta = programa.Servidor.Datos.VentasPoint.Single().Ticket;
         await Pulsar(routes, "Cobrar con Mercado Pago");
         routes.WaitForAssertion(() => Assert.Contains($"Esperando pago en terminal · Terminal {Terminal}", routes.Find("p[role=status]").TextContent), Espera);
 
@@ -71,13 +86,6 @@ public class MercadoPagoTests
         await Pulsar(routes, "Consultar estado");
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
-        // The sale's ticket goes to the ticket printer, here a network printer on this machine.
-        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
-        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
-        {
-            ImpresoraTicket = "mostrador",
-            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
-        });
         await Pulsar(routes, "Imprimir comprobante");
         string ticket = "";
         routes.WaitForAssertion(() => Assert.Contains(venta.Folio, ticket = Encoding.Latin1.GetString(impresora.Recibido())), Espera);
@@ -98,7 +106,8 @@ public class MercadoPagoTests
         using (var navegador = new HttpClient())
             (await navegador.GetAsync((await api.PointConnect()).Url)).EnsureSuccessStatusCode();
         await api.PointAssign(Caja1, Terminal);
-        var venta = await VentaPoint(api);
+        // A sale of two sodas that the POS sends to the terminal, as PuntoVentaOperativo does.
+        var venta = await api.PointPrepare(new CobrarVentaRequest { CajaId = Caja1, Items = [new() { ProductoId = Refresco, Cantidad = 2 }] });
         var intento = await api.PointCharge(venta.VentaId, Guid.NewGuid());
         programa.Servidor.Datos.PerderRespuestaPoint(intento.Id);
 
