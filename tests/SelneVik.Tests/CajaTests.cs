@@ -38,7 +38,9 @@ public class CajaTests
         navegacion.NavigateTo("/caja");
         var app = ctx.Render<Routes>();
 
-        await app.WaitForElement(".cash-register", TimeSpan.FromSeconds(5)).ClickAsync(new());
+        // The registers can be chosen once they are loaded and the till is prepared.
+        app.WaitForAssertion(() => Assert.Null(app.Find(".cash-page-fields:has(.cash-register)").GetAttribute("disabled")), TimeSpan.FromSeconds(5));
+        await app.Find(".cash-register").ClickAsync(new());
         await app.Find(".cash-open-box input[type=number]").ChangeAsync("1000");
         await Confirmar(ctx, app, ".cash-open-box .btn:not(.ghost)");
         app.WaitForAssertion(() => Assert.Contains("Caja Caja 1 abierta con fondo $1,000.00.", app.Markup));
