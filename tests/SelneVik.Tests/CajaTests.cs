@@ -55,7 +55,7 @@ public class CajaTests
         await app.Find(".cash-movement-fields input[type=number]").ChangeAsync("50");
         await Confirmar(ctx, app, ".cash-withdraw");
         app.WaitForAssertion(() => Assert.Contains("RETIRO registrada por $50.00.", app.Markup));
-        await Esperar(() => { lock (datos) return datos.TurnoAbierto(Caja1) is { } turno && datos.ResumenTurno(turno).EfectivoEsperado == 1150m; });
+        await Programa.Esperar(() => { lock (datos) return datos.TurnoAbierto(Caja1) is { } turno && datos.ResumenTurno(turno).EfectivoEsperado == 1150m; });
 
         navegacion.NavigateTo("/");
         app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10)).Input("7501000000017");
@@ -68,13 +68,13 @@ public class CajaTests
         navegacion.NavigateTo("/caja");
         await Boton(app, "Guardar corte parcial").ClickAsync(new());
         await Boton(app, "Imprimir corte").ClickAsync(new());
-        await Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("Tickets: 1"));
+        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("Tickets: 1"));
         Assert.Contains("Efectivo esperado: $1,173.20", Encoding.Latin1.GetString(impresora.Recibido()));
         await app.FindAll(".cash-flow-tabs button")[2].ClickAsync(new());
         await app.Find(".cash-counted-input").InputAsync("1163.20");
         await Confirmar(ctx, app, ".cash-close-footer .btn");
         app.WaitForAssertion(() => Assert.Contains("Turno de Caja 1 cerrado. Efectivo contado: $1,163.20. Diferencia: $-10.00.", app.Markup));
-        await Esperar(() => { lock (datos) return datos.TurnosCaja.Single().Cierre != null; });
+        await Programa.Esperar(() => { lock (datos) return datos.TurnosCaja.Single().Cierre != null; });
         lock (datos) Assert.Equal((1173.20m, -10m), (datos.TurnosCaja.Single().Cierre!.EfectivoEsperado, datos.TurnosCaja.Single().Cierre!.Diferencia));
     }
 
@@ -87,16 +87,10 @@ public class CajaTests
         int Abiertos() => ctx.JSInterop.Invocations.Count(i => i.Identifier == "open");
         var antes = Abiertos();
         app.Find(boton).Click();
-        await Esperar(() => Abiertos() > antes);
+        await Programa.Esperar(() => Abiertos() > antes);
         await app.Find(".cash-confirm__confirm").ClickAsync(new());
         await app.Find("dialog.cash-confirm").TriggerEventAsync("onclose", EventArgs.Empty);
         app.WaitForAssertion(() => Assert.Null(app.Find(".cash-page-fields").GetAttribute("disabled")), TimeSpan.FromSeconds(5));
-    }
-
-    /// <summary>What the upload in the background or a device does is waited for up to ten seconds.</summary>
-    static async Task Esperar(Func<bool> condicion)
-    {
-        for (var i = 0; i < 100 && !condicion(); i++) await Task.Delay(100);
     }
 
     static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto)

@@ -70,6 +70,12 @@ public sealed class Programa : IAsyncDisposable
         handler.GetType().GetMethod("SetResult")!.Invoke(handler, [JsonSerializer.Deserialize(JsonSerializer.Serialize(new { Email = email, Password = password }), tipo)]);
     }
 
+    /// <summary>What the upload in the background or a device does is waited for up to ten seconds.</summary>
+    public static async Task Esperar(Func<bool> condicion)
+    {
+        for (var i = 0; i < 100 && !condicion(); i++) await Task.Delay(100);
+    }
+
     public async ValueTask DisposeAsync()
     {
         foreach (var x in Enumerable.Reverse(abiertos)) x.Dispose();
