@@ -29,12 +29,14 @@ public sealed class ServidorApi : IAsyncDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls($"http://127.0.0.1:{puerto}");
         builder.Services.AddSingleton(datos);
+        builder.Services.AddSignalR();
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
         var app = builder.Build();
         app.Use(Autenticar);
         app.MapAcceso();
         app.MapFacturacion();
         app.MapEstructura();
+        app.MapRestaurante();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

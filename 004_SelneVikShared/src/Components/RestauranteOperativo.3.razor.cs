@@ -114,10 +114,10 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         return remota == null ? 0m : remota.Lineas
             .Where(x => x.TasaIva == tasa)
             .GroupBy(x => x.ProductoId)
-            .Sum(g => Math.Round(g.Sum(x => x.Importe) * tasa, 2, MidpointRounding.AwayFromZero));
+            .Sum(GroupImpuestoProrrateado);
     }
     /// <summary>
-    /// Local lines carry their amount with tax, so a product's tax is its amount less the base
+    /// Lines carry their amount with tax, on the server as locally, so a product's tax is its amount less the base
     /// taken back out of it: 116.00 at a rate of 0.16 gives 16.00.
     /// </summary>
     private static decimal GroupImpuestoProrrateado(IGrouping<Guid, ComandaLineaDto> grupo)

@@ -1,0 +1,136 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Desktop.Components;
+using SelneVik.Shared.Printing;
+
+namespace SelneVik.Tests;
+
+[Collection(nameof(Programa))]
+public class RestauranteTests
+{
+    const string Mesa1 = "21000000-0000-0000-0000-000000000001";
+
+    /// <summary>
+    /// The desktop restaurant through the program's own wiring: a table opened for 2, tacos with an
+    /// extra and enchiladas sent to the kitchen (each zone's ticket printed), charged in cash (the
+    /// ticket printed); the table is free again, the sale is in the server and the stock went down.
+    /// </summary>
+    [Fact]
+    public async Task Una_mesa_se_abre_se_envia_a_cocina_y_se_cobra_en_efectivo()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var impresora = new Impresora();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        lock (datos) datos.Cajas[0].Estatus = "ABIERTA";
+        await Impresoras(ctx, impresora.Puerto);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        var pantalla = ctx.Render<Routes>();
+
+        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Quitar una persona");
+        Pulsar(pantalla, "Quitar una persona");
+        pantalla.WaitForAssertion(() => Assert.Equal("2", pantalla.Find(".selector-cubiertos output").TextContent));
+        Pulsar(pantalla, "Abrir mesa");
+        Pulsar(pantalla, "Tacos al pastor (3)");
+        Pulsar(pantalla, "Queso extra", opcion: true);
+        Pulsar(pantalla, "Agregar");
+        pantalla.WaitForAssertion(() => Assert.Contains("$100.92", pantalla.Find(".restaurant-lines").TextContent));
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Contains("Enchiladas verdes", pantalla.Find(".restaurant-lines").TextContent));
+        // 75 + 12 and 95 at 16%: 100.92 + 110.20, of which 29.12 is VAT.
+        pantalla.WaitForAssertion(() => Assert.Matches(@"Subtotal\s*\$182\.00\s*IVA 16%\s*\$29\.12\s*Total\s*\$211\.12", pantalla.Find(".restaurant-totals").TextContent));
+        Pulsar(pantalla, "Enviar a cocina");
+        pantalla.WaitForAssertion(() => { var texto = Encoding.Latin1.GetString(impresora.Recibido()); Assert.Contains("Zona: Parrilla", texto); Assert.Contains("Zona: Cocina caliente", texto); }, TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Cobrar");
+        pantalla.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("300");
+        pantalla.WaitForAssertion(() => Assert.Contains("$88.88", pantalla.Find(".restaurant-checkout").TextContent));
+        Pulsar(pantalla, "Cobrar $211.12");
+        Pulsar(pantalla, "Imprimir ticket", TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => Assert.Contains("211.12", Encoding.Latin1.GetString(impresora.Recibido())), TimeSpan.FromSeconds(10));
+
+        lock (datos)
+        {
+            Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Id == Guid.Parse(Mesa1))).Estado);
+            var venta = Assert.Single(datos.VentasRestaurante).Ticket;
+            Assert.Equal(211.12m, venta.Total);
+            Assert.Equal(88.88m, venta.Cambio);
+            Assert.Equal(39, datos.Existencias.Single(e => e.ProductoId == Guid.Parse("10000000-0000-0000-0000-000000000004")).Cantidad);
+        }
+        pantalla.WaitForAssertion(() => Assert.Contains("Libre", pantalla.FindAll(".classic-table-card").First(b => b.TextContent.Contains("Mesa 1")).TextContent));
+    }
+
+    /// <summary>A quantity of zero adds nothing and says why.</summary>
+    [Fact]
+    public async Task Una_cantidad_de_cero_no_se_agrega()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        await Impresoras(ctx, 9);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        var pantalla = ctx.Render<Routes>();
+
+        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        pantalla.Find(".product-quantity input").Change("0");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Contains("Indica una cantidad mayor que cero para agregar el producto.", pantalla.Find(".restaurant-alert.error").TextContent));
+        Assert.Empty(programa.Servidor.Datos.Comandas);
+    }
+
+    /// <summary>Ticket and kitchen print on the network printer at the port, as the printer settings save it.</summary>
+    static Task Impresoras(BunitContext ctx, int puerto) =>
+        ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
+        {
+            ImpresoraTicket = "red", ImpresoraCocina = "red",
+            ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = puerto }]
+        });
+
+    /// <summary>
+    /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
+    /// option whose label has it, once the screen shows it and is not busy.
+    /// </summary>
+    static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
+        pantalla.WaitForAssertion(() =>
+        {
+            var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")
+                : pantalla.FindAll("button").FirstOrDefault(b => !b.HasAttribute("disabled") && (b.TextContent.Trim().StartsWith(texto) || b.GetAttribute("aria-label") == texto));
+            File.WriteAllText("/tmp/rest-markup.html", pantalla.Markup);
+            Assert.Empty(pantalla.FindAll(".restaurante-operativo[aria-busy]"));
+            Assert.NotNull(elemento);
+            if (opcion) elemento.Change(true); else elemento.Click();
+        }, espera ?? TimeSpan.FromSeconds(5));
+
+    /// <summary>Receives raw print jobs on a free port (the network printer's part).</summary>
+    sealed class Impresora : IDisposable
+    {
+        readonly TcpListener escucha = new(IPAddress.Loopback, 0);
+        readonly MemoryStream recibido = new();
+        public int Puerto => ((IPEndPoint)escucha.LocalEndpoint).Port;
+
+        public Impresora()
+        {
+            escucha.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using var cliente = await escucha.AcceptTcpClientAsync();
+                    var trabajo = new MemoryStream();
+                    await cliente.GetStream().CopyToAsync(trabajo);
+                    lock (recibido) trabajo.WriteTo(recibido);
+                }
+            });
+        }
+
+        public byte[] Recibido() { lock (recibido) return recibido.ToArray(); }
+        public void Dispose() => escucha.Stop();
+    }
+}
