@@ -4,7 +4,9 @@ using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Contracts;
 using SelneVik.Desktop.Components;
+using SelneVik.Shared.Components;
 using SelneVik.Shared.Printing;
 
 namespace SelneVik.Tests;
@@ -64,6 +66,67 @@ public class RestauranteTests
             Assert.Equal(39, datos.Existencias.Single(e => e.ProductoId == Guid.Parse("10000000-0000-0000-0000-000000000004")).Cantidad);
         }
         pantalla.WaitForAssertion(() => Assert.Contains("Libre", pantalla.FindAll(".classic-table-card").First(b => b.TextContent.Contains("Mesa 1")).TextContent));
+    }
+
+    /// <summary>
+    /// Prepared for local work, the restaurant serves a table on the device alone (opened, sent to the
+    /// kitchen, charged); the server learns of it only when the pending accounts are sent.
+    /// </summary>
+    [Fact]
+    public async Task Sin_conexion_la_mesa_se_cobra_en_el_equipo_y_se_envia_despues()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        await Impresoras(ctx, 9);
+        lock (datos) datos.Cajas[0].Estatus = "ABIERTA";
+        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
+        preparar.Find("button").Click();
+        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        preparar.FindAll("button").Single(b => b.TextContent == "Continuar sin conexión").Click();
+        var pantalla = ctx.Render<Routes>();
+
+        pantalla.WaitForAssertion(() => Assert.Contains("Sin conexión: trabajas con la copia de este equipo.", pantalla.Markup), TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Abrir mesa");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        Pulsar(pantalla, "Enviar a cocina");
+        Pulsar(pantalla, "Cobrar");
+        Pulsar(pantalla, "Cobrar $110.20");
+        Pulsar(pantalla, "No imprimir", TimeSpan.FromSeconds(10));
+        lock (datos) Assert.Empty(datos.VentasRestaurante);
+
+        Pulsar(pantalla, "Enviar pendientes");
+        pantalla.WaitForAssertion(() => { lock (datos) Assert.Equal(110.20m, Assert.Single(datos.VentasRestaurante).Ticket.Total); }, TimeSpan.FromSeconds(10));
+        lock (datos)
+        {
+            Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Nombre == "Mesa 2")).Estado);
+            Assert.Equal(29, datos.Existencias.Single(e => e.ProductoId == Guid.Parse("10000000-0000-0000-0000-000000000005")).Cantidad);
+        }
+    }
+
+    /// <summary>A table opened on another device shows as taken here at once, through the branch's hub.</summary>
+    [Fact]
+    public async Task Una_mesa_abierta_en_otro_equipo_se_ve_ocupada_al_momento()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        await Impresoras(ctx, 9);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        var pantalla = ctx.Render<Routes>();
+        pantalla.WaitForAssertion(() => Assert.Contains("Libres (3)", pantalla.Markup), TimeSpan.FromSeconds(10));
+        // The screen joins its branch's group right after its first load.
+        await Task.Delay(500);
+
+        using var otro = programa.Pantalla();
+        var api = await Programa.Entrar(otro);
+        var mesa = programa.Servidor.Datos.Mesas.Single(m => m.Nombre == "Terraza 1");
+        await api.AbrirMesaRestaurante(new AbrirMesaRequest(mesa.SucursalId, mesa.Id, 3));
+
+        pantalla.WaitForAssertion(() => Assert.Contains("Ocupadas (1)", pantalla.Markup), TimeSpan.FromSeconds(5));
     }
 
     /// <summary>A quantity of zero adds nothing and says why.</summary>
