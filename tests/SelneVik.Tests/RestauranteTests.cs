@@ -165,7 +165,6 @@ public class RestauranteTests
         {
             var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")
                 : pantalla.FindAll("button").FirstOrDefault(b => !b.HasAttribute("disabled") && (b.TextContent.Trim().StartsWith(texto) || b.GetAttribute("aria-label") == texto));
-            File.WriteAllText("/tmp/rest-markup.html", pantalla.Markup);
             Assert.Empty(pantalla.FindAll(".restaurante-operativo[aria-busy]"));
             Assert.NotNull(elemento);
             if (opcion) elemento.Change(true); else elemento.Click();

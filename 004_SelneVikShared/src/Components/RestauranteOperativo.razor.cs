@@ -31,8 +31,9 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
 
     /// <summary>
     /// Only the most recent image is cached, keyed by the full URL. Switching between tables
-    /// regenerates the image each time. A table code "A 1" yields ".../ordenar/A%201". Returns null
-    /// when the table is not loaded or has no code.
+    /// regenerates the image each time. A table code "A 1" yields ".../ordenar/A%201". A native
+    /// app's address is the server named in its settings (servidor.txt). Returns null when the
+    /// table is not loaded or has no code.
     /// </summary>
     private string? ImagenQrMesa(Guid mesaId)
     {
@@ -40,7 +41,7 @@ public partial class RestauranteOperativo : ComponentBase, IDisposable
         if (string.IsNullOrWhiteSpace(codigo)) return null;
 
         var baseAbsoluta = Impresion.EsNativa
-            ? "https://pos.example/"
+            ? Api.ApiBaseAddress.AbsoluteUri
             : Navigation.BaseUri;
         // The relative path is appended after the last "/" of the base, so both bases must end
         // with a slash to keep their path.

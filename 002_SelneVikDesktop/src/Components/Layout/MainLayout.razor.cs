@@ -496,9 +496,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
             Navigation.NavigateTo("restaurante?movil=" + vista.ToLowerInvariant());
     }
 
-    private static Task AbrirContratacion(string ruta) =>
+    private Task AbrirContratacion(string ruta) =>
         Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(
-            new Uri("https://pos.example" + ruta));
+            new Uri(Api.ApiBaseAddress, ruta.TrimStart('/')));
 
     private string AppVersion => Microsoft.Maui.ApplicationModel.AppInfo.Current.VersionString;
     private string AppBuild => Microsoft.Maui.ApplicationModel.AppInfo.Current.BuildString;
