@@ -1,7 +1,7 @@
 // Stand-in for the API server's data: the restaurant's accounts (comandas) with their lines and the
-// kitchen state of each line, the branch's restaurant settings, product modifiers, table QR codes and
-// the sales that charged accounts became. Totals, taxes and rounding follow the rules the client
-// itself applies to an account (its local copy, LocalAccess.RestauranteLocal, and CalculoLocal).
+// kitchen state of each line, the branch's restaurant settings, product modifiers and table QR codes.
+// Totals, promotions, taxes and rounding follow the rules the client itself applies to an account (its
+// local copy, LocalAccess.RestauranteLocal); a charged account becomes a point-of-sale sale.
 using SelneVik.Contracts;
 using SelneVik.Contracts.Offline;
 using SelneVik.Shared.Dto;
@@ -15,11 +15,8 @@ public sealed partial class DatosApi
     public Dictionary<Guid, SeguimientoCocinaConfig> SeguimientoCocina { get; set; } = [];
     public Dictionary<Guid, CocinaQrConfig> CocinaQr { get; set; } = [];
     public List<ProductoModificadorGrupoDto> Modificadores { get; set; } = [];
-    public List<VentaRestauranteDatos> VentasRestaurante { get; set; } = [];
     /// <summary>Table → the token its QR code carries.</summary>
     public Dictionary<Guid, string> QrMesas { get; set; } = [];
-    /// <summary>Snapshot prepared for local operation → the register it was prepared for.</summary>
-    public Dictionary<Guid, Guid> CajasPreparadas { get; } = [];
 
     /// <summary>The server keeps mobile orders idempotent by their key, and says so.</summary>
     public SeguimientoCocinaConfig Seguimiento(Guid sucursal) =>
@@ -143,27 +140,35 @@ public sealed partial class DatosApi
 
     /// <summary>
     /// Works out the amounts: lines of one product and price form a group whose base is rounded to
-    /// cents and whose tax is rounded on that base; the group's amount with tax is spread over its
-    /// lines by quantity, the last line taking the remainder, so the lines add up to the total.
+    /// cents, less the group's share of the promotions in force (a group with a courtesy takes none),
+    /// plus tax rounded on what remains; the group's amount is spread over its lines by quantity, the
+    /// last line taking the remainder, so the lines add up to the total.
     /// </summary>
-    public static void Calcular(ComandaDatos c)
+    public void Calcular(ComandaDatos c)
     {
         var lineas = c.Cuenta.Lineas;
-        foreach (var g in lineas.GroupBy(l => (l.ProductoId, l.PrecioUnitario)).ToList())
+        var grupos = lineas.GroupBy(l => (l.ProductoId, l.PrecioUnitario)).Select(g => g.ToList()).ToList();
+        var cortesias = (c.Cuenta.Cortesias ?? []).Where(x => x.Cantidad > 0).Select(x => x.LineaId).ToHashSet();
+        var conCortesia = grupos.Select(g => g.Any(l => cortesias.Contains(l.Id))).ToList();
+        var bases = grupos.Select(g => Math.Round(g.Sum(l => l.Cantidad * l.PrecioUnitario), 2)).ToList();
+        var promociones = CalculoLocal.CalcularDescuentos(new PosSnapshot { SucursalId = c.Cuenta.SucursalId, Promociones = Promociones.Where(p => p.Activa).ToList() },
+            grupos.Where((_, i) => !conCortesia[i]).Select(g => new LineaCalculoPromo(g[0].ProductoId, g.Sum(l => l.Cantidad), g[0].PrecioUnitario, g[0].TasaIva)).ToList(), DateTime.UtcNow);
+        var reparto = CalculadoraPromociones.Repartir(grupos.Select((g, i) => (g[0].ProductoId, conCortesia[i] ? 0m : bases[i])).ToList(), promociones);
+        for (var i = 0; i < grupos.Count; i++)
         {
-            var lista = g.ToList();
-            var baseGrupo = Math.Round(lista.Sum(l => l.Cantidad * l.PrecioUnitario), 2);
-            var totalGrupo = baseGrupo + Math.Round(baseGrupo * lista[0].TasaIva, 2);
-            var cantidad = lista.Sum(l => l.Cantidad);
+            var neto = bases[i] - Math.Min(bases[i], reparto[i]);
+            var totalGrupo = neto + Math.Round(neto * grupos[i][0].TasaIva, 2);
+            var cantidad = grupos[i].Sum(l => l.Cantidad);
             var asignado = 0m;
-            for (var i = 0; i < lista.Count; i++)
+            for (var j = 0; j < grupos[i].Count; j++)
             {
-                var parte = i == lista.Count - 1 ? totalGrupo - asignado : Math.Round(totalGrupo * lista[i].Cantidad / cantidad, 2);
+                var l = grupos[i][j];
+                var parte = j == grupos[i].Count - 1 ? totalGrupo - asignado : Math.Round(totalGrupo * l.Cantidad / cantidad, 2);
                 asignado += parte;
-                lineas[lineas.IndexOf(lista[i])] = lista[i] with { Importe = parte };
+                lineas[lineas.IndexOf(l)] = l with { Importe = parte, PromocionAplicada = reparto[i] > 0 ? promociones.GetValueOrDefault(l.ProductoId)?.Nombre : null };
             }
         }
-        c.Cuenta = c.Cuenta with { Total = lineas.Sum(l => l.Importe) };
+        c.Cuenta = c.Cuenta with { Total = lineas.Sum(l => l.Importe), DescuentoPromocional = reparto.Sum() };
     }
 
     /// <summary>
@@ -180,56 +185,13 @@ public sealed partial class DatosApi
     }
 
     /// <summary>
-    /// Charges an account: its lines become a sale whose ticket is worked out as the till's own copy
-    /// works it out (CalculoLocal), the branch's stock goes down, the account closes and its table is
-    /// free again. A sale made on a till (local) was charged while its register was open there.
+    /// Charges an account: its lines become a sale of the point of sale on the snapshot given (its
+    /// ticket worked out as the till works it out, the stock of the branch lowered), the account
+    /// closes and its table is free again. An account charged before answers its ticket again.
     /// </summary>
-    public Ticket Vender(ComandaDatos c, VentaLocal venta, Guid cajaId, UsuarioDatos cajero, bool local = false)
+    public Ticket Vender(ComandaDatos c, PosSnapshot s, VentaLocal venta)
     {
-        if (VentasRestaurante.FirstOrDefault(v => v.Ticket.VentaId == venta.Id) is { } previa) return previa.Ticket;
-        var sucursal = Sucursales.First(s => s.Id == c.Cuenta.SucursalId);
-        var caja = Cajas.FirstOrDefault(x => x.Id == cajaId && x.SucursalId == sucursal.Id && x.Activa)
-            ?? throw new KeyNotFoundException("La caja no existe en esta sucursal.");
-        if (!local && caja.Estatus != "ABIERTA") throw new InvalidOperationException($"{caja.Nombre} está cerrada. Abre un turno antes de cobrar.");
-        var catalogo = new PosSnapshot
-        {
-            Id = venta.SnapshotId, SucursalId = sucursal.Id,
-            Productos = Productos.Select(p => new ProductoLocal { Id = p.Id, Nombre = p.Nombre, Precio = p.Precio, TasaIva = p.TasaIva, UnidadMedida = Unidad(p) }).ToList()
-        };
-        // The till allows at most one payment per form; a charge per diner sums each form.
-        var pagos = venta.Pagos.GroupBy(p => p.Forma).Select(g => new PagoLocal { Forma = g.Key, Monto = g.Sum(p => p.Monto), MontoRecibido = g.Sum(p => p.MontoRecibido) }).ToList();
-        var calculo = new VentaLocal { Id = venta.Id, SnapshotId = venta.SnapshotId, Fecha = venta.Fecha, Items = venta.Items, Pagos = pagos, Propina = venta.Propina, ComandaId = c.Cuenta.Id };
-        var (subtotal, descuento, impuesto, total) = CalculoLocal.Calcular(catalogo, calculo);
-        var almacen = AlmacenDe(sucursal.Id).Id;
-        var lineas = CalculoLocal.UnirRenglonesRepetidos(catalogo, calculo).Select(i =>
-        {
-            var p = catalogo.Productos.First(x => x.Id == i.ProductoId);
-            var precio = i.PrecioUnitario ?? p.Precio;
-            var neto = Math.Max(0m, Math.Round(i.Cantidad * precio, 2) - i.Descuento);
-            var iva = Math.Round(neto * p.TasaIva, 2);
-            if (Existencias.FirstOrDefault(e => e.AlmacenId == almacen && e.ProductoId == p.Id) is { } existencia) existencia.Cantidad -= i.Cantidad;
-            return (Linea: new TicketLinea
-            {
-                Producto = p.Nombre, UnidadMedida = p.UnidadMedida, Cantidad = i.Cantidad, Precio = precio, Descuento = i.Descuento, Importe = neto + iva,
-                Promocion = i.Cortesia ? "Cortesía" : i.Descuento > 0 ? "Descuento de cuenta" : null,
-                IvaCortesia = i.Cortesia && i.Descuento > 0 ? Math.Round((neto + i.Descuento) * p.TasaIva, 2) - iva : null
-            }, p.TasaIva, Iva: iva);
-        }).ToList();
-        var ticket = new Ticket
-        {
-            VentaId = venta.Id, Folio = $"{sucursal.Clave}-{VentasRestaurante.Count(v => v.SucursalId == sucursal.Id) + 1:000000}",
-            Empresa = Empresa.Nombre, RfcEmpresa = Empresa.Rfc, ModoPrueba = Empresa.ModoPrueba, Sucursal = sucursal.Nombre,
-            DireccionSucursal = sucursal.Direccion, MensajeTicket = sucursal.MensajeTicket, Fecha = venta.Fecha, Cajero = cajero.Nombre,
-            Cliente = c.Cuenta.MesaId is null ? c.Cuenta.Nota : c.Cuenta.Mesa,
-            Lineas = lineas.Select(l => l.Linea).ToList(),
-            ImpuestosPorTasa = lineas.GroupBy(l => l.TasaIva).OrderBy(g => g.Key).Select(g => new TicketImpuesto { TasaIva = g.Key, Importe = g.Sum(l => l.Iva) }).ToList(),
-            Subtotal = subtotal, Descuento = descuento, Impuestos = impuesto, Total = total, Propina = venta.Propina,
-            FormaPago = pagos.Count > 1 ? "MIXTO" : pagos.FirstOrDefault()?.Forma ?? "EFECTIVO",
-            PagoRecibido = pagos.Sum(p => p.MontoRecibido),
-            Cambio = Math.Round(pagos.Where(p => p.Forma == "EFECTIVO").Sum(p => p.MontoRecibido - p.Monto), 2, MidpointRounding.AwayFromZero),
-            Pagos = pagos.Select(p => new TicketPago { Forma = p.Forma, Monto = p.Monto }).ToList()
-        };
-        VentasRestaurante.Add(new VentaRestauranteDatos { Ticket = ticket, ComandaId = c.Cuenta.Id, CajaId = caja.Id, SucursalId = sucursal.Id });
+        var ticket = VentasPos.FirstOrDefault(v => v.Id == venta.Id)?.Ticket ?? RegistrarVentaPos(s, venta);
         c.Cuenta = c.Cuenta with { Estado = "CERRADA", EstadoCuenta = "CERRADA", EstadoPago = "PAGADO", EstadoOcupacion = "NO_APLICA" };
         return ticket;
     }
@@ -237,9 +199,10 @@ public sealed partial class DatosApi
     /// <summary>
     /// The sale of an online charge, built as the till builds it: the account discount is a budget
     /// with tax spent line by line, a full courtesy takes every line, and a product courtesy takes
-    /// its units at the unit price. The payments must cover the total less adjustments plus the tip.
+    /// its units at the unit price. The payments must cover the total less adjustments plus the tip;
+    /// the till takes at most one payment per form, so a charge per diner sums each form.
     /// </summary>
-    public VentaLocal VentaDeCobro(ComandaDatos c, CobrarComandaRequest r)
+    public VentaLocal VentaDeCobro(ComandaDatos c, CobrarComandaRequest r, Guid snapshotId)
     {
         if (!Abierta(c.Cuenta) || c.Cuenta.Lineas.Count == 0) throw new InvalidOperationException("La cuenta no tiene productos o ya está cerrada.");
         if (r.HuellaCuentaEsperada is { } huella && huella != HuellaCuentaRestaurante.Calcular(c.Cuenta))
@@ -258,8 +221,9 @@ public sealed partial class DatosApi
             if (cortesia > 0) desc = Math.Round(Math.Min(completa, cortesia * l.PrecioUnitario), 2);
             return new LineaLocal { ProductoId = l.ProductoId, Cantidad = l.Cantidad, PrecioUnitario = l.PrecioUnitario, Descuento = desc, Cortesia = r.CortesiaCuenta || cortesia > 0, MotivoAjuste = r.MotivoAjuste };
         }).ToList();
-        var pagos = r.Pagos.Select(p => new PagoLocal { Forma = (p.Forma ?? "").ToUpperInvariant(), Monto = p.Monto, MontoRecibido = p.MontoRecibido > 0 ? p.MontoRecibido : p.Monto, NumeroComensal = p.NumeroComensal }).ToList();
-        return new VentaLocal { Id = c.Cuenta.Id, ComandaId = c.Cuenta.Id, SnapshotId = Guid.NewGuid(), Fecha = DateTime.UtcNow, Items = items, Pagos = pagos, Propina = Math.Round(Math.Max(0, r.Propina), 2), Forma = pagos.Count == 1 ? pagos[0].Forma : "MIXTO" };
+        var pagos = r.Pagos.GroupBy(p => (p.Forma ?? "").ToUpperInvariant())
+            .Select(g => new PagoLocal { Forma = g.Key, Monto = g.Sum(p => p.Monto), MontoRecibido = g.Sum(p => p.MontoRecibido > 0 ? p.MontoRecibido : p.Monto) }).ToList();
+        return new VentaLocal { Id = c.Cuenta.Id, ComandaId = c.Cuenta.Id, SnapshotId = snapshotId, Fecha = DateTime.UtcNow, Items = items, Pagos = pagos, Propina = Math.Round(Math.Max(0, r.Propina), 2), Forma = pagos.Count == 1 ? pagos[0].Forma : "MIXTO" };
     }
 }
 
@@ -278,12 +242,4 @@ public sealed class ComandaDatos
     public string? MotivoCancelacion { get; set; }
     /// <summary>Products whose courtesy lines stay apart from their other lines.</summary>
     public HashSet<Guid> CortesiasDesagrupadas { get; set; } = [];
-}
-
-public sealed class VentaRestauranteDatos
-{
-    public Ticket Ticket { get; set; } = null!;
-    public Guid ComandaId { get; set; }
-    public Guid CajaId { get; set; }
-    public Guid SucursalId { get; set; }
 }

@@ -120,7 +120,7 @@ public static class RestauranteRutas
                 c.Cancelaciones[linea] = motivo;
                 c.Cuenta.Lineas.Remove(l);
                 c.Cuenta = c.Cuenta with { Cortesias = c.Cuenta.Cortesias?.Where(x => x.LineaId != linea).ToList() };
-                DatosApi.Calcular(c);
+                datos.Calcular(c);
             }));
         r.MapPut("comandas/{id:guid}/productos/{linea:guid}/comensal", (Guid id, Guid linea, Guid sucursalId, ReasignarComensalRequest q, HttpContext h, DatosApi datos) =>
             Cuenta(h, datos, id, sucursalId, c =>
@@ -160,7 +160,7 @@ public static class RestauranteRutas
             if (origen.Cantidad == q.Cantidad) return;
             c.Cuenta.Lineas[c.Cuenta.Lineas.IndexOf(origen)] = origen with { Cantidad = origen.Cantidad - q.Cantidad };
             c.Cuenta.Lineas.Add(origen with { Id = Guid.NewGuid(), Cantidad = q.Cantidad, Nota = q.Nota ?? origen.Nota, AreaServicioId = q.AreaServicioId, NumeroComensal = q.NumeroComensal, AgregadoEn = DateTime.UtcNow });
-            DatosApi.Calcular(c);
+            datos.Calcular(c);
         }));
         r.MapPatch("comandas/{id:guid}", (Guid id, AjustarComandaRequest q, HttpContext h, DatosApi datos) => Cuenta(h, datos, id, q.SucursalId, c =>
         {
@@ -206,8 +206,11 @@ public static class RestauranteRutas
         r.MapPost("comandas/{id:guid}/cobrar", (Guid id, Guid sucursalId, CobrarComandaRequest q, HttpContext h, DatosApi datos) => Cambio(h, datos, sucursalId, () =>
         {
             var c = datos.Comanda(id, sucursalId);
-            if (datos.VentasRestaurante.FirstOrDefault(v => v.ComandaId == id) is { } previa) return previa.Ticket;
-            return datos.Vender(c, datos.VentaDeCobro(c, q), q.CajaId, h.Usuario());
+            if (datos.VentasPos.FirstOrDefault(v => v.Id == id) is { } previa) return previa.Ticket;
+            var caja = datos.Cajas.FirstOrDefault(x => x.Id == q.CajaId && x.SucursalId == sucursalId && x.Activa) ?? throw new KeyNotFoundException("La caja no existe en esta sucursal.");
+            if (caja.Estatus != "ABIERTA") throw new InvalidOperationException($"{caja.Nombre} está cerrada. Abre un turno antes de cobrar.");
+            var catalogo = datos.PrepararPos(caja, h.Usuario());
+            return datos.Vender(c, catalogo, datos.VentaDeCobro(c, q, catalogo.Id));
         }));
         r.MapPost("pedidos-mesa-qr/{id:guid}/abrir", (Guid id, Guid sucursalId, Guid? mesaId, HttpContext h, DatosApi datos) => Cambio(h, datos, sucursalId, () =>
         {
@@ -218,13 +221,13 @@ public static class RestauranteRutas
             var cuenta = datos.Abiertas(sucursalId).FirstOrDefault(c => c.Cuenta.MesaId == mesa);
             if (cuenta is null) { pedido.PedidoQr = false; return pedido.Cuenta; }
             cuenta.Cuenta.Lineas.AddRange(pedido.Cuenta.Lineas);
-            DatosApi.Calcular(cuenta);
+            datos.Calcular(cuenta);
             datos.Comandas.Remove(pedido);
             return cuenta.Cuenta;
         }));
 
         r.MapPost("local/preparar/{caja:guid}", (Guid caja, HttpContext h, DatosApi datos) => Leer(datos, () => Preparar(datos, caja, h.Usuario())));
-        r.MapPost("local/sincronizar", (CuentaRestauranteLocal q, HttpContext h, DatosApi datos) => Cambio(h, datos, q.Cuenta.SucursalId, () => Sincronizar(datos, q, h.Usuario())));
+        r.MapPost("local/sincronizar", (CuentaRestauranteLocal q, HttpContext h, DatosApi datos) => Cambio(h, datos, q.Cuenta.SucursalId, () => Sincronizar(datos, q)));
 
         app.MapGet("api/perfil-empresa", (DatosApi datos) => Leer(datos, () => new PerfilEmpresa
         {
@@ -297,39 +300,24 @@ public static class RestauranteRutas
     static PosSnapshot Preparar(DatosApi datos, Guid cajaId, UsuarioDatos usuario)
     {
         var caja = datos.Cajas.FirstOrDefault(c => c.Id == cajaId && c.Activa) ?? throw new KeyNotFoundException("La caja no existe.");
-        var sucursal = datos.Sucursales.First(s => s.Id == caja.SucursalId);
-        var almacen = datos.AlmacenDe(sucursal.Id);
-        var config = datos.Seguimiento(sucursal.Id);
-        var productos = datos.Productos.Where(p => p.Activo).ToList();
-        var snapshot = new PosSnapshot
+        var sucursal = caja.SucursalId;
+        var config = datos.Seguimiento(sucursal);
+        var snapshot = datos.PrepararPos(caja, usuario);
+        snapshot.PosHabilitado = datos.ModuloDisponible("POS") ? null : false;
+        snapshot.CajaCerradaLocal |= caja.Estatus != "ABIERTA";
+        snapshot.Restaurante = new RestaurantePreparado
         {
-            Empresa = datos.Empresa.Nombre, Rfc = datos.Empresa.Rfc, EmpresaId = datos.Empresa.Id, ModoPrueba = datos.Empresa.ModoPrueba,
-            Sucursal = sucursal.Nombre, SucursalId = sucursal.Id, DireccionSucursal = sucursal.Direccion, MensajeTicket = sucursal.MensajeTicket,
-            Caja = caja.Nombre, CajaId = caja.Id, CajaCerradaLocal = caja.Estatus != "ABIERTA", AlmacenId = almacen.Id,
-            Cajero = usuario.Nombre, UsuarioId = usuario.Id, Desde = DateTime.UtcNow, Hasta = datos.PagadaHasta ?? DateTime.UtcNow,
-            PosHabilitado = datos.ModuloDisponible("POS") ? null : false,
-            Productos = productos.Select(p => new ProductoLocal
-            {
-                Id = p.Id, Nombre = p.Nombre, CodigoInterno = p.CodigoInterno, Precio = p.Precio, TasaIva = p.TasaIva, UnidadMedida = datos.Unidad(p),
-                FavoritoPos = p.FavoritoPos, Pesable = p.Pesable, ImagenUrl = p.ImagenUrl, CostoUnitario = p.Costo,
-                CodigosBarras = datos.CodigosBarras.Where(x => x.Value == p.Id).Select(x => x.Key).ToList(),
-                Existencia = datos.Existencias.FirstOrDefault(e => e.AlmacenId == almacen.Id && e.ProductoId == p.Id)?.Cantidad ?? 0
-            }).ToList(),
-            Restaurante = new RestaurantePreparado
-            {
-                Areas = datos.Areas.Where(a => a.SucursalId == sucursal.Id).Select(a => new AreaRestauranteDto(a.Id, a.Nombre, a.Orden, datos.Mesas.Count(m => m.AreaId == a.Id))).ToList(),
-                Mesas = datos.Mesas.Where(m => m.SucursalId == sucursal.Id).Select(datos.Mesa).ToList(),
-                Zonas = datos.ZonasCocina.Where(z => z.SucursalId == sucursal.Id).Select(z => new ZonaCocinaDto(z.Id, z.Nombre, z.Orden, z.Productos.Count)).ToList(),
-                Asignaciones = datos.ZonasCocina.Where(z => z.SucursalId == sucursal.Id)
-                    .SelectMany(z => z.Productos.Select(p => new ProductoZonaCocinaDto(p, datos.Productos.FirstOrDefault(x => x.Id == p)?.Nombre ?? "", z.Id, z.Nombre))).ToList(),
-                Cuentas = datos.Abiertas(sucursal.Id).Select(c => c.Cuenta).ToList(),
-                Categorias = datos.Categorias.Select(c => new CategoriaVendible(c.Id, c.Nombre, "", productos.Count(p => p.CategoriaId == c.Id)) { CategoriaPadreId = c.CategoriaPadreId }).ToList(),
-                CategoriaProducto = productos.ToDictionary(p => p.Id, p => p.CategoriaId),
-                Modificadores = datos.Modificadores.ToList(),
-                Seguimiento = config.Habilitado, ModoAtencion = config.ModoAtencion, PedidosPorComensal = config.PedidosPorComensal
-            }
+            Areas = datos.Areas.Where(a => a.SucursalId == sucursal).Select(a => new AreaRestauranteDto(a.Id, a.Nombre, a.Orden, datos.Mesas.Count(m => m.AreaId == a.Id))).ToList(),
+            Mesas = datos.Mesas.Where(m => m.SucursalId == sucursal).Select(datos.Mesa).ToList(),
+            Zonas = datos.ZonasCocina.Where(z => z.SucursalId == sucursal).Select(z => new ZonaCocinaDto(z.Id, z.Nombre, z.Orden, z.Productos.Count)).ToList(),
+            Asignaciones = datos.ZonasCocina.Where(z => z.SucursalId == sucursal)
+                .SelectMany(z => z.Productos.Select(p => new ProductoZonaCocinaDto(p, datos.Productos.FirstOrDefault(x => x.Id == p)?.Nombre ?? "", z.Id, z.Nombre))).ToList(),
+            Cuentas = datos.Abiertas(sucursal).Select(c => c.Cuenta).ToList(),
+            Categorias = datos.Categorias.Select(c => new CategoriaVendible(c.Id, c.Nombre, "", datos.Productos.Count(p => p.Activo && p.CategoriaId == c.Id)) { CategoriaPadreId = c.CategoriaPadreId }).ToList(),
+            CategoriaProducto = datos.Productos.Where(p => p.Activo).ToDictionary(p => p.Id, p => p.CategoriaId),
+            Modificadores = datos.Modificadores.ToList(),
+            Seguimiento = config.Habilitado, ModoAtencion = config.ModoAtencion, PedidosPorComensal = config.PedidosPorComensal
         };
-        datos.CajasPreparadas[snapshot.Id] = caja.Id;
         return snapshot;
     }
 
@@ -338,22 +326,25 @@ public static class RestauranteRutas
     /// the till took it, its ad-hoc products join the catalogue, and its charge becomes the sale. The
     /// reply carries the account and the sale's ticket.
     /// </summary>
-    static object Sincronizar(DatosApi datos, CuentaRestauranteLocal q, UsuarioDatos usuario)
+    static object Sincronizar(DatosApi datos, CuentaRestauranteLocal q)
     {
-        var caja = datos.CajasPreparadas.TryGetValue(q.SnapshotId, out var preparada) ? preparada
-            : throw new InvalidOperationException("La cuenta viene de una preparación que este servidor no emitió.");
+        var snapshot = datos.SnapshotPos(q.SnapshotId) ?? throw new InvalidOperationException("La cuenta viene de una preparación que este servidor no emitió.");
         var c = datos.Comandas.FirstOrDefault(x => x.Cuenta.Id == q.Cuenta.Id);
-        if (c is not null && !DatosApi.Abierta(c.Cuenta) && datos.VentasRestaurante.FirstOrDefault(v => v.ComandaId == c.Cuenta.Id) is { } hecha)
+        if (c is not null && !DatosApi.Abierta(c.Cuenta) && datos.VentasPos.FirstOrDefault(v => v.Id == c.Cuenta.Id) is { } hecha)
             return new { cuenta = c.Cuenta, ticket = hecha.Ticket };
         if (c is not null && (q.HuellaBase is null || q.HuellaBase != HuellaCuentaRestaurante.Calcular(c.Cuenta)))
             throw new InvalidOperationException("La cuenta cambió en el servidor mientras se trabajaba sin conexión. Cotéjala antes de subirla.");
         if (c is null) datos.Comandas.Add(c = new ComandaDatos { Cuenta = q.Cuenta });
-        foreach (var (_, nuevo) in q.ProductosNuevos.Where(p => datos.Productos.All(x => x.Id != p.Key)))
-            NuevoProducto(datos, c, nuevo);
+        foreach (var (_, nuevo) in q.ProductosNuevos.Where(p => snapshot.Productos.All(x => x.Id != p.Key)))
+        {
+            if (datos.Productos.All(x => x.Id != nuevo.OperacionId)) NuevoProducto(datos, c, nuevo);
+            var p = datos.Productos.First(x => x.Id == nuevo.OperacionId);
+            snapshot.Productos.Add(new ProductoLocal { Id = p.Id, Nombre = p.Nombre, CodigoInterno = p.CodigoInterno, Precio = p.Precio, TasaIva = p.TasaIva, UnidadMedida = "PZA" });
+        }
         c.Cuenta = q.Cuenta with { Lineas = q.Cuenta.Lineas.ToList() };
         foreach (var (linea, motivo) in q.Cancelaciones) c.Cancelaciones[linea] = motivo;
-        DatosApi.Calcular(c);
-        var ticket = q.Venta is null ? null : datos.Vender(c, q.Venta, caja, usuario, local: true);
+        datos.Calcular(c);
+        var ticket = q.Venta is null ? null : datos.Vender(c, snapshot, q.Venta);
         return new { cuenta = c.Cuenta, ticket };
     }
 }

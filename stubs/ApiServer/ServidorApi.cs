@@ -36,6 +36,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapAcceso();
         app.MapFacturacion();
         app.MapEstructura();
+        app.MapPos();
         app.MapRestaurante();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();

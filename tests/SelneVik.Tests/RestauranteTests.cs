@@ -60,7 +60,7 @@ public class RestauranteTests
         lock (datos)
         {
             Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Id == Guid.Parse(Mesa1))).Estado);
-            var venta = Assert.Single(datos.VentasRestaurante).Ticket;
+            var venta = Assert.Single(datos.VentasPos).Ticket;
             Assert.Equal(211.12m, venta.Total);
             Assert.Equal(88.88m, venta.Cambio);
             Assert.Equal(39, datos.Existencias.Single(e => e.ProductoId == Guid.Parse("10000000-0000-0000-0000-000000000004")).Cantidad);
@@ -96,10 +96,10 @@ public class RestauranteTests
         Pulsar(pantalla, "Cobrar");
         Pulsar(pantalla, "Cobrar $110.20");
         Pulsar(pantalla, "No imprimir", TimeSpan.FromSeconds(10));
-        lock (datos) Assert.Empty(datos.VentasRestaurante);
+        lock (datos) Assert.Empty(datos.VentasPos);
 
         Pulsar(pantalla, "Enviar pendientes");
-        pantalla.WaitForAssertion(() => { lock (datos) Assert.Equal(110.20m, Assert.Single(datos.VentasRestaurante).Ticket.Total); }, TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => { lock (datos) Assert.Equal(110.20m, Assert.Single(datos.VentasPos).Ticket.Total); }, TimeSpan.FromSeconds(10));
         lock (datos)
         {
             Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Nombre == "Mesa 2")).Estado);
