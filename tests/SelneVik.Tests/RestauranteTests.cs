@@ -1,11 +1,10 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Contracts;
 using SelneVik.Desktop.Components;
+using SelneVik.Dispositivos;
 using SelneVik.Shared.Components;
 using SelneVik.Shared.Printing;
 
@@ -25,7 +24,7 @@ public class RestauranteTests
     public async Task Una_mesa_se_abre_se_envia_a_cocina_y_se_cobra_en_efectivo()
     {
         await using var programa = await Programa.Iniciar();
-        using var impresora = new Impresora();
+        await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
         await Programa.Entrar(ctx);
@@ -55,7 +54,7 @@ public class RestauranteTests
         pantalla.WaitForAssertion(() => Assert.Contains("$88.88", pantalla.Find(".restaurant-checkout").TextContent));
         Pulsar(pantalla, "Cobrar $211.12");
         Pulsar(pantalla, "Imprimir ticket", TimeSpan.FromSeconds(10));
-        pantalla.WaitForAssertion(() => Assert.Contains("211.12", Encoding.Latin1.GetString(impresora.Recibido())), TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => Assert.Contains("C1-000001", Encoding.Latin1.GetString(impresora.Recibido())), TimeSpan.FromSeconds(10));
 
         lock (datos)
         {
@@ -169,30 +168,4 @@ public class RestauranteTests
             Assert.NotNull(elemento);
             if (opcion) elemento.Change(true); else elemento.Click();
         }, espera ?? TimeSpan.FromSeconds(5));
-
-    /// <summary>Receives raw print jobs on a free port (the network printer's part).</summary>
-    sealed class Impresora : IDisposable
-    {
-        readonly TcpListener escucha = new(IPAddress.Loopback, 0);
-        readonly MemoryStream recibido = new();
-        public int Puerto => ((IPEndPoint)escucha.LocalEndpoint).Port;
-
-        public Impresora()
-        {
-            escucha.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    using var cliente = await escucha.AcceptTcpClientAsync();
-                    var trabajo = new MemoryStream();
-                    await cliente.GetStream().CopyToAsync(trabajo);
-                    lock (recibido) trabajo.WriteTo(recibido);
-                }
-            });
-        }
-
-        public byte[] Recibido() { lock (recibido) return recibido.ToArray(); }
-        public void Dispose() => escucha.Stop();
-    }
 }
