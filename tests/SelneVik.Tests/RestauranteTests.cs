@@ -27,11 +27,8 @@ public class RestauranteTests
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        lock (datos) datos.Cajas[0].Estatus = "ABIERTA";
-        await Impresoras(ctx, impresora.Puerto);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
-        var pantalla = ctx.Render<Routes>();
+        lock (datos) datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
+        var pantalla = await Restaurante(ctx, impresora.Puerto);
 
         Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
         Pulsar(pantalla, "Quitar una persona");
@@ -50,7 +47,7 @@ public class RestauranteTests
         Pulsar(pantalla, "Enviar a cocina");
         pantalla.WaitForAssertion(() => { var texto = Encoding.Latin1.GetString(impresora.Recibido()); Assert.Contains("Zona: Parrilla", texto); Assert.Contains("Zona: Cocina caliente", texto); }, TimeSpan.FromSeconds(10));
         Pulsar(pantalla, "Cobrar");
-        pantalla.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("300");
+        pantalla.WaitForAssertion(() => pantalla.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("300"));
         pantalla.WaitForAssertion(() => Assert.Contains("$88.88", pantalla.Find(".restaurant-checkout").TextContent));
         Pulsar(pantalla, "Cobrar $211.12");
         Pulsar(pantalla, "Imprimir ticket", TimeSpan.FromSeconds(10));
@@ -112,10 +109,7 @@ public class RestauranteTests
     {
         await using var programa = await Programa.Iniciar();
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        await Impresoras(ctx, 9);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
-        var pantalla = ctx.Render<Routes>();
+        var pantalla = await Restaurante(ctx);
         pantalla.WaitForAssertion(() => Assert.Contains("Libres (3)", pantalla.Markup), TimeSpan.FromSeconds(10));
         // The screen joins its branch's group right after its first load.
         await Task.Delay(500);
@@ -134,17 +128,23 @@ public class RestauranteTests
     {
         await using var programa = await Programa.Iniciar();
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        await Impresoras(ctx, 9);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
-        var pantalla = ctx.Render<Routes>();
+        var pantalla = await Restaurante(ctx);
 
         Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
-        pantalla.Find(".product-quantity input").Change("0");
+        pantalla.WaitForAssertion(() => pantalla.Find(".product-quantity input").Change("0"));
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Enchiladas verdes");
         pantalla.WaitForAssertion(() => Assert.Contains("Indica una cantidad mayor que cero para agregar el producto.", pantalla.Find(".restaurant-alert.error").TextContent));
         Assert.Empty(programa.Servidor.Datos.Comandas);
+    }
+
+    /// <summary>Signed in, with the printers set, the screen opens on /restaurante through the program's router.</summary>
+    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int puerto = 9)
+    {
+        await Programa.Entrar(ctx);
+        await Impresoras(ctx, puerto);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        return ctx.Render<Routes>();
     }
 
     /// <summary>Ticket and kitchen print on the network printer at the port, as the printer settings save it.</summary>

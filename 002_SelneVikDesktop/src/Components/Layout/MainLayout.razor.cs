@@ -496,6 +496,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             Navigation.NavigateTo("restaurante?movil=" + vista.ToLowerInvariant());
     }
 
+    /// <summary>The subscription portal is on the server that servidor.txt names.</summary>
     private Task AbrirContratacion(string ruta) =>
         Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(
             new Uri(Api.ApiBaseAddress, ruta.TrimStart('/')));
