@@ -75,7 +75,6 @@ public class RestauranteTests
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
         await Programa.Entrar(ctx);
-        await Impresoras(ctx, 9);
         lock (datos) datos.Cajas[0].Estatus = "ABIERTA";
         var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
         preparar.Find("button").Click();
@@ -138,22 +137,22 @@ public class RestauranteTests
         Assert.Empty(programa.Servidor.Datos.Comandas);
     }
 
-    /// <summary>Signed in, with the printers set, the screen opens on /restaurante through the program's router.</summary>
-    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int puerto = 9)
+    /// <summary>
+    /// Signed in, the screen opens on /restaurante through the program's router; with a port, ticket
+    /// and kitchen print on the network printer there, as the printer settings save it.
+    /// </summary>
+    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
     {
         await Programa.Entrar(ctx);
-        await Impresoras(ctx, puerto);
+        if (puerto is { } p)
+            await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
+            {
+                ImpresoraTicket = "red", ImpresoraCocina = "red",
+                ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = p }]
+            });
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
         return ctx.Render<Routes>();
     }
-
-    /// <summary>Ticket and kitchen print on the network printer at the port, as the printer settings save it.</summary>
-    static Task Impresoras(BunitContext ctx, int puerto) =>
-        ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
-        {
-            ImpresoraTicket = "red", ImpresoraCocina = "red",
-            ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = puerto }]
-        });
 
     /// <summary>
     /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the

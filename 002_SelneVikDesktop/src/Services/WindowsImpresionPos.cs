@@ -18,7 +18,8 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
     public async Task<IReadOnlyList<string>> ObtenerImpresoras()
     {
         var configurada = await ObtenerConfiguracion();
-        var instaladas = await Task.Run(() => PrinterSettings.InstalledPrinters
+        // Only Windows has a print spooler; elsewhere no printer is installed.
+        var instaladas = !OperatingSystem.IsWindows() ? [] : await Task.Run(() => PrinterSettings.InstalledPrinters
             .Cast<string>()
             .ToList());
         // Active network printers are listed by Id next to installed Windows printers. The
@@ -34,11 +35,11 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
 
     public async Task<ConfiguracionImpresionPos> ObtenerConfiguracion()
     {
-        // With no settings file, both ticket and kitchen use the Windows default printer. Nothing
-        // is written until the settings are saved.
+        // With no settings file, both ticket and kitchen use the Windows default printer (none outside
+        // Windows). Nothing is written until the settings are saved.
         if (!File.Exists(_configPath))
         {
-            var predeterminada = new PrinterSettings().PrinterName;
+            var predeterminada = OperatingSystem.IsWindows() ? new PrinterSettings().PrinterName : "";
             return new ConfiguracionImpresionPos
             {
                 ImpresoraTicket = predeterminada,
