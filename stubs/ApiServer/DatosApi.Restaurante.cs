@@ -14,7 +14,6 @@ public sealed partial class DatosApi
     /// <summary>Branch → its kitchen tracking and attention settings.</summary>
     public Dictionary<Guid, SeguimientoCocinaConfig> SeguimientoCocina { get; set; } = [];
     public Dictionary<Guid, CocinaQrConfig> CocinaQr { get; set; } = [];
-    public List<ProductoModificadorGrupoDto> Modificadores { get; set; } = [];
     /// <summary>Table → the token its QR code carries.</summary>
     public Dictionary<Guid, string> QrMesas { get; set; } = [];
 

@@ -1,5 +1,5 @@
-// Stand-in API server: the restaurant's tables and accounts (api/restaurante/*), the product picker
-// and the modifiers it asks for, the company profile printed on tickets, the preparation and upload
+// Stand-in API server: the restaurant's tables and accounts (api/restaurante/*), the product picker,
+// the company profile printed on tickets, the preparation and upload
 // of the restaurant for local operation, and the SignalR hub hubs/restaurante that tells a branch's
 // screens to reload after each change.
 using System.Security.Cryptography;
@@ -234,8 +234,6 @@ public static class RestauranteRutas
             Nombre = datos.Empresa.Nombre, Rfc = datos.Empresa.Rfc,
             Direccion = datos.Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Direccion, Telefono = datos.Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Telefono
         })).RequiereModulo(null);
-        app.MapGet("api/catalogos/productos/{id:guid}/modificadores", (Guid id, DatosApi datos) =>
-            Leer(datos, () => datos.Modificadores.Where(g => g.ProductoId == id).OrderBy(g => g.Orden).ToList())).RequiereModulo(null);
     }
 
     static IResult Leer(DatosApi datos, Func<object?> lectura)
