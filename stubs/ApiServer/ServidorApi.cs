@@ -29,6 +29,7 @@ public sealed class ServidorApi : IAsyncDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls($"http://127.0.0.1:{puerto}");
         builder.Services.AddSingleton(datos);
+        builder.Services.AddSignalR();
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
         var app = builder.Build();
         app.Use(Autenticar);
@@ -41,6 +42,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapPos();
         app.MapActualizaciones();
         app.MapMercadoPago();
+        app.MapRestaurante();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
