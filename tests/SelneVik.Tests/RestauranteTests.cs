@@ -27,7 +27,7 @@ public class RestauranteTests
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
-        lock (datos) datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
         var pantalla = await Restaurante(ctx, impresora.Puerto);
 
         Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
@@ -75,7 +75,7 @@ public class RestauranteTests
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
         await Programa.Entrar(ctx);
-        lock (datos) datos.Cajas[0].Estatus = "ABIERTA";
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
         var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
         preparar.Find("button").Click();
         preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
