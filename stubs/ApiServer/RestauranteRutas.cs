@@ -236,7 +236,7 @@ public static class RestauranteRutas
         })).RequiereModulo(null);
     }
 
-    static IResult Leer(DatosApi datos, Func<object?> lectura)
+    internal static IResult Leer(DatosApi datos, Func<object?> lectura)
     {
         lock (datos)
         {
@@ -247,7 +247,7 @@ public static class RestauranteRutas
     }
 
     /// <summary>A change to a branch's restaurant: its screens are told to reload once it is made.</summary>
-    static async Task<IResult> Cambio(HttpContext h, DatosApi datos, Guid sucursal, Func<object?> cambio)
+    internal static async Task<IResult> Cambio(HttpContext h, DatosApi datos, Guid sucursal, Func<object?> cambio)
     {
         var resultado = Leer(datos, cambio);
         if (resultado is not IStatusCodeHttpResult { StatusCode: >= 400 })
@@ -268,9 +268,9 @@ public static class RestauranteRutas
     static ComandaLineaDto Linea(ComandaDatos c, Guid linea) =>
         c.Cuenta.Lineas.FirstOrDefault(l => l.Id == linea) ?? throw new KeyNotFoundException("El producto ya no está en la cuenta.");
 
-    /// <summary>With tracking on, the kitchen's lines in preparation or ready, oldest first.</summary>
+    /// <summary>With tracking on, the kitchen's lines in preparation or ready (a charged account's too), oldest first.</summary>
     static List<CocinaLineaDto> Cocina(DatosApi datos, Guid sucursal, string estado) =>
-        !datos.Seguimiento(sucursal).Habilitado ? [] : datos.Abiertas(sucursal).Select(c => c.Cuenta)
+        !datos.Seguimiento(sucursal).Habilitado ? [] : datos.Comandas.Where(c => !c.PedidoQr && c.Cuenta.SucursalId == sucursal && (DatosApi.Abierta(c.Cuenta) || estado == "LISTO" && c.Cuenta.Estado == "CERRADA")).Select(c => c.Cuenta)
             .SelectMany(c => c.Lineas.Where(l => l.Estado == estado).Select(l => new CocinaLineaDto(c.Id, l.Id, c.MesaId, c.Mesa ?? c.Nota ?? "Para llevar", l.Producto,
                 l.Cantidad, l.Nota, l.AgregadoEn, l.Estado, l.ZonaCocinaId, datos.ZonasCocina.FirstOrDefault(z => z.Id == l.ZonaCocinaId)?.Nombre ?? "Cocina general")
             {

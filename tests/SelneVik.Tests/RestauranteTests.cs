@@ -141,7 +141,7 @@ public class RestauranteTests
     /// Signed in, the screen opens on /restaurante through the program's router; with a port, ticket
     /// and kitchen print on the network printer there, as the printer settings save it.
     /// </summary>
-    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
+    internal static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
     {
         await Programa.Entrar(ctx);
         if (puerto is { } p)
@@ -158,7 +158,7 @@ public class RestauranteTests
     /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
     /// option whose label has it, once the screen shows it and is not busy.
     /// </summary>
-    static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
+    internal static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
         pantalla.WaitForAssertion(() =>
         {
             var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")
