@@ -372,11 +372,12 @@ public partial class RestauranteOperativo
     private async Task EnviarPedidoMovil()
     {
         if (busy || movilGuardando || addingProduct || movilEnviando) return;
+        // Confirms the draft of the selected account first (the save refuses while a send runs)
+        // and stops if that fails.
+        var intentoGuardar = HayPedidoMovilCuentaSeleccionada && !await GuardarBorradorMovil();
         movilEnviando = true;
         try
         {
-            // Confirms the draft of the selected account first and stops if that fails.
-            var intentoGuardar = HayPedidoMovilCuentaSeleccionada && !await GuardarBorradorMovil();
             if (intentoGuardar || selectedOrder is null || branchId is null) return;
             await Run(async () =>
             {

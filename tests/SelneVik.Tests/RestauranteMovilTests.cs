@@ -1,0 +1,88 @@
+using Bunit;
+using SelneVik.Desktop.Components;
+using static SelneVik.Tests.RestauranteTests;
+
+namespace SelneVik.Tests;
+
+[Collection(nameof(Programa))]
+public class RestauranteMovilTests
+{
+    /// <summary>
+    /// Switched to the phone mode from the screen's own selector, a table is opened, a soda and
+    /// enchiladas go into the draft on the device, and the reviewed order is saved on the account and
+    /// sent to the kitchen.
+    /// </summary>
+    [Fact]
+    public async Task En_el_telefono_se_abre_una_mesa_y_el_pedido_se_envia()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        var pantalla = await Restaurante(ctx);
+        await Modo(pantalla, "Móvil", ".restaurante-movil");
+
+        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Abrir mesa");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Refresco de cola 600 ml");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Equal(2, pantalla.FindAll(".mobile-draft li").Count));
+        lock (datos) Assert.Empty(datos.Comandas.Single().Cuenta.Lineas);
+        Pulsar(pantalla, "Revisar pedido");
+        Pulsar(pantalla, "Confirmar y enviar a cocina");
+
+        await Programa.Esperar(() => { lock (datos) return datos.Comandas.Single().Cuenta.Lineas.Any(l => l.Estado == "ENVIADO"); });
+        lock (datos)
+            Assert.Equal(["Enchiladas verdes:ENVIADO", "Refresco de cola 600 ml:PENDIENTE"],
+                datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Order());
+    }
+
+    /// <summary>On the tablet, a table is opened, enchiladas are added to its account and sent to the kitchen.</summary>
+    [Fact]
+    public async Task En_la_tablet_se_agrega_un_producto_a_la_cuenta_y_se_envia()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        var pantalla = await Restaurante(ctx);
+        await Modo(pantalla, "Tablet", ".restaurante-tablet");
+
+        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => pantalla.FindAll("button.tablet-primary").Single(b => b.TextContent == "Abrir mesa").Click());
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        Pulsar(pantalla, "Enviar a cocina (1)");
+
+        await Programa.Esperar(() => { lock (datos) return datos.Comandas.SingleOrDefault()?.Cuenta.Lineas.Any(l => l.Estado == "ENVIADO") == true; });
+        lock (datos) Assert.Equal("Enchiladas verdes:ENVIADO", datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Single());
+    }
+
+    /// <summary>On the phone, a table chosen but not opened takes no products.</summary>
+    [Fact]
+    public async Task Sin_mesa_abierta_el_telefono_no_agrega_productos()
+    {
+        await using var programa = await Programa.Iniciar();
+        using var ctx = programa.Pantalla();
+        var pantalla = await Restaurante(ctx);
+        await Modo(pantalla, "Móvil", ".restaurante-movil");
+        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Productos");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Contains("Primero abre una mesa, una cuenta por persona o inicia un pedido para llevar.", pantalla.Find(".restaurant-alert.error").TextContent));
+        Assert.Empty(programa.Servidor.Datos.Comandas);
+    }
+
+    /// <summary>
+    /// Chooses the display mode in the screen's own selector once the screen has loaded, and waits for
+    /// the screen to show it; the screen ends its start (a stored draft restored) right after its
+    /// first load.
+    /// </summary>
+    static async Task Modo(IRenderedComponent<Routes> pantalla, string modo, string vista)
+    {
+        Pulsar(pantalla, "Cambiar modo", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, modo);
+        pantalla.WaitForElement(vista);
+        await Task.Delay(500);
+    }
+}
