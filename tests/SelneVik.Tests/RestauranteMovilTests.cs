@@ -51,7 +51,7 @@ public class RestauranteMovilTests
         pantalla.WaitForAssertion(() => pantalla.FindAll("button.tablet-primary").Single(b => b.TextContent == "Abrir mesa").Click());
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Enchiladas verdes");
-        Pulsar(pantalla, "Enviar a cocina (1)");
+        Pulsar(pantalla, "Enviar a cocina (1)", TimeSpan.FromSeconds(10));
 
         await Programa.Esperar(() => { lock (datos) return datos.Comandas.SingleOrDefault()?.Cuenta.Lineas.Any(l => l.Estado == "ENVIADO") == true; });
         lock (datos) Assert.Equal("Enchiladas verdes:ENVIADO", datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Single());

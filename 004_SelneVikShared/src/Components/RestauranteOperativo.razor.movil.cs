@@ -449,7 +449,10 @@ public partial class RestauranteOperativo
     private async Task DespuesDeRenderMovil()
     {
         await NotificarEstadoMovil();
-        if (busy || !MovilRestaurante) { mobileSheetVisible = false; return; }
+        // Off the phone view the sheet is not on the page; while busy the open sheet stays as it
+        // is and is synced on a later render.
+        if (!MovilRestaurante) { mobileSheetVisible = false; return; }
+        if (busy) return;
         if (movilScrollPedido || movilScrollCobro || movilScrollMas || movilScrollUnir)
         {
             // Only one section is scrolled to, in order: join, more, checkout, draft.
