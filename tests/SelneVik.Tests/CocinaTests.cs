@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using SelneVik.ApiServer;
 using SelneVik.Contracts;
 using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
@@ -25,10 +26,7 @@ public class CocinaTests
         await using var programa = await Programa.Iniciar();
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var datos = programa.Servidor.Datos;
-        var sucursal = datos.Sucursales[0].Id;
-        // The branch's settings as its restaurant set-up saves them.
-        datos.SeguimientoCocina[sucursal] = datos.SeguimientoCocina[sucursal] with { Habilitado = true };
-        datos.CocinaQr[sucursal] = new CocinaQrConfig(true);
+        SeguimientoYQr(datos);
         using var ctx = programa.Pantalla();
         var pantalla = await Restaurante(ctx, impresora.Puerto);
 
@@ -76,9 +74,7 @@ public class CocinaTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        var sucursal = datos.Sucursales[0].Id;
-        datos.SeguimientoCocina[sucursal] = datos.SeguimientoCocina[sucursal] with { Habilitado = true };
-        datos.CocinaQr[sucursal] = new CocinaQrConfig(true);
+        var sucursal = SeguimientoYQr(datos);
         using var ctx = programa.Pantalla();
         var api = await Programa.Entrar(ctx);
         var cuenta = (await api.AbrirMesaRestaurante(new AbrirMesaRequest(sucursal, datos.Mesas[0].Id, 2)))!;
@@ -93,5 +89,14 @@ public class CocinaTests
         pantalla.Find("input").Input(qr);
         pantalla.Find("form").Submit();
         pantalla.WaitForAssertion(() => Assert.Contains("Ya estaba lista · 2 × Enchiladas verdes", pantalla.Find("[role=status]").TextContent));
+    }
+
+    /// <summary>Kitchen tracking and kitchen QR codes on for the branch, as its restaurant set-up saves them.</summary>
+    static Guid SeguimientoYQr(DatosApi datos)
+    {
+        var sucursal = datos.Sucursales[0].Id;
+        datos.SeguimientoCocina[sucursal] = datos.SeguimientoCocina[sucursal] with { Habilitado = true };
+        datos.CocinaQr[sucursal] = new CocinaQrConfig(true);
+        return sucursal;
     }
 }
