@@ -98,6 +98,7 @@ public sealed partial class DatosApi
         foreach (var grupo in productos.GroupBy(p => p.ProductoId))
         {
             var p = Productos.FirstOrDefault(x => x.Id == grupo.Key && x.Activo) ?? throw new KeyNotFoundException("El producto no está en el catálogo.");
+            if (Pausado(sucursal, p.Id)) throw new InvalidOperationException($"{p.Nombre} está pausado en esta sucursal.");
             if (Disponible(sucursal, p.Id) < grupo.Sum(x => x.Cantidad))
                 throw new InvalidOperationException($"No hay existencias suficientes de {p.Nombre}.");
         }

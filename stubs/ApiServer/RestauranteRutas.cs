@@ -43,11 +43,11 @@ public static class RestauranteRutas
         r.MapGet("ordenes-qr/config/{sucursal:guid}", (Guid sucursal, DatosApi datos) => Leer(datos, () => datos.CocinaQr.GetValueOrDefault(sucursal) ?? new CocinaQrConfig()));
         r.MapGet("productos/categorias", (Guid sucursalId, DatosApi datos) => Leer(datos, () =>
             datos.Categorias.Select(c => new CategoriaVendible(c.Id, c.Nombre, "", datos.Productos.Count(p => p.Activo && p.CategoriaId == c.Id)) { CategoriaPadreId = c.CategoriaPadreId }).ToList()));
-        r.MapGet("productos", (Guid sucursalId, string? categoriaId, string? q, bool? favoritos, int? pagina, DatosApi datos) => Leer(datos, () =>
+        r.MapGet("productos", (Guid sucursalId, string? categoriaId, string? q, bool? favoritos, int? pagina, bool? soloPausados, DatosApi datos) => Leer(datos, () =>
         {
             var rama = Guid.TryParse(categoriaId, out var categoria) ? JerarquiaCategorias.Rama(categoria, datos.Categorias.Select(c => (c.Id, c.CategoriaPadreId))) : null;
             var texto = q?.Trim() ?? "";
-            var lista = datos.Productos.Where(p => p.Activo && (rama is null || p.CategoriaId is { } c && rama.Contains(c)) && (favoritos != true || p.FavoritoPos)
+            var lista = datos.Productos.Where(p => p.Activo && (rama is null || p.CategoriaId is { } c && rama.Contains(c)) && (favoritos != true || p.FavoritoPos) && (soloPausados != true || datos.Pausado(sucursalId, p.Id))
                     && (p.Nombre.Contains(texto, StringComparison.OrdinalIgnoreCase) || p.CodigoInterno.Contains(texto, StringComparison.OrdinalIgnoreCase)))
                 .OrderBy(p => p.Nombre).ToList();
             var numero = Math.Max(1, pagina ?? 1);
@@ -58,7 +58,7 @@ public static class RestauranteRutas
                 {
                     Id = p.Id, CodigoInterno = p.CodigoInterno, Nombre = p.Nombre, Precio = p.Precio, TasaIva = p.TasaIva, ImagenUrl = p.ImagenUrl,
                     FavoritoPos = p.FavoritoPos, Pesable = p.Pesable, UnidadMedida = datos.Unidad(p), CategoriaId = p.CategoriaId,
-                    ColorCategoria = p.ColorCategoria, ExistenciaActual = datos.Disponible(sucursalId, p.Id)
+                    ColorCategoria = p.ColorCategoria, ExistenciaActual = datos.Disponible(sucursalId, p.Id), VentaPausadaRestaurante = datos.Pausado(sucursalId, p.Id)
                 }).ToList()
             };
         }));
@@ -236,7 +236,7 @@ public static class RestauranteRutas
         })).RequiereModulo(null);
     }
 
-    static IResult Leer(DatosApi datos, Func<object?> lectura)
+    internal static IResult Leer(DatosApi datos, Func<object?> lectura)
     {
         lock (datos)
         {
@@ -247,7 +247,7 @@ public static class RestauranteRutas
     }
 
     /// <summary>A change to a branch's restaurant: its screens are told to reload once it is made.</summary>
-    static async Task<IResult> Cambio(HttpContext h, DatosApi datos, Guid sucursal, Func<object?> cambio)
+    internal static async Task<IResult> Cambio(HttpContext h, DatosApi datos, Guid sucursal, Func<object?> cambio)
     {
         var resultado = Leer(datos, cambio);
         if (resultado is not IStatusCodeHttpResult { StatusCode: >= 400 })

@@ -138,10 +138,10 @@ public class RestauranteTests
     }
 
     /// <summary>
-    /// Signed in, the screen opens on /restaurante through the program's router; with a port, ticket
-    /// and kitchen print on the network printer there, as the printer settings save it.
+    /// Signed in, the screen opens on /restaurante (or another route) through the program's router; with a
+    /// port, ticket and kitchen print on the network printer there, as the printer settings save it.
     /// </summary>
-    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
+    internal static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null, string ruta = "/restaurante")
     {
         await Programa.Entrar(ctx);
         if (puerto is { } p)
@@ -150,7 +150,7 @@ public class RestauranteTests
                 ImpresoraTicket = "red", ImpresoraCocina = "red",
                 ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = p }]
             });
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
         return ctx.Render<Routes>();
     }
 
@@ -158,7 +158,7 @@ public class RestauranteTests
     /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
     /// option whose label has it, once the screen shows it and is not busy.
     /// </summary>
-    static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
+    internal static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
         pantalla.WaitForAssertion(() =>
         {
             var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")
