@@ -24,10 +24,8 @@ public sealed partial class DatosApi
 
     public AreaRestauranteDto CrearArea(Guid sucursal, CrearAreaRestauranteRequest q)
     {
-        var nombre = Nombre(q.Nombre, "el área");
-        var propias = Areas.Where(a => a.SucursalId == sucursal).ToList();
-        if (propias.Any(a => a.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException($"Ya existe el área {nombre}.");
-        var area = new AreaDatos { Id = Guid.NewGuid(), SucursalId = sucursal, Nombre = nombre, Orden = q.Orden > 0 ? q.Orden : propias.Select(a => a.Orden).DefaultIfEmpty().Max() + 1 };
+        var (nombre, orden) = Nuevo(Areas.Where(a => a.SucursalId == sucursal).Select(a => (a.Nombre, a.Orden)), q.Nombre, q.Orden);
+        var area = new AreaDatos { Id = Guid.NewGuid(), SucursalId = sucursal, Nombre = nombre, Orden = orden };
         Areas.Add(area);
         return new AreaRestauranteDto(area.Id, area.Nombre, area.Orden, 0);
     }
@@ -46,8 +44,7 @@ public sealed partial class DatosApi
     public MesaRestauranteDto CrearMesa(Guid sucursal, Guid area, CrearMesaRestauranteRequest q)
     {
         var a = Areas.FirstOrDefault(x => x.Id == area && x.SucursalId == sucursal) ?? throw new KeyNotFoundException("El área no existe en esta sucursal.");
-        var nombre = Nombre(q.Nombre, "la mesa");
-        if (Mesas.Any(m => m.SucursalId == sucursal && m.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException($"Ya existe la mesa {nombre}.");
+        var (nombre, _) = Nuevo(Mesas.Where(m => m.SucursalId == sucursal).Select(m => (m.Nombre, m.Orden)), q.Nombre, 0);
         var mesa = new MesaDatos
         {
             Id = Guid.NewGuid(), SucursalId = sucursal, AreaId = a.Id, Nombre = nombre, Capacidad = Capacidad(q.Capacidad),
@@ -76,10 +73,8 @@ public sealed partial class DatosApi
 
     public ZonaCocinaDto CrearZona(Guid sucursal, CrearZonaCocinaRequest q)
     {
-        var nombre = Nombre(q.Nombre, "la zona");
-        var propias = ZonasCocina.Where(z => z.SucursalId == sucursal).ToList();
-        if (propias.Any(z => z.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException($"Ya existe la zona {nombre}.");
-        var zona = new ZonaCocinaDatos { Id = Guid.NewGuid(), SucursalId = sucursal, Nombre = nombre, Orden = q.Orden > 0 ? q.Orden : propias.Select(z => z.Orden).DefaultIfEmpty().Max() + 1 };
+        var (nombre, orden) = Nuevo(ZonasCocina.Where(z => z.SucursalId == sucursal).Select(z => (z.Nombre, z.Orden)), q.Nombre, q.Orden);
+        var zona = new ZonaCocinaDatos { Id = Guid.NewGuid(), SucursalId = sucursal, Nombre = nombre, Orden = orden };
         ZonasCocina.Add(zona);
         return new ZonaCocinaDto(zona.Id, zona.Nombre, zona.Orden, 0);
     }
@@ -111,8 +106,14 @@ public sealed partial class DatosApi
     MesaDatos MesaDe(Guid sucursal, Guid mesa) =>
         Mesas.FirstOrDefault(m => m.Id == mesa && m.SucursalId == sucursal) ?? throw new KeyNotFoundException("La mesa no existe en esta sucursal.");
 
-    static string Nombre(string? nombre, string que) =>
-        nombre?.Trim() is { Length: > 0 and <= 100 } n ? n : throw new InvalidOperationException($"Escribe el nombre de {que} (hasta 100 caracteres).");
+    /// <summary>A name new among the branch's own (areas, tables or zones), and its place: the one given, else last.</summary>
+    static (string Nombre, int Orden) Nuevo(IEnumerable<(string Nombre, int Orden)> propias, string? nombre, int orden)
+    {
+        var n = nombre?.Trim() is { Length: > 0 and <= 100 } texto ? texto : throw new InvalidOperationException("Escribe un nombre de hasta 100 caracteres.");
+        var lista = propias.ToList();
+        if (lista.Any(x => x.Nombre.Equals(n, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException($"Ya existe {n} en esta sucursal.");
+        return (n, orden > 0 ? orden : lista.Select(x => x.Orden).DefaultIfEmpty().Max() + 1);
+    }
 
     static int Capacidad(int capacidad) =>
         capacidad is >= 1 and <= 100 ? capacidad : throw new InvalidOperationException("La capacidad va de 1 a 100 lugares.");
