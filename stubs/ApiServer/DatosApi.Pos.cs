@@ -21,6 +21,7 @@ public sealed partial class DatosApi
     // data); until that part is here these calls do nothing.
     partial void PrepararCajaSnapshot(PosSnapshot snapshot);
     partial void RegistrarVentaCaja(Guid cajaId, Ticket ticket);
+    partial void CancelarVentaCaja(Guid cajaId, Ticket ticket);
 
     /// <summary>
     /// The till's copy of the catalogue, stock of the branch's warehouse, promotions and ticket
@@ -36,6 +37,7 @@ public sealed partial class DatosApi
             CajaId = caja.Id, Caja = caja.Nombre, SucursalId = sucursal.Id, Sucursal = sucursal.Nombre, AlmacenId = almacen.Id,
             Cajero = usuario.Nombre, DireccionSucursal = sucursal.Direccion, MensajeTicket = sucursal.MensajeTicket,
             Desde = DateTime.UtcNow, Hasta = PagadaHasta!.Value,
+            AjustesSinAprobacion = AjustesLibres, CortesiasRequierenConexion = PoliticaCortesias.Activa,
             Promociones = Promociones.Where(p => p.Activa && (p.SucursalId == null || p.SucursalId == sucursal.Id)).ToList(),
             Productos = Productos.Where(p => p.Activo && p.VentaAlPublico).Select(p => new ProductoLocal
             {
@@ -75,14 +77,16 @@ public sealed partial class DatosApi
             {
                 Producto = Producto(i).Nombre, UnidadMedida = Producto(i).UnidadMedida, Cantidad = i.Cantidad, Precio = precio,
                 Descuento = cuotas[n] + i.Descuento, Importe = neto + iva,
-                Promocion = cuotas[n] > 0 ? promociones.GetValueOrDefault(i.ProductoId)?.Nombre : i.Descuento > 0 ? "Descuento de cuenta" : null
+                Promocion = cuotas[n] > 0 ? promociones.GetValueOrDefault(i.ProductoId)?.Nombre : i.Descuento > 0 ? "Descuento de cuenta" : null,
+                IvaCortesia = i.Cortesia ? Math.Round(i.Descuento * tasa, 2) : null
             });
         }).ToList();
         var pagos = venta.Pagos.Count > 0 ? venta.Pagos : [new PagoLocal { Forma = venta.Forma, Monto = total, MontoRecibido = venta.Recibido }];
         var caja = Cajas.First(c => c.Id == s.CajaId);
+        var cliente = pagos is [{ Forma: "CREDITO" }] ? ClienteCredito(venta.ClienteId, total) : null;
         var ticket = new Ticket
         {
-            VentaId = venta.Id, Folio = $"{caja.Clave ?? "V"}-{VentasPos.Count(v => v.CajaId == caja.Id) + 1:D6}", Fecha = venta.Fecha,
+            VentaId = venta.Id, Folio = FolioPos(caja), Fecha = venta.Fecha, Cliente = cliente?.Nombre,
             Empresa = s.Empresa, RfcEmpresa = s.Rfc, Sucursal = s.Sucursal, DireccionSucursal = s.DireccionSucursal, Cajero = s.Cajero,
             MensajeTicket = s.MensajeTicket, ModoPrueba = s.ModoPrueba, Lineas = lineas.Select(x => x.Linea).ToList(), Propina = venta.Propina,
             Subtotal = subtotal, Descuento = descuento, Impuestos = impuesto, Total = total,
@@ -91,15 +95,33 @@ public sealed partial class DatosApi
             Cambio = pagos.Where(p => p.Forma == "EFECTIVO").Sum(p => p.MontoRecibido - p.Monto),
             Pagos = pagos.Select(p => new TicketPago { Forma = p.Forma, Monto = p.Monto }).ToList()
         };
-        foreach (var (productoId, cantidad) in InventarioLocal.Requeridos(s, items.Select(i => (i.ProductoId, i.Cantidad))))
-        {
-            var existencia = Existencias.FirstOrDefault(e => e.AlmacenId == s.AlmacenId && e.ProductoId == productoId);
-            if (existencia == null) Existencias.Add(existencia = new ExistenciaDatos { AlmacenId = s.AlmacenId, ProductoId = productoId });
-            existencia.Cantidad -= cantidad;
-        }
-        VentasPos.Add(new VentaPosDatos { Id = venta.Id, CajaId = caja.Id, SucursalId = s.SucursalId, AlmacenId = s.AlmacenId, UsuarioId = s.UsuarioId, Venta = venta, Ticket = ticket });
-        RegistrarVentaCaja(caja.Id, ticket);
+        if (cliente != null) cliente.CreditoDisponible -= total;
+        GuardarVentaPos(new VentaPosDatos { Id = venta.Id, CajaId = caja.Id, SucursalId = s.SucursalId, AlmacenId = s.AlmacenId, UsuarioId = s.UsuarioId, ClienteId = cliente?.Id, Venta = venta, Ticket = ticket },
+            InventarioLocal.Requeridos(s, items.Select(i => (i.ProductoId, i.Cantidad))));
         return ticket;
+    }
+
+    /// <summary>The next central folio of a register: its key and the count of its sales.</summary>
+    string FolioPos(CajaInfo caja) => $"{caja.Clave ?? "V"}-{VentasPos.Count(v => v.CajaId == caja.Id) + 1:D6}";
+
+    /// <summary>Takes what a sale used out of its warehouse, keeps the sale and hands it to the register's shift.</summary>
+    void GuardarVentaPos(VentaPosDatos venta, Dictionary<Guid, decimal> salidas)
+    {
+        venta.Salidas = salidas;
+        MoverExistencias(venta, -1);
+        VentasPos.Add(venta);
+        RegistrarVentaCaja(venta.CajaId, venta.Ticket);
+    }
+
+    /// <summary>Lowers (-1) or raises (+1) the sale's warehouse stock by what the sale used.</summary>
+    void MoverExistencias(VentaPosDatos venta, int signo)
+    {
+        foreach (var (productoId, cantidad) in venta.Salidas)
+        {
+            var existencia = Existencias.FirstOrDefault(e => e.AlmacenId == venta.AlmacenId && e.ProductoId == productoId);
+            if (existencia == null) Existencias.Add(existencia = new ExistenciaDatos { AlmacenId = venta.AlmacenId, ProductoId = productoId });
+            existencia.Cantidad += signo * cantidad;
+        }
     }
 }
 
@@ -110,6 +132,13 @@ public sealed class VentaPosDatos
     public Guid SucursalId { get; set; }
     public Guid AlmacenId { get; set; }
     public Guid UsuarioId { get; set; }
+    public Guid? ClienteId { get; set; }
+    /// <summary>The pick-up order the sale charged, if any.</summary>
+    public Guid? PedidoId { get; set; }
     public VentaLocal Venta { get; set; } = new();
     public Ticket Ticket { get; set; } = new();
+    /// <summary>Product → quantity the sale took out of its warehouse (ingredients for recipes).</summary>
+    public Dictionary<Guid, decimal> Salidas { get; set; } = [];
+    public string? MotivoCancelacion { get; set; }
+    public bool Cancelada => MotivoCancelacion != null;
 }

@@ -36,6 +36,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapFacturacion();
         app.MapEstructura();
         app.MapPos();
+        app.MapPosOperaciones();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

@@ -26,12 +26,9 @@ public class PosTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         await using var bascula = BasculaTcp.Iniciar(1.5m);
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
+        var ctx = await Tienda(programa);
         // What the scale and printer settings pages store on this device.
         await ctx.Services.GetRequiredService<IBasculaPos>().Guardar(new() { Habilitada = true, Host = "127.0.0.1", Puerto = bascula.Puerto });
         await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()
@@ -40,11 +37,8 @@ public class PosTests
             ImpresorasMoviles = [new() { Id = "caja", Nombre = "Tickets", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
         });
 
-        var app = ctx.Render<Routes>();
-        Boton(app, "Continuar turno", TimeSpan.FromSeconds(10)).Click();
-        var busqueda = app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
-        busqueda.Input("7501000000017");
-        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        var app = Turno(ctx);
+        await Escanear(app, "7501000000017");
         app.WaitForAssertion(() => app.Find("[aria-label='Cantidad de Refresco de cola 600 ml']").Change("6"));
         app.Find("#pos-search").Input("frijol");
         app.WaitForAssertion(() => app.Find("button.ps-card-main[title='Frijol negro']").Click());
@@ -83,7 +77,35 @@ public class PosTests
         }, TimeSpan.FromSeconds(5));
     }
 
-    static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
+    /// <summary>Signs in on a new screen of a shop (its plan switched to the shop's) whose register 1 has its shift open.</summary>
+    internal static async Task<BunitContext> Tienda(Programa programa)
+    {
+        var datos = programa.Servidor.Datos;
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
+        var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        // This device's printer settings, as the printers page saves them.
+        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new());
+        return ctx;
+    }
+
+    /// <summary>The POS at /, with the shift of register 1 continued.</summary>
+    internal static IRenderedComponent<Routes> Turno(BunitContext ctx)
+    {
+        var app = ctx.Render<Routes>();
+        Boton(app, "Continuar turno", TimeSpan.FromSeconds(10)).Click();
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        return app;
+    }
+
+    internal static async Task Escanear(IRenderedComponent<Routes> app, string codigo)
+    {
+        app.Find("#pos-search").Input(codigo);
+        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+    }
+
+    internal static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
     {
         AngleSharp.Dom.IElement? boton = null;
         app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)), espera ?? TimeSpan.FromSeconds(3));

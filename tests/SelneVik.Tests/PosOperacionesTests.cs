@@ -1,0 +1,166 @@
+using Bunit;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Shared.Clients;
+using SelneVik.Shared.Dto;
+using static SelneVik.Tests.PosTests;
+
+namespace SelneVik.Tests;
+
+/// <summary>The POS's operations beside the plain sale, on register 1 of the shop with its shift open.</summary>
+[Collection(nameof(Programa))]
+public class PosOperacionesTests
+{
+    static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Agua = Guid.Parse("10000000-0000-0000-0000-000000000002"),
+        Tacos = Guid.Parse("10000000-0000-0000-0000-000000000004");
+
+    [Fact]
+    public async Task Pone_una_venta_en_espera_y_la_retoma_para_cobrarla()
+    {
+        await using var programa = await Programa.Iniciar();
+        var ctx = await Tienda(programa);
+        var app = Turno(ctx);
+        await Escanear(app, "7501000000024");
+        app.WaitForAssertion(() => app.Find("[aria-label='Cantidad de Agua natural 1 L']").Change("3"));
+        Boton(app, "Poner en espera").Click();
+        app.Find(".pos-espera-modal input").Change("Ana · transferencia");
+        Boton(app, "Guardar y continuar").Click();
+        app.WaitForAssertion(() => Assert.Contains("Escanea un código o toca un producto.", app.Find(".ps-lines").TextContent));
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        Assert.Equal("Ana · transferencia", Assert.Single(local.CuentasEnEspera).Referencia);
+
+        Boton(app, "Recuperar").Click();
+        app.WaitForAssertion(() => Assert.Equal("3", app.Find("[aria-label='Cantidad de Agua natural 1 L']").GetAttribute("value")));
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Assert.Empty(local.CuentasEnEspera);
+        var datos = programa.Servidor.Datos;
+        lock (datos) Assert.Equal(33m, datos.Existencias.Single(e => e.ProductoId == Agua).Cantidad);
+    }
+
+    /// <summary>
+    /// The discount is authorised on the spot by the register's shift code: a wrong code is refused,
+    /// the right one lets the sale be charged online with the discount.
+    /// </summary>
+    [Fact]
+    public async Task Autoriza_un_descuento_con_el_codigo_del_turno_y_rechaza_otro_codigo()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        var ctx = await Tienda(programa);
+        var app = Turno(ctx);
+        // The shift's code, as the register's shift hands it to its till.
+        lock (datos) datos.SnapshotPos(ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Snapshot.Id)!.CodigoAutorizacionCaja = "482913";
+        await Escanear(app, "7501000000017");
+        Boton(app, "Descuento / cortesía").Click();
+        app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
+        app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente");
+        app.Find("input[autocomplete='one-time-code']").Change("111111");
+        Boton(app, "Autorizar en sitio").Click();
+        app.WaitForAssertion(() => Assert.Contains("El código del turno no es válido.", app.Find(".pos-adjustment-modal [role=alert]").TextContent));
+
+        app.Find("input[autocomplete='one-time-code']").Change("482913");
+        Boton(app, "Autorizar en sitio").Click();
+        app.WaitForAssertion(() => Boton(app, "Descuento / cortesía −$5.00"));
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        lock (datos)
+        {
+            var venta = Assert.Single(datos.VentasPos);
+            Assert.Equal((5m, 17.40m), (venta.Ticket.Descuento, venta.Ticket.Total));
+            Assert.Equal(venta.Id, Assert.Single(datos.AutorizacionesAjuste).VentaId);
+        }
+    }
+
+    [Fact]
+    public async Task Un_descuento_solicitado_en_remoto_no_se_cobra_mientras_siga_pendiente()
+    {
+        await using var programa = await Programa.Iniciar();
+        var app = Turno(await Tienda(programa));
+        await Escanear(app, "7501000000017");
+        Boton(app, "Descuento / cortesía").Click();
+        app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
+        app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente");
+        Boton(app, "Remota").Click();
+        Boton(app, "Enviar solicitud remota").Click();
+        Boton(app, "Listo").Click();
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("La aprobación remota sigue pendiente.", app.Markup));
+        var datos = programa.Servidor.Datos;
+        lock (datos) Assert.Equal(("PENDIENTE", 0), (Assert.Single(datos.AutorizacionesAjuste).Estado, datos.VentasPos.Count));
+    }
+
+    [Fact]
+    public async Task Cancela_una_venta_sincronizada_y_su_existencia_vuelve()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        var app = Turno(await Tienda(programa));
+        await Escanear(app, "7501000000017");
+        await app.WaitForElement(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        lock (datos) Assert.Equal(47m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
+        app.Find("[aria-label='Correo del cliente']").Change("cliente@correo.test");
+        Boton(app, "Enviar por correo").Click();
+        app.WaitForAssertion(() => Assert.Contains("Ticket enviado a cliente@correo.test.", app.Markup));
+
+        Boton(app, "Cancelar venta").Click();
+        app.WaitForElement("#pos-search");
+        lock (datos)
+        {
+            Assert.Equal("C1-000001", Assert.Single(datos.CorreosTicket).Ticket.Folio);
+            Assert.True(Assert.Single(datos.VentasPos).Cancelada);
+            Assert.Equal(48m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
+        }
+    }
+
+    [Fact]
+    public async Task Confirma_y_cobra_un_pedido_para_recoger()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        var app = Turno(await Tienda(programa));
+        Boton(app, "Confirmar pedido").Click();
+        Boton(app, "Cargar a la venta").Click();
+        app.WaitForAssertion(() => Assert.Contains("Pedido para recoger · Folio R-0001", app.Markup));
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        lock (datos)
+        {
+            Assert.Equal(("ENTREGADO", 119.48m), (datos.PedidosRecoger[0].Estado, Assert.Single(datos.VentasPos).Ticket.Total));
+            Assert.Equal((34m, 39m), (datos.Existencias.Single(e => e.ProductoId == Agua).Cantidad, datos.Existencias.Single(e => e.ProductoId == Tacos).Cantidad));
+        }
+    }
+
+    /// <summary>
+    /// A credit sale needs its customer; with one chosen, the sale reaches the API and uses the
+    /// customer's available credit.
+    /// </summary>
+    [Fact]
+    public async Task Vende_a_credito_al_cliente_elegido_y_sin_cliente_la_rechaza()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        datos.ConfiguracionCredito.ManejaCredito = true;
+        var ctx = await Tienda(programa);
+        var app = Turno(ctx);
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => local.Cobrar(new CobrarVentaRequest
+        {
+            CajaId = local.Snapshot.CajaId, ClaveIdempotencia = Guid.NewGuid().ToString(),
+            Items = [new() { ProductoId = Refresco, PrecioUnitario = 20m }], Pagos = [new() { Forma = "CREDITO" }]
+        }));
+        Assert.Equal("Selecciona el cliente de la venta a crédito.", error.Message);
+
+        await Escanear(app, "7501000000017");
+        Boton(app, "Crédito").Click();
+        app.WaitForAssertion(() => app.Find("[aria-labelledby='pos-credito-title'] select").Change("31000000-0000-0000-0000-000000000001"));
+        Boton(app, "Registrar venta a crédito").Click();
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        lock (datos)
+        {
+            Assert.Equal("Ramiro Ruiz", Assert.Single(datos.VentasPos).Ticket.Cliente);
+            Assert.Equal(976.80m, datos.Contactos["clientes"][0].CreditoDisponible);
+        }
+    }
+}
