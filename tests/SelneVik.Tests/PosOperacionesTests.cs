@@ -157,6 +157,7 @@ public class PosOperacionesTests
         app.WaitForAssertion(() => app.Find("[aria-labelledby='pos-credito-title'] select").Change("31000000-0000-0000-0000-000000000001"));
         Boton(app, "Registrar venta a crédito").Click();
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain("Actualiza el catálogo de caja", app.Markup);
         lock (datos)
         {
             Assert.Equal("Ramiro Ruiz", Assert.Single(datos.VentasPos).Ticket.Cliente);

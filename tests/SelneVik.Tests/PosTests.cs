@@ -101,8 +101,9 @@ public class PosTests
 
     internal static async Task Escanear(IRenderedComponent<Routes> app, string codigo)
     {
-        app.Find("#pos-search").Input(codigo);
-        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        // Found and fired on the renderer's thread: the screen re-renders in the background.
+        await app.InvokeAsync(() => app.Find("#pos-search").Input(codigo));
+        await app.InvokeAsync(() => app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
     }
 
     internal static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)

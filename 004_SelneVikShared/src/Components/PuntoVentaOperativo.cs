@@ -273,6 +273,7 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
                     _cajaActiva.Id, pagos.Select(p => new CobrarComandaPagoRequest(p.Forma, p.Monto, p.MontoRecibido)).ToList(),
                     $"PEDIDOQR:{_pedidoQrActivo.Id:N}"));
             _ticket = ticket;
+            _avisoTicket = null;
             _ultimaVentaId = _ticket.VentaId;
             if (_ticket.Folio.StartsWith("L-"))
                 SincronizarTicketEnSegundoPlano();
@@ -282,12 +283,14 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
             _pedidoQrActivo = null;
             ReiniciarPagos();
             CargarCatalogo();
-            // After a credit sale on a non-web client the local catalog is prepared again. If that
-            // fails, the sale stands and only a warning is shown.
+            // After a credit sale on a non-web client the local catalog is prepared again, once the
+            // sale is synced (preparing refuses while a sale is pending). If that fails, the sale
+            // stands and only a warning is shown.
             if (pagos.Any(p => p.Forma == "CREDITO") && !Local.EsWeb)
             {
                 try
                 {
+                    await Local.Sincronizar(false);
                     await Local.Preparar(_cajaActiva.Id);
                     CargarCatalogo();
                 }
