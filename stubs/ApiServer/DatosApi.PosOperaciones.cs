@@ -13,8 +13,6 @@ public sealed partial class DatosApi
 {
     public PoliticaAprobacionesDto PoliticaAprobaciones { get; set; } = new("SUPERVISOR");
     public PoliticaCortesias PoliticaCortesias { get; set; } = new();
-    /// <summary>Customers and suppliers by catalog name ("clientes", "proveedores").</summary>
-    public Dictionary<string, List<ContactoCompleto>> Contactos { get; set; } = new() { ["clientes"] = [], ["proveedores"] = [] };
     public List<PedidoQrRecogerDto> PedidosRecoger { get; set; } = [];
     public List<AutorizacionAjusteDatos> AutorizacionesAjuste { get; } = [];
     public List<CheckoutVentaDatos> CheckoutsVenta { get; } = [];
