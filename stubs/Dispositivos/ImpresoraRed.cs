@@ -39,6 +39,15 @@ public sealed class ImpresoraRed : IAsyncDisposable
         lock (archivoLock) return File.ReadAllBytes(Archivo);
     }
 
+    /// <summary>What the printer has received once it holds the text (Latin-1), or after the wait all it holds.</summary>
+    public async Task<byte[]> Esperar(string texto, TimeSpan espera)
+    {
+        var hasta = DateTime.UtcNow + espera;
+        byte[] recibido;
+        while (!System.Text.Encoding.Latin1.GetString(recibido = Recibido()).Contains(texto) && DateTime.UtcNow < hasta) await Task.Delay(50);
+        return recibido;
+    }
+
     async Task Atender()
     {
         while (!fin.IsCancellationRequested)

@@ -37,7 +37,7 @@ public class DispositivosTests
 
         app.Find("#printer-ticket button").Click();
         app.WaitForAssertion(() => Assert.Contains("Prueba enviada a la impresora de tickets y cuentas.", app.Markup), TimeSpan.FromSeconds(5));
-        var bytes = impresora.Recibido();
+        var bytes = await impresora.Esperar("PRUEBA DE IMPRESI", TimeSpan.FromSeconds(5));
         Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
         Assert.Contains("PRUEBA DE IMPRESI", Encoding.Latin1.GetString(bytes));
     }

@@ -87,8 +87,8 @@ public class MercadoPagoTests
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
         await Pulsar(routes, "Imprimir comprobante");
-        string ticket = "";
-        routes.WaitForAssertion(() => Assert.Contains(venta.Folio, ticket = Encoding.Latin1.GetString(impresora.Recibido())), Espera);
+        var ticket = Encoding.Latin1.GetString(await impresora.Esperar(venta.Folio, Espera));
+        Assert.Contains(venta.Folio, ticket);
         Assert.Contains("Refresco de cola 600 ml", ticket);
         Assert.Contains("POINT", ticket);
     }

@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Shared.Clients;
@@ -163,5 +164,26 @@ public class PosOperacionesTests
             Assert.Equal("Ramiro Ruiz", Assert.Single(datos.VentasPos).Ticket.Cliente);
             Assert.Equal(976.80m, datos.Contactos["clientes"][0].CreditoDisponible);
         }
+    }
+
+    /// <summary>The online payment leads to the checkout address of the payment stand-in, which stays pending: no sale is recorded.</summary>
+    [Fact]
+    public async Task El_pago_en_linea_lleva_a_un_checkout_que_queda_pendiente()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        var ctx = await Tienda(programa);
+        // The company's Mercado Pago account, connected on the provider's page, with its online checkout on.
+        using var navegador = new HttpClient();
+        (await navegador.GetAsync((await ctx.Services.GetRequiredService<PosApiClient>().PointConnect()).Url)).EnsureSuccessStatusCode();
+        lock (datos) datos.MercadoPago.CheckoutActivo = true;
+        var app = Turno(ctx);
+        await Escanear(app, "7501000000017");
+        app.WaitForAssertion(() => app.Find("select[aria-label='Cobro en línea']").Change("CHECKOUT"));
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
+        app.WaitForAssertion(() => Assert.Contains("/mercadopago/checkout/", navegacion.Uri));
+        Assert.Contains("Pago pendiente", await navegador.GetStringAsync(navegacion.Uri));
+        lock (datos) Assert.Equal(("PENDIENTE", 23.20m, 0), (Assert.Single(datos.CheckoutsVenta).Estado, datos.CheckoutsVenta[0].Total, datos.VentasPos.Count));
     }
 }

@@ -69,12 +69,9 @@ public class PosTests
         }
 
         Boton(app, "Imprimir ticket").Click();
-        app.WaitForAssertion(() =>
-        {
-            var bytes = impresora.Recibido();
-            Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
-            Assert.Contains("C1-000001", Encoding.Latin1.GetString(bytes));
-        }, TimeSpan.FromSeconds(5));
+        var bytes = await impresora.Esperar("C1-000001", TimeSpan.FromSeconds(5));
+        Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
+        Assert.Contains("C1-000001", Encoding.Latin1.GetString(bytes));
     }
 
     /// <summary>Signs in on a new screen of a shop (its plan switched to the shop's) whose register 1 has its shift open.</summary>
@@ -85,8 +82,6 @@ public class PosTests
         datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
         var ctx = programa.Pantalla();
         await Programa.Entrar(ctx);
-        // This device's printer settings, as the printers page saves them.
-        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new());
         return ctx;
     }
 
