@@ -18,10 +18,9 @@ public sealed partial class DatosApi
     readonly Dictionary<Guid, PosSnapshot> snapshotsPos = [];
 
     // The register's shift takes its part of a snapshot and of an uploaded sale (the cash register's
-    // data); until that part is here these calls do nothing.
+    // data, DatosApi.Caja.cs).
     partial void PrepararCajaSnapshot(PosSnapshot snapshot);
     partial void RegistrarVentaCaja(Guid cajaId, Ticket ticket);
-    partial void CancelarVentaCaja(Guid cajaId, Ticket ticket);
 
     /// <summary>
     /// The till's copy of the catalogue, stock of the branch's warehouse, promotions and ticket

@@ -19,7 +19,7 @@ public sealed partial class DatosApi
 
     public bool AjustesLibres => PoliticaAprobaciones.Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>The till snapshot a register last received: online sales are priced on it, and its shift code authorises.</summary>
+    /// <summary>The till snapshot a register last received: online sales are priced on it.</summary>
     public PosSnapshot? SnapshotCaja(Guid cajaId) => snapshotsPos.Values.Where(s => s.CajaId == cajaId).MaxBy(s => s.Desde);
 
     /// <summary>
@@ -84,7 +84,7 @@ public sealed partial class DatosApi
         MoverExistencias(venta, +1);
         if (Contactos["clientes"].FirstOrDefault(c => c.Id == venta.ClienteId) is { } cliente)
             cliente.CreditoDisponible += venta.Ticket.Total;
-        CancelarVentaCaja(venta.CajaId, venta.Ticket);
+        TurnoAbierto(venta.CajaId)?.Ventas.RemoveAll(v => v.VentaId == venta.Id);
         return venta.Ticket;
     }
 

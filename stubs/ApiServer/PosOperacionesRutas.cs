@@ -30,7 +30,7 @@ public static class PosOperacionesRutas
                 string supervisor;
                 if (!string.IsNullOrWhiteSpace(r.CodigoTurno))
                 {
-                    if (datos.SnapshotCaja(r.CajaId)?.CodigoAutorizacionCaja is not { Length: > 0 } codigo || codigo != r.CodigoTurno.Trim())
+                    if (datos.TurnoAbierto(r.CajaId)?.CodigoAutorizacion is not { Length: > 0 } codigo || codigo != r.CodigoTurno.Trim())
                         return Licencia.Error(StatusCodes.Status403Forbidden, "CODIGO_INVALIDO", "El código del turno no es válido.");
                     supervisor = "Código del turno";
                 }

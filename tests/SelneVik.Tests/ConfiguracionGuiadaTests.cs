@@ -92,7 +92,7 @@ public class ConfiguracionGuiadaTests
         lock (datos)
         {
             datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-            datos.Cajas[0].Estatus = "ABIERTA";
+            datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
             datos.Existencias.Single(e => e.ProductoId == producto.Id).Cantidad = 10;
         }
         var pos = ctx.Render<Routes>();

@@ -58,7 +58,7 @@ public class MercadoPagoTests
         await Pulsar(routes, "Guardar configuración");
 
         // At the POS, a card payment on Caja 1 goes to its terminal, and the screen moves to the sale's page.
-        programa.Servidor.Datos.Cajas[0].Estatus = "ABIERTA";
+        programa.Servidor.Datos.AbrirTurno(programa.Servidor.Datos.Cajas[0], 0, null, DateTime.UtcNow);
         navegacion.NavigateTo("/");
         await Pulsar(routes, "Continuar turno");
         routes.WaitForElement("#pos-search", Espera).Input("7501000000017");
@@ -87,7 +87,8 @@ public class MercadoPagoTests
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
         await Pulsar(routes, "Imprimir comprobante");
-        var ticket = Encoding.Latin1.GetString(await impresora.Esperar(venta.Folio, Espera));
+        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains(venta.Folio));
+        var ticket = Encoding.Latin1.GetString(impresora.Recibido());
         Assert.Contains(venta.Folio, ticket);
         Assert.Contains("Refresco de cola 600 ml", ticket);
         Assert.Contains("POINT", ticket);

@@ -48,19 +48,18 @@ public class PosOperacionesTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        var ctx = await Tienda(programa);
-        var app = Turno(ctx);
-        // The shift's code, as the register's shift hands it to its till.
-        lock (datos) datos.SnapshotPos(ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Snapshot.Id)!.CodigoAutorizacionCaja = "482913";
+        var app = Turno(await Tienda(programa));
+        string codigo;
+        lock (datos) codigo = datos.TurnoAbierto(datos.Cajas[0].Id)!.CodigoAutorizacion;
         await Escanear(app, "7501000000017");
         Boton(app, "Descuento / cortesía").Click();
         app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
         app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente");
-        app.Find("input[autocomplete='one-time-code']").Change("111111");
+        app.Find("input[autocomplete='one-time-code']").Change("000000"); // shift codes run from 100000 to 999999
         Boton(app, "Autorizar en sitio").Click();
         app.WaitForAssertion(() => Assert.Contains("El código del turno no es válido.", app.Find(".pos-adjustment-modal [role=alert]").TextContent));
 
-        app.Find("input[autocomplete='one-time-code']").Change("482913");
+        app.Find("input[autocomplete='one-time-code']").Change(codigo);
         Boton(app, "Autorizar en sitio").Click();
         app.WaitForAssertion(() => Boton(app, "Descuento / cortesía −$5.00"));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
@@ -111,6 +110,7 @@ public class PosOperacionesTests
         {
             Assert.Equal("C1-000001", Assert.Single(datos.CorreosTicket).Ticket.Folio);
             Assert.True(Assert.Single(datos.VentasPos).Cancelada);
+            Assert.Empty(datos.TurnoAbierto(datos.Cajas[0].Id)!.Ventas);
             Assert.Equal(48m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
         }
     }

@@ -69,7 +69,8 @@ public class PosTests
         }
 
         Boton(app, "Imprimir ticket").Click();
-        var bytes = await impresora.Esperar("C1-000001", TimeSpan.FromSeconds(5));
+        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("C1-000001"));
+        var bytes = impresora.Recibido();
         Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
         Assert.Contains("C1-000001", Encoding.Latin1.GetString(bytes));
     }
@@ -79,7 +80,7 @@ public class PosTests
     {
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.Cajas[0].Estatus = "ABIERTA"; // a register whose shift was opened earlier
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
         var ctx = programa.Pantalla();
         await Programa.Entrar(ctx);
         return ctx;
