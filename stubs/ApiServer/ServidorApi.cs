@@ -40,6 +40,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapInventario();
         app.MapCatalogo();
         app.MapPos();
+        app.MapPosOperaciones();
         app.MapActualizaciones();
         app.MapMercadoPago();
         app.MapRestaurante();
