@@ -69,21 +69,21 @@ public class ConfiguracionGuiadaTests
         catalogo.WaitForAssertion(() => Assert.Contains("Refresco de cola 600 ml", catalogo.Markup));
 
         catalogo.FindAll("button").Single(b => b.TextContent.Contains("Nuevo producto")).Click();
-        catalogo.Find(".barcode-input-row button").Click();
+        await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row button").Click());
         Assert.Contains("Captura o escanea un código de barras antes de consultar.", catalogo.Markup);
 
-        catalogo.Find("input[placeholder='Ej. Harina de trigo']").Change("Galletas de avena");
-        catalogo.Find("input[placeholder='Ej. HAR-001']").Change("GAL-001");
-        catalogo.Find(".product-final-price input").Change("29");
-        catalogo.Find(".barcode-input-row input").Change("7501234567895");
+        await catalogo.InvokeAsync(() => catalogo.Find("input[placeholder='Ej. Harina de trigo']").Change("Galletas de avena"));
+        await catalogo.InvokeAsync(() => catalogo.Find("input[placeholder='Ej. HAR-001']").Change("GAL-001"));
+        await catalogo.InvokeAsync(() => catalogo.Find(".product-final-price input").Change("29"));
+        await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row input").Change("7501234567895"));
         catalogo.FindAll("form").Single(f => f.TextContent.Contains("Guardar producto")).Submit();
         catalogo.WaitForAssertion(() => Assert.Contains("Producto guardado.", catalogo.Markup));
         var producto = datos.Productos.Single(p => p.Nombre == "Galletas de avena");
         Assert.Equal(25m, producto.Precio);
 
         catalogo.FindAll("button").Single(b => b.TextContent.Contains("Nuevo producto")).Click();
-        catalogo.Find(".barcode-input-row input").Change("7501234567895");
-        catalogo.Find(".barcode-input-row button").Click();
+        await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row input").Change("7501234567895"));
+        await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row button").Click());
         catalogo.WaitForAssertion(() => Assert.Contains("Producto encontrado", catalogo.Markup));
         Assert.Contains("Galletas de avena", catalogo.Find(".barcode-suggestion").TextContent);
 
@@ -100,7 +100,7 @@ public class ConfiguracionGuiadaTests
         pos.WaitForElement("#pos-search", TimeSpan.FromSeconds(10)).Input("7501234567895");
         await pos.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
         pos.WaitForAssertion(() => Assert.Contains("$29.00", pos.Find(".ps-total summary").TextContent));
-        pos.Find("[aria-label='Efectivo recibido']").Input("50");
+        await pos.InvokeAsync(() => pos.Find("[aria-label='Efectivo recibido']").Input("50"));
         await pos.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         pos.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", pos.Markup), TimeSpan.FromSeconds(10));
         lock (datos)

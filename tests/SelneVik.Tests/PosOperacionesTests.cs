@@ -23,14 +23,14 @@ public class PosOperacionesTests
         var app = Turno(ctx);
         await Escanear(app, "7501000000024");
         app.WaitForAssertion(() => app.Find("[aria-label='Cantidad de Agua natural 1 L']").Change("3"));
-        Boton(app, "Poner en espera").Click();
-        app.Find(".pos-espera-modal input").Change("Ana · transferencia");
-        Boton(app, "Guardar y continuar").Click();
+        await Tocar(app, "Poner en espera");
+        await app.InvokeAsync(() => app.Find(".pos-espera-modal input").Change("Ana · transferencia"));
+        await Tocar(app, "Guardar y continuar");
         app.WaitForAssertion(() => Assert.Contains("Escanea un código o toca un producto.", app.Find(".ps-lines").TextContent));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         Assert.Equal("Ana · transferencia", Assert.Single(local.CuentasEnEspera).Referencia);
 
-        Boton(app, "Recuperar").Click();
+        await Tocar(app, "Recuperar");
         app.WaitForAssertion(() => Assert.Equal("3", app.Find("[aria-label='Cantidad de Agua natural 1 L']").GetAttribute("value")));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
@@ -52,15 +52,15 @@ public class PosOperacionesTests
         string codigo;
         lock (datos) codigo = datos.TurnoAbierto(datos.Cajas[0].Id)!.CodigoAutorizacion;
         await Escanear(app, "7501000000017");
-        Boton(app, "Descuento / cortesía").Click();
+        await Tocar(app, "Descuento / cortesía");
         app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
-        app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente");
-        app.Find("input[autocomplete='one-time-code']").Change("000000"); // shift codes run from 100000 to 999999
-        Boton(app, "Autorizar en sitio").Click();
+        await app.InvokeAsync(() => app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente"));
+        await app.InvokeAsync(() => app.Find("input[autocomplete='one-time-code']").Change("000000")); // shift codes run from 100000 to 999999
+        await Tocar(app, "Autorizar en sitio");
         app.WaitForAssertion(() => Assert.Contains("El código del turno no es válido.", app.Find(".pos-adjustment-modal [role=alert]").TextContent));
 
-        app.Find("input[autocomplete='one-time-code']").Change(codigo);
-        Boton(app, "Autorizar en sitio").Click();
+        await app.InvokeAsync(() => app.Find("input[autocomplete='one-time-code']").Change(codigo));
+        await Tocar(app, "Autorizar en sitio");
         app.WaitForAssertion(() => Boton(app, "Descuento / cortesía −$5.00"));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
@@ -78,12 +78,12 @@ public class PosOperacionesTests
         await using var programa = await Programa.Iniciar();
         var app = Turno(await Tienda(programa));
         await Escanear(app, "7501000000017");
-        Boton(app, "Descuento / cortesía").Click();
+        await Tocar(app, "Descuento / cortesía");
         app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
-        app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente");
-        Boton(app, "Remota").Click();
-        Boton(app, "Enviar solicitud remota").Click();
-        Boton(app, "Listo").Click();
+        await app.InvokeAsync(() => app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente"));
+        await Tocar(app, "Remota");
+        await Tocar(app, "Enviar solicitud remota");
+        await Tocar(app, "Listo");
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("La aprobación remota sigue pendiente.", app.Markup));
         var datos = programa.Servidor.Datos;
@@ -100,11 +100,11 @@ public class PosOperacionesTests
         await app.WaitForElement(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         lock (datos) Assert.Equal(47m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
-        app.Find("[aria-label='Correo del cliente']").Change("cliente@correo.test");
-        Boton(app, "Enviar por correo").Click();
+        await app.InvokeAsync(() => app.Find("[aria-label='Correo del cliente']").Change("cliente@correo.test"));
+        await Tocar(app, "Enviar por correo");
         app.WaitForAssertion(() => Assert.Contains("Ticket enviado a cliente@correo.test.", app.Markup));
 
-        Boton(app, "Cancelar venta").Click();
+        await Tocar(app, "Cancelar venta");
         app.WaitForElement("#pos-search");
         lock (datos)
         {
@@ -121,8 +121,8 @@ public class PosOperacionesTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         var app = Turno(await Tienda(programa));
-        Boton(app, "Confirmar pedido").Click();
-        Boton(app, "Cargar a la venta").Click();
+        await Tocar(app, "Confirmar pedido");
+        await Tocar(app, "Cargar a la venta");
         app.WaitForAssertion(() => Assert.Contains("Pedido para recoger · Folio R-0001", app.Markup));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
@@ -154,9 +154,9 @@ public class PosOperacionesTests
         Assert.Equal("Selecciona el cliente de la venta a crédito.", error.Message);
 
         await Escanear(app, "7501000000017");
-        Boton(app, "Crédito").Click();
+        await Tocar(app, "Crédito");
         app.WaitForAssertion(() => app.Find("[aria-labelledby='pos-credito-title'] select").Change("31000000-0000-0000-0000-000000000001"));
-        Boton(app, "Registrar venta a crédito").Click();
+        await Tocar(app, "Registrar venta a crédito");
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("Actualiza el catálogo de caja", app.Markup);
         lock (datos)

@@ -40,21 +40,21 @@ public class PosTests
         var app = Turno(ctx);
         await Escanear(app, "7501000000017");
         app.WaitForAssertion(() => app.Find("[aria-label='Cantidad de Refresco de cola 600 ml']").Change("6"));
-        app.Find("#pos-search").Input("frijol");
+        await app.InvokeAsync(() => app.Find("#pos-search").Input("frijol"));
         app.WaitForAssertion(() => app.Find("button.ps-card-main[title='Frijol negro']").Click());
-        Boton(app, "Leer peso estable").Click();
+        await Tocar(app, "Leer peso estable");
         app.WaitForAssertion(() => Assert.Contains("1.5 kg", app.Find("[aria-labelledby='scale-title']").TextContent));
-        Boton(app, "Agregar producto").Click();
+        await Tocar(app, "Agregar producto");
 
         app.WaitForAssertion(() => Assert.Contains("$188.28", app.Find(".ps-total summary").TextContent));
-        app.Find("[aria-label='Efectivo recibido']").Input("100");
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("100"));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("El efectivo recibido es insuficiente para su importe.", app.Markup));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         Assert.Empty(local.Ventas);
         Assert.Empty(datos.VentasPos);
 
-        app.Find("[aria-label='Efectivo recibido']").Input("200");
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("200"));
         await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
         app.WaitForAssertion(() => Assert.Contains("$11.72", app.Find(".ps-done").TextContent));
         // The sync in the background confirms the sale, and the screen shows its central folio.
@@ -68,7 +68,7 @@ public class PosTests
             Assert.Equal(24m, datos.Existencias.Single(e => e.ProductoId == Frijol).Cantidad);
         }
 
-        Boton(app, "Imprimir ticket").Click();
+        await Tocar(app, "Imprimir ticket");
         await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("C1-000001"));
         var bytes = impresora.Recibido();
         Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
@@ -100,6 +100,16 @@ public class PosTests
         // Found and fired on the renderer's thread: the screen re-renders in the background.
         await app.InvokeAsync(() => app.Find("#pos-search").Input(codigo));
         await app.InvokeAsync(() => app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
+    }
+
+    /// <summary>
+    /// Clicks a button once it is there, found again and clicked on the renderer's thread: the POS
+    /// re-renders in the background (sync state), which would otherwise outdate the element found.
+    /// </summary>
+    internal static async Task Tocar(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
+    {
+        Boton(app, texto, espera);
+        await app.InvokeAsync(() => Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)).Click());
     }
 
     internal static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
