@@ -43,10 +43,10 @@ public sealed partial class DatosApi
     public static DatosApi Cargar(string archivo) =>
         JsonSerializer.Deserialize<DatosApi>(File.ReadAllText(archivo), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
 
-    /// <summary>Test only: marks the company paid for a month from now.</summary>
-    public void MarcarPagada()
+    /// <summary>Test only: marks the company paid for a month from now, or for the time given.</summary>
+    public void MarcarPagada(TimeSpan? vigencia = null)
     {
-        lock (this) pagadaHasta = DateTime.UtcNow.AddMonths(1);
+        lock (this) pagadaHasta = vigencia is { } v ? DateTime.UtcNow + v : DateTime.UtcNow.AddMonths(1);
     }
 
     /// <summary>Test only: contracts a module for the company as an add-on.</summary>

@@ -43,6 +43,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapActualizaciones();
         app.MapMercadoPago();
         app.MapRestaurante();
+        app.MapSincronizacion();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

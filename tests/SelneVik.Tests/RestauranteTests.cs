@@ -158,7 +158,7 @@ public class RestauranteTests
     /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
     /// option whose label has it, once the screen shows it and is not busy.
     /// </summary>
-    static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
+    internal static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
         pantalla.WaitForAssertion(() =>
         {
             var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")

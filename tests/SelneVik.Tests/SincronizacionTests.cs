@@ -1,0 +1,138 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Networking;
+using SelneVik.Desktop.Components;
+using SelneVik.Plataforma;
+using SelneVik.Shared.Clients;
+using SelneVik.Shared.Components;
+using static SelneVik.Tests.RestauranteTests;
+
+namespace SelneVik.Tests;
+
+[Collection(nameof(Programa))]
+public class SincronizacionTests
+{
+    /// <summary>
+    /// With the till prepared and the network down, two sodas are sold at / on the device and the
+    /// sync menu counts them pending. Back online, /sincronizacion sends them and the API holds each
+    /// once, also when the same sale is sent again.
+    /// </summary>
+    [Fact]
+    public async Task Sin_red_dos_ventas_quedan_pendientes_y_al_volver_se_envian_una_vez()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        using var ctx = programa.Pantalla();
+        var api = await Programa.Entrar(ctx);
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+
+        Esenciales.Red = NetworkAccess.None;
+        for (var i = 0; i < 2; i++)
+        {
+            await Vender(app);
+            app.WaitForAssertion(() => Assert.Contains("guardada en este equipo", app.Find(".ps-done").TextContent));
+            Pulsar(app, "Nueva venta");
+        }
+        app.WaitForAssertion(() => Assert.Equal("2 operaciones pendientes", app.Find(".sync-badge").GetAttribute("aria-label")));
+        await app.Find(".sync-toggle").ClickAsync(new MouseEventArgs());
+        Assert.Matches(@"Operación local[\s\S]*Sin conexión hasta[\s\S]*2 ventas por enviar · \D?46\.40", app.Find("#pos-sync-details").TextContent);
+        Assert.Empty(datos.VentasPos);
+
+        Esenciales.Red = NetworkAccess.Internet;
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion");
+        Pulsar(app, "Sincronizar pendientes");
+        app.WaitForAssertion(() => Assert.Equal(2, app.FindAll("td").Count(td => td.TextContent == "SINCRONIZADA")), TimeSpan.FromSeconds(5));
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        await api.SincronizarLocal(local.Ventas[0].Venta);
+        lock (datos) Assert.Equal(local.Ventas.Select(v => v.Venta.Id).Order(), datos.VentasPos.Select(v => v.Id).Order());
+    }
+
+    /// <summary>
+    /// A table served and charged with the network down is found nowhere online by
+    /// /sincronizacion/restaurante once the network is back, and is uploaded from there: the sale
+    /// reaches the API and the table is free.
+    /// </summary>
+    [Fact]
+    public async Task Una_cuenta_cobrada_sin_red_se_coteja_y_se_sube()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
+        preparar.Find("button").Click();
+        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+
+        Esenciales.Red = NetworkAccess.None;
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(app, "Abrir mesa");
+        Pulsar(app, "Todos");
+        Pulsar(app, "Enchiladas verdes");
+        Pulsar(app, "Enviar a cocina");
+        Pulsar(app, "Cobrar");
+        Pulsar(app, "Cobrar $110.20");
+        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        app.WaitForAssertion(() => Assert.Contains("1 pendiente", app.Find(".reconcile-count").TextContent));
+
+        Esenciales.Red = NetworkAccess.Internet;
+        Pulsar(app, "Revisar cuenta");
+        app.WaitForAssertion(() => Assert.Contains("No hay en línea una cuenta ni un ticket que le correspondan.", app.Markup));
+        Pulsar(app, "No existe en línea · subir cuenta");
+        app.WaitForAssertion(() => Assert.Contains("La cuenta local se subió correctamente", app.Markup), TimeSpan.FromSeconds(5));
+        Assert.Contains("0 pendientes", app.Find(".reconcile-count").TextContent);
+        lock (datos)
+        {
+            Assert.Equal(110.20m, Assert.Single(datos.VentasPos).Ticket.Total);
+            Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Nombre == "Mesa 2")).Estado);
+        }
+    }
+
+    /// <summary>
+    /// The permit never outlasts the licence: a till prepared while the company is paid for a few
+    /// more seconds refuses an offline sale once that end has passed, with the device's message; the
+    /// screen asks to renew the shift and the sync menu says the permit expired.
+    /// </summary>
+    [Fact]
+    public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.MarcarPagada(TimeSpan.FromSeconds(8));
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        using var ctx = programa.Pantalla();
+        await Programa.Entrar(ctx);
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+
+        Esenciales.Red = NetworkAccess.None;
+        await Programa.Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
+        await Vender(app);
+        app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
+        Assert.Contains("Turno por renovar", app.Markup);
+        Assert.Empty(local.Ventas);
+        await app.Find(".sync-toggle").ClickAsync(new MouseEventArgs());
+        Assert.Contains("Permiso local vencido", app.Find("#pos-sync-details").TextContent);
+    }
+
+    /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
+    static async Task Vender(IRenderedComponent<Routes> app)
+    {
+        app.Find("#pos-search").Input("7501000000017");
+        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
+        app.Find("[aria-label='Efectivo recibido']").Input("50");
+        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+    }
+}
