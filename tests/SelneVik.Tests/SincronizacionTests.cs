@@ -97,33 +97,44 @@ public class SincronizacionTests
     }
 
     /// <summary>
-    /// The permit never outlasts the licence: a till prepared while the company is paid for a few
-    /// more seconds refuses an offline sale once that end has passed, with the device's message; the
-    /// screen asks to renew the shift and the sync menu says the permit expired.
+    /// The permit never outlasts the licence: on a till prepared while the company is paid for a few
+    /// more seconds, a sale made offline in time is kept, and one made once that end has passed is
+    /// refused with the device's message (the screen asks to renew the shift, the sync menu says the
+    /// permit expired). Signed in again with the licence lapsed, only billing and /sincronizacion
+    /// show, and the sale made in time is still sent from there.
     /// </summary>
     [Fact]
-    public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza()
+    public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza_y_la_previa_se_envia()
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.MarcarPagada(TimeSpan.FromSeconds(8));
+        datos.MarcarPagada(TimeSpan.FromSeconds(9));
         datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
+        var api = await Programa.Entrar(ctx);
         var app = ctx.Render<Routes>();
         Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
         app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
-
         Esenciales.Red = NetworkAccess.None;
+        await Vender(app);
+        Pulsar(app, "Nueva venta");
+
         await Programa.Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
         await Vender(app);
         app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
         Assert.Contains("Turno por renovar", app.Markup);
-        Assert.Empty(local.Ventas);
+        Assert.Single(local.Ventas);
         await app.Find(".sync-toggle").ClickAsync(new MouseEventArgs());
         Assert.Contains("Permiso local vencido", app.Find("#pos-sync-details").TextContent);
+
+        Esenciales.Red = NetworkAccess.Internet;
+        await api.Salir();
+        await Programa.Entrar(ctx);
+        app.WaitForAssertion(() => Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", app.Markup));
+        Pulsar(app, "Sincronizar pendientes");
+        app.WaitForAssertion(() => { lock (datos) Assert.Equal(local.Ventas[0].Venta.Id, Assert.Single(datos.VentasPos).Id); });
     }
 
     /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
