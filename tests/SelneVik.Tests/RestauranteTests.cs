@@ -74,11 +74,7 @@ public class RestauranteTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
-        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
-        preparar.Find("button").Click();
-        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        var preparar = await PrepararSinConexion(ctx, datos);
         preparar.FindAll("button").Single(b => b.TextContent == "Continuar sin conexión").Click();
         var pantalla = ctx.Render<Routes>();
 
@@ -152,6 +148,17 @@ public class RestauranteTests
             });
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
         return ctx.Render<Routes>();
+    }
+
+    /// <summary>Signed in with Caja 1's shift open, the branch's restaurant is kept on this device for local work.</summary>
+    internal static async Task<IRenderedComponent<RestauranteSinConexionConfiguracion>> PrepararSinConexion(BunitContext ctx, SelneVik.ApiServer.DatosApi datos)
+    {
+        await Programa.Entrar(ctx);
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
+        preparar.Find("button").Click();
+        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        return preparar;
     }
 
     /// <summary>

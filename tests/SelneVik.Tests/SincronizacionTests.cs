@@ -6,7 +6,6 @@ using Microsoft.Maui.Networking;
 using SelneVik.Desktop.Components;
 using SelneVik.Plataforma;
 using SelneVik.Shared.Clients;
-using SelneVik.Shared.Components;
 using static SelneVik.Tests.RestauranteTests;
 
 namespace SelneVik.Tests;
@@ -24,13 +23,8 @@ public class SincronizacionTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
         using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
-        var app = ctx.Render<Routes>();
-        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        var (api, app) = await Caja(ctx, datos);
 
         Esenciales.Red = NetworkAccess.None;
         for (var i = 0; i < 2; i++)
@@ -64,11 +58,7 @@ public class SincronizacionTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
-        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
-        preparar.Find("button").Click();
-        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        await PrepararSinConexion(ctx, datos);
 
         Esenciales.Red = NetworkAccess.None;
         var app = ctx.Render<Routes>();
@@ -108,14 +98,9 @@ public class SincronizacionTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
         datos.MarcarPagada(TimeSpan.FromSeconds(9));
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
         using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
-        var app = ctx.Render<Routes>();
-        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        var (api, app) = await Caja(ctx, datos);
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         Esenciales.Red = NetworkAccess.None;
         await Vender(app);
@@ -135,6 +120,18 @@ public class SincronizacionTests
         app.WaitForAssertion(() => Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", app.Markup));
         Pulsar(app, "Sincronizar pendientes");
         app.WaitForAssertion(() => { lock (datos) Assert.Equal(local.Ventas[0].Venta.Id, Assert.Single(datos.VentasPos).Id); });
+    }
+
+    /// <summary>Signed in with the POS plan and Caja 1's shift open, / continues the shift: the till is prepared.</summary>
+    static async Task<(PosApiClient, IRenderedComponent<Routes>)> Caja(BunitContext ctx, SelneVik.ApiServer.DatosApi datos)
+    {
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        var api = await Programa.Entrar(ctx);
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        return (api, app);
     }
 
     /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
