@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Networking;
+using SelneVik.Contracts;
 using SelneVik.Desktop.Components;
 using SelneVik.Plataforma;
 using SelneVik.Shared.Clients;
@@ -84,6 +85,42 @@ public class SincronizacionTests
             Assert.Equal(110.20m, Assert.Single(datos.VentasPos).Ticket.Total);
             Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Nombre == "Mesa 2")).Estado);
         }
+    }
+
+    /// <summary>
+    /// A table's account kept on the device and charged there offline, while another till had
+    /// already charged it online: /sincronizacion/restaurante finds the online ticket for the same
+    /// amount and relates the two, so the device's sale takes that ticket and the API holds one sale.
+    /// </summary>
+    [Fact]
+    public async Task Una_cuenta_cobrada_tambien_en_linea_se_relaciona_con_su_ticket()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var otra = programa.Pantalla();
+        var caja = await Programa.Entrar(otra, "cajero@selnevik.test", "Cajero#2026pos");
+        var (sucursal, mesa) = (datos.Sucursales[0].Id, datos.Mesas.Single(m => m.Nombre == "Mesa 2").Id);
+        var cuenta = (await caja.AbrirMesaRestaurante(new AbrirMesaRequest(sucursal, mesa, 2)))!;
+        await caja.AgregarProductosComanda(cuenta.Id, sucursal, [new(Guid.Parse("10000000-0000-0000-0000-000000000005"), 1, null)]);
+        await caja.EnviarComandaACocina(cuenta.Id, sucursal);
+        using var ctx = programa.Pantalla();
+        await PrepararSinConexion(ctx, datos);
+        await caja.CobrarComanda(cuenta.Id, sucursal, new CobrarComandaRequest(datos.Cajas[0].Id, [new("EFECTIVO", 110.20m, 110.20m)]));
+
+        Esenciales.Red = NetworkAccess.None;
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(app, "Cobrar");
+        app.WaitForAssertion(() => app.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("110.20"));
+        Pulsar(app, "Cobrar $110.20");
+        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        Esenciales.Red = NetworkAccess.Internet;
+        Pulsar(app, "Revisar cuenta", TimeSpan.FromSeconds(5));
+        Pulsar(app, "Confirmar relación con C1-000001");
+        app.WaitForAssertion(() => Assert.Contains("Cuenta resuelta con el ticket C1-000001.", app.Markup));
+        Assert.Equal("C1-000001", ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Ventas.Single().Central?.Folio);
+        lock (datos) Assert.Single(datos.VentasPos);
     }
 
     /// <summary>
