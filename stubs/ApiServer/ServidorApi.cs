@@ -40,9 +40,11 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapInventario();
         app.MapCatalogo();
         app.MapPos();
+        app.MapPosOperaciones();
         app.MapActualizaciones();
         app.MapMercadoPago();
         app.MapRestaurante();
+        app.MapRestauranteConfiguracion();
         app.MapSincronizacion();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();

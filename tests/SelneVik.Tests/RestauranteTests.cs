@@ -134,10 +134,10 @@ public class RestauranteTests
     }
 
     /// <summary>
-    /// Signed in, the screen opens on /restaurante through the program's router; with a port, ticket
-    /// and kitchen print on the network printer there, as the printer settings save it.
+    /// Signed in, the screen opens on /restaurante (or another route) through the program's router; with a
+    /// port, ticket and kitchen print on the network printer there, as the printer settings save it.
     /// </summary>
-    static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
+    internal static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null, string ruta = "/restaurante")
     {
         await Programa.Entrar(ctx);
         if (puerto is { } p)
@@ -146,7 +146,7 @@ public class RestauranteTests
                 ImpresoraTicket = "red", ImpresoraCocina = "red",
                 ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = p }]
             });
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
         return ctx.Render<Routes>();
     }
 
