@@ -35,7 +35,7 @@ public class SincronizacionTests
             Pulsar(app, "Nueva venta");
         }
         app.WaitForAssertion(() => Assert.Equal("2 operaciones pendientes", app.Find(".sync-badge").GetAttribute("aria-label")));
-        await app.Find(".sync-toggle").ClickAsync(new MouseEventArgs());
+        await app.InvokeAsync(() => app.Find(".sync-toggle").Click());
         Assert.Matches(@"Operación local[\s\S]*Sin conexión hasta[\s\S]*2 ventas por enviar · \D?46\.40", app.Find("#pos-sync-details").TextContent);
         Assert.Empty(datos.VentasPos);
 
@@ -148,7 +148,7 @@ public class SincronizacionTests
         app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
         Assert.Contains("Turno por renovar", app.Markup);
         Assert.Single(local.Ventas);
-        await app.Find(".sync-toggle").ClickAsync(new MouseEventArgs());
+        await app.InvokeAsync(() => app.Find(".sync-toggle").Click());
         Assert.Contains("Permiso local vencido", app.Find("#pos-sync-details").TextContent);
 
         Esenciales.Red = NetworkAccess.Internet;
@@ -174,10 +174,11 @@ public class SincronizacionTests
     /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
     static async Task Vender(IRenderedComponent<Routes> app)
     {
-        app.Find("#pos-search").Input("7501000000017");
-        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        // Each element is found and used on the renderer's thread: a render in the background renews its handlers.
+        await app.InvokeAsync(() => app.Find("#pos-search").Input("7501000000017"));
+        await app.InvokeAsync(() => app.Find("#pos-search").KeyDown(new KeyboardEventArgs { Key = "Enter" }));
         app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
-        app.Find("[aria-label='Efectivo recibido']").Input("50");
-        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("50"));
+        await app.InvokeAsync(() => app.Find(".ps-charge").Click());
     }
 }
