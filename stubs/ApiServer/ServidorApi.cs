@@ -45,6 +45,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapMercadoPago();
         app.MapRestaurante();
         app.MapRestauranteConfiguracion();
+        app.MapSincronizacion();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

@@ -1,0 +1,184 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Networking;
+using SelneVik.Contracts;
+using SelneVik.Desktop.Components;
+using SelneVik.Plataforma;
+using SelneVik.Shared.Clients;
+using static SelneVik.Tests.RestauranteTests;
+
+namespace SelneVik.Tests;
+
+[Collection(nameof(Programa))]
+public class SincronizacionTests
+{
+    /// <summary>
+    /// With the till prepared and the network down, two sodas are sold at / on the device and the
+    /// sync menu counts them pending. Back online, /sincronizacion sends them and the API holds each
+    /// once, also when the same sale is sent again.
+    /// </summary>
+    [Fact]
+    public async Task Sin_red_dos_ventas_quedan_pendientes_y_al_volver_se_envian_una_vez()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        var (api, app) = await Caja(ctx, datos);
+
+        Esenciales.Red = NetworkAccess.None;
+        for (var i = 0; i < 2; i++)
+        {
+            await Vender(app);
+            app.WaitForAssertion(() => Assert.Contains("guardada en este equipo", app.Find(".ps-done").TextContent));
+            Pulsar(app, "Nueva venta");
+        }
+        app.WaitForAssertion(() => Assert.Equal("2 operaciones pendientes", app.Find(".sync-badge").GetAttribute("aria-label")));
+        await app.InvokeAsync(() => app.Find(".sync-toggle").Click());
+        Assert.Matches(@"Operación local[\s\S]*Sin conexión hasta[\s\S]*2 ventas por enviar · \D?46\.40", app.Find("#pos-sync-details").TextContent);
+        Assert.Empty(datos.VentasPos);
+
+        Esenciales.Red = NetworkAccess.Internet;
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion");
+        Pulsar(app, "Sincronizar pendientes");
+        app.WaitForAssertion(() => Assert.Equal(2, app.FindAll("td").Count(td => td.TextContent == "SINCRONIZADA")), TimeSpan.FromSeconds(5));
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        await api.SincronizarLocal(local.Ventas[0].Venta);
+        lock (datos) Assert.Equal(local.Ventas.Select(v => v.Venta.Id).Order(), datos.VentasPos.Select(v => v.Id).Order());
+    }
+
+    /// <summary>
+    /// A table served and charged with the network down is found nowhere online by
+    /// /sincronizacion/restaurante once the network is back, and is uploaded from there: the sale
+    /// reaches the API and the table is free.
+    /// </summary>
+    [Fact]
+    public async Task Una_cuenta_cobrada_sin_red_se_coteja_y_se_sube()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var ctx = programa.Pantalla();
+        await PrepararSinConexion(ctx, datos);
+
+        Esenciales.Red = NetworkAccess.None;
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(app, "Abrir mesa");
+        Pulsar(app, "Todos");
+        Pulsar(app, "Enchiladas verdes");
+        Pulsar(app, "Enviar a cocina");
+        Pulsar(app, "Cobrar");
+        Pulsar(app, "Cobrar $110.20");
+        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        app.WaitForAssertion(() => Assert.Contains("1 pendiente", app.Find(".reconcile-count").TextContent));
+
+        Esenciales.Red = NetworkAccess.Internet;
+        Pulsar(app, "Revisar cuenta");
+        app.WaitForAssertion(() => Assert.Contains("No hay en línea una cuenta ni un ticket que le correspondan.", app.Markup));
+        Pulsar(app, "No existe en línea · subir cuenta");
+        app.WaitForAssertion(() => Assert.Contains("La cuenta local se subió correctamente", app.Markup), TimeSpan.FromSeconds(5));
+        Assert.Contains("0 pendientes", app.Find(".reconcile-count").TextContent);
+        lock (datos)
+        {
+            Assert.Equal(110.20m, Assert.Single(datos.VentasPos).Ticket.Total);
+            Assert.Equal("LIBRE", datos.Mesa(datos.Mesas.Single(m => m.Nombre == "Mesa 2")).Estado);
+        }
+    }
+
+    /// <summary>
+    /// A table's account kept on the device and charged there offline, while another till had
+    /// already charged it online: /sincronizacion/restaurante finds the online ticket for the same
+    /// amount and relates the two, so the device's sale takes that ticket and the API holds one sale.
+    /// </summary>
+    [Fact]
+    public async Task Una_cuenta_cobrada_tambien_en_linea_se_relaciona_con_su_ticket()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        using var otra = programa.Pantalla();
+        var caja = await Programa.Entrar(otra, "cajero@selnevik.test", "Cajero#2026pos");
+        var (sucursal, mesa) = (datos.Sucursales[0].Id, datos.Mesas.Single(m => m.Nombre == "Mesa 2").Id);
+        var cuenta = (await caja.AbrirMesaRestaurante(new AbrirMesaRequest(sucursal, mesa, 2)))!;
+        await caja.AgregarProductosComanda(cuenta.Id, sucursal, [new(Guid.Parse("10000000-0000-0000-0000-000000000005"), 1, null)]);
+        await caja.EnviarComandaACocina(cuenta.Id, sucursal);
+        using var ctx = programa.Pantalla();
+        await PrepararSinConexion(ctx, datos);
+        await caja.CobrarComanda(cuenta.Id, sucursal, new CobrarComandaRequest(datos.Cajas[0].Id, [new("EFECTIVO", 110.20m, 110.20m)]));
+
+        Esenciales.Red = NetworkAccess.None;
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(app, "Cobrar");
+        app.WaitForAssertion(() => app.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("110.20"));
+        Pulsar(app, "Cobrar $110.20");
+        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        Esenciales.Red = NetworkAccess.Internet;
+        Pulsar(app, "Revisar cuenta", TimeSpan.FromSeconds(5));
+        Pulsar(app, "Confirmar relación con C1-000001");
+        app.WaitForAssertion(() => Assert.Contains("Cuenta resuelta con el ticket C1-000001.", app.Markup));
+        Assert.Equal("C1-000001", ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Ventas.Single().Central?.Folio);
+        lock (datos) Assert.Single(datos.VentasPos);
+    }
+
+    /// <summary>
+    /// The permit never outlasts the licence: on a till prepared while the company is paid for a few
+    /// more seconds, a sale made offline in time is kept, and one made once that end has passed is
+    /// refused with the device's message (the screen asks to renew the shift, the sync menu says the
+    /// permit expired). Signed in again with the licence lapsed, only billing and /sincronizacion
+    /// show, and the sale made in time is still sent from there.
+    /// </summary>
+    [Fact]
+    public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza_y_la_previa_se_envia()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Servidor.Datos;
+        datos.MarcarPagada(TimeSpan.FromSeconds(9));
+        using var ctx = programa.Pantalla();
+        var (api, app) = await Caja(ctx, datos);
+        var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        Esenciales.Red = NetworkAccess.None;
+        await Vender(app);
+        Pulsar(app, "Nueva venta");
+
+        await Programa.Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
+        await Vender(app);
+        app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
+        Assert.Contains("Turno por renovar", app.Markup);
+        Assert.Single(local.Ventas);
+        await app.InvokeAsync(() => app.Find(".sync-toggle").Click());
+        Assert.Contains("Permiso local vencido", app.Find("#pos-sync-details").TextContent);
+
+        Esenciales.Red = NetworkAccess.Internet;
+        await api.Salir();
+        await Programa.Entrar(ctx);
+        app.WaitForAssertion(() => Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", app.Markup));
+        Pulsar(app, "Sincronizar pendientes");
+        app.WaitForAssertion(() => { lock (datos) Assert.Equal(local.Ventas[0].Venta.Id, Assert.Single(datos.VentasPos).Id); });
+    }
+
+    /// <summary>Signed in with the POS plan and Caja 1's shift open, / continues the shift: the till is prepared.</summary>
+    static async Task<(PosApiClient, IRenderedComponent<Routes>)> Caja(BunitContext ctx, SelneVik.ApiServer.DatosApi datos)
+    {
+        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        var api = await Programa.Entrar(ctx);
+        var app = ctx.Render<Routes>();
+        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        return (api, app);
+    }
+
+    /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
+    static async Task Vender(IRenderedComponent<Routes> app)
+    {
+        // Each element is found and used on the renderer's thread: a render in the background renews its handlers.
+        await app.InvokeAsync(() => app.Find("#pos-search").Input("7501000000017"));
+        await app.InvokeAsync(() => app.Find("#pos-search").KeyDown(new KeyboardEventArgs { Key = "Enter" }));
+        app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("50"));
+        await app.InvokeAsync(() => app.Find(".ps-charge").Click());
+    }
+}
