@@ -40,10 +40,13 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapInventario();
         app.MapCatalogo();
         app.MapPos();
+        app.MapPosOperaciones();
         app.MapActualizaciones();
         app.MapMercadoPago();
         app.MapRestaurante();
         app.MapCocina();
+        app.MapRestauranteConfiguracion();
+        app.MapSincronizacion();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

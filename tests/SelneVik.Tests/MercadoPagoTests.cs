@@ -87,8 +87,9 @@ public class MercadoPagoTests
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
         await Pulsar(routes, "Imprimir comprobante");
-        string ticket = "";
-        routes.WaitForAssertion(() => Assert.Contains(venta.Folio, ticket = Encoding.Latin1.GetString(impresora.Recibido())), Espera);
+        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains(venta.Folio));
+        var ticket = Encoding.Latin1.GetString(impresora.Recibido());
+        Assert.Contains(venta.Folio, ticket);
         Assert.Contains("Refresco de cola 600 ml", ticket);
         Assert.Contains("POINT", ticket);
     }

@@ -74,11 +74,7 @@ public class RestauranteTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
-        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
-        preparar.Find("button").Click();
-        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        var preparar = await PrepararSinConexion(ctx, datos);
         preparar.FindAll("button").Single(b => b.TextContent == "Continuar sin conexión").Click();
         var pantalla = ctx.Render<Routes>();
 
@@ -138,10 +134,10 @@ public class RestauranteTests
     }
 
     /// <summary>
-    /// Signed in, the screen opens on /restaurante through the program's router; with a port, ticket
-    /// and kitchen print on the network printer there, as the printer settings save it.
+    /// Signed in, the screen opens on /restaurante (or another route) through the program's router; with a
+    /// port, ticket and kitchen print on the network printer there, as the printer settings save it.
     /// </summary>
-    internal static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null)
+    internal static async Task<IRenderedComponent<Routes>> Restaurante(BunitContext ctx, int? puerto = null, string ruta = "/restaurante")
     {
         await Programa.Entrar(ctx);
         if (puerto is { } p)
@@ -150,8 +146,19 @@ public class RestauranteTests
                 ImpresoraTicket = "red", ImpresoraCocina = "red",
                 ImpresorasMoviles = [new ImpresoraMovil { Id = "red", Direccion = "127.0.0.1", Puerto = p }]
             });
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
         return ctx.Render<Routes>();
+    }
+
+    /// <summary>Signed in with Caja 1's shift open, the branch's restaurant is kept on this device for local work.</summary>
+    internal static async Task<IRenderedComponent<RestauranteSinConexionConfiguracion>> PrepararSinConexion(BunitContext ctx, SelneVik.ApiServer.DatosApi datos)
+    {
+        await Programa.Entrar(ctx);
+        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
+        var preparar = ctx.Render<RestauranteSinConexionConfiguracion>(p => p.Add(x => x.SucursalId, datos.Sucursales[0].Id));
+        preparar.Find("button").Click();
+        preparar.WaitForAssertion(() => Assert.Contains("Restaurante guardado en este equipo", preparar.Markup), TimeSpan.FromSeconds(5));
+        return preparar;
     }
 
     /// <summary>
