@@ -307,10 +307,10 @@ public sealed partial class PosApiClient
 
     /// <summary>
     /// Sends a confirmed phone draft as built, key included, so a resend of the same draft is
-    /// recognised. Same endpoint as GuardarPedidoMovil.
+    /// recognised: GuardarPedidoMovil with the draft's products and key.
     /// </summary>
     public Task<ComandaDto?> InsertarProductosComandaVerificados(Guid comandaId, Guid sucursalId, AgregarComandaRequest request, CancellationToken ct = default) =>
-        SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/productos?sucursalId={sucursalId}", request, ct);
+        GuardarPedidoMovil(comandaId, sucursalId, request.Productos!, request.ClaveIdempotencia, ct);
 
     public Task<ComandaDto?> QuitarProductoComanda(Guid comandaId, Guid sucursalId, Guid detalleId, string? motivo, string? codigoTurno = null, CancellationToken ct = default) =>
         SendAsync<ComandaDto?>(HttpMethod.Post, $"api/restaurante/comandas/{comandaId}/productos/{detalleId}/cancelar?sucursalId={sucursalId}",
