@@ -58,11 +58,11 @@ public class CajaTests
         await Programa.Esperar(() => { lock (datos) return datos.TurnoAbierto(Caja1) is { } turno && datos.ResumenTurno(turno).EfectivoEsperado == 1150m; });
 
         navegacion.NavigateTo("/");
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10)).Input("7501000000017");
-        await app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        await PosTests.Escanear(app, "7501000000017");
         app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
-        app.Find("[aria-label='Efectivo recibido']").Input("23.20");
-        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("23.20"));
+        await PosTests.Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
 
         navegacion.NavigateTo("/caja");

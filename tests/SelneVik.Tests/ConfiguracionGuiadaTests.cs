@@ -97,11 +97,11 @@ public class ConfiguracionGuiadaTests
         }
         var pos = ctx.Render<Routes>();
         pos.WaitForAssertion(() => pos.FindAll("button").Single(b => b.TextContent.Contains("Continuar turno")).Click(), TimeSpan.FromSeconds(10));
-        pos.WaitForElement("#pos-search", TimeSpan.FromSeconds(10)).Input("7501234567895");
-        await pos.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        pos.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        await PosTests.Escanear(pos, "7501234567895");
         pos.WaitForAssertion(() => Assert.Contains("$29.00", pos.Find(".ps-total summary").TextContent));
         await pos.InvokeAsync(() => pos.Find("[aria-label='Efectivo recibido']").Input("50"));
-        await pos.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        await PosTests.Cobrar(pos);
         pos.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", pos.Markup), TimeSpan.FromSeconds(10));
         lock (datos)
         {

@@ -65,7 +65,7 @@ public class MercadoPagoTests
         await routes.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
         await Pulsar(routes, "Tarjeta");
         routes.WaitForAssertion(() => Assert.Contains("Enviar a terminal", routes.Find(".ps-charge").TextContent), Espera);
-        await routes.Find(".ps-charge").ClickAsync();
+        await PosTests.Cobrar(routes);
         routes.WaitForAssertion(() => Assert.Contains("/mercado-pago/", navegacion.Uri), Espera);
         var venta = programa.Servidor.Datos.VentasPoint.Single().Ticket;
         await Pulsar(routes, "Cobrar con Mercado Pago");

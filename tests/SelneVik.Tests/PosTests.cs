@@ -48,14 +48,14 @@ public class PosTests
 
         app.WaitForAssertion(() => Assert.Contains("$188.28", app.Find(".ps-total summary").TextContent));
         await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("100"));
-        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        await PosTests.Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("El efectivo recibido es insuficiente para su importe.", app.Markup));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         Assert.Empty(local.Ventas);
         Assert.Empty(datos.VentasPos);
 
         await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("200"));
-        await app.Find(".ps-charge").ClickAsync(new MouseEventArgs());
+        await PosTests.Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("$11.72", app.Find(".ps-done").TextContent));
         // The sync in the background confirms the sale, and the screen shows its central folio.
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
@@ -101,6 +101,9 @@ public class PosTests
         await app.InvokeAsync(() => app.Find("#pos-search").Input(codigo));
         await app.InvokeAsync(() => app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
     }
+
+    /// <summary>Presses the charge button, found and clicked on the renderer's thread.</summary>
+    internal static Task Cobrar(IRenderedComponent<Routes> app) => app.InvokeAsync(() => app.Find(".ps-charge").ClickAsync(new MouseEventArgs()));
 
     /// <summary>
     /// Clicks a button once it is there, found again and clicked on the renderer's thread: the POS

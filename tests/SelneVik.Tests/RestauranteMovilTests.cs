@@ -76,12 +76,17 @@ public class RestauranteMovilTests
     /// <summary>
     /// Chooses the display mode in the screen's own selector once the screen has loaded, and waits for
     /// the screen to show it; the screen ends its start (a stored draft restored) right after its
-    /// first load.
+    /// first load. The selector offers the modes only when the screen was not busy as it opened, so
+    /// it is opened again until the mode is chosen.
     /// </summary>
     static async Task Modo(IRenderedComponent<Routes> pantalla, string modo, string vista)
     {
-        Pulsar(pantalla, "Cambiar modo", TimeSpan.FromSeconds(10));
-        Pulsar(pantalla, modo);
+        for (var i = 0; i < 20 && pantalla.FindAll(vista).Count == 0; i++)
+        {
+            Pulsar(pantalla, "Cambiar modo", TimeSpan.FromSeconds(10));
+            await pantalla.InvokeAsync(() => pantalla.FindAll(".mobile-mode-option:not([disabled])").FirstOrDefault(b => b.QuerySelector("strong")?.TextContent == modo)?.Click());
+            await Task.Delay(250);
+        }
         pantalla.WaitForElement(vista);
         await Task.Delay(500);
     }
