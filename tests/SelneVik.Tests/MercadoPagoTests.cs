@@ -61,8 +61,8 @@ public class MercadoPagoTests
         programa.Servidor.Datos.AbrirTurno(programa.Servidor.Datos.Cajas[0], 0, null, DateTime.UtcNow);
         navegacion.NavigateTo("/");
         await Pulsar(routes, "Continuar turno");
-        routes.WaitForElement("#pos-search", Espera).Input("7501000000017");
-        await routes.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        routes.WaitForElement("#pos-search", Espera);
+        await PosTests.Escanear(routes, "7501000000017");
         await Pulsar(routes, "Tarjeta");
         routes.WaitForAssertion(() => Assert.Contains("Enviar a terminal", routes.Find(".ps-charge").TextContent), Espera);
         await PosTests.Cobrar(routes);

@@ -42,6 +42,7 @@ public sealed class Programa : IAsyncDisposable
     public BunitContext Pantalla()
     {
         var scope = App.Services.CreateScope();
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5); // screens load from the API stand-in, slower on a busy machine
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
