@@ -32,7 +32,7 @@ public class PosOperacionesTests
 
         await Tocar(app, "Recuperar");
         app.WaitForAssertion(() => Assert.Equal("3", app.Find("[aria-label='Cantidad de Agua natural 1 L']").GetAttribute("value")));
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         Assert.Empty(local.CuentasEnEspera);
         var datos = programa.Servidor.Datos;
@@ -63,7 +63,7 @@ public class PosOperacionesTests
         await Tocar(app, "Autorizar en sitio");
         app.WaitForAssertion(() => Assert.Empty(app.FindAll(".pos-adjustment-modal"))); // closed once the code is accepted
         Boton(app, "Descuento / cortesía −$5.00");
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         lock (datos)
         {
@@ -85,7 +85,7 @@ public class PosOperacionesTests
         await Tocar(app, "Remota");
         await Tocar(app, "Enviar solicitud remota");
         await Tocar(app, "Listo");
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("La aprobación remota sigue pendiente.", app.Markup));
         var datos = programa.Servidor.Datos;
         lock (datos) Assert.Equal(("PENDIENTE", 0), (Assert.Single(datos.AutorizacionesAjuste).Estado, datos.VentasPos.Count));
@@ -99,7 +99,7 @@ public class PosOperacionesTests
         var app = Turno(await Tienda(programa));
         await Escanear(app, "7501000000017");
         app.WaitForElement(".ps-charge");
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         lock (datos) Assert.Equal(47m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
         await app.InvokeAsync(() => app.Find("[aria-label='Correo del cliente']").Change("cliente@correo.test"));
@@ -126,7 +126,7 @@ public class PosOperacionesTests
         await Tocar(app, "Confirmar pedido");
         await Tocar(app, "Cargar a la venta");
         app.WaitForAssertion(() => Assert.Contains("Pedido para recoger · Folio R-0001", app.Markup));
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         lock (datos)
         {
@@ -182,7 +182,7 @@ public class PosOperacionesTests
         var app = Turno(ctx);
         await Escanear(app, "7501000000017");
         app.WaitForAssertion(() => app.Find("select[aria-label='Cobro en línea']").Change("CHECKOUT"));
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
         app.WaitForAssertion(() => Assert.Contains("/mercadopago/checkout/", navegacion.Uri));
         Assert.Contains("Pago pendiente", await navegador.GetStringAsync(navegacion.Uri));

@@ -48,14 +48,14 @@ public class PosTests
 
         app.WaitForAssertion(() => Assert.Contains("$188.28", app.Find(".ps-total summary").TextContent));
         await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("100"));
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("El efectivo recibido es insuficiente para su importe.", app.Markup));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         Assert.Empty(local.Ventas);
         Assert.Empty(datos.VentasPos);
 
         await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("200"));
-        await PosTests.Cobrar(app);
+        await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("$11.72", app.Find(".ps-done").TextContent));
         // The sync in the background confirms the sale, and the screen shows its central folio.
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));

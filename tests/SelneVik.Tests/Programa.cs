@@ -27,6 +27,9 @@ public sealed class Programa : IAsyncDisposable
     public MauiApp App { get; private init; } = null!;
     readonly List<IDisposable> abiertos = [];
 
+    // Screens load from the API stand-in, slower on a busy machine: waits default to five seconds.
+    static Programa() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5);
+
     /// <summary>Starts the API stand-in and the program; <paramref name="pagada"/> is the test's own call that marks the company paid.</summary>
     public static async Task<Programa> Iniciar(bool pagada = true)
     {
@@ -42,7 +45,6 @@ public sealed class Programa : IAsyncDisposable
     public BunitContext Pantalla()
     {
         var scope = App.Services.CreateScope();
-        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5); // screens load from the API stand-in, slower on a busy machine
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
