@@ -45,7 +45,8 @@ public sealed class ImpresoraRed : IAsyncDisposable
         {
             TcpClient cliente;
             try { cliente = await escucha.AcceptTcpClientAsync(fin.Token); }
-            catch (OperationCanceledException) { return; }
+            // Stopping the listener may fail the pending accept with a socket error instead of the cancellation.
+            catch (Exception ex) when (ex is OperationCanceledException || fin.IsCancellationRequested) { return; }
             _ = Recibir(cliente);
         }
     }

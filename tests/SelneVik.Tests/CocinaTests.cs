@@ -61,8 +61,10 @@ public class CocinaTests
         {
             lock (datos) return datos.Comandas.Single().Cuenta.Lineas.Single(l => l.Producto == producto);
         }
+        // A reading is taken once the previous one has finished (the button leaves "Leyendo…").
         void Escanear(string lectura) => pantalla.WaitForAssertion(() =>
         {
+            Assert.False(pantalla.Find(".kds-scan button").HasAttribute("disabled"));
             pantalla.Find(".kds-scan input").Input(lectura);
             pantalla.Find(".kds-scan").Submit();
         });

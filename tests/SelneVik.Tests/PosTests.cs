@@ -118,7 +118,7 @@ public class PosTests
     internal static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
     {
         AngleSharp.Dom.IElement? boton = null;
-        app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)), espera ?? TimeSpan.FromSeconds(3));
+        app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)), espera);
         return boton!;
     }
 }
