@@ -1,0 +1,8 @@
+// Example host of the company's web portal (a program not in the code): it renders the library's
+// screens that the desktop app never shows, behind Acceso, against the API that the setting
+// "ServidorApi" names. dotnet run --project examples/SelneVik.Portal
+using SelneVik.Portal;
+
+var app = Portal.Crear(args);
+Console.WriteLine($"Portal de empresa en {app.Configuration["Urls"]}");
+await app.RunAsync();
