@@ -11,6 +11,7 @@ public static class Portal
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         if (ajustes != null) builder.Configuration.AddInMemoryCollection(ajustes);
         var servidor = builder.Configuration["ServidorApi"] ?? throw new InvalidOperationException("Falta el ajuste ServidorApi.");
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         // As MauiProgram registers them, without the device's local operation.
         builder.Services.AddScoped<ToastService>();
