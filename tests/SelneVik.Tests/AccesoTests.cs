@@ -1,5 +1,7 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Desktop.Components;
+using SelneVik.Shared.Clients;
 
 namespace SelneVik.Tests;
 
@@ -8,7 +10,8 @@ public class AccesoTests
 {
     /// <summary>
     /// The unpaid company: signing in through Acceso's form leads to the subscription page (plans,
-    /// unpaid state) and the Sincronización page, nothing else; a wrong password shows the server's text.
+    /// unpaid state) and the Sincronización page, nothing else; a wrong password shows the server's text
+    /// and leaves no session nor bearer header, the right one sets both.
     /// </summary>
     [Fact]
     public async Task Sin_pago_el_acceso_lleva_a_la_suscripcion_y_a_sincronizacion()
@@ -16,10 +19,13 @@ public class AccesoTests
         await using var programa = await Programa.Iniciar(pagada: false);
         using var ctx = programa.Pantalla();
         var routes = ctx.Render<Routes>();
+        var api = ctx.Services.GetRequiredService<PosApiClient>();
 
         Programa.Formulario(ctx, Programa.Admin, "otra");
         await routes.Find("form[data-priteria-login]").SubmitAsync();
         routes.WaitForAssertion(() => Assert.Contains("Correo o contraseña incorrectos.", routes.Markup));
+        Assert.Null(api.Sesion);
+        Assert.Null(api.RealtimeAccessToken);
 
         Programa.Formulario(ctx, Programa.Admin, Programa.AdminPassword);
         await routes.Find("form[data-priteria-login]").SubmitAsync();
@@ -29,5 +35,6 @@ public class AccesoTests
             Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", routes.Markup);
         }, TimeSpan.FromSeconds(10));
         Assert.Empty(routes.FindAll("form[data-priteria-login]"));
+        Assert.Equal(api.Sesion!.Token, api.RealtimeAccessToken);
     }
 }

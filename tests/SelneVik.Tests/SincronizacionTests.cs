@@ -127,8 +127,10 @@ public class SincronizacionTests
     /// The permit never outlasts the licence: on a till prepared while the company is paid for a few
     /// more seconds, a sale made offline in time is kept, and one made once that end has passed is
     /// refused with the device's message (the screen asks to renew the shift, the sync menu says the
-    /// permit expired). Signed in again with the licence lapsed, only billing and /sincronizacion
-    /// show, and the sale made in time is still sent from there.
+    /// permit expired). The device's offline sign-in (what Entrar falls back to when the server can't
+    /// be reached) opens with the right password in time, and with none once the permit has ended.
+    /// Signed in again with the licence lapsed, only billing and /sincronizacion show, and the sale
+    /// made in time is still sent from there.
     /// </summary>
     [Fact]
     public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza_y_la_previa_se_envia()
@@ -139,11 +141,15 @@ public class SincronizacionTests
         using var ctx = programa.Pantalla();
         var (api, app) = await Caja(ctx, datos);
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
+        var acceso = ctx.Services.GetRequiredService<ILocalAccess>();
         Esenciales.Red = NetworkAccess.None;
         await Vender(app);
         Pulsar(app, "Nueva venta");
+        Assert.NotNull(await acceso.Entrar(Programa.Admin, Programa.AdminPassword));
+        Assert.Null(await acceso.Entrar(Programa.Admin, "otra"));
 
         await Programa.Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
+        Assert.Null(await acceso.Entrar(Programa.Admin, Programa.AdminPassword));
         await Vender(app);
         app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
         Assert.Contains("Turno por renovar", app.Markup);
