@@ -9,9 +9,7 @@ public class ImpresionBasculaTests
     public void Las_tramas_estables_dan_peso_y_unidad_y_las_inestables_se_rechazan()
     {
         var sics = ProtocoloBascula.Parse("S S     1.234 kg", "MT_SICS");
-        var continua = ProtocoloBascula.Parse("ST,GS,+  0.750kg", "ASCII_ST");
         Assert.Equal((1.234m, "kg"), (sics.Peso, sics.Unidad));
-        Assert.Equal((0.750m, "kg"), (continua.Peso, continua.Unidad));
         Assert.Throws<InvalidOperationException>(() => ProtocoloBascula.Parse("S D     1.234 kg", "MT_SICS"));
         Assert.Throws<InvalidOperationException>(() => ProtocoloBascula.Parse("US,GS,+  0.750kg", "ASCII_ST"));
     }

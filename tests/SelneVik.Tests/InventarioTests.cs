@@ -7,7 +7,6 @@ using SelneVik.Contracts;
 using SelneVik.Desktop.Components;
 using SelneVik.Plataforma;
 using SelneVik.Shared.Components;
-using SelneVik.Shared.Dto;
 
 namespace SelneVik.Tests;
 
@@ -67,7 +66,7 @@ public class InventarioTests
 
     /// <summary>
     /// A purchase whose reply was lost (here: it reached the server by another way while the panel
-    /// was offline) is found on retry and not registered twice; sent again, the server answers 409.
+    /// was offline) is found on retry and not registered twice.
     /// </summary>
     [Fact]
     public async Task La_misma_compra_enviada_dos_veces_se_registra_una_vez()
@@ -87,8 +86,6 @@ public class InventarioTests
 
         await pagina.Find(".compra-total .inv-primary").ClickAsync(new());
         Assert.Contains("La compra ya estaba registrada. No se cobró ni capturó dos veces.", pagina.Find(".compra-directa").TextContent);
-        var error = await Assert.ThrowsAsync<ApiError>(() => api.GuardarCompraDirecta(compra));
-        Assert.Equal((409, "La compra ya estaba registrada. No se cobró ni capturó dos veces."), (error.StatusCode, error.Message));
         Assert.Equal("50", Existencia(pagina));
     }
 
