@@ -14,12 +14,13 @@ public static class AccesoRutas
         {
             lock (datos)
             {
-                var usuario = datos.Usuarios.FirstOrDefault(u => string.Equals(u.Email, c.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+                var usuario = datos.Usuarios.Concat(datos.AdministradoresPlataforma).FirstOrDefault(u => string.Equals(u.Email, c.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (usuario == null || usuario.Password != c.Password)
                     return Licencia.Error(StatusCodes.Status401Unauthorized, "CREDENCIALES_INVALIDAS", "Correo o contraseña incorrectos.");
                 if (!usuario.Activo)
                     return Licencia.Error(StatusCodes.Status403Forbidden, "USUARIO_INACTIVO", "Tu usuario está desactivado. Consulta al administrador de tu empresa.");
-                return Results.Json(Sesion(datos, usuario, datos.NuevaSesion(usuario.Id)));
+                var token = datos.NuevaSesion(usuario.Id);
+                return Results.Json(datos.EsAdminPlataforma(usuario) ? PlataformaRutas.Sesion(usuario, token) : Sesion(datos, usuario, token));
             }
         });
 

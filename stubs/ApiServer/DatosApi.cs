@@ -75,7 +75,7 @@ public sealed partial class DatosApi
     }
 
     public UsuarioDatos? UsuarioDeToken(string token) =>
-        sesiones.TryGetValue(token, out var id) ? Usuarios.FirstOrDefault(u => u.Id == id && u.Activo) : null;
+        sesiones.TryGetValue(token, out var id) ? Usuarios.Concat(AdministradoresPlataforma).FirstOrDefault(u => u.Id == id && u.Activo) : null;
 
     public void CerrarSesion(string token) => sesiones.Remove(token);
 

@@ -165,7 +165,7 @@ public class RestauranteTests
     /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
     /// option whose label has it, once the screen shows it and is not busy.
     /// </summary>
-    internal static void Pulsar(IRenderedComponent<Routes> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) =>
+    internal static void Pulsar<T>(IRenderedComponent<T> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) where T : Microsoft.AspNetCore.Components.IComponent =>
         pantalla.WaitForAssertion(() =>
         {
             var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")

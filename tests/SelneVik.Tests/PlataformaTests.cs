@@ -1,0 +1,81 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Shared.Clients;
+using SelneVik.Portal;
+using SelneVik.Shared.Dto;
+using static SelneVik.Tests.RestauranteTests;
+
+namespace SelneVik.Tests;
+
+/// <summary>The platform administration, signed in through Acceso in the example portal host.</summary>
+[Collection(nameof(Programa))]
+public class PlataformaTests
+{
+    const string Plataforma = "plataforma@selnevik.test", PlataformaPassword = "Plataforma#2026";
+
+    /// <summary>
+    /// The platform administrator picks the seeded company, has a module change refused, saves, tests
+    /// and removes its Groq key, authorises its stamp request and sees the balance grow, and saves and
+    /// tests the Facturama settings.
+    /// </summary>
+    [Fact]
+    public async Task La_plataforma_administra_la_empresa_sus_timbres_y_el_pac()
+    {
+        await using var portal = await PortalEjemplo.Iniciar();
+        var (_, p) = await portal.Entrar("/", Plataforma, PlataformaPassword);
+        p.WaitForAssertion(() => p.Find("select").Change(portal.Servidor.Datos.Empresa.Id.ToString()));
+        p.WaitForAssertion(() => Assert.Contains("Timbres disponibles: 38", p.Find(".timbres-empresa").TextContent));
+
+        p.WaitForAssertion(() => Assert.Contains("Restaurante", p.Find(".company-module-group").TextContent));
+        Pulsar(p, "Conceder acceso");
+        p.WaitForAssertion(() => Assert.Equal("Turnos no se concede ni se retira desde aquí: la empresa lo contrata desde su suscripción.", p.Find(".company-modules-error").TextContent));
+
+        // The screen lets no empty key be saved.
+        p.WaitForAssertion(() => Assert.True(p.FindAll("button").Single(b => b.TextContent == "Guardar clave").HasAttribute("disabled")));
+        Escribir(p, ".groq-company-form input", "gsk_prueba1234");
+        Pulsar(p, "Guardar clave");
+        p.WaitForAssertion(() => Assert.Contains("Clave propia · termina en 1234", p.Find(".groq-company").TextContent));
+        Pulsar(p, "Probar clave");
+        p.WaitForAssertion(() => Assert.Contains("Groq aceptó la clave que termina en 1234.", p.Find(".groq-company").TextContent));
+        Pulsar(p, "Quitar clave propia");
+        p.WaitForAssertion(() => Assert.Contains("Sin clave propia", p.Find(".groq-company").TextContent));
+
+        Pulsar(p, "Revisar");
+        Escribir(p, ".stamp-dialog input[maxlength]", "SPEI 4471");
+        Escribir(p, ".stamp-dialog input[type=checkbox]", true);
+        Pulsar(p, "Autorizar y acreditar");
+        p.WaitForAssertion(() => Assert.Contains("Solicitud autorizada y timbres acreditados.", p.Find(".stamps-admin").TextContent));
+        Pulsar(p, "Actualizar saldo");
+        p.WaitForAssertion(() => Assert.Contains("Timbres disponibles: 138", p.Find(".timbres-empresa").TextContent));
+
+        p.WaitForAssertion(() => p.Find(".pac-provider .pac-toggle").Click());
+        p.WaitForAssertion(() => Assert.Contains("Configuración de Fiscalisto guardada.", p.Find(".pac-settings").TextContent));
+        Escribir(p, ".pac-form input[autocomplete=username]", "pac@selnevik.test");
+        Escribir(p, ".pac-form input[type=password]", "Facturama#2026");
+        p.WaitForAssertion(() => p.Find(".pac-form").Submit());
+        p.WaitForAssertion(() => Assert.Contains("Habilitado · Pruebas", p.Find(".pac-provider").TextContent));
+        Pulsar(p, "Probar");
+        p.WaitForAssertion(() => Assert.Contains("Facturama aceptó al usuario pac@selnevik.test. Ambiente: Pruebas.", p.Find(".pac-settings").TextContent));
+    }
+
+    /// <summary>
+    /// The platform's routes refuse a company's session; the platform administrator reads the unpaid
+    /// company's data, which its own session may not.
+    /// </summary>
+    [Fact]
+    public async Task Solo_la_plataforma_entra_a_sus_rutas_y_no_la_detiene_la_licencia_de_la_empresa()
+    {
+        await using var portal = await PortalEjemplo.Iniciar(pagada: false);
+        var empresa = portal.Servidor.Datos.Empresa.Id;
+        var (ctx, _) = await portal.Entrar("/");
+        var api = ctx.Services.GetRequiredService<PosApiClient>();
+        Assert.Equal("Esta sección es solo para la administración de la plataforma.", (await Assert.ThrowsAsync<ApiError>(() => api.GetEmpresas())).Message);
+        Assert.Equal("LICENCIA_VENCIDA", (await Assert.ThrowsAsync<ApiError>(() => api.PerfilEmpresa(empresa))).Code);
+
+        var (plataforma, _) = await portal.Entrar("/", Plataforma, PlataformaPassword);
+        Assert.Equal(portal.Servidor.Datos.Empresa.Rfc, (await plataforma.Services.GetRequiredService<PosApiClient>().PerfilEmpresa(empresa)).Rfc);
+    }
+
+    /// <summary>Changes a field once the screen shows it, again if a render replaced it meanwhile.</summary>
+    static void Escribir(IRenderedComponent<Rutas> p, string campo, object valor) => p.WaitForAssertion(() => p.Find(campo).Change(valor));
+}
