@@ -14,7 +14,7 @@ public static class AccesoRutas
         {
             lock (datos)
             {
-                var usuario = datos.Usuarios.FirstOrDefault(u => string.Equals(u.Email, c.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+                var usuario = datos.Usuarios.FirstOrDefault(u => !u.Eliminado && string.Equals(u.Email, c.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (usuario == null || usuario.Password != c.Password)
                     return Licencia.Error(StatusCodes.Status401Unauthorized, "CREDENCIALES_INVALIDAS", "Correo o contraseña incorrectos.");
                 if (!usuario.Activo)

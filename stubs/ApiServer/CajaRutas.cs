@@ -25,7 +25,7 @@ public static class CajaRutas
                     return Licencia.Error(StatusCodes.Status409Conflict, "CAJA_ABIERTA", "La caja ya tiene un turno abierto.");
                 if (a.FondoInicial < 0)
                     return Licencia.Error(StatusCodes.Status400BadRequest, "FONDO_INVALIDO", "El fondo inicial no puede ser negativo.");
-                var turno = datos.AbrirTurno(datos.Cajas.First(c => c.Id == a.CajaId), a.FondoInicial, a.Notas, DateTime.UtcNow);
+                var turno = datos.AbrirTurno(datos.Cajas.First(c => c.Id == a.CajaId), a.FondoInicial, a.Notas, DateTime.UtcNow, usuarioId: contexto.Usuario().Id);
                 return Results.Json(datos.ResumenTurno(turno));
             }
         });

@@ -18,11 +18,11 @@ public sealed partial class DatosApi
 
     public TurnoCajaDatos? TurnoAbierto(Guid cajaId) => TurnosCaja.FirstOrDefault(t => t.CajaId == cajaId && t.Cierre == null);
 
-    public TurnoCajaDatos AbrirTurno(CajaInfo caja, decimal fondo, string? notas, DateTime fecha, Guid? id = null, string? codigo = null)
+    public TurnoCajaDatos AbrirTurno(CajaInfo caja, decimal fondo, string? notas, DateTime fecha, Guid? id = null, string? codigo = null, Guid? usuarioId = null)
     {
         var turno = new TurnoCajaDatos
         {
-            Id = id ?? Guid.NewGuid(), CajaId = caja.Id, FechaApertura = fecha, FondoInicial = fondo, Notas = notas,
+            Id = id ?? Guid.NewGuid(), CajaId = caja.Id, FechaApertura = fecha, FondoInicial = fondo, Notas = notas, UsuarioId = usuarioId,
             CodigoAutorizacion = codigo ?? Random.Shared.Next(100_000, 1_000_000).ToString()
         };
         TurnosCaja.Add(turno);
@@ -118,7 +118,7 @@ public sealed partial class DatosApi
         if (op.Tipo == "ABRIR")
         {
             if (turno != null) return "La caja ya tenía un turno abierto en el servidor.";
-            AbrirTurno(caja, op.Monto, op.Nota, op.Fecha, op.AperturaId, op.CodigoAutorizacion);
+            AbrirTurno(caja, op.Monto, op.Nota, op.Fecha, op.AperturaId, op.CodigoAutorizacion, SnapshotPos(op.AutorizacionBaseId)?.UsuarioId);
             // A till that opened on its own sells on a copy of the snapshot it was prepared with,
             // within that preparation's permit.
             if (SnapshotPos(op.AutorizacionBaseId) is { } origen)
@@ -142,6 +142,8 @@ public sealed class TurnoCajaDatos
 {
     public Guid Id { get; set; }
     public Guid CajaId { get; set; }
+    /// <summary>Who opened it, when known.</summary>
+    public Guid? UsuarioId { get; set; }
     public DateTime FechaApertura { get; set; }
     public decimal FondoInicial { get; set; }
     public string CodigoAutorizacion { get; set; } = "";

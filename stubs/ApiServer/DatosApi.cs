@@ -114,6 +114,10 @@ public sealed class UsuarioDatos
     public bool PuedeModificarInventario { get; set; }
     public bool PuedeGestionarCaja { get; set; }
     public Dictionary<string, bool> Permisos { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public bool AccesoWeb { get; set; } = true;
+    public bool AccesoPos { get; set; } = true;
+    /// <summary>Deleted from the portal: it stays for its history but no longer signs in or counts.</summary>
+    public bool Eliminado { get; set; }
 }
 
 public sealed class ExistenciaDatos

@@ -1,5 +1,5 @@
 // Stand-in API server: the restaurant's tables and accounts (api/restaurante/*), the product picker,
-// the company profile printed on tickets, the preparation and upload
+// the preparation and upload
 // of the restaurant for local operation, and the SignalR hub hubs/restaurante that tells a branch's
 // screens to reload after each change.
 using System.Security.Cryptography;
@@ -228,12 +228,6 @@ public static class RestauranteRutas
 
         r.MapPost("local/preparar/{caja:guid}", (Guid caja, HttpContext h, DatosApi datos) => Leer(datos, () => Preparar(datos, caja, h.Usuario())));
         r.MapPost("local/sincronizar", (CuentaRestauranteLocal q, HttpContext h, DatosApi datos) => Cambio(h, datos, q.Cuenta.SucursalId, () => Sincronizar(datos, q)));
-
-        app.MapGet("api/perfil-empresa", (DatosApi datos) => Leer(datos, () => new PerfilEmpresa
-        {
-            Nombre = datos.Empresa.Nombre, Rfc = datos.Empresa.Rfc,
-            Direccion = datos.Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Direccion, Telefono = datos.Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Telefono
-        })).RequiereModulo(null);
     }
 
     internal static IResult Leer(DatosApi datos, Func<object?> lectura)
