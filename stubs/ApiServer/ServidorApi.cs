@@ -48,6 +48,8 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapRestauranteConfiguracion();
         app.MapSincronizacion();
         app.MapPlataforma();
+        app.MapUsuarios();
+        app.MapEmpresa();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
