@@ -27,13 +27,8 @@ public static class Licencia
         }
     }
 
-    /// <summary>Puts the routes of a group or a single route behind the gate; a platform administrator's session passes it.</summary>
+    /// <summary>Puts the routes of a group or a single route behind the gate.</summary>
     public static TBuilder RequiereModulo<TBuilder>(this TBuilder builder, string? modulo) where TBuilder : IEndpointConventionBuilder =>
         builder.AddEndpointFilter(async (contexto, siguiente) =>
-        {
-            var datos = contexto.HttpContext.RequestServices.GetRequiredService<DatosApi>();
-            bool plataforma;
-            lock (datos) plataforma = contexto.HttpContext.Items[typeof(UsuarioDatos)] is UsuarioDatos u && datos.EsAdminPlataforma(u);
-            return (plataforma ? null : Revisar(datos, modulo)) ?? await siguiente(contexto);
-        });
+            Revisar(contexto.HttpContext.RequestServices.GetRequiredService<DatosApi>(), modulo) ?? await siguiente(contexto));
 }

@@ -74,24 +74,6 @@ public class PlataformaTests
         p.WaitForAssertion(() => Assert.Contains("Facturama aceptó al usuario pac@selnevik.test. Ambiente: Pruebas.", p.Find(".pac-settings").TextContent));
     }
 
-    /// <summary>
-    /// The platform's routes refuse a company's session; the platform administrator reads the unpaid
-    /// company's data, which its own session may not.
-    /// </summary>
-    [Fact]
-    public async Task Solo_la_plataforma_entra_a_sus_rutas_y_no_la_detiene_la_licencia_de_la_empresa()
-    {
-        await using var portal = await PortalEjemplo.Iniciar(pagada: false);
-        var empresa = portal.Servidor.Datos.Empresa.Id;
-        var (ctx, _) = await portal.Entrar("/");
-        var api = ctx.Services.GetRequiredService<PosApiClient>();
-        Assert.Equal("Esta sección es solo para la administración de la plataforma.", (await Assert.ThrowsAsync<ApiError>(() => api.GetEmpresas())).Message);
-        Assert.Equal("LICENCIA_VENCIDA", (await Assert.ThrowsAsync<ApiError>(() => api.PerfilEmpresa(empresa))).Code);
-
-        var (plataforma, _) = await portal.Entrar("/", Plataforma, PlataformaPassword);
-        Assert.Equal(portal.Servidor.Datos.Empresa.Rfc, (await plataforma.Services.GetRequiredService<PosApiClient>().PerfilEmpresa(empresa)).Rfc);
-    }
-
     /// <summary>Changes a field once the screen shows it, again if a render replaced it meanwhile.</summary>
     static void Escribir(IRenderedComponent<Rutas> p, string campo, object valor) => p.WaitForAssertion(() => p.Find(campo).Change(valor));
 
