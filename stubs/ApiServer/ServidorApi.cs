@@ -50,6 +50,8 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapPlataforma();
         app.MapUsuarios();
         app.MapEmpresa();
+        app.MapIq();
+        app.MapPlaneacion();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
