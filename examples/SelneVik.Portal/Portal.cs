@@ -10,6 +10,9 @@ public static class Portal
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         if (ajustes != null) builder.Configuration.AddInMemoryCollection(ajustes);
+        // The framework's and the library's files (blazor.web.js, _content/...) are served from the
+        // build's manifest in any environment, not only in Development.
+        builder.WebHost.UseStaticWebAssets();
         var servidor = builder.Configuration["ServidorApi"] ?? throw new InvalidOperationException("Falta el ajuste ServidorApi.");
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         // As MauiProgram registers them, without the device's local operation.
