@@ -1,6 +1,6 @@
 // Stand-in for the API server's data: the company's users as its portal administers them (a
 // deleted user keeps its history but leaves the list, and its operations may pass to another
-// user) and the company profile that the portal edits.
+// user), the staff's work shifts and the company profile that the portal edits.
 using SelneVik.Contracts;
 using SelneVik.Shared.Dto;
 
@@ -16,6 +16,8 @@ public sealed partial class DatosApi
         Nombre = Empresa.Nombre, Rfc = Empresa.Rfc,
         Direccion = Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Direccion, Telefono = Sucursales.FirstOrDefault(s => s.EsPrincipal)?.Telefono
     };
+
+    public List<HorarioDatos> Horarios { get; set; } = [];
 
     public IEnumerable<UsuarioDatos> UsuariosVigentes => Usuarios.Where(u => !u.Eliminado);
 
@@ -34,4 +36,34 @@ public sealed partial class DatosApi
         foreach (var venta in VentasPos.Where(v => v.UsuarioId == de)) venta.UsuarioId = a;
         foreach (var turno in TurnosCaja.Where(t => t.UsuarioId == de)) turno.UsuarioId = a;
     }
+
+    public HorarioInfo InfoHorario(HorarioDatos h) => new()
+    {
+        Id = h.Id, Usuario = Usuarios.FirstOrDefault(u => u.Id == h.UsuarioId)?.Nombre ?? "", Sucursal = Sucursales.FirstOrDefault(s => s.Id == h.SucursalId)?.Nombre ?? "",
+        Inicio = h.Inicio, Fin = h.Fin, Nota = h.Nota, Publicado = h.PublicadoEn != null, PublicadoEn = h.PublicadoEn
+    };
+
+    /// <summary>A register shift as the history lists it: who opened it, and its difference once closed.</summary>
+    public TurnoCajaInfo InfoTurnoCaja(TurnoCajaDatos t)
+    {
+        var caja = Cajas.FirstOrDefault(c => c.Id == t.CajaId);
+        return new TurnoCajaInfo
+        {
+            Id = t.Id, Caja = caja?.Nombre ?? "", Sucursal = Sucursales.FirstOrDefault(s => s.Id == caja?.SucursalId)?.Nombre ?? "",
+            Usuario = Usuarios.FirstOrDefault(u => u.Id == t.UsuarioId)?.Nombre ?? "", FechaApertura = t.FechaApertura, FondoInicial = t.FondoInicial,
+            FechaCierre = t.Cierre?.FechaCierre, Diferencia = t.Cierre?.Diferencia, Estatus = t.Cierre == null ? "ABIERTO" : "CERRADO"
+        };
+    }
+}
+
+/// <summary>A work shift planned for a user at a branch; a draft until published.</summary>
+public sealed class HorarioDatos
+{
+    public Guid Id { get; set; }
+    public Guid UsuarioId { get; set; }
+    public Guid SucursalId { get; set; }
+    public DateTime Inicio { get; set; }
+    public DateTime Fin { get; set; }
+    public string? Nota { get; set; }
+    public DateTime? PublicadoEn { get; set; }
 }

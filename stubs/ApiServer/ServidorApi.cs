@@ -49,6 +49,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapSincronizacion();
         app.MapUsuarios();
         app.MapEmpresa();
+        app.MapTurnos();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));

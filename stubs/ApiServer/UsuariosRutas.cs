@@ -112,9 +112,8 @@ public static class UsuariosRutas
             ? Licencia.Error(StatusCodes.Status404NotFound, "EMPRESA_NO_ENCONTRADA", "La empresa no existe.")
             : null;
 
-    static IResult? Administrador(HttpContext h) =>
-        h.Usuario().PuedeVerTodasSucursales ? null
-            : Licencia.Error(StatusCodes.Status403Forbidden, "SIN_PERMISO", "La administración de usuarios requiere acceso a toda la empresa.");
+    internal static IResult? Administrador(HttpContext h, string mensaje = "La administración de usuarios requiere acceso a toda la empresa.") =>
+        h.Usuario().PuedeVerTodasSucursales ? null : Licencia.Error(StatusCodes.Status403Forbidden, "SIN_PERMISO", mensaje);
 
     static IResult? Existe(DatosApi datos, Guid id) =>
         datos.UsuariosVigentes.Any(u => u.Id == id) ? null
