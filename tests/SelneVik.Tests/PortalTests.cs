@@ -1,4 +1,7 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Portal;
 
 namespace SelneVik.Tests;
 
@@ -7,11 +10,71 @@ namespace SelneVik.Tests;
 public class PortalTests
 {
     [Fact]
-    public async Task El_portal_muestra_su_menu_tras_entrar()
+    public async Task El_administrador_crea_un_usuario_publica_un_turno_y_guarda_los_datos_de_la_empresa()
+    {
+        await using var portal = await PortalEjemplo.Iniciar();
+        portal.Servidor.Datos.ContratarModulo("TURNOS");
+        var (ctx, rutas) = await portal.Entrar("/usuarios");
+        await CrearUsuario(rutas, "Ana Portal", "ana@selnevik.test");
+        rutas.WaitForAssertion(() => Assert.Contains("ana@selnevik.test", rutas.Find("table").TextContent));
+        await portal.Entrar("/usuarios", "ana@selnevik.test", "Ana#2026portal");
+
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/turnos");
+        await Pulsar(rutas, "Programar turno");
+        await rutas.InvokeAsync(() =>
+        {
+            rutas.FindAll(".shift-editor select")[0].Change(portal.Servidor.Datos.Usuarios[1].Id.ToString());
+            rutas.FindAll(".shift-editor select")[1].Change(portal.Servidor.Datos.Sucursales[0].Id.ToString());
+            return rutas.Find(".shift-editor form").SubmitAsync();
+        });
+        rutas.WaitForAssertion(() => Assert.Contains("Turno programado", rutas.Markup));
+        await Pulsar(rutas, "Publicar horarios validados");
+        rutas.WaitForAssertion(() => Assert.Contains("Publicado ·", rutas.Find(".shift-person").TextContent));
+
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/empresa");
+        rutas.WaitForElement("main form");
+        await rutas.InvokeAsync(() =>
+        {
+            rutas.Find("input[autocomplete=organization]").Change("Abarrotes Lupita");
+            rutas.Find("input[type=tel]").Change("33 1234 5678");
+            return rutas.Find("main form").SubmitAsync();
+        });
+        rutas.WaitForAssertion(() => Assert.Contains("Cambios guardados y verificados", rutas.Markup));
+        var (_, otra) = await portal.Entrar("/empresa");
+        otra.WaitForAssertion(() => Assert.Equal(("Abarrotes Lupita", "33 1234 5678"),
+            (otra.Find("input[autocomplete=organization]").GetAttribute("value"), otra.Find("input[type=tel]").GetAttribute("value"))));
+    }
+
+    [Fact]
+    public async Task Un_usuario_necesita_correo_y_lugar_en_el_plan()
     {
         await using var portal = await PortalEjemplo.Iniciar();
         var (_, rutas) = await portal.Entrar("/usuarios");
-        rutas.WaitForAssertion(() => Assert.Contains("Portal de empresa", rutas.Markup));
-        Assert.NotEmpty(rutas.FindAll("a[href='/turnos']"));
+        await CrearUsuario(rutas, "Sin Correo", "");
+        rutas.WaitForAssertion(() => Assert.Equal("Escribe el correo del usuario.", rutas.Find("[role=alert]").TextContent));
+
+        lock (portal.Servidor.Datos) portal.Servidor.Datos.Empresa.UsuariosPorSucursal = 2;
+        var (_, lleno) = await portal.Entrar("/usuarios");
+        lleno.WaitForAssertion(() => Assert.Contains("2 de 2 usuarios", lleno.Markup));
+        Assert.True(lleno.Find("fieldset.user-create").HasAttribute("disabled"));
+    }
+
+    static Task CrearUsuario(IRenderedComponent<Rutas> rutas, string nombre, string email)
+    {
+        // The form takes a submit once the list and the capacity have loaded.
+        rutas.WaitForAssertion(() => Assert.Contains("usuarios disponibles", rutas.Markup));
+        return rutas.InvokeAsync(() =>
+        {
+            rutas.Find(".user-create input[maxlength='150']").Change(nombre);
+            rutas.Find(".user-create input[type=email]").Change(email);
+            rutas.Find(".user-create input[type=password]").Change("Ana#2026portal");
+            return rutas.Find(".user-create form").SubmitAsync();
+        });
+    }
+
+    static async Task Pulsar(IRenderedComponent<Rutas> rutas, string texto)
+    {
+        rutas.WaitForAssertion(() => Assert.Contains(rutas.FindAll("button"), b => b.TextContent.Contains(texto)));
+        await rutas.InvokeAsync(() => rutas.FindAll("button").First(b => b.TextContent.Contains(texto)).Click());
     }
 }
