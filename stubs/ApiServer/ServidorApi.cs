@@ -52,6 +52,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapEmpresa();
         app.MapIq();
         app.MapPlaneacion();
+        app.MapTurnos();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
