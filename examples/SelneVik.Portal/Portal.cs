@@ -9,6 +9,8 @@ public static class Portal
     public static WebApplication Crear(string[] args, IDictionary<string, string?>? ajustes = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        // Outside a published folder the library's and framework's files are served from where the build keeps them.
+        builder.WebHost.UseStaticWebAssets();
         if (ajustes != null) builder.Configuration.AddInMemoryCollection(ajustes);
         var servidor = builder.Configuration["ServidorApi"] ?? throw new InvalidOperationException("Falta el ajuste ServidorApi.");
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
