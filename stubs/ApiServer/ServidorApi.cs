@@ -47,6 +47,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapCocina();
         app.MapRestauranteConfiguracion();
         app.MapSincronizacion();
+        app.MapCorreo();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
