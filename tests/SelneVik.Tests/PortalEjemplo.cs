@@ -18,13 +18,17 @@ public sealed class PortalEjemplo : IAsyncDisposable
 
     static PortalEjemplo() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5);
 
-    public static async Task<PortalEjemplo> Iniciar(bool pagada = true)
+    bool servidorPropio;
+
+    /// <summary>Starts the portal beside a new API stand-in, or beside the given one (the app's, which stops it).</summary>
+    public static async Task<PortalEjemplo> Iniciar(bool pagada = true, ServidorApi? servidor = null)
     {
-        var servidor = await ServidorApi.Iniciar(0);
+        var propio = servidor == null;
+        servidor ??= await ServidorApi.Iniciar(0);
         if (pagada) servidor.Datos.MarcarPagada();
         var app = Portal.Portal.Crear([], new Dictionary<string, string?> { ["ServidorApi"] = servidor.Direccion.AbsoluteUri, ["Urls"] = "http://127.0.0.1:0" });
         await app.StartAsync();
-        return new PortalEjemplo { Servidor = servidor, App = app };
+        return new PortalEjemplo { Servidor = servidor, App = app, servidorPropio = propio };
     }
 
     /// <summary>Rutas at the given path, signed in through Acceso's form with the given credentials.</summary>
@@ -49,6 +53,6 @@ public sealed class PortalEjemplo : IAsyncDisposable
         foreach (var x in Enumerable.Reverse(abiertos)) x.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
-        await Servidor.DisposeAsync();
+        if (servidorPropio) await Servidor.DisposeAsync();
     }
 }
