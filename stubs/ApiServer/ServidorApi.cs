@@ -53,6 +53,7 @@ public sealed class ServidorApi : IAsyncDisposable
         app.MapIq();
         app.MapPlaneacion();
         app.MapTurnos();
+        app.MapCorreo();
         await app.StartAsync();
         var direccion = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new ServidorApi(app, datos, new Uri(direccion.TrimEnd('/') + "/"));
