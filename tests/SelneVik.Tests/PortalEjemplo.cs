@@ -34,12 +34,7 @@ public sealed class PortalEjemplo : IAsyncDisposable
     /// <summary>Rutas at the given path, signed in through Acceso's form with the given credentials.</summary>
     public async Task<(BunitContext Ctx, IRenderedComponent<Rutas> Rutas)> Entrar(string ruta, string email = Programa.Admin, string password = Programa.AdminPassword)
     {
-        var scope = App.Services.CreateScope();
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        abiertos.Add(ctx);
-        abiertos.Add(scope);
+        var ctx = Programa.Pantalla(App.Services, abiertos);
         ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo(ruta);
         Programa.Formulario(ctx, email, password);
         var rutas = ctx.Render<Rutas>();

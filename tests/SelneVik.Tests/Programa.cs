@@ -42,9 +42,12 @@ public sealed class Programa : IAsyncDisposable
     }
 
     /// <summary>A screen: a bunit context over a new scope of the program's services (bunit's own JS and navigation).</summary>
-    public BunitContext Pantalla()
+    public BunitContext Pantalla() => Pantalla(App.Services, abiertos);
+
+    /// <summary>A bunit context over a new scope of a host's services; both are disposed with the host.</summary>
+    public static BunitContext Pantalla(IServiceProvider servicios, List<IDisposable> abiertos)
     {
-        var scope = App.Services.CreateScope();
+        var scope = servicios.CreateScope();
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
