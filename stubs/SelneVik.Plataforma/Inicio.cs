@@ -1,6 +1,7 @@
 // Stand-in for the device platform's start of the app (what the MAUI workload's Windows/Android host
 // does): installs the Essentials stand-ins, calls MauiProgram.CreateMauiApp, creates the window
 // through IApplication and starts MainPage's BlazorWebView, which a browser then shows.
+using System.Globalization;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui.Networking;
 using SelneVik.Desktop;
@@ -16,6 +17,8 @@ public static class Inicio
     {
         string Opcion(string nombre, string valor) => args.SkipWhile(x => x != nombre).Skip(1).FirstOrDefault() ?? valor;
         if (args.Contains("--sin-red")) Esenciales.Red = NetworkAccess.None;
+        // The devices the app is made for run in Mexican Spanish; the web view's sessions take it too.
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("es-MX");
         var direccion = await IniciarAsync(Opcion("--datos", Path.Combine(AppContext.BaseDirectory, "datos")), int.Parse(Opcion("--puerto", "5090")));
         Console.WriteLine($"SELNEVIK: abre {direccion} en el navegador. Ctrl+C termina.");
         await vista!.Cierre;

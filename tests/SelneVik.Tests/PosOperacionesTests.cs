@@ -2,6 +2,8 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using SelneVik.Contracts;
+using SelneVik.Desktop.Services;
 using SelneVik.Shared.Clients;
 using SelneVik.Shared.Dto;
 using static SelneVik.Tests.PosTests;
@@ -15,8 +17,9 @@ public class PosOperacionesTests
     static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Agua = Guid.Parse("10000000-0000-0000-0000-000000000002"),
         Tacos = Guid.Parse("10000000-0000-0000-0000-000000000004");
 
+    /// <summary>The sale taken back is charged in a combined payment: each amount typed goes to its own form of payment.</summary>
     [Fact]
-    public async Task Pone_una_venta_en_espera_y_la_retoma_para_cobrarla()
+    public async Task Pone_una_venta_en_espera_y_la_retoma_para_cobrarla_en_pago_combinado()
     {
         await using var programa = await Programa.Iniciar();
         var ctx = await Tienda(programa);
@@ -32,11 +35,18 @@ public class PosOperacionesTests
 
         await Tocar(app, "Recuperar");
         app.WaitForAssertion(() => Assert.Equal("3", app.Find("[aria-label='Cantidad de Agua natural 1 L']").GetAttribute("value")));
+        await Tocar(app, "Combinado");
+        app.WaitForAssertion(() => app.Find("[aria-label='Importe en Efectivo']").Input("40"));
+        await app.InvokeAsync(() => app.Find("[aria-label='Importe en Tarjeta']").Input("8.72"));
         await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
         Assert.Empty(local.CuentasEnEspera);
         var datos = programa.Servidor.Datos;
-        lock (datos) Assert.Equal(33m, datos.Existencias.Single(e => e.ProductoId == Agua).Cantidad);
+        lock (datos)
+        {
+            Assert.Equal(33m, datos.Existencias.Single(e => e.ProductoId == Agua).Cantidad);
+            Assert.Equal(["EFECTIVO 40", "TARJETA 8.72"], Assert.Single(datos.VentasPos).Ticket.Pagos.Select(p => $"{p.Forma} {p.Monto:0.##}"));
+        }
     }
 
     /// <summary>
@@ -136,15 +146,14 @@ public class PosOperacionesTests
     }
 
     /// <summary>
-    /// A credit sale needs its customer; with one chosen, the sale reaches the API and uses the
-    /// customer's available credit.
+    /// A credit sale (the seeded company sells on credit) needs its customer; with one chosen, the
+    /// sale reaches the API and uses the customer's available credit.
     /// </summary>
     [Fact]
     public async Task Vende_a_credito_al_cliente_elegido_y_sin_cliente_la_rechaza()
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        datos.ConfiguracionCredito.ManejaCredito = true;
         var ctx = await Tienda(programa);
         var app = Turno(ctx);
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
@@ -168,7 +177,11 @@ public class PosOperacionesTests
         }
     }
 
-    /// <summary>The online payment leads to the checkout address of the payment stand-in, which stays pending: no sale is recorded.</summary>
+    /// <summary>
+    /// The online payment leads to the checkout address of the payment stand-in, which stays pending:
+    /// no sale is recorded. In the phone POS mode, whose guard on leaving keeps a sale from being left
+    /// behind, the way out of the app to the checkout passes.
+    /// </summary>
     [Fact]
     public async Task El_pago_en_linea_lleva_a_un_checkout_que_queda_pendiente()
     {
@@ -179,6 +192,7 @@ public class PosOperacionesTests
         using var navegador = new HttpClient();
         (await navegador.GetAsync((await ctx.Services.GetRequiredService<PosApiClient>().PointConnect()).Url)).EnsureSuccessStatusCode();
         lock (datos) datos.MercadoPago.CheckoutActivo = true;
+        ctx.Services.GetRequiredService<ModoVisualizacionService>().Cambiar(ModoVisualizacion.MovilPos);
         var app = Turno(ctx);
         await Escanear(app, "7501000000017");
         app.WaitForAssertion(() => app.Find("select[aria-label='Cobro en línea']").Change("CHECKOUT"));

@@ -162,7 +162,10 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
     private Task ValidarSalidaMovil(LocationChangingContext contexto)
     {
         if (!MovilPos || (_carrito.Count == 0 && !_busy)) return Task.CompletedTask;
-        var destino = PointNavigation.ToBaseRelativePath(contexto.TargetLocation);
+        // A navigation out of the app (the Mercado Pago checkout) passes untouched.
+        var absoluta = PointNavigation.ToAbsoluteUri(contexto.TargetLocation).AbsoluteUri;
+        if (!absoluta.StartsWith(PointNavigation.BaseUri, StringComparison.OrdinalIgnoreCase)) return Task.CompletedTask;
+        var destino = PointNavigation.ToBaseRelativePath(absoluta);
         // While busy, only navigation into mercado-pago/ is let through; any other route is
         // blocked with a message.
         if (_busy && destino.StartsWith("mercado-pago/", StringComparison.OrdinalIgnoreCase)) return Task.CompletedTask;
