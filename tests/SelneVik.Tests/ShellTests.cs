@@ -71,7 +71,7 @@ public class ShellTests
             Assert.Contains("Revisa la capacidad de tu plan", routes.Markup);
         }, Espera);
         Assert.Contains("PRUEBA · Sin valor fiscal", routes.Markup);
-        Assert.Equal(["Configuración de impresoras"], routes.FindAll("nav.topbar a.nav-link").Select(a => a.TextContent));
+        Assert.Equal(["Configuración de impresoras", "Configuración guiada"], routes.FindAll("nav.topbar a.nav-link").Select(a => a.TextContent));
     }
 
     /// <summary>A page that needs no module is blocked when a call made from it is refused for its module.</summary>
@@ -92,6 +92,7 @@ public class ShellTests
         }, Espera);
     }
 
+    /// <summary>With the restaurant the root leads to it, and the menu's link leads to the menu's availability.</summary>
     [Fact]
     public async Task Con_el_restaurante_la_raiz_lleva_a_restaurante()
     {
@@ -99,6 +100,9 @@ public class ShellTests
         var (ctx, routes) = await Abrir(programa);
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
         routes.WaitForAssertion(() => Assert.EndsWith("/restaurante", navegacion.Uri), Espera);
+
+        navegacion.NavigateTo(routes.FindAll("nav.topbar a.nav-link").Single(a => a.TextContent == "Disponibilidad del menú").GetAttribute("href")!);
+        routes.WaitForAssertion(() => Assert.Contains("Marcar agotado", routes.Markup), Espera);
     }
 
     /// <summary>

@@ -247,6 +247,15 @@ public class MainLayout : LayoutComponentBase, IDisposable
         if (Disponible("POS"))
             AddNavLink(builder, 118, "bascula", "Configuración de báscula");
 
+        // Past the last block in use (232–237), so these sequence numbers stay unique.
+        if (Disponible("RESTAURANTE"))
+        {
+            AddNavLink(builder, 238, "restaurante/configuracion", "Configuración de restaurante");
+            AddNavLink(builder, 243, "restaurante/disponibilidad", "Disponibilidad del menú");
+        }
+
+        AddNavLink(builder, 248, "configuracion-guiada", "Configuración guiada");
+
         if (Modo.Soportado)
         {
             builder.OpenElement(123, "button");

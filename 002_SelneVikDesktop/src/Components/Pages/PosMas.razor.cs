@@ -54,6 +54,7 @@ public class PosMas : ComponentBase
         builder.AddMarkupContent(21, "<a href=\"impresoras\"><strong>Impresoras</strong><span>Tickets y tamaño de papel.</span></a>");
         builder.AddMarkupContent(22, "<a href=\"bascula\"><strong>Báscula</strong><span>Configuración de pesaje.</span></a>");
         builder.AddMarkupContent(23, "<a href=\"mercado-pago\"><strong>Mercado Pago</strong><span>Pagos y terminales configuradas.</span></a>");
+        builder.AddMarkupContent(25, "<a href=\"configuracion-guiada\"><strong>Configuración guiada</strong><span>Asistente para dar de alta tu catálogo.</span></a>");
         builder.AddMarkupContent(24, "<a href><strong>Volver a vender</strong></a>");
         builder.CloseElement();
     }

@@ -58,6 +58,7 @@ public class RestauranteMas : ComponentBase
         // RestauranteConfiguracion route.
         builder.AddMarkupContent(22, "<a href=\"impresoras\"><strong>Impresoras</strong><span>Tickets, cocina, zonas y tamaños de papel.</span></a>");
         builder.AddMarkupContent(23, "<a href=\"restaurante/configuracion\"><strong>Configuración de restaurante</strong><span>Áreas, mesas y zonas de preparación.</span></a>");
+        builder.AddMarkupContent(25, "<a href=\"restaurante/disponibilidad\"><strong>Disponibilidad del menú</strong><span>Pausar y reanudar productos.</span></a>");
         builder.AddMarkupContent(24, "<a href=\"restaurante\"><strong>Volver a mesas</strong></a>");
         builder.CloseElement();
     }
