@@ -1,13 +1,7 @@
-using System.Text;
 using System.Text.RegularExpressions;
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using SelneVik.ApiServer;
 using SelneVik.Contracts;
-using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
-using static SelneVik.Tests.RestauranteTests;
 
 namespace SelneVik.Tests;
 
@@ -27,8 +21,7 @@ public class CocinaTests
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var datos = programa.Servidor.Datos;
         SeguimientoYQr(datos);
-        using var ctx = programa.Pantalla();
-        var pantalla = await Restaurante(ctx, impresora.Puerto);
+        var (_, pantalla) = await programa.Abrir("/restaurante", impresora.Puerto);
 
         Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
         Pulsar(pantalla, "Abrir mesa");
@@ -39,8 +32,8 @@ public class CocinaTests
         pantalla.WaitForAssertion(() => Assert.Contains("Enchiladas verdes", pantalla.Find(".restaurant-lines").TextContent));
         Pulsar(pantalla, "Enviar a cocina");
         var ticket = new Regex(@"Enchiladas verdes.*?(https://[^?]+\?orden=[0-9A-F]+)", RegexOptions.Singleline);
-        await Programa.Esperar(() => ticket.IsMatch(Encoding.Latin1.GetString(impresora.Recibido())));
-        var qr = ticket.Match(Encoding.Latin1.GetString(impresora.Recibido())).Groups[1].Value;
+        await Esperar(() => ticket.IsMatch(Impreso(impresora)));
+        var qr = ticket.Match(Impreso(impresora)).Groups[1].Value;
 
         Pulsar(pantalla, "Cocina");
         pantalla.WaitForAssertion(() => pantalla.FindAll(".kds-board li").Single(l => l.TextContent.Contains("Tacos al pastor")).QuerySelector("button")!.Click());
@@ -77,16 +70,16 @@ public class CocinaTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         var sucursal = SeguimientoYQr(datos);
-        using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
+        var ctx = programa.Pantalla();
+        var api = await Entrar(ctx);
         var cuenta = (await api.AbrirMesaRestaurante(new AbrirMesaRequest(sucursal, datos.Mesas[0].Id, 2)))!;
-        cuenta = (await api.AgregarProductosComanda(cuenta.Id, sucursal, [new ComandaProductoRequest(Guid.Parse("10000000-0000-0000-0000-000000000005"), 2, null)]))!;
+        cuenta = (await api.AgregarProductosComanda(cuenta.Id, sucursal, [new(Enchiladas, 2, null)]))!;
         await api.EnviarComandaACocina(cuenta.Id, sucursal);
         var qr = (await api.CrearCocinaQr(sucursal, cuenta.Id, cuenta.Lineas[0].Id))!.Url;
 
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(qr[qr.IndexOf("/restaurante")..]);
         var pantalla = ctx.Render<Routes>();
-        pantalla.WaitForAssertion(() => Assert.Contains("ORDEN LISTA · 2 × Enchiladas verdes", pantalla.Find("[role=status]").TextContent), TimeSpan.FromSeconds(5));
+        pantalla.WaitForAssertion(() => Assert.Contains("ORDEN LISTA · 2 × Enchiladas verdes", pantalla.Find("[role=status]").TextContent));
         lock (datos) Assert.Equal("LISTO", datos.Comandas.Single().Cuenta.Lineas.Single().Estado);
         pantalla.Find("input").Input(qr);
         pantalla.Find("form").Submit();

@@ -1,10 +1,5 @@
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Contracts;
 using SelneVik.Desktop.Services;
-using SelneVik.Shared.Clients;
 using SelneVik.Shared.Dto;
 using static SelneVik.Tests.PosTests;
 
@@ -14,9 +9,6 @@ namespace SelneVik.Tests;
 [Collection(nameof(Programa))]
 public class PosOperacionesTests
 {
-    static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Agua = Guid.Parse("10000000-0000-0000-0000-000000000002"),
-        Tacos = Guid.Parse("10000000-0000-0000-0000-000000000004");
-
     /// <summary>The sale taken back is charged in a combined payment: each amount typed goes to its own form of payment.</summary>
     [Fact]
     public async Task Pone_una_venta_en_espera_y_la_retoma_para_cobrarla_en_pago_combinado()
@@ -39,7 +31,7 @@ public class PosOperacionesTests
         app.WaitForAssertion(() => app.Find("[aria-label='Importe en Efectivo']").Input("40"));
         await app.InvokeAsync(() => app.Find("[aria-label='Importe en Tarjeta']").Input("8.72"));
         await Cobrar(app);
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         Assert.Empty(local.CuentasEnEspera);
         var datos = programa.Servidor.Datos;
         lock (datos)
@@ -51,20 +43,18 @@ public class PosOperacionesTests
 
     /// <summary>
     /// The discount is authorised on the spot by the register's shift code: a wrong code is refused,
-    /// the right one lets the sale be charged online with the discount.
+    /// the right one lets the sale be charged online with the discount. The next sale's discount asked
+    /// for remotely is not charged while it is still pending.
     /// </summary>
     [Fact]
-    public async Task Autoriza_un_descuento_con_el_codigo_del_turno_y_rechaza_otro_codigo()
+    public async Task Autoriza_un_descuento_con_el_codigo_del_turno_y_el_remoto_pendiente_no_se_cobra()
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         var app = Turno(await Tienda(programa));
         string codigo;
         lock (datos) codigo = datos.TurnoAbierto(datos.Cajas[0].Id)!.CodigoAutorizacion;
-        await Escanear(app, "7501000000017");
-        await Tocar(app, "Descuento / cortesía");
-        app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
-        await app.InvokeAsync(() => app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente"));
+        await Descuento(app);
         await app.InvokeAsync(() => app.Find("input[autocomplete='one-time-code']").Change("000000")); // shift codes run from 100000 to 999999
         await Tocar(app, "Autorizar en sitio");
         app.WaitForAssertion(() => Assert.Contains("El código del turno no es válido.", app.Find(".pos-adjustment-modal [role=alert]").TextContent));
@@ -74,31 +64,22 @@ public class PosOperacionesTests
         app.WaitForAssertion(() => Assert.Empty(app.FindAll(".pos-adjustment-modal"))); // closed once the code is accepted
         Boton(app, "Descuento / cortesía −$5.00");
         await Cobrar(app);
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         lock (datos)
         {
             var venta = Assert.Single(datos.VentasPos);
             Assert.Equal((5m, 17.40m), (venta.Ticket.Descuento, venta.Ticket.Total));
             Assert.Equal(venta.Id, Assert.Single(datos.AutorizacionesAjuste).VentaId);
         }
-    }
 
-    [Fact]
-    public async Task Un_descuento_solicitado_en_remoto_no_se_cobra_mientras_siga_pendiente()
-    {
-        await using var programa = await Programa.Iniciar();
-        var app = Turno(await Tienda(programa));
-        await Escanear(app, "7501000000017");
-        await Tocar(app, "Descuento / cortesía");
-        app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
-        await app.InvokeAsync(() => app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente"));
+        await Tocar(app, "Nueva venta");
+        await Descuento(app);
         await Tocar(app, "Remota");
         await Tocar(app, "Enviar solicitud remota");
         await Tocar(app, "Listo");
         await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("La aprobación remota sigue pendiente.", app.Markup));
-        var datos = programa.Servidor.Datos;
-        lock (datos) Assert.Equal(("PENDIENTE", 0), (Assert.Single(datos.AutorizacionesAjuste).Estado, datos.VentasPos.Count));
+        lock (datos) Assert.Equal(("PENDIENTE", 1), (datos.AutorizacionesAjuste[1].Estado, datos.VentasPos.Count));
     }
 
     [Fact]
@@ -110,7 +91,7 @@ public class PosOperacionesTests
         await Escanear(app, "7501000000017");
         app.WaitForElement(".ps-charge");
         await Cobrar(app);
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         lock (datos) Assert.Equal(47m, datos.Existencias.Single(e => e.ProductoId == Refresco).Cantidad);
         await app.InvokeAsync(() => app.Find("[aria-label='Correo del cliente']").Change("cliente@correo.test"));
         await Tocar(app, "Enviar por correo");
@@ -137,7 +118,7 @@ public class PosOperacionesTests
         await Tocar(app, "Cargar a la venta");
         app.WaitForAssertion(() => Assert.Contains("Pedido para recoger · Folio R-0001", app.Markup));
         await Cobrar(app);
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         lock (datos)
         {
             Assert.Equal(("ENTREGADO", 119.48m), (datos.PedidosRecoger[0].Estado, Assert.Single(datos.VentasPos).Ticket.Total));
@@ -168,7 +149,7 @@ public class PosOperacionesTests
         await Tocar(app, "Crédito");
         app.WaitForAssertion(() => app.Find("[aria-labelledby='pos-credito-title'] select").Change("31000000-0000-0000-0000-000000000001"));
         await Tocar(app, "Registrar venta a crédito");
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         Assert.DoesNotContain("Actualiza el catálogo de caja", app.Markup);
         lock (datos)
         {
@@ -201,5 +182,14 @@ public class PosOperacionesTests
         app.WaitForAssertion(() => Assert.Contains("/mercadopago/checkout/", navegacion.Uri));
         Assert.Contains("Pago pendiente", await navegador.GetStringAsync(navegacion.Uri));
         lock (datos) Assert.Equal(("PENDIENTE", 23.20m, 0), (Assert.Single(datos.CheckoutsVenta).Estado, datos.CheckoutsVenta[0].Total, datos.VentasPos.Count));
+    }
+
+    /// <summary>A soda scanned and its discount of 5 asked for, with its reason.</summary>
+    static async Task Descuento(IRenderedComponent<Routes> app)
+    {
+        await Escanear(app, "7501000000017");
+        await Tocar(app, "Descuento / cortesía");
+        app.WaitForAssertion(() => app.Find(".pos-adjustment-fields input[type=number]").Input("5"));
+        await app.InvokeAsync(() => app.Find(".pos-adjustment-fields input[maxlength='300']").Change("Cliente frecuente"));
     }
 }

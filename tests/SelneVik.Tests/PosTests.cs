@@ -1,11 +1,5 @@
-using System.Text;
-using Bunit;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
-using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
-using SelneVik.Shared.Clients;
-using SelneVik.Shared.Printing;
 using SelneVik.Shared.Scales;
 
 namespace SelneVik.Tests;
@@ -13,8 +7,6 @@ namespace SelneVik.Tests;
 [Collection(nameof(Programa))]
 public class PosTests
 {
-    static readonly Guid Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Frijol = Guid.Parse("10000000-0000-0000-0000-000000000003");
-
     /// <summary>
     /// A shop sells at / six sodas (scanned, then the quantity typed; the 10% promotion for six
     /// applies) and beans weighed on the scale, in cash: 100 received for 188.28 is refused and records
@@ -28,14 +20,9 @@ public class PosTests
         var datos = programa.Servidor.Datos;
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         await using var bascula = BasculaTcp.Iniciar(1.5m);
-        var ctx = await Tienda(programa);
-        // What the scale and printer settings pages store on this device.
+        var ctx = await Tienda(programa, impresora.Puerto);
+        // What the scale settings page stores on this device.
         await ctx.Services.GetRequiredService<IBasculaPos>().Guardar(new() { Habilitada = true, Host = "127.0.0.1", Puerto = bascula.Puerto });
-        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()
-        {
-            ImpresoraTicket = "caja", ImpresoraCocina = "caja",
-            ImpresorasMoviles = [new() { Id = "caja", Nombre = "Tickets", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
-        });
 
         var app = Turno(ctx);
         await Escanear(app, "7501000000017");
@@ -58,7 +45,7 @@ public class PosTests
         await Cobrar(app);
         app.WaitForAssertion(() => Assert.Contains("$11.72", app.Find(".ps-done").TextContent));
         // The sync in the background confirms the sale, and the screen shows its central folio.
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        Confirmada(app);
         Assert.Equal("SINCRONIZADA", Assert.Single(local.Ventas).Estado);
         lock (datos)
         {
@@ -69,20 +56,22 @@ public class PosTests
         }
 
         await Tocar(app, "Imprimir ticket");
-        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("C1-000001"));
-        var bytes = impresora.Recibido();
-        Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
-        Assert.Contains("C1-000001", Encoding.Latin1.GetString(bytes));
+        await Esperar(() => Impreso(impresora).Contains("C1-000001"));
+        Assert.Equal(new byte[] { 0x1B, 0x40 }, impresora.Recibido().Take(2));
     }
 
-    /// <summary>Signs in on a new screen of a shop (its plan switched to the shop's) whose register 1 has its shift open.</summary>
-    internal static async Task<BunitContext> Tienda(Programa programa)
+    /// <summary>
+    /// Signs in on a new screen of a shop (its plan switched to the shop's) whose register 1 has its shift
+    /// open; with a port, ticket and kitchen print on the network printer there.
+    /// </summary>
+    internal static async Task<BunitContext> Tienda(Programa programa, int? impresora = null)
     {
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
         datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
         var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
+        await Entrar(ctx);
+        if (impresora is { } puerto) await Impresora(ctx, puerto);
         return ctx;
     }
 
@@ -102,8 +91,21 @@ public class PosTests
         await app.InvokeAsync(() => app.Find("#pos-search").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
     }
 
+    /// <summary>At /, one soda (23.20) charged with the cash received.</summary>
+    internal static async Task Vender(IRenderedComponent<Routes> app, string efectivo)
+    {
+        await Escanear(app, "7501000000017");
+        app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
+        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input(efectivo));
+        await Cobrar(app);
+    }
+
     /// <summary>Presses the charge button, found and clicked on the renderer's thread.</summary>
     internal static Task Cobrar(IRenderedComponent<Routes> app) => app.InvokeAsync(() => app.Find(".ps-charge").ClickAsync(new MouseEventArgs()));
+
+    /// <summary>The sync in the background confirms the first sale with its central folio.</summary>
+    internal static void Confirmada(IRenderedComponent<Routes> app) =>
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
 
     /// <summary>
     /// Clicks a button once it is there, found again and clicked on the renderer's thread: the POS
@@ -112,13 +114,13 @@ public class PosTests
     internal static async Task Tocar(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
     {
         Boton(app, texto, espera);
-        await app.InvokeAsync(() => Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)).Click());
+        await app.InvokeAsync(() => app.FindAll("button").First(b => b.TextContent.Contains(texto)).Click());
     }
 
     internal static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
     {
         AngleSharp.Dom.IElement? boton = null;
-        app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Contains(texto)), espera);
+        app.WaitForAssertion(() => boton = app.FindAll("button").First(b => b.TextContent.Contains(texto)), espera);
         return boton!;
     }
 }

@@ -1,13 +1,12 @@
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Networking;
 using SelneVik.ApiServer;
 using SelneVik.Desktop;
+using SelneVik.Dispositivos;
 using SelneVik.Plataforma;
-using SelneVik.Shared.Clients;
+using SelneVik.Shared.Printing;
 
 namespace SelneVik.Tests;
 
@@ -23,6 +22,10 @@ public sealed class ProgramaColeccion;
 public sealed class Programa : IAsyncDisposable
 {
     public const string Admin = "admin@selnevik.test", AdminPassword = "Admin#2026pos";
+    // Seeded in stubs/ApiServer/datos.json.
+    public static readonly Guid Caja1 = Guid.Parse("b0000000-0000-0000-0000-000000000001"), Refresco = Producto(1), Agua = Producto(2),
+        Frijol = Producto(3), Tacos = Producto(4), Enchiladas = Producto(5);
+    static Guid Producto(int n) => Guid.Parse($"10000000-0000-0000-0000-{n:D12}");
     public ServidorApi Servidor { get; private init; } = null!;
     public MauiApp App { get; private init; } = null!;
     readonly List<IDisposable> abiertos = [];
@@ -64,6 +67,22 @@ public sealed class Programa : IAsyncDisposable
         return api;
     }
 
+    /// <summary>A new screen signed in as the admin with the program's router at the route (and the network printer at the port).</summary>
+    public async Task<(BunitContext Ctx, IRenderedComponent<Routes> App)> Abrir(string ruta = "/", int? impresora = null)
+    {
+        var ctx = Pantalla();
+        await Entrar(ctx);
+        if (impresora is { } puerto) await Impresora(ctx, puerto);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
+        return (ctx, ctx.Render<Routes>());
+    }
+
+    /// <summary>Ticket and kitchen print on the network printer at the port, as the printer settings page stores it.</summary>
+    public static Task Impresora(BunitContext ctx, int puerto) => ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()
+    {
+        ImpresoraTicket = "red", ImpresoraCocina = "red", ImpresorasMoviles = [new() { Id = "red", Direccion = "127.0.0.1", Puerto = puerto }]
+    });
+
     /// <summary>
     /// What the host page's priteriaLogin.read gives Acceso for its form: the reply is typed by
     /// Acceso's own private record, so bunit's handler is set up for that type.
@@ -76,11 +95,29 @@ public sealed class Programa : IAsyncDisposable
         handler.GetType().GetMethod("SetResult")!.Invoke(handler, [JsonSerializer.Deserialize(JsonSerializer.Serialize(new { Email = email, Password = password }), tipo)]);
     }
 
-    /// <summary>What the upload in the background or a device does is waited for up to ten seconds.</summary>
+    /// <summary>What the upload in the background or a device does is waited for up to ten seconds, and must then hold.</summary>
     public static async Task Esperar(Func<bool> condicion)
     {
         for (var i = 0; i < 100 && !condicion(); i++) await Task.Delay(100);
+        Assert.True(condicion());
     }
+
+    /// <summary>What the network printer stand-in has received, as text.</summary>
+    public static string Impreso(ImpresoraRed impresora) => Encoding.Latin1.GetString(impresora.Recibido());
+
+    /// <summary>
+    /// Clicks the enabled button that starts with the text (or has it as its label), or ticks the
+    /// option whose label has it, once the screen shows it and is not busy.
+    /// </summary>
+    public static void Pulsar<T>(IRenderedComponent<T> pantalla, string texto, TimeSpan? espera = null, bool opcion = false) where T : IComponent =>
+        pantalla.WaitForAssertion(() =>
+        {
+            var elemento = opcion ? pantalla.FindAll("label").FirstOrDefault(l => l.TextContent.Contains(texto))?.QuerySelector("input")
+                : pantalla.FindAll("button").FirstOrDefault(b => !b.HasAttribute("disabled") && (b.TextContent.Trim().StartsWith(texto) || b.GetAttribute("aria-label") == texto));
+            Assert.Empty(pantalla.FindAll(".restaurante-operativo[aria-busy]"));
+            Assert.NotNull(elemento);
+            if (opcion) elemento.Change(true); else elemento.Click();
+        }, espera);
 
     public async ValueTask DisposeAsync()
     {

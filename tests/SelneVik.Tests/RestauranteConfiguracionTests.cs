@@ -1,7 +1,4 @@
-using Bunit;
-using SelneVik.Desktop.Components;
 using SelneVik.Shared.Dto;
-using static SelneVik.Tests.RestauranteTests;
 
 namespace SelneVik.Tests;
 
@@ -17,8 +14,7 @@ public class RestauranteConfiguracionTests
     public async Task Un_area_con_mesas_y_una_zona_con_su_producto_llegan_al_restaurante_y_a_cocina()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var config = await Restaurante(ctx, ruta: "/restaurante/configuracion");
+        var (_, config) = await programa.Abrir("/restaurante/configuracion");
 
         Enviar(config, ".create-area", "#new-area", "Patio");
         config.WaitForAssertion(() => Assert.Contains("Patio", config.Find(".area-list").TextContent));
@@ -36,8 +32,7 @@ public class RestauranteConfiguracionTests
         Pulsar(config, "Asignar 1 productos");
         config.WaitForAssertion(() => Assert.Contains("Agua natural 1 L", config.FindAll(".zone-row").Single(z => z.TextContent.Contains("Barra")).TextContent));
 
-        using var otra = programa.Pantalla();
-        var pantalla = await Restaurante(otra);
+        var (_, pantalla) = await programa.Abrir("/restaurante");
         pantalla.WaitForAssertion(() => Assert.Equal(["Patio 1", "Patio 2"], pantalla.FindAll(".classic-table-card strong").Select(m => m.TextContent).Where(m => m.StartsWith("Patio"))), TimeSpan.FromSeconds(10));
         Pulsar(pantalla, "Patio 2");
         Pulsar(pantalla, "Abrir mesa");
@@ -51,21 +46,26 @@ public class RestauranteConfiguracionTests
     }
 
     /// <summary>
-    /// A product paused for the branch is refused when the open restaurant screen adds it to an account,
-    /// shows as paused once the products reload, and is added again after it is resumed.
+    /// A quantity of zero adds nothing and says why. A product paused for the branch is refused when the
+    /// open restaurant screen adds it to an account, shows as paused once the products reload, and is
+    /// added again after it is resumed.
     /// </summary>
     [Fact]
-    public async Task Un_producto_pausado_no_se_agrega_hasta_reactivarlo()
+    public async Task Un_producto_pausado_o_en_cantidad_cero_no_se_agrega()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var pantalla = await Restaurante(ctx);
+        var (_, pantalla) = await programa.Abrir("/restaurante");
         Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => pantalla.Find(".product-quantity input").Change("0"));
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Contains("Indica una cantidad mayor que cero para agregar el producto.", pantalla.Find(".restaurant-alert.error").TextContent));
+        Assert.Empty(programa.Servidor.Datos.Comandas);
+        pantalla.Find(".product-quantity input").Change("1");
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Todos");
 
-        using var otra = programa.Pantalla();
-        var disponibilidad = await Restaurante(otra, ruta: "/restaurante/disponibilidad");
+        var (_, disponibilidad) = await programa.Abrir("/restaurante/disponibilidad");
         disponibilidad.WaitForAssertion(() => Fila(disponibilidad).QuerySelectorAll("button").Single(b => b.TextContent == "Marcar agotado").Click());
         disponibilidad.WaitForAssertion(() => disponibilidad.Find(".pause-editor").Submit());
         disponibilidad.WaitForAssertion(() => Assert.Contains("Agotado manualmente", Fila(disponibilidad).TextContent));
@@ -90,8 +90,7 @@ public class RestauranteConfiguracionTests
         var datos = programa.Servidor.Datos;
         lock (datos)
             datos.Productos.AddRange(Enumerable.Range(1, 500).Select(i => new Producto { Id = Guid.NewGuid(), CodigoInterno = $"X-{i:000}", Nombre = $"Extra {i:000}", Precio = 10 }));
-        using var ctx = programa.Pantalla();
-        var config = await Restaurante(ctx, ruta: "/restaurante/configuracion");
+        var (_, config) = await programa.Abrir("/restaurante/configuracion");
 
         Pulsar(config, "Zonas de preparación", TimeSpan.FromSeconds(10));
         Pulsar(config, "Seleccionar resultados (máx. 500)");

@@ -1,27 +1,29 @@
-using Bunit;
-using SelneVik.Desktop.Components;
-using static SelneVik.Tests.RestauranteTests;
-
 namespace SelneVik.Tests;
 
 [Collection(nameof(Programa))]
 public class RestauranteMovilTests
 {
     /// <summary>
-    /// Switched to the phone mode from the screen's own selector, a table is opened, a soda and
-    /// enchiladas go into the draft on the device, and the reviewed order is saved on the account and
-    /// sent to the kitchen.
+    /// Switched to the phone mode from the screen's own selector, a table chosen but not opened takes no
+    /// products; opened, a soda and enchiladas go into the draft on the device, and the reviewed order
+    /// is saved on the account and sent to the kitchen.
     /// </summary>
     [Fact]
-    public async Task En_el_telefono_se_abre_una_mesa_y_el_pedido_se_envia()
+    public async Task En_el_telefono_una_mesa_sin_abrir_no_toma_productos_y_abierta_su_pedido_se_envia()
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        using var ctx = programa.Pantalla();
-        var pantalla = await Restaurante(ctx);
+        var (_, pantalla) = await programa.Abrir("/restaurante");
         await Modo(pantalla, "Móvil", ".restaurante-movil");
 
         Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Productos");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Contains("Primero abre una mesa, una cuenta por persona o inicia un pedido para llevar.", pantalla.Find(".restaurant-alert.error").TextContent));
+        Assert.Empty(datos.Comandas);
+        Pulsar(pantalla, "Mesas");
+        Pulsar(pantalla, "Mesa 1");
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Refresco de cola 600 ml");
@@ -31,10 +33,8 @@ public class RestauranteMovilTests
         Pulsar(pantalla, "Revisar pedido");
         Pulsar(pantalla, "Confirmar y enviar a cocina");
 
-        await Programa.Esperar(() => { lock (datos) return datos.Comandas.Single().Cuenta.Lineas.Any(l => l.Estado == "ENVIADO"); });
-        lock (datos)
-            Assert.Equal(["Enchiladas verdes:ENVIADO", "Refresco de cola 600 ml:PENDIENTE"],
-                datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Order());
+        await Esperar(() => { lock (datos) return datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Order()
+            .SequenceEqual(["Enchiladas verdes:ENVIADO", "Refresco de cola 600 ml:PENDIENTE"]); });
     }
 
     /// <summary>On the tablet, a table is opened, enchiladas are added to its account and sent to the kitchen.</summary>
@@ -43,8 +43,7 @@ public class RestauranteMovilTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        using var ctx = programa.Pantalla();
-        var pantalla = await Restaurante(ctx);
+        var (_, pantalla) = await programa.Abrir("/restaurante");
         await Modo(pantalla, "Tablet", ".restaurante-tablet");
 
         Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
@@ -53,24 +52,7 @@ public class RestauranteMovilTests
         Pulsar(pantalla, "Enchiladas verdes");
         Pulsar(pantalla, "Enviar a cocina (1)", TimeSpan.FromSeconds(10));
 
-        await Programa.Esperar(() => { lock (datos) return datos.Comandas.SingleOrDefault()?.Cuenta.Lineas.Any(l => l.Estado == "ENVIADO") == true; });
-        lock (datos) Assert.Equal("Enchiladas verdes:ENVIADO", datos.Comandas.Single().Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").Single());
-    }
-
-    /// <summary>On the phone, a table chosen but not opened takes no products.</summary>
-    [Fact]
-    public async Task Sin_mesa_abierta_el_telefono_no_agrega_productos()
-    {
-        await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var pantalla = await Restaurante(ctx);
-        await Modo(pantalla, "Móvil", ".restaurante-movil");
-        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
-        Pulsar(pantalla, "Productos");
-        Pulsar(pantalla, "Todos");
-        Pulsar(pantalla, "Enchiladas verdes");
-        pantalla.WaitForAssertion(() => Assert.Contains("Primero abre una mesa, una cuenta por persona o inicia un pedido para llevar.", pantalla.Find(".restaurant-alert.error").TextContent));
-        Assert.Empty(programa.Servidor.Datos.Comandas);
+        await Esperar(() => { lock (datos) return datos.Comandas.SingleOrDefault()?.Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").SequenceEqual(["Enchiladas verdes:ENVIADO"]) == true; });
     }
 
     /// <summary>

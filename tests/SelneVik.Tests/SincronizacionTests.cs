@@ -1,12 +1,7 @@
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Networking;
 using SelneVik.Contracts;
-using SelneVik.Desktop.Components;
 using SelneVik.Plataforma;
-using SelneVik.Shared.Clients;
+using static SelneVik.Tests.PosTests;
 using static SelneVik.Tests.RestauranteTests;
 
 namespace SelneVik.Tests;
@@ -24,13 +19,13 @@ public class SincronizacionTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        using var ctx = programa.Pantalla();
-        var (api, app) = await Caja(ctx, datos);
+        var ctx = await Tienda(programa);
+        var app = Turno(ctx);
 
         Esenciales.Red = NetworkAccess.None;
         for (var i = 0; i < 2; i++)
         {
-            await Vender(app);
+            await Vender(app, "50");
             app.WaitForAssertion(() => Assert.Contains("guardada en este equipo", app.Find(".ps-done").TextContent));
             Pulsar(app, "Nueva venta");
         }
@@ -42,9 +37,9 @@ public class SincronizacionTests
         Esenciales.Red = NetworkAccess.Internet;
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion");
         Pulsar(app, "Sincronizar pendientes");
-        app.WaitForAssertion(() => Assert.Equal(2, app.FindAll("td").Count(td => td.TextContent == "SINCRONIZADA")), TimeSpan.FromSeconds(5));
+        app.WaitForAssertion(() => Assert.Equal(2, app.FindAll("td").Count(td => td.TextContent == "SINCRONIZADA")));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
-        await api.SincronizarLocal(local.Ventas[0].Venta);
+        await ctx.Services.GetRequiredService<PosApiClient>().SincronizarLocal(local.Ventas[0].Venta);
         lock (datos) Assert.Equal(local.Ventas.Select(v => v.Venta.Id).Order(), datos.VentasPos.Select(v => v.Id).Order());
     }
 
@@ -58,7 +53,7 @@ public class SincronizacionTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        using var ctx = programa.Pantalla();
+        var ctx = programa.Pantalla();
         await PrepararSinConexion(ctx, datos);
 
         Esenciales.Red = NetworkAccess.None;
@@ -78,7 +73,7 @@ public class SincronizacionTests
         Pulsar(app, "Revisar cuenta");
         app.WaitForAssertion(() => Assert.Contains("No hay en línea una cuenta ni un ticket que le correspondan.", app.Markup));
         Pulsar(app, "No existe en línea · subir cuenta");
-        app.WaitForAssertion(() => Assert.Contains("La cuenta local se subió correctamente", app.Markup), TimeSpan.FromSeconds(5));
+        app.WaitForAssertion(() => Assert.Contains("La cuenta local se subió correctamente", app.Markup));
         Assert.Contains("0 pendientes", app.Find(".reconcile-count").TextContent);
         lock (datos)
         {
@@ -97,13 +92,13 @@ public class SincronizacionTests
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
-        using var otra = programa.Pantalla();
-        var caja = await Programa.Entrar(otra, "cajero@selnevik.test", "Cajero#2026pos");
+        var otra = programa.Pantalla();
+        var caja = await Entrar(otra, "cajero@selnevik.test", "Cajero#2026pos");
         var (sucursal, mesa) = (datos.Sucursales[0].Id, datos.Mesas.Single(m => m.Nombre == "Mesa 2").Id);
         var cuenta = (await caja.AbrirMesaRestaurante(new AbrirMesaRequest(sucursal, mesa, 2)))!;
-        await caja.AgregarProductosComanda(cuenta.Id, sucursal, [new(Guid.Parse("10000000-0000-0000-0000-000000000005"), 1, null)]);
+        await caja.AgregarProductosComanda(cuenta.Id, sucursal, [new(Enchiladas, 1, null)]);
         await caja.EnviarComandaACocina(cuenta.Id, sucursal);
-        using var ctx = programa.Pantalla();
+        var ctx = programa.Pantalla();
         await PrepararSinConexion(ctx, datos);
         await caja.CobrarComanda(cuenta.Id, sucursal, new CobrarComandaRequest(datos.Cajas[0].Id, [new("EFECTIVO", 110.20m, 110.20m)]));
 
@@ -116,7 +111,7 @@ public class SincronizacionTests
         Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
         Esenciales.Red = NetworkAccess.Internet;
-        Pulsar(app, "Revisar cuenta", TimeSpan.FromSeconds(5));
+        Pulsar(app, "Revisar cuenta");
         Pulsar(app, "Confirmar relación con C1-000001");
         app.WaitForAssertion(() => Assert.Contains("Cuenta resuelta con el ticket C1-000001.", app.Markup));
         Assert.Equal("C1-000001", ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Ventas.Single().Central?.Folio);
@@ -138,19 +133,19 @@ public class SincronizacionTests
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         datos.MarcarPagada(TimeSpan.FromSeconds(9));
-        using var ctx = programa.Pantalla();
-        var (api, app) = await Caja(ctx, datos);
+        var ctx = await Tienda(programa);
+        var app = Turno(ctx);
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
         var acceso = ctx.Services.GetRequiredService<ILocalAccess>();
         Esenciales.Red = NetworkAccess.None;
-        await Vender(app);
+        await Vender(app, "50");
         Pulsar(app, "Nueva venta");
-        Assert.NotNull(await acceso.Entrar(Programa.Admin, Programa.AdminPassword));
-        Assert.Null(await acceso.Entrar(Programa.Admin, "otra"));
+        Assert.NotNull(await acceso.Entrar(Admin, AdminPassword));
+        Assert.Null(await acceso.Entrar(Admin, "otra"));
 
-        await Programa.Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
-        Assert.Null(await acceso.Entrar(Programa.Admin, Programa.AdminPassword));
-        await Vender(app);
+        await Esperar(() => DateTime.UtcNow >= local.Snapshot.Hasta);
+        Assert.Null(await acceso.Entrar(Admin, AdminPassword));
+        await Vender(app, "50");
         app.WaitForAssertion(() => Assert.Contains("La autorización local venció o la fecha del equipo cambió. Conecta el POS para preparar nuevamente el turno.", app.Markup));
         Assert.Contains("Turno por renovar", app.Markup);
         Assert.Single(local.Ventas);
@@ -158,33 +153,10 @@ public class SincronizacionTests
         Assert.Contains("Permiso local vencido", app.Find("#pos-sync-details").TextContent);
 
         Esenciales.Red = NetworkAccess.Internet;
-        await api.Salir();
-        await Programa.Entrar(ctx);
+        await ctx.Services.GetRequiredService<PosApiClient>().Salir();
+        await Entrar(ctx);
         app.WaitForAssertion(() => Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", app.Markup));
         Pulsar(app, "Sincronizar pendientes");
         app.WaitForAssertion(() => { lock (datos) Assert.Equal(local.Ventas[0].Venta.Id, Assert.Single(datos.VentasPos).Id); });
-    }
-
-    /// <summary>Signed in with the POS plan and Caja 1's shift open, / continues the shift: the till is prepared.</summary>
-    static async Task<(PosApiClient, IRenderedComponent<Routes>)> Caja(BunitContext ctx, SelneVik.ApiServer.DatosApi datos)
-    {
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow);
-        var api = await Programa.Entrar(ctx);
-        var app = ctx.Render<Routes>();
-        Pulsar(app, "Continuar turno", TimeSpan.FromSeconds(10));
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
-        return (api, app);
-    }
-
-    /// <summary>At /, one soda (23.20) charged with 50 in cash.</summary>
-    static async Task Vender(IRenderedComponent<Routes> app)
-    {
-        // Each element is found and used on the renderer's thread: a render in the background renews its handlers.
-        await app.InvokeAsync(() => app.Find("#pos-search").Input("7501000000017"));
-        await app.InvokeAsync(() => app.Find("#pos-search").KeyDown(new KeyboardEventArgs { Key = "Enter" }));
-        app.WaitForAssertion(() => Assert.Contains("$23.20", app.Find(".ps-total summary").TextContent));
-        await app.InvokeAsync(() => app.Find("[aria-label='Efectivo recibido']").Input("50"));
-        await app.InvokeAsync(() => app.Find(".ps-charge").Click());
     }
 }
