@@ -1,8 +1,3 @@
-using Bunit;
-using Microsoft.Extensions.DependencyInjection;
-using SelneVik.Desktop.Components;
-using SelneVik.Shared.Clients;
-
 namespace SelneVik.Tests;
 
 [Collection(nameof(Programa))]
@@ -17,17 +12,17 @@ public class AccesoTests
     public async Task Sin_pago_el_acceso_lleva_a_la_suscripcion_y_a_sincronizacion()
     {
         await using var programa = await Programa.Iniciar(pagada: false);
-        using var ctx = programa.Pantalla();
+        var ctx = programa.Pantalla();
         var routes = ctx.Render<Routes>();
         var api = ctx.Services.GetRequiredService<PosApiClient>();
 
-        Programa.Formulario(ctx, Programa.Admin, "otra");
+        Formulario(ctx, Admin, "otra");
         await routes.Find("form[data-priteria-login]").SubmitAsync();
         routes.WaitForAssertion(() => Assert.Contains("Correo o contraseña incorrectos.", routes.Markup));
         Assert.Null(api.Sesion);
         Assert.Null(api.RealtimeAccessToken);
 
-        Programa.Formulario(ctx, Programa.Admin, Programa.AdminPassword);
+        Formulario(ctx, Admin, AdminPassword);
         await routes.Find("form[data-priteria-login]").SubmitAsync();
         routes.WaitForAssertion(() =>
         {

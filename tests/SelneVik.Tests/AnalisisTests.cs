@@ -1,8 +1,4 @@
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Contracts.Offline;
-using SelneVik.Shared.Clients;
 
 namespace SelneVik.Tests;
 
@@ -10,9 +6,6 @@ namespace SelneVik.Tests;
 [Collection(nameof(Programa))]
 public class AnalisisTests
 {
-    static readonly Guid Caja1 = Guid.Parse("b0000000-0000-0000-0000-000000000001"),
-        Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001"), Tacos = Guid.Parse("10000000-0000-0000-0000-000000000004");
-
     /// <summary>
     /// With the company paid and PRITERIA IQ and Planeación contracted by the test, two sales (two sodas
     /// in cash, 46.40; tacos by card, 87.00) reach the API through the client's own calls. Asked about

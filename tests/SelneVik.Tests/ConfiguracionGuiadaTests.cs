@@ -1,6 +1,3 @@
-using Bunit;
-using SelneVik.Desktop.Components.Pages;
-
 namespace SelneVik.Tests;
 
 [Collection(nameof(Programa))]
@@ -14,13 +11,11 @@ public class ConfiguracionGuiadaTests
     public async Task El_asistente_propone_y_al_aplicar_crea_lo_elegido()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
         var datos = programa.Servidor.Datos;
         var antes = datos.Productos.Count;
-        var pagina = ctx.Render<ConfiguracionGuiada>();
+        var (_, pagina) = await programa.Abrir("/configuracion-guiada");
 
-        pagina.FindAll("button.business-type-card").Single(b => b.TextContent.Contains("Taquería")).Click();
+        pagina.WaitForAssertion(() => pagina.FindAll("button.business-type-card").Single(b => b.TextContent.Contains("Taquería")).Click());
         pagina.FindAll("button").First(b => b.TextContent == "Tacos al carbón").Click();
         pagina.WaitForAssertion(() => Assert.Contains("sumo tacos de arrachera", pagina.Markup));
         pagina.FindAll("button").Single(b => b.TextContent == "Continuar").Click();

@@ -1,9 +1,5 @@
-using System.Text;
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
-using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
+using static SelneVik.Tests.PosTests;
 
 namespace SelneVik.Tests;
 
@@ -22,11 +18,9 @@ public class DispositivosTests
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        var app = Abrir(ctx, "/impresoras");
+        var (_, app) = await programa.Abrir("/impresoras");
 
-        Boton(app, "Agregar impresora de red").Click();
+        Boton(app, "Agregar impresora de red", TimeSpan.FromSeconds(10)).Click();
         Boton(app, "Agregar impresora").Click();
         app.WaitForAssertion(() => Assert.Contains("Captura nombre y dirección de la impresora.", app.Find(".message.error").TextContent));
         app.Find("input[placeholder='Impresora cocina']").Change("Mostrador");
@@ -36,11 +30,9 @@ public class DispositivosTests
         app.WaitForAssertion(() => Assert.Contains("Mostrador", app.Find("#printer-ticket select").TextContent));
 
         app.Find("#printer-ticket button").Click();
-        app.WaitForAssertion(() => Assert.Contains("Prueba enviada a la impresora de tickets y cuentas.", app.Markup), TimeSpan.FromSeconds(5));
-        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains("PRUEBA DE IMPRESI"));
-        var bytes = impresora.Recibido();
-        Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
-        Assert.Contains("PRUEBA DE IMPRESI", Encoding.Latin1.GetString(bytes));
+        app.WaitForAssertion(() => Assert.Contains("Prueba enviada a la impresora de tickets y cuentas.", app.Markup));
+        await Esperar(() => Impreso(impresora).Contains("PRUEBA DE IMPRESI"));
+        Assert.Equal(new byte[] { 0x1B, 0x40 }, impresora.Recibido().Take(2));
     }
 
     /// <summary>
@@ -54,9 +46,7 @@ public class DispositivosTests
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
         await using var bascula = BasculaTcp.Iniciar(2.345m, "ASCII_ST");
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        var app = Abrir(ctx, "/bascula");
+        var (_, app) = await programa.Abrir("/bascula");
 
         app.WaitForElement("input[type=checkbox]", TimeSpan.FromSeconds(10)).Change(true);
         Boton(app, "Guardar configuración").Click();
@@ -68,19 +58,6 @@ public class DispositivosTests
         app.WaitForAssertion(() => Assert.Contains("Configuración de báscula guardada en este dispositivo.", app.Markup));
 
         Boton(app, "Probar lectura").Click();
-        app.WaitForAssertion(() => Assert.Contains("Peso estable: 2.345 kg", app.Find("[role=status]").TextContent), TimeSpan.FromSeconds(5));
-    }
-
-    static IRenderedComponent<Routes> Abrir(BunitContext ctx, string ruta)
-    {
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
-        return ctx.Render<Routes>();
-    }
-
-    static AngleSharp.Dom.IElement Boton(IRenderedComponent<Routes> app, string texto)
-    {
-        AngleSharp.Dom.IElement? boton = null;
-        app.WaitForAssertion(() => boton = Assert.Single(app.FindAll("button"), b => b.TextContent.Trim() == texto), TimeSpan.FromSeconds(10));
-        return boton!;
+        app.WaitForAssertion(() => Assert.Contains("Peso estable: 2.345 kg", app.Find("[role=status]").TextContent));
     }
 }

@@ -1,10 +1,6 @@
 using System.Reflection;
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Networking;
 using SelneVik.Contracts;
-using SelneVik.Desktop.Components;
 using SelneVik.Plataforma;
 using SelneVik.Shared.Components;
 
@@ -21,9 +17,7 @@ public class InventarioTests
     public async Task Un_ajuste_y_una_compra_suben_la_existencia_con_dos_renglones_de_kardex()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        var pagina = Pagina(ctx);
+        var pagina = await Pagina(programa);
 
         await pagina.Find("button[aria-label^='Gestionar Refresco']").ClickAsync(new());
         await pagina.Find(".inv-movement-form input[type=number]").ChangeAsync("5");
@@ -46,9 +40,7 @@ public class InventarioTests
     public async Task Un_conteo_con_una_diferencia_cierra_en_un_ajuste()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        var pagina = Pagina(ctx);
+        var pagina = await Pagina(programa);
 
         await pagina.Find(".inv-count-panel .inv-primary").ClickAsync(new());
         for (var i = 0; i < pagina.FindAll(".inv-count-panel tbody tr").Count; i++)
@@ -72,9 +64,7 @@ public class InventarioTests
     public async Task La_misma_compra_enviada_dos_veces_se_registra_una_vez()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
-        var pagina = Pagina(ctx);
+        var pagina = await Pagina(programa);
 
         Esenciales.Red = NetworkAccess.None;
         await Comprar(pagina, 2);
@@ -82,18 +72,17 @@ public class InventarioTests
         Esenciales.Red = NetworkAccess.Internet;
         var compra = (RegistrarCompraDirecta)typeof(CompraDirectaPanel).GetField("pendiente", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(pagina.FindComponent<CompraDirectaPanel>().Instance)!;
-        await api.GuardarCompraDirecta(compra);
+        await pagina.Services.GetRequiredService<PosApiClient>().GuardarCompraDirecta(compra);
 
         await pagina.Find(".compra-total .inv-primary").ClickAsync(new());
         Assert.Contains("La compra ya estaba registrada. No se cobró ni capturó dos veces.", pagina.Find(".compra-directa").TextContent);
         Assert.Equal("50", Existencia(pagina));
     }
 
-    static IRenderedComponent<Routes> Pagina(BunitContext ctx)
+    static async Task<IRenderedComponent<Routes>> Pagina(Programa programa)
     {
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/inventario");
-        var pagina = ctx.Render<Routes>();
-        pagina.WaitForElement("button[aria-label^='Gestionar Refresco']", TimeSpan.FromSeconds(5));
+        var (_, pagina) = await programa.Abrir("/inventario");
+        pagina.WaitForElement("button[aria-label^='Gestionar Refresco']");
         return pagina;
     }
 

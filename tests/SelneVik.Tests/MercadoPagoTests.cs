@@ -1,13 +1,5 @@
-using System.Text;
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
-using SelneVik.Desktop.Components;
 using SelneVik.Dispositivos;
-using SelneVik.Shared.Clients;
 using SelneVik.Shared.Dto;
-using SelneVik.Shared.Printing;
 
 namespace SelneVik.Tests;
 
@@ -15,7 +7,6 @@ namespace SelneVik.Tests;
 [Collection(nameof(Programa))]
 public class MercadoPagoTests
 {
-    static readonly Guid Caja1 = Guid.Parse("b0000000-0000-0000-0000-000000000001"), Refresco = Guid.Parse("10000000-0000-0000-0000-000000000001");
     const string Terminal = "NEWLAND_N950__N950NCB801293324";
     static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
 
@@ -30,18 +21,9 @@ public class MercadoPagoTests
     public async Task Se_asigna_la_terminal_el_cobro_se_cancela_y_el_pagado_imprime_su_ticket()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
-        // The ticket printer of this device (what its settings page stores): a network printer on this machine.
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
-        await ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new ConfiguracionImpresionPos
-        {
-            ImpresoraTicket = "mostrador",
-            ImpresorasMoviles = [new() { Id = "mostrador", Nombre = "Mostrador", Direccion = "127.0.0.1", Puerto = impresora.Puerto }]
-        });
+        var (ctx, routes) = await programa.Abrir("/mercado-pago", impresora.Puerto);
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
-        navegacion.NavigateTo("/mercado-pago");
-        var routes = ctx.Render<Routes>();
 
         // The connect link leads to the provider's page; following it (the person in the browser) connects the account.
         await Pulsar(routes, "Conectar cuenta");
@@ -82,16 +64,14 @@ public class MercadoPagoTests
 
         await Pulsar(routes, "Crear nuevo intento de cobro");
         routes.WaitForAssertion(() => Assert.Contains("Esperando pago en terminal", routes.Find("p[role=status]").TextContent), Espera);
-        programa.Servidor.Datos.PagarIntentoPoint((await api.PointAttempts(venta.VentaId))[0].Id);
+        programa.Servidor.Datos.PagarIntentoPoint((await ctx.Services.GetRequiredService<PosApiClient>().PointAttempts(venta.VentaId))[0].Id);
         await Pulsar(routes, "Consultar estado");
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
         await Pulsar(routes, "Imprimir comprobante");
-        await Programa.Esperar(() => Encoding.Latin1.GetString(impresora.Recibido()).Contains(venta.Folio));
-        var ticket = Encoding.Latin1.GetString(impresora.Recibido());
-        Assert.Contains(venta.Folio, ticket);
-        Assert.Contains("Refresco de cola 600 ml", ticket);
-        Assert.Contains("POINT", ticket);
+        await Esperar(() => Impreso(impresora).Contains(venta.Folio));
+        Assert.Contains("Refresco de cola 600 ml", Impreso(impresora));
+        Assert.Contains("POINT", Impreso(impresora));
     }
 
     /// <summary>
@@ -102,8 +82,7 @@ public class MercadoPagoTests
     public async Task Un_cobro_sin_respuesta_se_concilia_solo_con_una_order_que_el_proveedor_conoce()
     {
         await using var programa = await Programa.Iniciar();
-        using var ctx = programa.Pantalla();
-        var api = await Programa.Entrar(ctx);
+        var api = await Entrar(programa.Pantalla());
         using (var navegador = new HttpClient())
             (await navegador.GetAsync((await api.PointConnect()).Url)).EnsureSuccessStatusCode();
         await api.PointAssign(Caja1, Terminal);
@@ -112,8 +91,7 @@ public class MercadoPagoTests
         var intento = await api.PointCharge(venta.VentaId, Guid.NewGuid());
         programa.Servidor.Datos.PerderRespuestaPoint(intento.Id);
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/mercado-pago/{venta.VentaId}");
-        var routes = ctx.Render<Routes>();
+        var (_, routes) = await programa.Abrir($"/mercado-pago/{venta.VentaId}");
         routes.WaitForAssertion(() => Assert.Contains("Resultado por confirmar. No vuelvas a cobrar.", routes.Find("p[role=status]").TextContent), Espera);
         var conciliar = () => routes.FindAll("button").Single(b => b.TextContent == "Conciliar order");
         Assert.True(conciliar().HasAttribute("disabled"));

@@ -1,9 +1,4 @@
-using Bunit;
-using Microsoft.Extensions.DependencyInjection;
-using SelneVik.Shared.Clients;
 using SelneVik.Portal;
-using SelneVik.Shared.Dto;
-using static SelneVik.Tests.RestauranteTests;
 
 namespace SelneVik.Tests;
 

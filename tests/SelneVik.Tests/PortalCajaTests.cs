@@ -1,5 +1,5 @@
-using Bunit;
 using SelneVik.Shared.Components;
+using static SelneVik.Tests.PosTests;
 
 namespace SelneVik.Tests;
 
@@ -21,12 +21,9 @@ public class PortalCajaTests
         await using var programa = await Programa.Iniciar();
         await using var portal = await PortalEjemplo.Iniciar(servidor: programa.Servidor);
         var datos = programa.Servidor.Datos;
-        var pos = PosTests.Turno(await PosTests.Tienda(programa));
-        await PosTests.Escanear(pos, "7501000000017");
-        pos.WaitForAssertion(() => Assert.Contains("$23.20", pos.Find(".ps-total summary").TextContent));
-        await pos.InvokeAsync(() => pos.Find("[aria-label='Efectivo recibido']").Input("23.20"));
-        await PosTests.Cobrar(pos);
-        pos.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", pos.Markup), TimeSpan.FromSeconds(10));
+        var pos = Turno(await Tienda(programa));
+        await Vender(pos, "23.20");
+        Confirmada(pos);
 
         var (_, cortes) = await portal.Entrar("/cortes");
         cortes.WaitForAssertion(() => Assert.Contains("Reportes y resumen del negocio no forma parte de la licencia contratada.", cortes.Markup));
@@ -96,8 +93,8 @@ public class PortalCajaTests
 
         // The catalog enters no stock: 10 were entered in Inventario before the till is prepared.
         lock (datos) datos.Existencias.Single(e => e.ProductoId == producto.Id).Cantidad = 10;
-        var pos = PosTests.Turno(await PosTests.Tienda(programa));
-        await PosTests.Escanear(pos, "7501234567895");
+        var pos = Turno(await Tienda(programa));
+        await Escanear(pos, "7501234567895");
         pos.WaitForAssertion(() => Assert.Contains("$29.00", pos.Find(".ps-total summary").TextContent));
         Assert.Contains("Galletas de avena", pos.Markup);
     }

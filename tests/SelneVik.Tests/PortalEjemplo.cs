@@ -1,6 +1,4 @@
-using Bunit;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using SelneVik.ApiServer;
 using SelneVik.Portal;
 
@@ -16,8 +14,6 @@ public sealed class PortalEjemplo : IAsyncDisposable
     public WebApplication App { get; private init; } = null!;
     readonly List<IDisposable> abiertos = [];
 
-    static PortalEjemplo() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5);
-
     bool servidorPropio;
 
     /// <summary>Starts the portal beside a new API stand-in, or beside the given one (the app's, which stops it).</summary>
@@ -32,11 +28,11 @@ public sealed class PortalEjemplo : IAsyncDisposable
     }
 
     /// <summary>Rutas at the given path, signed in through Acceso's form with the given credentials.</summary>
-    public async Task<(BunitContext Ctx, IRenderedComponent<Rutas> Rutas)> Entrar(string ruta, string email = Programa.Admin, string password = Programa.AdminPassword)
+    public async Task<(BunitContext Ctx, IRenderedComponent<Rutas> Rutas)> Entrar(string ruta, string email = Admin, string password = AdminPassword)
     {
-        var ctx = Programa.Pantalla(App.Services, abiertos);
-        ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo(ruta);
-        Programa.Formulario(ctx, email, password);
+        var ctx = Pantalla(App.Services, abiertos);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
+        Formulario(ctx, email, password);
         var rutas = ctx.Render<Rutas>();
         await rutas.Find("form").SubmitAsync();
         rutas.WaitForAssertion(() => Assert.DoesNotContain("Bienvenido de nuevo", rutas.Markup));

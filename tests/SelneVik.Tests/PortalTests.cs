@@ -1,6 +1,3 @@
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using SelneVik.Portal;
 
 namespace SelneVik.Tests;
@@ -20,7 +17,7 @@ public class PortalTests
         await portal.Entrar("/usuarios", "ana@selnevik.test", "Ana#2026portal");
 
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/turnos");
-        await Pulsar(rutas, "Programar turno");
+        Pulsar(rutas, "+ Programar turno");
         await rutas.InvokeAsync(() =>
         {
             rutas.FindAll(".shift-editor select")[0].Change(portal.Servidor.Datos.Usuarios[1].Id.ToString());
@@ -28,7 +25,7 @@ public class PortalTests
             return rutas.Find(".shift-editor form").SubmitAsync();
         });
         rutas.WaitForAssertion(() => Assert.Contains("Turno programado", rutas.Markup));
-        await Pulsar(rutas, "Publicar horarios validados");
+        Pulsar(rutas, "Publicar horarios validados");
         rutas.WaitForAssertion(() => Assert.Contains("Publicado ·", rutas.Find(".shift-person").TextContent));
 
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/empresa");
@@ -70,11 +67,5 @@ public class PortalTests
             rutas.Find(".user-create input[type=password]").Change("Ana#2026portal");
             return rutas.Find(".user-create form").SubmitAsync();
         });
-    }
-
-    static async Task Pulsar(IRenderedComponent<Rutas> rutas, string texto)
-    {
-        rutas.WaitForAssertion(() => Assert.Contains(rutas.FindAll("button"), b => b.TextContent.Contains(texto)));
-        await rutas.InvokeAsync(() => rutas.FindAll("button").First(b => b.TextContent.Contains(texto)).Click());
     }
 }

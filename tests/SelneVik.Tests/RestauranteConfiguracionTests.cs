@@ -61,7 +61,7 @@ public class RestauranteConfiguracionTests
         Pulsar(pantalla, "Enchiladas verdes");
         pantalla.WaitForAssertion(() => Assert.Contains("Indica una cantidad mayor que cero para agregar el producto.", pantalla.Find(".restaurant-alert.error").TextContent));
         Assert.Empty(programa.Servidor.Datos.Comandas);
-        pantalla.Find(".product-quantity input").Change("1");
+        await pantalla.InvokeAsync(() => pantalla.Find(".product-quantity input").Change("1"));
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Todos");
 

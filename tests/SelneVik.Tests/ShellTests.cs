@@ -1,10 +1,5 @@
-using Bunit;
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 using SelneVik.ApiServer;
-using SelneVik.Desktop.Components;
-using SelneVik.Shared.Clients;
 using SelneVik.Shared.Dto;
 
 namespace SelneVik.Tests;
@@ -15,22 +10,13 @@ public class ShellTests
 {
     static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
 
-    /// <summary>Signs in the admin and renders the app's Routes at the given address.</summary>
-    static async Task<(BunitContext, IRenderedComponent<Routes>)> Abrir(Programa programa, string ruta = "/")
-    {
-        var ctx = programa.Pantalla();
-        await Programa.Entrar(ctx);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
-        return (ctx, ctx.Render<Routes>());
-    }
-
     [Fact]
     public async Task Con_el_plan_de_tienda_el_menu_no_lleva_al_restaurante_y_restaurante_ofrece_contratarlo()
     {
         await using var programa = await Programa.Iniciar();
         var datos = programa.Servidor.Datos;
         datos.Empresa.PlanId = datos.Planes.Single(p => p.Tipo == "POS").Id;
-        var (ctx, routes) = await Abrir(programa);
+        var (ctx, routes) = await programa.Abrir();
 
         routes.WaitForAssertion(() => Assert.Contains("Turno y cierre de caja", routes.Find("nav.topbar").TextContent), Espera);
         var menu = routes.Find("nav.topbar").TextContent;
@@ -56,14 +42,17 @@ public class ShellTests
         Assert.Contains($"Abrir: {programa.Servidor.Direccion}suscripcion?modulo=RESTAURANTE", salida.ToString());
     }
 
-    /// <summary>Paid, but no plan nor module: the root is blocked with the offer, the plan's limits are exceeded.</summary>
+    /// <summary>
+    /// Paid, but no plan nor module: the root is blocked with the offer, the plan's limits are exceeded.
+    /// A page that needs no module is blocked when a call made from it is refused for its module.
+    /// </summary>
     [Fact]
-    public async Task Sin_nada_contratado_la_raiz_muestra_la_oferta_y_el_aviso_de_capacidad()
+    public async Task Sin_nada_contratado_la_raiz_muestra_la_oferta_y_un_modulo_rechazado_bloquea_la_pagina()
     {
         await using var programa = await Programa.Iniciar();
         programa.Servidor.Datos.Empresa.PlanId = null;
         programa.Servidor.Datos.Empresa.ModoPrueba = true;
-        var (_, routes) = await Abrir(programa);
+        var (ctx, routes) = await programa.Abrir();
 
         routes.WaitForAssertion(() =>
         {
@@ -72,37 +61,44 @@ public class ShellTests
         }, Espera);
         Assert.Contains("PRUEBA · Sin valor fiscal", routes.Markup);
         Assert.Equal(["Configuración de impresoras", "Configuración guiada"], routes.FindAll("nav.topbar a.nav-link").Select(a => a.TextContent));
-    }
 
-    /// <summary>A page that needs no module is blocked when a call made from it is refused for its module.</summary>
-    [Fact]
-    public async Task Un_modulo_no_contratado_en_la_respuesta_bloquea_la_pagina()
-    {
-        await using var programa = await Programa.Iniciar();
-        programa.Servidor.Datos.Empresa.PlanId = null;
-        var (ctx, routes) = await Abrir(programa, "/pos/mas");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/pos/mas");
         routes.WaitForAssertion(() => Assert.Contains("Configuración y sesión", routes.Markup), Espera);
-
         var rechazo = await Assert.ThrowsAsync<ApiError>(() => ctx.Services.GetRequiredService<PosApiClient>().PointPending());
         Assert.Equal("MODULO_NO_CONTRATADO", rechazo.Code);
         routes.WaitForAssertion(() =>
         {
             Assert.Contains("Tu paquete no incluye el módulo Punto de venta.", routes.Find(".module-offer").TextContent);
             Assert.DoesNotContain("Configuración y sesión", routes.Markup);
-        }, Espera);
+        });
     }
 
-    /// <summary>With the restaurant the root leads to it, and the menu's link leads to the menu's availability.</summary>
+    /// <summary>
+    /// With the restaurant the root leads to it, and the menu's link leads to the menu's availability;
+    /// Más shows the session and the version, and the portal's pages lead to the portal.
+    /// </summary>
     [Fact]
-    public async Task Con_el_restaurante_la_raiz_lleva_a_restaurante()
+    public async Task Con_el_restaurante_la_raiz_lleva_a_restaurante_y_mas_muestra_la_sesion()
     {
         await using var programa = await Programa.Iniciar();
-        var (ctx, routes) = await Abrir(programa);
+        var (ctx, routes) = await programa.Abrir();
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
         routes.WaitForAssertion(() => Assert.EndsWith("/restaurante", navegacion.Uri), Espera);
 
         navegacion.NavigateTo(routes.FindAll("nav.topbar a.nav-link").Single(a => a.TextContent == "Disponibilidad del menú").GetAttribute("href")!);
         routes.WaitForAssertion(() => Assert.Contains("Marcar agotado", routes.Markup), Espera);
+
+        navegacion.NavigateTo("/pos/mas");
+        routes.WaitForAssertion(() =>
+        {
+            Assert.Equal("Lupe Administradora", routes.Find(".mobile-session strong").TextContent);
+            Assert.Equal("Versión 1.0.0 · código 0", routes.Find(".mobile-session small").TextContent);
+        }, Espera);
+        foreach (var pagina in new[] { "/productos", "/catalogos", "/turnos", "/usuarios" })
+        {
+            navegacion.NavigateTo(pagina);
+            routes.WaitForAssertion(() => Assert.Contains("Administración en el portal web", routes.Markup), Espera);
+        }
     }
 
     /// <summary>
@@ -116,7 +112,7 @@ public class ShellTests
         var instalador = new byte[600_000];
         Random.Shared.NextBytes(instalador);
         programa.Servidor.Datos.VersionesEscritorio.Add(new VersionEscritorio("1.1.0", instalador));
-        var (_, routes) = await Abrir(programa, "/pos/mas");
+        var (_, routes) = await programa.Abrir("/pos/mas");
         var pantallas = new List<string>();
         routes.OnMarkupUpdated += (_, _) => pantallas.Add(routes.Markup);
 
@@ -126,23 +122,5 @@ public class ShellTests
             routes.Find(".update-card-error").TextContent), Espera);
         Assert.Contains(pantallas, p => p.Contains("Descargando actualización") && p.Contains("%</strong>"));
         Assert.Equal(instalador, File.ReadAllBytes(Path.Combine(FileSystem.CacheDirectory, "SelneVik-1.1.0-setup.exe")));
-    }
-
-    [Fact]
-    public async Task Mas_muestra_la_sesion_y_la_version_y_las_paginas_de_aviso_llevan_al_portal()
-    {
-        await using var programa = await Programa.Iniciar();
-        var (ctx, routes) = await Abrir(programa, "/pos/mas");
-        routes.WaitForAssertion(() =>
-        {
-            Assert.Equal("Lupe Administradora", routes.Find(".mobile-session strong").TextContent);
-            Assert.Equal("Versión 1.0.0 · código 0", routes.Find(".mobile-session small").TextContent);
-        }, Espera);
-
-        foreach (var pagina in new[] { "/productos", "/catalogos", "/turnos", "/usuarios" })
-        {
-            ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(pagina);
-            routes.WaitForAssertion(() => Assert.Contains("Administración en el portal web", routes.Markup), Espera);
-        }
     }
 }
