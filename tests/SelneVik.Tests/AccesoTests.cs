@@ -28,7 +28,7 @@ public class AccesoTests
         {
             Assert.Contains("SIN PAGO REGISTRADO", routes.Markup);
             Assert.Contains("Puedes enviar las ventas realizadas dentro de tu permiso local previo", routes.Markup);
-        }, TimeSpan.FromSeconds(10));
+        }, Espera);
         Assert.Empty(routes.FindAll("form[data-priteria-login]"));
         Assert.Equal(api.Sesion!.Token, api.RealtimeAccessToken);
     }

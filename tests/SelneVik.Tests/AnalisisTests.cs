@@ -17,8 +17,8 @@ public class AnalisisTests
     public async Task El_asistente_resume_las_ventas_de_la_semana_y_la_rentabilidad_simula_un_precio()
     {
         await using var portal = await PortalEjemplo.Iniciar();
-        portal.Servidor.Datos.ContratarModulo("PRITERIA_IQ");
-        portal.Servidor.Datos.ContratarModulo("PLANEACION");
+        portal.Datos.ContratarModulo("PRITERIA_IQ");
+        portal.Datos.ContratarModulo("PLANEACION");
         var (ctx, rutas) = await portal.Entrar("/iq");
         var api = ctx.Services.GetRequiredService<PosApiClient>();
         var caja = await api.PrepararLocal(Caja1);
@@ -35,11 +35,11 @@ public class AnalisisTests
         rutas.WaitForAssertion(() => Assert.Contains("Vendiste $133.40 MXN en 2 tickets.", rutas.Find(".iq-text").TextContent));
         Assert.Equal("$133.40 MXN", rutas.Find(".iq-chart-kpis strong").TextContent);
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/planeacion");
+        Ir(rutas, "/planeacion");
         rutas.WaitForElement(".finance-product select");
         await rutas.InvokeAsync(() => rutas.Find(".finance-product select").Change(Tacos.ToString()));
         rutas.WaitForAssertion(() => Assert.Contains("$25.00", rutas.Find(".finance-metrics article:nth-child(2) strong").TextContent));
-        var costo = portal.Servidor.Datos.Productos.Single(p => p.Id == Tacos).Costo;
+        var costo = portal.Datos.Productos.Single(p => p.Id == Tacos).Costo;
         await rutas.InvokeAsync(() => rutas.Find("#simulador").Change(true));
         await Simular(rutas, costo / (1 - 0.50m) * 1.16m);
         rutas.WaitForAssertion(() => Assert.Contains("$58.00", rutas.Find(".finance-scenario-table").TextContent));

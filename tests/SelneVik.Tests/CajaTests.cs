@@ -16,11 +16,10 @@ public class CajaTests
     public async Task Un_turno_abre_mueve_efectivo_vende_y_cierra_con_su_diferencia()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        var datos = programa.Datos;
+        programa.PlanDeTienda();
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var (ctx, app) = await programa.Abrir("/caja", impresora.Puerto);
-        var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
 
         // The registers can be chosen once they are loaded and the till is prepared.
         app.WaitForAssertion(() => Assert.Null(app.Find(".cash-page-fields:has(.cash-register)").GetAttribute("disabled")));
@@ -41,12 +40,12 @@ public class CajaTests
         app.WaitForAssertion(() => Assert.Contains("RETIRO registrada por $50.00.", app.Markup));
         await Esperar(() => { lock (datos) return datos.TurnoAbierto(Caja1) is { } turno && datos.ResumenTurno(turno).EfectivoEsperado == 1150m; });
 
-        navegacion.NavigateTo("/");
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        Ir(app, "/");
+        app.WaitForElement("#pos-search", Espera);
         await Vender(app, "23.20");
         Confirmada(app);
 
-        navegacion.NavigateTo("/caja");
+        Ir(app, "/caja");
         await Boton(app, "Guardar corte parcial").ClickAsync(new());
         await Boton(app, "Imprimir corte").ClickAsync(new());
         await Esperar(() => Impreso(impresora).Contains("Tickets: 1"));
@@ -55,8 +54,7 @@ public class CajaTests
         await app.Find(".cash-counted-input").InputAsync("1163.20");
         await Confirmar(ctx, app, ".cash-close-footer .btn");
         app.WaitForAssertion(() => Assert.Contains("Turno de Caja 1 cerrado. Efectivo contado: $1,163.20. Diferencia: $-10.00.", app.Markup));
-        await Esperar(() => { lock (datos) return datos.TurnosCaja.Single().Cierre != null; });
-        lock (datos) Assert.Equal((1173.20m, -10m), (datos.TurnosCaja.Single().Cierre!.EfectivoEsperado, datos.TurnosCaja.Single().Cierre!.Diferencia));
+        await Esperar(() => { lock (datos) return datos.TurnosCaja.Single().Cierre is { EfectivoEsperado: 1173.20m, Diferencia: -10m }; });
     }
 
     /// <summary>

@@ -19,11 +19,11 @@ public class CocinaTests
     {
         await using var programa = await Programa.Iniciar();
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         SeguimientoYQr(datos);
         var (_, pantalla) = await programa.Abrir("/restaurante", impresora.Puerto);
 
-        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 1", Espera);
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Tacos al pastor (3)");
         Pulsar(pantalla, "Agregar");
@@ -68,7 +68,7 @@ public class CocinaTests
     public async Task El_lector_de_cocina_marca_lista_la_orden_de_su_qr()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var sucursal = SeguimientoYQr(datos);
         var ctx = programa.Pantalla();
         var api = await Entrar(ctx);

@@ -11,7 +11,7 @@ public class ConfiguracionGuiadaTests
     public async Task El_asistente_propone_y_al_aplicar_crea_lo_elegido()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var antes = datos.Productos.Count;
         var (_, pagina) = await programa.Abrir("/configuracion-guiada");
 

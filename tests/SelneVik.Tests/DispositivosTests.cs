@@ -15,12 +15,11 @@ public class DispositivosTests
     public async Task Una_impresora_de_red_agregada_imprime_la_prueba()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        programa.PlanDeTienda();
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         var (_, app) = await programa.Abrir("/impresoras");
 
-        Boton(app, "Agregar impresora de red", TimeSpan.FromSeconds(10)).Click();
+        Boton(app, "Agregar impresora de red", Espera).Click();
         Boton(app, "Agregar impresora").Click();
         app.WaitForAssertion(() => Assert.Contains("Captura nombre y dirección de la impresora.", app.Find(".message.error").TextContent));
         app.Find("input[placeholder='Impresora cocina']").Change("Mostrador");
@@ -43,12 +42,11 @@ public class DispositivosTests
     public async Task La_bascula_guardada_lee_el_peso_de_la_bascula_de_red()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
+        programa.PlanDeTienda();
         await using var bascula = BasculaTcp.Iniciar(2.345m, "ASCII_ST");
         var (_, app) = await programa.Abrir("/bascula");
 
-        app.WaitForElement("input[type=checkbox]", TimeSpan.FromSeconds(10)).Change(true);
+        app.WaitForElement("input[type=checkbox]", Espera).Change(true);
         Boton(app, "Guardar configuración").Click();
         app.WaitForAssertion(() => Assert.Equal("Captura la IP o nombre de red y el puerto TCP indicado en el manual de la báscula.", app.Find("[role=alert]").TextContent));
         app.Find("input[placeholder='192.168.1.80']").Change("127.0.0.1");

@@ -51,7 +51,7 @@ public class InventarioTests
         await pagina.Find(".inv-count-panel footer .inv-primary").ClickAsync(new());
         Assert.Contains("Corte cerrado y diferencias aplicadas al kardex.", pagina.Markup);
         Assert.Equal("45", Existencia(pagina));
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         lock (datos)
             Assert.Equal(("CONTEO", -3m), datos.Kardex.Select(k => (k.Movimiento.TipoMovimiento, k.Movimiento.Cantidad)).Single());
     }

@@ -8,7 +8,6 @@ namespace SelneVik.Tests;
 public class MercadoPagoTests
 {
     const string Terminal = "NEWLAND_N950__N950NCB801293324";
-    static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
 
     /// <summary>Clicks the enabled button with that text once it is there; the task ends with its handler.</summary>
     static Task Pulsar(IRenderedComponent<Routes> routes, string texto)
@@ -40,7 +39,7 @@ public class MercadoPagoTests
         await Pulsar(routes, "Guardar configuración");
 
         // At the POS, a card payment on Caja 1 goes to its terminal, and the screen moves to the sale's page.
-        programa.Servidor.Datos.AbrirTurno(programa.Servidor.Datos.Cajas[0], 0, null, DateTime.UtcNow);
+        programa.Datos.AbrirTurno(programa.Datos.Cajas[0], 0, null, DateTime.UtcNow);
         navegacion.NavigateTo("/");
         await Pulsar(routes, "Continuar turno");
         routes.WaitForElement("#pos-search", Espera);
@@ -49,7 +48,7 @@ public class MercadoPagoTests
         routes.WaitForAssertion(() => Assert.Contains("Enviar a terminal", routes.Find(".ps-charge").TextContent), Espera);
         await PosTests.Cobrar(routes);
         routes.WaitForAssertion(() => Assert.Contains("/mercado-pago/", navegacion.Uri), Espera);
-        var venta = programa.Servidor.Datos.VentasPoint.Single().Ticket;
+        var venta = programa.Datos.VentasPoint.Single().Ticket;
         await Pulsar(routes, "Cobrar con Mercado Pago");
         routes.WaitForAssertion(() => Assert.Contains($"Esperando pago en terminal · Terminal {Terminal}", routes.Find("p[role=status]").TextContent), Espera);
 
@@ -64,7 +63,7 @@ public class MercadoPagoTests
 
         await Pulsar(routes, "Crear nuevo intento de cobro");
         routes.WaitForAssertion(() => Assert.Contains("Esperando pago en terminal", routes.Find("p[role=status]").TextContent), Espera);
-        programa.Servidor.Datos.PagarIntentoPoint((await ctx.Services.GetRequiredService<PosApiClient>().PointAttempts(venta.VentaId))[0].Id);
+        programa.Datos.PagarIntentoPoint((await ctx.Services.GetRequiredService<PosApiClient>().PointAttempts(venta.VentaId))[0].Id);
         await Pulsar(routes, "Consultar estado");
         routes.WaitForAssertion(() => Assert.Contains("Pago confirmado. Venta completada.", routes.Markup), Espera);
 
@@ -89,7 +88,7 @@ public class MercadoPagoTests
         // A sale of two sodas that the POS sends to the terminal, as PuntoVentaOperativo does.
         var venta = await api.PointPrepare(new CobrarVentaRequest { CajaId = Caja1, Items = [new() { ProductoId = Refresco, Cantidad = 2 }] });
         var intento = await api.PointCharge(venta.VentaId, Guid.NewGuid());
-        programa.Servidor.Datos.PerderRespuestaPoint(intento.Id);
+        programa.Datos.PerderRespuestaPoint(intento.Id);
 
         var (_, routes) = await programa.Abrir($"/mercado-pago/{venta.VentaId}");
         routes.WaitForAssertion(() => Assert.Contains("Resultado por confirmar. No vuelvas a cobrar.", routes.Find("p[role=status]").TextContent), Espera);
@@ -100,7 +99,7 @@ public class MercadoPagoTests
         await conciliar().ClickAsync();
         routes.WaitForAssertion(() => Assert.Equal("Mercado Pago no tiene una order con ese número.", routes.Find("p.error[role=alert]").TextContent), Espera);
 
-        var orden = programa.Servidor.Datos.IntentosPoint.Single().OrdenProveedor;
+        var orden = programa.Datos.IntentosPoint.Single().OrdenProveedor;
         await routes.Find("input[aria-label='Order para conciliación']").ChangeAsync(new() { Value = orden });
         await conciliar().ClickAsync();
         routes.WaitForAssertion(() => Assert.Contains("Esperando pago en terminal", routes.Find("p[role=status]").TextContent), Espera);

@@ -18,7 +18,7 @@ public class PlataformaTests
     {
         await using var portal = await PortalEjemplo.Iniciar();
         var (_, p) = await portal.Entrar("/", Plataforma, PlataformaPassword);
-        p.WaitForAssertion(() => p.Find("select").Change(portal.Servidor.Datos.Empresa.Id.ToString()));
+        p.WaitForAssertion(() => p.Find("select").Change(portal.Datos.Empresa.Id.ToString()));
         p.WaitForAssertion(() => Assert.Contains("Timbres disponibles: 38", p.Find(".timbres-empresa").TextContent));
 
         p.WaitForAssertion(() => Assert.Contains("Restaurante", p.Find(".company-module-group").TextContent));
@@ -36,7 +36,7 @@ public class PlataformaTests
         Escribir(p, "input[autocomplete=organization]", "Cocina Doña Lupe");
         p.WaitForAssertion(() => p.FindAll("form").Single(f => f.QuerySelector("input[autocomplete=organization]") != null).Submit());
         p.WaitForAssertion(() => Assert.Contains("Cambios guardados y verificados.", p.Markup));
-        Assert.Equal("Cocina Doña Lupe", portal.Servidor.Datos.Empresa.Nombre);
+        Assert.Equal("Cocina Doña Lupe", portal.Datos.Empresa.Nombre);
 
         // The screen itself refuses a user with neither web nor POS access.
         Escribir(p, ".user-create input", "Rosa Mesera");

@@ -20,7 +20,7 @@ public class PortalCajaTests
     {
         await using var programa = await Programa.Iniciar();
         await using var portal = await PortalEjemplo.Iniciar(servidor: programa.Servidor);
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var pos = Turno(await Tienda(programa));
         await Vender(pos, "23.20");
         Confirmada(pos);
@@ -76,16 +76,19 @@ public class PortalCajaTests
     {
         await using var programa = await Programa.Iniciar();
         await using var portal = await PortalEjemplo.Iniciar(servidor: programa.Servidor);
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var (_, catalogo) = await portal.Entrar("/catalogos");
         catalogo.WaitForAssertion(() => catalogo.FindAll("button").Single(b => b.TextContent == "Ver y crear productos").Click());
         catalogo.WaitForAssertion(() => catalogo.FindAll("button").Single(b => b.TextContent.Contains("Nuevo producto")).Click());
         await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row button").Click());
         Assert.Contains("Captura o escanea un código de barras antes de consultar.", catalogo.Markup);
-        await catalogo.InvokeAsync(() => catalogo.Find("input[placeholder='Ej. Harina de trigo']").Change("Galletas de avena"));
-        await catalogo.InvokeAsync(() => catalogo.Find("input[placeholder='Ej. HAR-001']").Change("GAL-001"));
-        await catalogo.InvokeAsync(() => catalogo.Find(".product-final-price input").Change("29"));
-        await catalogo.InvokeAsync(() => catalogo.Find(".barcode-input-row input").Change("7501234567895"));
+        await catalogo.InvokeAsync(() =>
+        {
+            catalogo.Find("input[placeholder='Ej. Harina de trigo']").Change("Galletas de avena");
+            catalogo.Find("input[placeholder='Ej. HAR-001']").Change("GAL-001");
+            catalogo.Find(".product-final-price input").Change("29");
+            catalogo.Find(".barcode-input-row input").Change("7501234567895");
+        });
         catalogo.FindAll("form").Single(f => f.TextContent.Contains("Guardar producto")).Submit();
         catalogo.WaitForAssertion(() => Assert.Contains("Producto guardado.", catalogo.Markup));
         var producto = datos.Productos.Single(p => p.Nombre == "Galletas de avena");

@@ -11,6 +11,7 @@ namespace SelneVik.Tests;
 public sealed class PortalEjemplo : IAsyncDisposable
 {
     public ServidorApi Servidor { get; private init; } = null!;
+    public DatosApi Datos => Servidor.Datos;
     public WebApplication App { get; private init; } = null!;
     readonly List<IDisposable> abiertos = [];
 

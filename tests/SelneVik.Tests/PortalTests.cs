@@ -10,25 +10,25 @@ public class PortalTests
     public async Task El_administrador_crea_un_usuario_publica_un_turno_y_guarda_los_datos_de_la_empresa()
     {
         await using var portal = await PortalEjemplo.Iniciar();
-        portal.Servidor.Datos.ContratarModulo("TURNOS");
-        var (ctx, rutas) = await portal.Entrar("/usuarios");
+        portal.Datos.ContratarModulo("TURNOS");
+        var (_, rutas) = await portal.Entrar("/usuarios");
         await CrearUsuario(rutas, "Ana Portal", "ana@selnevik.test");
         rutas.WaitForAssertion(() => Assert.Contains("ana@selnevik.test", rutas.Find("table").TextContent));
         await portal.Entrar("/usuarios", "ana@selnevik.test", "Ana#2026portal");
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/turnos");
+        Ir(rutas, "/turnos");
         Pulsar(rutas, "+ Programar turno");
         await rutas.InvokeAsync(() =>
         {
-            rutas.FindAll(".shift-editor select")[0].Change(portal.Servidor.Datos.Usuarios[1].Id.ToString());
-            rutas.FindAll(".shift-editor select")[1].Change(portal.Servidor.Datos.Sucursales[0].Id.ToString());
+            rutas.FindAll(".shift-editor select")[0].Change(portal.Datos.Usuarios[1].Id.ToString());
+            rutas.FindAll(".shift-editor select")[1].Change(portal.Datos.Sucursales[0].Id.ToString());
             return rutas.Find(".shift-editor form").SubmitAsync();
         });
         rutas.WaitForAssertion(() => Assert.Contains("Turno programado", rutas.Markup));
         Pulsar(rutas, "Publicar horarios validados");
         rutas.WaitForAssertion(() => Assert.Contains("Publicado ·", rutas.Find(".shift-person").TextContent));
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/empresa");
+        Ir(rutas, "/empresa");
         rutas.WaitForElement("main form");
         await rutas.InvokeAsync(() =>
         {
@@ -50,7 +50,7 @@ public class PortalTests
         await CrearUsuario(rutas, "Sin Correo", "");
         rutas.WaitForAssertion(() => Assert.Equal("Escribe el correo del usuario.", rutas.Find("[role=alert]").TextContent));
 
-        lock (portal.Servidor.Datos) portal.Servidor.Datos.Empresa.UsuariosPorSucursal = 2;
+        lock (portal.Datos) portal.Datos.Empresa.UsuariosPorSucursal = 2;
         var (_, lleno) = await portal.Entrar("/usuarios");
         lleno.WaitForAssertion(() => Assert.Contains("2 de 2 usuarios", lleno.Markup));
         Assert.True(lleno.Find("fieldset.user-create").HasAttribute("disabled"));

@@ -33,7 +33,7 @@ public class PosOperacionesTests
         await Cobrar(app);
         Confirmada(app);
         Assert.Empty(local.CuentasEnEspera);
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         lock (datos)
         {
             Assert.Equal(33m, datos.Existencias.Single(e => e.ProductoId == Agua).Cantidad);
@@ -50,7 +50,7 @@ public class PosOperacionesTests
     public async Task Autoriza_un_descuento_con_el_codigo_del_turno_y_el_remoto_pendiente_no_se_cobra()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var app = Turno(await Tienda(programa));
         string codigo;
         lock (datos) codigo = datos.TurnoAbierto(datos.Cajas[0].Id)!.CodigoAutorizacion;
@@ -86,7 +86,7 @@ public class PosOperacionesTests
     public async Task Cancela_una_venta_sincronizada_y_su_existencia_vuelve()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var app = Turno(await Tienda(programa));
         await Escanear(app, "7501000000017");
         app.WaitForElement(".ps-charge");
@@ -112,7 +112,7 @@ public class PosOperacionesTests
     public async Task Confirma_y_cobra_un_pedido_para_recoger()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var app = Turno(await Tienda(programa));
         await Tocar(app, "Confirmar pedido");
         await Tocar(app, "Cargar a la venta");
@@ -134,7 +134,7 @@ public class PosOperacionesTests
     public async Task Vende_a_credito_al_cliente_elegido_y_sin_cliente_la_rechaza()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var ctx = await Tienda(programa);
         var app = Turno(ctx);
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
@@ -167,7 +167,7 @@ public class PosOperacionesTests
     public async Task El_pago_en_linea_lleva_a_un_checkout_que_queda_pendiente()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var ctx = await Tienda(programa);
         // The company's Mercado Pago account, connected on the provider's page, with its online checkout on.
         using var navegador = new HttpClient();

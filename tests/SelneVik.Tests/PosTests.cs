@@ -17,7 +17,7 @@ public class PosTests
     public async Task Vende_en_efectivo_un_producto_escaneado_y_uno_pesado()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
         await using var bascula = BasculaTcp.Iniciar(1.5m);
         var ctx = await Tienda(programa, impresora.Puerto);
@@ -66,9 +66,8 @@ public class PosTests
     /// </summary>
     internal static async Task<BunitContext> Tienda(Programa programa, int? impresora = null)
     {
-        var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.First(p => p.Tipo == "POS").Id;
-        datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
+        programa.PlanDeTienda();
+        programa.Datos.AbrirTurno(programa.Datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
         var ctx = programa.Pantalla();
         await Entrar(ctx);
         if (impresora is { } puerto) await Impresora(ctx, puerto);
@@ -79,8 +78,8 @@ public class PosTests
     internal static IRenderedComponent<Routes> Turno(BunitContext ctx)
     {
         var app = ctx.Render<Routes>();
-        Boton(app, "Continuar turno", TimeSpan.FromSeconds(10)).Click();
-        app.WaitForElement("#pos-search", TimeSpan.FromSeconds(10));
+        Boton(app, "Continuar turno", Espera).Click();
+        app.WaitForElement("#pos-search", Espera);
         return app;
     }
 
@@ -105,12 +104,9 @@ public class PosTests
 
     /// <summary>The sync in the background confirms the first sale with its central folio.</summary>
     internal static void Confirmada(IRenderedComponent<Routes> app) =>
-        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), TimeSpan.FromSeconds(10));
+        app.WaitForAssertion(() => Assert.Contains("Venta C1-000001 confirmada", app.Markup), Espera);
 
-    /// <summary>
-    /// Clicks a button once it is there, found again and clicked on the renderer's thread: the POS
-    /// re-renders in the background (sync state), which would otherwise outdate the element found.
-    /// </summary>
+    /// <summary>Clicks the button once it is there, found again on the renderer's thread: the POS re-renders in the background.</summary>
     internal static async Task Tocar(IRenderedComponent<Routes> app, string texto, TimeSpan? espera = null)
     {
         Boton(app, texto, espera);

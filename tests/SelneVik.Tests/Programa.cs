@@ -27,11 +27,13 @@ public sealed class Programa : IAsyncDisposable
         Frijol = Producto(3), Tacos = Producto(4), Enchiladas = Producto(5);
     static Guid Producto(int n) => Guid.Parse($"10000000-0000-0000-0000-{n:D12}");
     public ServidorApi Servidor { get; private init; } = null!;
+    public DatosApi Datos => Servidor.Datos;
     public MauiApp App { get; private init; } = null!;
     readonly List<IDisposable> abiertos = [];
 
-    // Screens load from the API stand-in, slower on a busy machine: waits default to five seconds.
+    // Screens load from the API stand-in, slower on a busy machine: waits default to five seconds, ten for a first load or an upload.
     static Programa() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5);
+    public static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
 
     /// <summary>Starts the API stand-in and the program; <paramref name="pagada"/> is the test's own call that marks the company paid.</summary>
     public static async Task<Programa> Iniciar(bool pagada = true)
@@ -43,6 +45,9 @@ public sealed class Programa : IAsyncDisposable
         Esenciales.Instalar(Directory.CreateTempSubdirectory("selnevik-").FullName);
         return new Programa { Servidor = servidor, App = MauiProgram.CreateMauiApp() };
     }
+
+    /// <summary>The company's plan switched to the shop's.</summary>
+    public void PlanDeTienda() => Datos.Empresa.PlanId = Datos.Planes.First(p => p.Tipo == "POS").Id;
 
     /// <summary>A screen: a bunit context over a new scope of the program's services (bunit's own JS and navigation).</summary>
     public BunitContext Pantalla() => Pantalla(App.Services, abiertos);
@@ -76,6 +81,9 @@ public sealed class Programa : IAsyncDisposable
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
         return (ctx, ctx.Render<Routes>());
     }
+
+    /// <summary>Navigates the screen's router to the route.</summary>
+    public static void Ir<T>(IRenderedComponent<T> pantalla, string ruta) where T : IComponent => pantalla.Services.GetRequiredService<NavigationManager>().NavigateTo(ruta);
 
     /// <summary>Ticket and kitchen print on the network printer at the port, as the printer settings page stores it.</summary>
     public static Task Impresora(BunitContext ctx, int puerto) => ctx.Services.GetRequiredService<IImpresionPos>().GuardarConfiguracion(new()

@@ -18,7 +18,7 @@ public class RestauranteConfiguracionTests
 
         Enviar(config, ".create-area", "#new-area", "Patio");
         config.WaitForAssertion(() => Assert.Contains("Patio", config.Find(".area-list").TextContent));
-        config.WaitForAssertion(() => config.Find(".create-table select").Change(programa.Servidor.Datos.Areas.Single(a => a.Nombre == "Patio").Id.ToString()));
+        config.WaitForAssertion(() => config.Find(".create-table select").Change(programa.Datos.Areas.Single(a => a.Nombre == "Patio").Id.ToString()));
         Enviar(config, ".create-table", ".create-table input:not([type=number])", "Patio 1");
         Enviar(config, ".create-table", ".create-table input:not([type=number])", "Patio 2");
         config.WaitForAssertion(() => Assert.Matches(@"(?s)Patio\s*Patio 1.*Patio 2", config.FindAll(".table-group").Last().TextContent));
@@ -28,12 +28,12 @@ public class RestauranteConfiguracionTests
         Pulsar(config, "Zonas de preparación");
         Enviar(config, ".zone-create", ".zone-create input", "Barra");
         config.WaitForAssertion(() => config.FindAll(".zone-bulk-product").Single(l => l.TextContent.Contains("Agua natural 1 L")).QuerySelector("input")!.Change(true));
-        config.WaitForAssertion(() => config.Find(".zone-bulk-destination select").Change(programa.Servidor.Datos.ZonasCocina.Single(z => z.Nombre == "Barra").Id.ToString()));
+        config.WaitForAssertion(() => config.Find(".zone-bulk-destination select").Change(programa.Datos.ZonasCocina.Single(z => z.Nombre == "Barra").Id.ToString()));
         Pulsar(config, "Asignar 1 productos");
         config.WaitForAssertion(() => Assert.Contains("Agua natural 1 L", config.FindAll(".zone-row").Single(z => z.TextContent.Contains("Barra")).TextContent));
 
         var (_, pantalla) = await programa.Abrir("/restaurante");
-        pantalla.WaitForAssertion(() => Assert.Equal(["Patio 1", "Patio 2"], pantalla.FindAll(".classic-table-card strong").Select(m => m.TextContent).Where(m => m.StartsWith("Patio"))), TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => Assert.Equal(["Patio 1", "Patio 2"], pantalla.FindAll(".classic-table-card strong").Select(m => m.TextContent).Where(m => m.StartsWith("Patio"))), Espera);
         Pulsar(pantalla, "Patio 2");
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Todos");
@@ -55,12 +55,12 @@ public class RestauranteConfiguracionTests
     {
         await using var programa = await Programa.Iniciar();
         var (_, pantalla) = await programa.Abrir("/restaurante");
-        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 2", Espera);
         pantalla.WaitForAssertion(() => pantalla.Find(".product-quantity input").Change("0"));
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Enchiladas verdes");
         pantalla.WaitForAssertion(() => Assert.Contains("Indica una cantidad mayor que cero para agregar el producto.", pantalla.Find(".restaurant-alert.error").TextContent));
-        Assert.Empty(programa.Servidor.Datos.Comandas);
+        Assert.Empty(programa.Datos.Comandas);
         await pantalla.InvokeAsync(() => pantalla.Find(".product-quantity input").Change("1"));
         Pulsar(pantalla, "Abrir mesa");
         Pulsar(pantalla, "Todos");
@@ -87,12 +87,12 @@ public class RestauranteConfiguracionTests
     public async Task No_se_seleccionan_mas_de_500_productos_para_una_zona()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         lock (datos)
             datos.Productos.AddRange(Enumerable.Range(1, 500).Select(i => new Producto { Id = Guid.NewGuid(), CodigoInterno = $"X-{i:000}", Nombre = $"Extra {i:000}", Precio = 10 }));
         var (_, config) = await programa.Abrir("/restaurante/configuracion");
 
-        Pulsar(config, "Zonas de preparación", TimeSpan.FromSeconds(10));
+        Pulsar(config, "Zonas de preparación", Espera);
         Pulsar(config, "Seleccionar resultados (máx. 500)");
         config.WaitForAssertion(() => Assert.Contains("500 seleccionados", config.Find(".zone-bulk-heading").TextContent));
         config.FindAll(".zone-bulk-product:not(.selected) input").First().Change(true);
@@ -107,7 +107,7 @@ public class RestauranteConfiguracionTests
         Assert.Empty(p.FindAll($"{formulario} button[disabled]"));
         p.Find(campo).Input(valor);
         p.Find(formulario).Submit();
-    }, TimeSpan.FromSeconds(10));
+    }, Espera);
 
     static AngleSharp.Dom.IElement Fila(IRenderedComponent<Routes> p) => p.FindAll(".pause-row").Single(f => f.TextContent.Contains("Enchiladas verdes"));
 }

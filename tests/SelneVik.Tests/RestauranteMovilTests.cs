@@ -12,11 +12,11 @@ public class RestauranteMovilTests
     public async Task En_el_telefono_una_mesa_sin_abrir_no_toma_productos_y_abierta_su_pedido_se_envia()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var (_, pantalla) = await programa.Abrir("/restaurante");
         await Modo(pantalla, "Móvil", ".restaurante-movil");
 
-        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 1", Espera);
         Pulsar(pantalla, "Productos");
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Enchiladas verdes");
@@ -42,30 +42,28 @@ public class RestauranteMovilTests
     public async Task En_la_tablet_se_agrega_un_producto_a_la_cuenta_y_se_envia()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var (_, pantalla) = await programa.Abrir("/restaurante");
         await Modo(pantalla, "Tablet", ".restaurante-tablet");
 
-        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 2", Espera);
         pantalla.WaitForAssertion(() => pantalla.FindAll("button.tablet-primary").Single(b => b.TextContent == "Abrir mesa").Click());
         Pulsar(pantalla, "Todos");
         Pulsar(pantalla, "Enchiladas verdes");
-        Pulsar(pantalla, "Enviar a cocina (1)", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Enviar a cocina (1)", Espera);
 
         await Esperar(() => { lock (datos) return datos.Comandas.SingleOrDefault()?.Cuenta.Lineas.Select(l => $"{l.Producto}:{l.Estado}").SequenceEqual(["Enchiladas verdes:ENVIADO"]) == true; });
     }
 
     /// <summary>
-    /// Chooses the display mode in the screen's own selector once the screen has loaded, and waits for
-    /// the screen to show it; the screen ends its start (a stored draft restored) right after its
-    /// first load. The selector offers the modes only when the screen was not busy as it opened, so
-    /// it is opened again until the mode is chosen.
+    /// Chooses the mode in the screen's own selector and waits for the screen to show it; the selector
+    /// offers the modes only when the screen was not busy as it opened, so it is opened until one is chosen.
     /// </summary>
     static async Task Modo(IRenderedComponent<Routes> pantalla, string modo, string vista)
     {
         for (var i = 0; i < 20 && pantalla.FindAll(vista).Count == 0; i++)
         {
-            Pulsar(pantalla, "Cambiar modo", TimeSpan.FromSeconds(10));
+            Pulsar(pantalla, "Cambiar modo", Espera);
             await pantalla.InvokeAsync(() => pantalla.FindAll(".mobile-mode-option:not([disabled])").FirstOrDefault(b => b.QuerySelector("strong")?.TextContent == modo)?.Click());
             await Task.Delay(250);
         }

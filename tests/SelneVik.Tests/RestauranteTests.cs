@@ -17,11 +17,11 @@ public class RestauranteTests
     {
         await using var programa = await Programa.Iniciar();
         await using var impresora = ImpresoraRed.Iniciar(Path.GetTempFileName());
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         datos.AbrirTurno(datos.Cajas[0], 0, null, DateTime.UtcNow); // a register whose shift was opened earlier
         var (_, pantalla) = await programa.Abrir("/restaurante", impresora.Puerto);
 
-        Pulsar(pantalla, "Mesa 1", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Mesa 1", Espera);
         Pulsar(pantalla, "Quitar una persona");
         Pulsar(pantalla, "Quitar una persona");
         pantalla.WaitForAssertion(() => Assert.Equal("2", pantalla.Find(".selector-cubiertos output").TextContent));
@@ -41,7 +41,7 @@ public class RestauranteTests
         pantalla.WaitForAssertion(() => pantalla.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("300"));
         pantalla.WaitForAssertion(() => Assert.Contains("$88.88", pantalla.Find(".restaurant-checkout").TextContent));
         Pulsar(pantalla, "Cobrar $211.12");
-        Pulsar(pantalla, "Imprimir ticket", TimeSpan.FromSeconds(10));
+        Pulsar(pantalla, "Imprimir ticket", Espera);
         await Esperar(() => Impreso(impresora).Contains("C1-000001"));
 
         lock (datos)
@@ -62,21 +62,14 @@ public class RestauranteTests
     public async Task Sin_conexion_la_mesa_se_cobra_en_el_equipo_y_se_envia_despues()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var ctx = programa.Pantalla();
         var preparar = await PrepararSinConexion(ctx, datos);
         preparar.FindAll("button").Single(b => b.TextContent == "Continuar sin conexión").Click();
         var pantalla = ctx.Render<Routes>();
 
-        pantalla.WaitForAssertion(() => Assert.Contains("Sin conexión: trabajas con la copia de este equipo.", pantalla.Markup), TimeSpan.FromSeconds(10));
-        Pulsar(pantalla, "Mesa 2", TimeSpan.FromSeconds(10));
-        Pulsar(pantalla, "Abrir mesa");
-        Pulsar(pantalla, "Todos");
-        Pulsar(pantalla, "Enchiladas verdes");
-        Pulsar(pantalla, "Enviar a cocina");
-        Pulsar(pantalla, "Cobrar");
-        Pulsar(pantalla, "Cobrar $110.20");
-        Pulsar(pantalla, "No imprimir", TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => Assert.Contains("Sin conexión: trabajas con la copia de este equipo.", pantalla.Markup), Espera);
+        Servir(pantalla);
         lock (datos) Assert.Empty(datos.VentasPos);
 
         Pulsar(pantalla, "Enviar pendientes");
@@ -95,15 +88,22 @@ public class RestauranteTests
     {
         await using var programa = await Programa.Iniciar();
         var (_, pantalla) = await programa.Abrir("/restaurante");
-        pantalla.WaitForAssertion(() => Assert.Contains("Libres (3)", pantalla.Markup), TimeSpan.FromSeconds(10));
+        pantalla.WaitForAssertion(() => Assert.Contains("Libres (3)", pantalla.Markup), Espera);
         // The screen joins its branch's group right after its first load.
         await Task.Delay(500);
 
         var api = await Entrar(programa.Pantalla());
-        var mesa = programa.Servidor.Datos.Mesas.Single(m => m.Nombre == "Terraza 1");
+        var mesa = programa.Datos.Mesas.Single(m => m.Nombre == "Terraza 1");
         await api.AbrirMesaRestaurante(new AbrirMesaRequest(mesa.SucursalId, mesa.Id, 3));
 
         pantalla.WaitForAssertion(() => Assert.Contains("Ocupadas (1)", pantalla.Markup));
+    }
+
+    /// <summary>Mesa 2 opened, enchiladas sent to the kitchen and the account charged, with no ticket printed.</summary>
+    internal static void Servir(IRenderedComponent<Routes> pantalla)
+    {
+        foreach (var boton in new[] { "Mesa 2", "Abrir mesa", "Todos", "Enchiladas verdes", "Enviar a cocina", "Cobrar", "Cobrar $110.20", "No imprimir" })
+            Pulsar(pantalla, boton, Espera);
     }
 
     /// <summary>Signed in with Caja 1's shift open, the branch's restaurant is kept on this device for local work.</summary>

@@ -8,15 +8,13 @@ namespace SelneVik.Tests;
 [Collection(nameof(Programa))]
 public class ShellTests
 {
-    static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
 
     [Fact]
     public async Task Con_el_plan_de_tienda_el_menu_no_lleva_al_restaurante_y_restaurante_ofrece_contratarlo()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
-        datos.Empresa.PlanId = datos.Planes.Single(p => p.Tipo == "POS").Id;
-        var (ctx, routes) = await programa.Abrir();
+        programa.PlanDeTienda();
+        var (_, routes) = await programa.Abrir();
 
         routes.WaitForAssertion(() => Assert.Contains("Turno y cierre de caja", routes.Find("nav.topbar").TextContent), Espera);
         var menu = routes.Find("nav.topbar").TextContent;
@@ -26,7 +24,7 @@ public class ShellTests
         await routes.Find("button.menu-toggle").ClickAsync();
         routes.WaitForAssertion(() => Assert.Contains("menu-colapsado", routes.Find("nav.topbar").ClassName));
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/restaurante");
+        Ir(routes, "/restaurante");
         routes.WaitForAssertion(() =>
         {
             Assert.Contains("Agrega Restaurante", routes.Markup);
@@ -50,8 +48,8 @@ public class ShellTests
     public async Task Sin_nada_contratado_la_raiz_muestra_la_oferta_y_un_modulo_rechazado_bloquea_la_pagina()
     {
         await using var programa = await Programa.Iniciar();
-        programa.Servidor.Datos.Empresa.PlanId = null;
-        programa.Servidor.Datos.Empresa.ModoPrueba = true;
+        programa.Datos.Empresa.PlanId = null;
+        programa.Datos.Empresa.ModoPrueba = true;
         var (ctx, routes) = await programa.Abrir();
 
         routes.WaitForAssertion(() =>
@@ -62,7 +60,7 @@ public class ShellTests
         Assert.Contains("PRUEBA · Sin valor fiscal", routes.Markup);
         Assert.Equal(["Configuración de impresoras", "Configuración guiada"], routes.FindAll("nav.topbar a.nav-link").Select(a => a.TextContent));
 
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/pos/mas");
+        Ir(routes, "/pos/mas");
         routes.WaitForAssertion(() => Assert.Contains("Configuración y sesión", routes.Markup), Espera);
         var rechazo = await Assert.ThrowsAsync<ApiError>(() => ctx.Services.GetRequiredService<PosApiClient>().PointPending());
         Assert.Equal("MODULO_NO_CONTRATADO", rechazo.Code);
@@ -111,7 +109,7 @@ public class ShellTests
         await using var programa = await Programa.Iniciar();
         var instalador = new byte[600_000];
         Random.Shared.NextBytes(instalador);
-        programa.Servidor.Datos.VersionesEscritorio.Add(new VersionEscritorio("1.1.0", instalador));
+        programa.Datos.VersionesEscritorio.Add(new VersionEscritorio("1.1.0", instalador));
         var (_, routes) = await programa.Abrir("/pos/mas");
         var pantallas = new List<string>();
         routes.OnMarkupUpdated += (_, _) => pantallas.Add(routes.Markup);

@@ -18,7 +18,7 @@ public class SincronizacionTests
     public async Task Sin_red_dos_ventas_quedan_pendientes_y_al_volver_se_envian_una_vez()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var ctx = await Tienda(programa);
         var app = Turno(ctx);
 
@@ -35,7 +35,7 @@ public class SincronizacionTests
         Assert.Empty(datos.VentasPos);
 
         Esenciales.Red = NetworkAccess.Internet;
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion");
+        Ir(app, "/sincronizacion");
         Pulsar(app, "Sincronizar pendientes");
         app.WaitForAssertion(() => Assert.Equal(2, app.FindAll("td").Count(td => td.TextContent == "SINCRONIZADA")));
         var local = ctx.Services.GetRequiredService<IOperacionPuntoVenta>();
@@ -52,21 +52,14 @@ public class SincronizacionTests
     public async Task Una_cuenta_cobrada_sin_red_se_coteja_y_se_sube()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var ctx = programa.Pantalla();
         await PrepararSinConexion(ctx, datos);
 
         Esenciales.Red = NetworkAccess.None;
         var app = ctx.Render<Routes>();
-        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
-        Pulsar(app, "Abrir mesa");
-        Pulsar(app, "Todos");
-        Pulsar(app, "Enchiladas verdes");
-        Pulsar(app, "Enviar a cocina");
-        Pulsar(app, "Cobrar");
-        Pulsar(app, "Cobrar $110.20");
-        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        Servir(app);
+        Ir(app, "/sincronizacion/restaurante");
         app.WaitForAssertion(() => Assert.Contains("1 pendiente", app.Find(".reconcile-count").TextContent));
 
         Esenciales.Red = NetworkAccess.Internet;
@@ -91,7 +84,7 @@ public class SincronizacionTests
     public async Task Una_cuenta_cobrada_tambien_en_linea_se_relaciona_con_su_ticket()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         var otra = programa.Pantalla();
         var caja = await Entrar(otra, "cajero@selnevik.test", "Cajero#2026pos");
         var (sucursal, mesa) = (datos.Sucursales[0].Id, datos.Mesas.Single(m => m.Nombre == "Mesa 2").Id);
@@ -104,12 +97,12 @@ public class SincronizacionTests
 
         Esenciales.Red = NetworkAccess.None;
         var app = ctx.Render<Routes>();
-        Pulsar(app, "Mesa 2", TimeSpan.FromSeconds(10));
+        Pulsar(app, "Mesa 2", Espera);
         Pulsar(app, "Cobrar");
         app.WaitForAssertion(() => app.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("110.20"));
         Pulsar(app, "Cobrar $110.20");
-        Pulsar(app, "No imprimir", TimeSpan.FromSeconds(10));
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/sincronizacion/restaurante");
+        Pulsar(app, "No imprimir", Espera);
+        Ir(app, "/sincronizacion/restaurante");
         Esenciales.Red = NetworkAccess.Internet;
         Pulsar(app, "Revisar cuenta");
         Pulsar(app, "Confirmar relación con C1-000001");
@@ -131,7 +124,7 @@ public class SincronizacionTests
     public async Task Pasado_el_fin_del_permiso_la_venta_sin_red_se_rechaza_y_la_previa_se_envia()
     {
         await using var programa = await Programa.Iniciar();
-        var datos = programa.Servidor.Datos;
+        var datos = programa.Datos;
         datos.MarcarPagada(TimeSpan.FromSeconds(9));
         var ctx = await Tienda(programa);
         var app = Turno(ctx);
