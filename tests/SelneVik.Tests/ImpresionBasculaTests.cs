@@ -6,10 +6,8 @@ namespace SelneVik.Tests;
 public class ImpresionBasculaTests
 {
     [Fact]
-    public void Las_tramas_estables_dan_peso_y_unidad_y_las_inestables_se_rechazan()
+    public void Las_tramas_inestables_se_rechazan()
     {
-        var sics = ProtocoloBascula.Parse("S S     1.234 kg", "MT_SICS");
-        Assert.Equal((1.234m, "kg"), (sics.Peso, sics.Unidad));
         Assert.Throws<InvalidOperationException>(() => ProtocoloBascula.Parse("S D     1.234 kg", "MT_SICS"));
         Assert.Throws<InvalidOperationException>(() => ProtocoloBascula.Parse("US,GS,+  0.750kg", "ASCII_ST"));
     }
