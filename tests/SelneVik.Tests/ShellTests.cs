@@ -83,7 +83,10 @@ public class ShellTests
         var navegacion = ctx.Services.GetRequiredService<NavigationManager>();
         routes.WaitForAssertion(() => Assert.EndsWith("/restaurante", navegacion.Uri), Espera);
 
-        navegacion.NavigateTo(routes.FindAll("nav.topbar a.nav-link").Single(a => a.TextContent == "Disponibilidad del menú").GetAttribute("href")!);
+        // The link shows once the layout has read the company's modules.
+        string? enlace = null;
+        routes.WaitForAssertion(() => enlace = routes.FindAll("nav.topbar a.nav-link").Single(a => a.TextContent == "Disponibilidad del menú").GetAttribute("href"), Espera);
+        navegacion.NavigateTo(enlace!);
         routes.WaitForAssertion(() => Assert.Contains("Marcar agotado", routes.Markup), Espera);
 
         navegacion.NavigateTo("/pos/mas");
