@@ -56,8 +56,9 @@ public class PortalCajaTests
     {
         await using var portal = await PortalEjemplo.Iniciar();
         var (_, pagina) = await portal.Entrar("/politica-cierre");
-        // Changed once the saved policy has loaded (the screen's second render).
-        pagina.WaitForAssertion(() => Assert.True(pagina.FindComponent<PoliticaCierreCaja>().RenderCount > 1));
+        // Changed once the saved policy has loaded (the screen's second render), polled: that render
+        // can land while a render-driven check is still running.
+        await Esperar(() => pagina.FindComponent<PoliticaCierreCaja>().RenderCount > 1);
         pagina.Find(".cash-config-option input").Change(true);
         pagina.Find(".cash-config-actions button").Click();
         pagina.WaitForAssertion(() => Assert.Contains("Guardado.", pagina.Markup));
