@@ -48,9 +48,7 @@ public static class CorreoRutas
     /// <summary>The company's own settings (the client sends its id, or none), for a user who configures the company.</summary>
     static IResult? Revisar(HttpContext contexto, DatosApi datos, string? empresaId)
     {
-        if (!string.IsNullOrEmpty(empresaId) && !(Guid.TryParse(empresaId, out var id) && id == datos.Empresa.Id))
-            return Licencia.Error(StatusCodes.Status404NotFound, "EMPRESA_NO_ENCONTRADA", "La empresa no existe.");
-        return contexto.Usuario().Permisos.GetValueOrDefault("empresa.configuracion") ? null
-            : Licencia.Error(StatusCodes.Status403Forbidden, "SIN_PERMISO", "Tu usuario no tiene permiso para configurar la empresa.");
+        return UsuariosRutas.OtraEmpresa(datos, empresaId) ?? (contexto.Usuario().Permisos.GetValueOrDefault("empresa.configuracion") ? null
+            : Licencia.Error(StatusCodes.Status403Forbidden, "SIN_PERMISO", "Tu usuario no tiene permiso para configurar la empresa."));
     }
 }

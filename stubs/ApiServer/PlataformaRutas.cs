@@ -141,7 +141,7 @@ public static class PlataformaRutas
         })));
     }
 
-    /// <summary>The session of a platform administrator: no company, nothing held back by a company's licence.</summary>
+    /// <summary>The session of a platform administrator: it belongs to no company.</summary>
     public static SesionAcceso Sesion(UsuarioDatos u, string token) =>
         new() { Token = token, UsuarioId = u.Id, Nombre = u.Nombre, Empresa = "Plataforma", EsAdminPlataforma = true };
 
