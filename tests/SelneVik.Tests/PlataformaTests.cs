@@ -63,10 +63,12 @@ public class PlataformaTests
         p.WaitForAssertion(() => Assert.Contains("Configuración de Fiscalisto guardada.", p.Find(".pac-settings").TextContent));
         Escribir(p, ".pac-form input[autocomplete=username]", "pac@selnevik.test");
         Escribir(p, ".pac-form input[type=password]", "Facturama#2026");
+        Escribir(p, ".pac-form select", "false");
         p.WaitForAssertion(() => p.Find(".pac-form").Submit());
-        p.WaitForAssertion(() => Assert.Contains("Habilitado · Pruebas", p.Find(".pac-provider").TextContent));
+        p.WaitForAssertion(() => Assert.Contains("Habilitado · Producción", p.Find(".pac-provider").TextContent));
+        Assert.Equal("false", p.Find(".pac-form select").GetAttribute("value"));
         Pulsar(p, "Probar");
-        p.WaitForAssertion(() => Assert.Contains("Facturama aceptó al usuario pac@selnevik.test. Ambiente: Pruebas.", p.Find(".pac-settings").TextContent));
+        p.WaitForAssertion(() => Assert.Contains("Facturama aceptó al usuario pac@selnevik.test. Ambiente: Producción.", p.Find(".pac-settings").TextContent));
     }
 
     /// <summary>Changes a field once the screen shows it, again if a render replaced it meanwhile.</summary>

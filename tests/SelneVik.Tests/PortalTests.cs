@@ -22,9 +22,12 @@ public class PortalTests
         {
             rutas.FindAll(".shift-editor select")[0].Change(portal.Datos.Usuarios[1].Id.ToString());
             rutas.FindAll(".shift-editor select")[1].Change(portal.Datos.Sucursales[0].Id.ToString());
+            // As the browser sends a time field's change: with seconds.
+            rutas.FindAll(".shift-editor input[type=time]")[0].Change("09:30:00");
+            rutas.FindAll(".shift-editor input[type=time]")[1].Change("18:00:00");
             return rutas.Find(".shift-editor form").SubmitAsync();
         });
-        rutas.WaitForAssertion(() => Assert.Contains("Turno programado", rutas.Markup));
+        rutas.WaitForAssertion(() => Assert.Contains("09:30 — 18:00", rutas.Find(".shift-day").TextContent));
         Pulsar(rutas, "Publicar horarios validados");
         rutas.WaitForAssertion(() => Assert.Contains("Publicado ·", rutas.Find(".shift-person").TextContent));
 

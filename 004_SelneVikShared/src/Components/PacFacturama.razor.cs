@@ -135,10 +135,11 @@ public class PacFacturama : ComponentBase
             builder.OpenElement(33, "label");
             builder.AddContent(34, "Ambiente");
             builder.OpenElement(35, "select");
-            builder.AddAttribute(36, "value", BindConverter.FormatValue(form.Sandbox));
-            // The binder parses the option values "true" and "false" into Sandbox, so the option
-            // values must stay parseable as bool.
-            builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, (bool valor) => form.Sandbox = valor, form.Sandbox));
+            // The select carries the option values "true" and "false" as text; the binder parses the
+            // chosen one into Sandbox, so the option values must stay parseable as bool.
+            var ambiente = form.Sandbox ? "true" : "false";
+            builder.AddAttribute(36, "value", ambiente);
+            builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, (string valor) => form.Sandbox = bool.Parse(valor), ambiente));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(38, "option");
             builder.AddAttribute(39, "value", "true");
