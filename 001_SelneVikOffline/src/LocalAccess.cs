@@ -751,7 +751,7 @@ public sealed class LocalAccess(Func<SqlitePosStore> factory, ILocalSecrets secr
                         // 116 on a line whose importe is 232 at .16 VAT gives a discount of 100
                         // and lowers the budget by 116, to 0.
                         var desc = r.CortesiaCuenta ? completa : Math.Round(Math.Min(sinIva, restante) / (1 + ImpuestoLinea(l)), 2);
-                        if (!r.CortesiaCuenta) restante = Math.Max(0, restante - Math.Round(desc * (1 + ImpuestoLinea(l)), 2));
+                        if (!r.CortesiaCuenta && cortesia <= 0) restante = Math.Max(0, restante - Math.Round(desc * (1 + ImpuestoLinea(l)), 2));
                         // A per-line courtesy replaces the computed discount with the courtesy
                         // quantity times the unit price, capped at the line's full amount.
                         if (cortesia > 0) desc = Math.Round(Math.Min(completa, cortesia * l.PrecioUnitario), 2);

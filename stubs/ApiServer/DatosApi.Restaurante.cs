@@ -217,7 +217,7 @@ public sealed partial class DatosApi
             var completa = Math.Round(l.Cantidad * l.PrecioUnitario, 2);
             var cortesia = Math.Min(l.Cantidad, cortesias.GetValueOrDefault(l.Id));
             var desc = r.CortesiaCuenta ? completa : Math.Round(Math.Min(l.Importe, restante) / (1 + l.TasaIva), 2);
-            if (!r.CortesiaCuenta) restante = Math.Max(0, restante - Math.Round(desc * (1 + l.TasaIva), 2));
+            if (!r.CortesiaCuenta && cortesia <= 0) restante = Math.Max(0, restante - Math.Round(desc * (1 + l.TasaIva), 2));
             if (cortesia > 0) desc = Math.Round(Math.Min(completa, cortesia * l.PrecioUnitario), 2);
             return new LineaLocal { ProductoId = l.ProductoId, Cantidad = l.Cantidad, PrecioUnitario = l.PrecioUnitario, Descuento = desc, Cortesia = r.CortesiaCuenta || cortesia > 0, MotivoAjuste = r.MotivoAjuste };
         }).ToList();
