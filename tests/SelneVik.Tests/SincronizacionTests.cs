@@ -79,6 +79,7 @@ public class SincronizacionTests
     /// A table's account kept on the device and charged there offline, while another till had
     /// already charged it online: /sincronizacion/restaurante finds the online ticket for the same
     /// amount and relates the two, so the device's sale takes that ticket and the API holds one sale.
+    /// A second table charged offline whose upload fails meanwhile is not offered that ticket.
     /// </summary>
     [Fact]
     public async Task Una_cuenta_cobrada_tambien_en_linea_se_relaciona_con_su_ticket()
@@ -102,12 +103,23 @@ public class SincronizacionTests
         app.WaitForAssertion(() => app.Find(".restaurant-checkout input[inputmode=decimal]:not([aria-label])").Change("110.20"));
         Pulsar(app, "Cobrar $110.20");
         Pulsar(app, "No imprimir", Espera);
+        foreach (var boton in new[] { "Mesa 1", "Abrir mesa", "Todos", "Enchiladas verdes", "Enviar a cocina", "Cobrar", "Cobrar $110.20", "No imprimir" })
+            Pulsar(app, boton, Espera);
         Ir(app, "/sincronizacion/restaurante");
         Esenciales.Red = NetworkAccess.Internet;
-        Pulsar(app, "Revisar cuenta");
+        void Fila(string mesa, string boton) => app.WaitForAssertion(() => app.FindAll("tbody tr")
+            .Single(f => f.QuerySelector("strong")?.TextContent == mesa).QuerySelectorAll("button").Single(b => b.TextContent.StartsWith(boton)).Click());
+        Fila("Mesa 2", "Revisar cuenta");
+        app.WaitForAssertion(() => Assert.Contains("Confirmar relación con C1-000001", app.Markup));
+        // Mesa 1's upload fails: Mesa 2's answer does not stay offered for it.
+        Esenciales.Red = NetworkAccess.None;
+        Fila("Mesa 1", "No existe en línea · subir");
+        app.WaitForAssertion(() => Assert.DoesNotContain("Confirmar relación", app.Markup));
+        Esenciales.Red = NetworkAccess.Internet;
+        Fila("Mesa 2", "Revisar cuenta");
         Pulsar(app, "Confirmar relación con C1-000001");
         app.WaitForAssertion(() => Assert.Contains("Cuenta resuelta con el ticket C1-000001.", app.Markup));
-        Assert.Equal("C1-000001", ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Ventas.Single().Central?.Folio);
+        Assert.Equal("C1-000001", ctx.Services.GetRequiredService<IOperacionPuntoVenta>().Ventas.Single(v => v.Central is not null).Central?.Folio);
         lock (datos) Assert.Single(datos.VentasPos);
     }
 

@@ -223,6 +223,7 @@ public class CotejoRestaurante: ComponentBase
     {
         // Selects the row first because SubirCuenta uploads whatever seleccion holds. If the
         // upload fails, the row stays open in the detail panel.
+        if(seleccion?.Cuenta.Id!=cuenta.Cuenta.Id){folio="";resultado=null;}
         seleccion=cuenta;
         await SubirCuenta();
     }
