@@ -136,7 +136,8 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
 
         // Larger fonts fit fewer characters, 3 fewer per size step. For 80 mm at size 3: 44 - 2*3
         // = 38.
-        var chars = (paper == 58 ? 32 : 44) - (printerFontSize - 1) * 3;
+        var hoja = configuracion.EsHoja(destino);
+        var chars = hoja ? 96 : (paper == 58 ? 32 : 44) - (printerFontSize - 1) * 3;
         var wrapped = lineas.SelectMany(line => Envolver(line, chars)).ToList();
         // PaperSize takes hundredths of an inch: 80 mm gives 315 and 58 mm gives 228.
         var heightHundredths = (int)Math.Round(paper / 25.4 * 100);
@@ -151,7 +152,8 @@ public sealed class WindowsImpresionPos : IImpresionPos, IImpresionDirecta
             // Each copy is sent as its own job by the loop, so the driver is asked for one copy.
             document.PrinterSettings.Copies = 1;
             document.DefaultPageSettings.Margins = new Margins(8, 8, 8, 8);
-            document.DefaultPageSettings.PaperSize = new PaperSize($"PRITERIA {paper} mm", heightHundredths, estimatedHeight);
+            if (!hoja)
+                document.DefaultPageSettings.PaperSize = new PaperSize($"PRITERIA {paper} mm", heightHundredths, estimatedHeight);
             document.PrintPage += (_, e) => Dibujar(e, wrapped, printerFontSize);
             document.Print();
         }
