@@ -126,7 +126,7 @@ public static class CalculadoraPromociones
                     var l = lineas.Single(x => x.ProductoId == r.ProductoId);
                     var totalBase = l.Precio * disponible;
                     var descuento = p.Modalidad == "PORCENTAJE" ? Math.Round(totalBase * Math.Clamp(p.Valor, 0, 100) / 100, 2) : DescuentoParaPrecioFinal(totalBase, totalBase * (1 + l.TasaIva), p.Valor * disponible);
-                    if (descuento > 0) { resultado[r.ProductoId] = new(descuento, p.Nombre); disponibles[r.ProductoId] = 0; }
+                    if (descuento > 0) { var actual = resultado.GetValueOrDefault(r.ProductoId); resultado[r.ProductoId] = new((actual?.Descuento ?? 0) + descuento, string.IsNullOrWhiteSpace(actual?.Nombre) ? p.Nombre : actual.Nombre + ", " + p.Nombre); disponibles[r.ProductoId] = 0; }
                 }
             }
             else
