@@ -21,7 +21,7 @@ public static class CalculoLocal
         // checked only against MontoRecibido.
         var ventaAnterior = venta.Pagos.Count == 0;
         var pagos = ventaAnterior
-            ? new List<PagoLocal> { new() { Forma = venta.Forma, MontoRecibido = venta.Recibido } }
+            ? new List<PagoLocal> { new() { Forma = venta.Forma, Monto = venta.Recibido, MontoRecibido = venta.Recibido } }
             : venta.Pagos;
         // Credit counts only as the sole payment. Its amounts must be zero because nothing is
         // collected now.
@@ -50,7 +50,8 @@ public static class CalculoLocal
                 return new LineaCalculoPromo(item.ProductoId, item.Cantidad, item.PrecioUnitario ?? producto.Precio, producto.TasaIva);
             }).ToList();
         var descuentos = CalcularDescuentos(snapshot, linesPromo, venta.Fecha);
-        RepartirPromociones(snapshot, items, descuentos);
+        var repartos = RepartirPromociones(snapshot, items, descuentos);
+        var indice = 0;
         decimal subtotal = 0, descuento = 0, impuesto = 0;
         foreach (var item in items)
         {
@@ -63,7 +64,7 @@ public static class CalculoLocal
             }
 
             var importe = (item.PrecioUnitario ?? producto.Precio) * item.Cantidad;
-            var descuentoPromocion = descuentos.GetValueOrDefault(item.ProductoId)?.Descuento ?? 0m;
+            var descuentoPromocion = repartos[indice++];
             if (item.Descuento < 0 || item.Descuento + descuentoPromocion > importe)
             {
                 throw new InvalidOperationException("El descuento de la cuenta excede el importe disponible.");
