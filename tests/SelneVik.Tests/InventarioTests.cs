@@ -58,7 +58,7 @@ public class InventarioTests
 
     /// <summary>
     /// A purchase whose reply was lost (here: it reached the server by another way while the panel
-    /// was offline) is found on retry and not registered twice.
+    /// was offline) is found on retry and not registered twice; the panel opens empty afterwards.
     /// </summary>
     [Fact]
     public async Task La_misma_compra_enviada_dos_veces_se_registra_una_vez()
@@ -77,6 +77,9 @@ public class InventarioTests
         await pagina.Find(".compra-total .inv-primary").ClickAsync(new());
         Assert.Contains("La compra ya estaba registrada. No se cobró ni capturó dos veces.", pagina.Find(".compra-directa").TextContent);
         Assert.Equal("50", Existencia(pagina));
+
+        await pagina.Find(".compra-directa .inv-primary").ClickAsync(new());
+        Assert.Empty(pagina.FindAll(".compra-linea"));
     }
 
     static async Task<IRenderedComponent<Routes>> Pagina(Programa programa)

@@ -208,6 +208,10 @@ public partial class CompraDirectaPanel : ComponentBase, IDisposable
             await Registrada.InvokeAsync();
             abierta = false;
             pendiente = null;
+            busqueda = proveedor = referencia = "";
+            foto = null;
+            LimpiarCaja();
+            lineas.Clear();
             return;
         }
         // The key is created once per new purchase and travels inside the request, so a retry of
