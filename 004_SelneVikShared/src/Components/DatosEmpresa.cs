@@ -20,6 +20,7 @@ public class DatosEmpresa : ComponentBase
     public Guid? EmpresaId { get; set; }
 
     private PerfilEmpresa? perfil;
+    private Guid? empresaCargada;
 
     /// <summary>
     /// Codigo is the value stored in TemaColor. Color becomes the --theme-swatch custom property
@@ -307,7 +308,9 @@ public class DatosEmpresa : ComponentBase
     protected override async System.Threading.Tasks.Task OnParametersSetAsync()
     {
         // This runs whenever the parameters are set, so a new EmpresaId reloads the profile. On
-        // failure perfil keeps its previous value, which is null on the first load.
+        // failure perfil keeps its previous value only for the same company; it is null on the
+        // first load or after the company changes.
+        if (EmpresaId != empresaCargada) { perfil = null; empresaCargada = EmpresaId; }
         try { perfil = await Api.PerfilEmpresa(EmpresaId); }
         catch (Exception ex) { error = ex.Message; }
     }

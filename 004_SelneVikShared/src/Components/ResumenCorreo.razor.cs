@@ -211,6 +211,7 @@ public class ResumenCorreo : ComponentBase
     [Parameter] public Guid? EmpresaId { get; set; }
 
     private EstadoCorreo? estado;
+    private Guid? empresaCargada;
     private VistaCorreo? vista;
     /// <summary>
     /// This default is shown only until Cargar replaces it with the saved time.
@@ -240,6 +241,9 @@ public class ResumenCorreo : ComponentBase
 
     private async Task Cargar() => await Ejecutar(async () =>
     {
+        // Another company's preferences are dropped first, so a failed load cannot save them
+        // under the new EmpresaId.
+        if (EmpresaId != empresaCargada) { estado = null; empresaCargada = EmpresaId; }
         estado = await Api.EstadoCorreo(EmpresaId);
         // MinutoDelDia counts minutes from midnight, so 510 gives 08:30. A value outside 0–1439
         // makes TimeOnly throw. Ejecutar then shows the message, while estado keeps the new data
