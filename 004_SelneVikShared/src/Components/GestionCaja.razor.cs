@@ -858,8 +858,10 @@ public class GestionCaja : ComponentBase
     /// </summary>
     private async Task CopiarCodigo() {
           if (_resumen == null || string.IsNullOrWhiteSpace(_resumen.CodigoAutorizacion)) return;
-          await JS.InvokeVoidAsync("navigator.clipboard.writeText", _resumen.CodigoAutorizacion);
-          _ok = "Código copiado al portapapeles.";
+          try {
+              await JS.InvokeVoidAsync("navigator.clipboard.writeText", _resumen.CodigoAutorizacion);
+              _ok = "Código copiado al portapapeles.";
+          } catch (Exception ex) { _error = ExMsg(ex); }
       }
 
       /// <summary>
