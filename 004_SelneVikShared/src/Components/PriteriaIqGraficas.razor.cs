@@ -35,6 +35,7 @@ public partial class PriteriaIqGraficas
         "inventario" => Analisis.InventarioPermitido,
         "abasto" => Analisis.PlaneacionPermitida,
         "resultado" => Analisis.VentasPermitidas && Analisis.GastosPermitidos,
+        "gastos" => Analisis.GastosPermitidos,
         _ => true
     };
 
