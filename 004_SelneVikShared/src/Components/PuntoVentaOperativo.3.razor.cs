@@ -423,7 +423,7 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
         {
             // In local operation the local flag decides. Online, the server policy decides, and a
             // failed request falls back to free mode only when the local flag allows it. Otherwise
-            // the exception propagates.
+            // the error is shown and the dialog stays closed.
             _ajusteLibre = Api.OperacionLocalActiva
                 ? Api.AjustesSinAprobacionLocal
                 : (await Api.GetPoliticaAprobaciones()).Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase);
@@ -431,6 +431,11 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
         catch (HttpRequestException) when (Api.AjustesSinAprobacionLocal)
         {
             _ajusteLibre = true;
+        }
+        catch (Exception ex)
+        {
+            _error = ExMsg(ex);
+            return;
         }
         _solicitudRemota = false;
         _error = null;
