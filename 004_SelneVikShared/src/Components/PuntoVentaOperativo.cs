@@ -137,9 +137,18 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
             // When offline, the local flag decides whether adjustments are free; online, the
             // server policy mode "LIBRE" (any case) does. Even in free mode the adjustment must
             // have been applied first.
-            var libre = Api.OperacionLocalActiva
-                ? Api.AjustesSinAprobacionLocal
-                : (await Api.GetPoliticaAprobaciones()).Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase);
+            bool libre;
+            try
+            {
+                libre = Api.OperacionLocalActiva
+                    ? Api.AjustesSinAprobacionLocal
+                    : (await Api.GetPoliticaAprobaciones()).Modo.Equals("LIBRE", StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception ex)
+            {
+                _error = ExMsg(ex);
+                return;
+            }
             if (!libre)
             {
                 await AbrirAjusteCuenta();
@@ -158,7 +167,16 @@ public partial class PuntoVentaOperativo : ComponentBase, IDisposable, IAsyncDis
         // proceed.
         if (DescuentoCuentaAplicado > 0m && _autorizacionAjusteId is not null && _supervisorAutorizador == "Pendiente de aprobación")
         {
-            var aprobacion = await Api.EstadoAjusteVenta(_autorizacionAjusteId.Value);
+            EstadoAprobacionDto aprobacion;
+            try
+            {
+                aprobacion = await Api.EstadoAjusteVenta(_autorizacionAjusteId.Value);
+            }
+            catch (Exception ex)
+            {
+                _error = ExMsg(ex);
+                return;
+            }
             if (aprobacion.Estado != "APROBADA")
             {
                 _error = aprobacion.Estado == "RECHAZADA" ? "El ajuste fue rechazado."
