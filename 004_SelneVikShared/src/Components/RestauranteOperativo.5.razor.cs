@@ -359,6 +359,9 @@ public partial class RestauranteOperativo
                     // Lines are marked in flight before the background print starts.
                     foreach (var línea in nuevos) printInFlight.Add(línea.Id);
                     _ = Task.Run(() => PrintKitchenBackground(nuevos, enviada, zonasAgrupadas));
+                    // Sent lines in zones without a printer are offered for manual printing.
+                    var sinImpresora = enviada.Lineas.Where(x => idsPendientes.Contains(x.Id) && x.Estado != "PENDIENTE" && !TieneImpresoraCocinaConfigurada(configImpresion, x.ZonaCocinaId)).ToList();
+                    if (sinImpresora.Count > 0) { lineasPendientesImpresionCocina = sinImpresora; mostrarAvisoImpresionCocina = true; }
                 }
                 else
                 {
