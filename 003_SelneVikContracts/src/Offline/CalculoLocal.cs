@@ -51,9 +51,8 @@ public static class CalculoLocal
             }).ToList();
         var descuentos = CalcularDescuentos(snapshot, linesPromo, venta.Fecha);
         var repartos = RepartirPromociones(snapshot, items, descuentos);
-        var indice = 0;
         decimal subtotal = 0, descuento = 0, impuesto = 0;
-        foreach (var item in items)
+        foreach (var (item, descuentoPromocion) in items.Zip(repartos))
         {
             var producto = snapshot.Productos.SingleOrDefault(x => x.Id == item.ProductoId)
                 ?? throw new InvalidOperationException("Producto no disponible en el catálogo local.");
@@ -64,7 +63,6 @@ public static class CalculoLocal
             }
 
             var importe = (item.PrecioUnitario ?? producto.Precio) * item.Cantidad;
-            var descuentoPromocion = repartos[indice++];
             if (item.Descuento < 0 || item.Descuento + descuentoPromocion > importe)
             {
                 throw new InvalidOperationException("El descuento de la cuenta excede el importe disponible.");

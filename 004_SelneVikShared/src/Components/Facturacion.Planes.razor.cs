@@ -101,9 +101,13 @@ public partial class Facturacion
         && resumen.ModulosAdicionales.Select(m => m.Id).Order().SequenceEqual(solicitud.ModulosAdicionalesIds.Distinct().Order())
         ? resumen.Mensualidad
         : Plan is null ? 0
-        : PrecioBaseSeleccionado
+        : SumaMensual(PrecioBaseSeleccionado, PrecioSucursalSeleccionada);
+    /// <summary>
+    /// The selection's monthly sum at a plan's base and per-branch prices, with the add-ons chosen.
+    /// </summary>
+    private decimal SumaMensual(decimal precioBase, decimal precioSucursal) => precioBase
         + (solicitud.Planeacion && ModuloEspecial("PLANEACION")?.IncluidoEnPlan != true ? PrecioPlaneacion : 0)
-        + (PrecioSucursalSeleccionada * solicitud.SucursalesExtra)
+        + (precioSucursal * solicitud.SucursalesExtra)
         + (solicitud.FacturacionElectronica && ModuloEspecial("FACTURACION")?.IncluidoEnPlan != true ? PrecioFacturacion : 0)
         + ModulosOpcionales.Where(m => solicitud.ModulosAdicionalesIds.Contains(m.Id)).Sum(m => m.PrecioMensual);
     /// <summary>

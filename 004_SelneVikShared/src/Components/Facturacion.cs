@@ -2371,11 +2371,7 @@ public partial class Facturacion : ComponentBase
             __builder.AddAttribute(1411, "b-9doq3ih0wk");
             __builder.AddContent(1412, "$");
             // The selected plan keeps its own total; another plan's total adds up the lines shown.
-            __builder.AddContent(1413, planDetalle.Id == solicitud.PlanId ? Total.ToString("N2") : (planDetalle.PrecioVigente
-                + (solicitud.Planeacion && ModuloEspecial("PLANEACION")?.IncluidoEnPlan != true ? PrecioPlaneacion : 0)
-                + (solicitud.FacturacionElectronica && ModuloEspecial("FACTURACION")?.IncluidoEnPlan != true ? PrecioFacturacion : 0)
-                + ModulosOpcionales.Where(m => solicitud.ModulosAdicionalesIds.Contains(m.Id)).Sum(m => m.PrecioMensual)
-                + planDetalle.PrecioSucursal * solicitud.SucursalesExtra).ToString("N2"));
+            __builder.AddContent(1413, (planDetalle.Id == solicitud.PlanId ? Total : SumaMensual(planDetalle.PrecioVigente, planDetalle.PrecioSucursal)).ToString("N2"));
             __builder.AddContent(1414, " MXN");
             __builder.CloseElement();
             __builder.CloseElement();

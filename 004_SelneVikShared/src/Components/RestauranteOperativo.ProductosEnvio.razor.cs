@@ -351,26 +351,26 @@ public partial class RestauranteOperativo
             {
                 // Lo que el servidor devolvió es la referencia canónica de la comanda.
                 var idsPendientes = pendientes.Select(x => x.Id).ToHashSet();
+                var enviadas = enviada.Lineas.Where(x => idsPendientes.Contains(x.Id) && x.Estado != "PENDIENTE").ToList();
                 // Only lines the server actually moved out of PENDIENTE and that have a printer
                 // are auto-printed.
-                var nuevos = enviada.Lineas.Where(x => idsPendientes.Contains(x.Id) && x.Estado != "PENDIENTE" && TieneImpresoraCocinaConfigurada(configImpresion, x.ZonaCocinaId)).ToList();
+                var nuevos = enviadas.Where(x => TieneImpresoraCocinaConfigurada(configImpresion, x.ZonaCocinaId)).ToList();
                 if (nuevos.Count > 0 && autoImpresion)
                 {
                     // Lines are marked in flight before the background print starts.
                     foreach (var línea in nuevos) printInFlight.Add(línea.Id);
                     _ = Task.Run(() => PrintKitchenBackground(nuevos, enviada, zonasAgrupadas));
                     // Sent lines in zones without a printer are offered for manual printing.
-                    var sinImpresora = enviada.Lineas.Where(x => idsPendientes.Contains(x.Id) && x.Estado != "PENDIENTE" && !TieneImpresoraCocinaConfigurada(configImpresion, x.ZonaCocinaId)).ToList();
+                    var sinImpresora = enviadas.Except(nuevos).ToList();
                     if (sinImpresora.Count > 0) { lineasPendientesImpresionCocina = sinImpresora; mostrarAvisoImpresionCocina = true; }
                 }
                 else
                 {
                     // Si la impresión no puede iniciar, la comanda ya quedó guardada y enviada a cocina:
                     // se ofrece imprimirla en vez de dejar la cocina sin ticket.
-                    var enviadasLocal = enviada.Lineas.Where(x => idsPendientes.Contains(x.Id) && x.Estado != "PENDIENTE").ToList();
                     // When automatic printing cannot start, all newly sent lines are offered for
                     // manual printing.
-                    if (enviadasLocal.Count > 0) { lineasPendientesImpresionCocina = enviadasLocal; mostrarAvisoImpresionCocina = true; }
+                    if (enviadas.Count > 0) { lineasPendientesImpresionCocina = enviadas; mostrarAvisoImpresionCocina = true; }
                 }
             }
             SetNotice(seguimientoCocina ? "Productos enviados a cocina." : "Productos enviados. No se requiere confirmar preparación ni entrega.");
