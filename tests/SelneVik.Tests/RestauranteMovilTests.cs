@@ -37,6 +37,27 @@ public class RestauranteMovilTests
             .SequenceEqual(["Enchiladas verdes:ENVIADO", "Refresco de cola 600 ml:PENDIENTE"]); });
     }
 
+    /// <summary>A second save tapped while the first still runs posts nothing: the account holds the draft once.</summary>
+    [Fact]
+    public async Task En_el_telefono_un_segundo_guardado_durante_el_primero_no_se_envia()
+    {
+        await using var programa = await Programa.Iniciar();
+        var datos = programa.Datos;
+        var (_, pantalla) = await programa.Abrir("/restaurante");
+        await Modo(pantalla, "Móvil", ".restaurante-movil");
+        Pulsar(pantalla, "Mesa 1", Espera);
+        Pulsar(pantalla, "Abrir mesa");
+        Pulsar(pantalla, "Todos");
+        Pulsar(pantalla, "Enchiladas verdes");
+        pantalla.WaitForAssertion(() => Assert.Single(pantalla.FindAll(".mobile-draft li")));
+
+        var restaurante = pantalla.FindComponent<SelneVik.Shared.Components.RestauranteOperativo>().Instance;
+        var (primero, segundo) = await pantalla.InvokeAsync(() => (restaurante.GuardarBorradorMovil(), restaurante.GuardarBorradorMovil()));
+        Assert.False(await segundo);
+        Assert.True(await primero);
+        lock (datos) Assert.Equal("Enchiladas verdes", datos.Comandas.Single().Cuenta.Lineas.Single().Producto);
+    }
+
     /// <summary>On the tablet, a table is opened, enchiladas are added to its account and sent to the kitchen.</summary>
     [Fact]
     public async Task En_la_tablet_se_agrega_un_producto_a_la_cuenta_y_se_envia()
