@@ -311,7 +311,7 @@ public partial class RestauranteOperativo
     /// </summary>
     public async Task<bool> GuardarBorradorMovil()
     {
-        if (!MovilRestaurante || busy || addingProduct || movilGuardando || movilEnviando || pedidoMovil is null) return false;
+        if (!MovilRestaurante || OperacionMovilOcupada || pedidoMovil is null) return false;
         var cuentaId = pedidoMovil.CuentaId;
         if (selectedOrder?.Id != cuentaId)
         {
